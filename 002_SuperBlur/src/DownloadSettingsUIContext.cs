@@ -7,6 +7,7 @@ using System.Xml.Serialization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Evvezo;
+using Assets.Scripts.Settings;
 using UnityEngine;
 
 /// <summary>
@@ -42,9 +43,9 @@ public class DownloadSettingsUIContext : global::Slash.Unity.DataBind.Core.Data.
 
 	private readonly global::Slash.Unity.DataBind.Core.Data.Property<bool> isHighPolySourceSelectedProperty = new global::Slash.Unity.DataBind.Core.Data.Property<bool>();
 
-	private readonly global::Slash.Unity.DataBind.Core.Data.Property<global::DownloadSettingsMaps> downloadSettingsMapsProperty = new global::Slash.Unity.DataBind.Core.Data.Property<global::DownloadSettingsMaps>();
+	private readonly global::Slash.Unity.DataBind.Core.Data.Property<global::Assets.Scripts.Settings.DownloadSettingsMaps> downloadSettingsMapsProperty = new global::Slash.Unity.DataBind.Core.Data.Property<global::Assets.Scripts.Settings.DownloadSettingsMaps>();
 
-	private readonly global::Slash.Unity.DataBind.Core.Data.Property<global::DownloadSettingsMapsVisibility> mapsVisibilityProperty = new global::Slash.Unity.DataBind.Core.Data.Property<global::DownloadSettingsMapsVisibility>();
+	private readonly global::Slash.Unity.DataBind.Core.Data.Property<global::Assets.Scripts.Settings.DownloadSettingsMapsVisibility> mapsVisibilityProperty = new global::Slash.Unity.DataBind.Core.Data.Property<global::Assets.Scripts.Settings.DownloadSettingsMapsVisibility>();
 
 	private readonly global::Slash.Unity.DataBind.Core.Data.Property<List<bool>> listLODProperty = new global::Slash.Unity.DataBind.Core.Data.Property<List<bool>>();
 
@@ -197,7 +198,7 @@ public class DownloadSettingsUIContext : global::Slash.Unity.DataBind.Core.Data.
 				if (value >= 1)
 				{
 					// Index 3 loads the third file, materialPresetsPaths[2].
-					DownloadSettingsMaps = global::DownloadSettingsMaps.Load(materialPresetsPaths[value - 1]);
+					DownloadSettingsMaps = global::Assets.Scripts.Settings.DownloadSettingsMaps.Load(materialPresetsPaths[value - 1]);
 				}
 			}
 			catch (Exception ex)

@@ -1,4 +1,3 @@
-using Megascans;
 using Slash.Unity.DataBind.Core.Presentation;
 using System.Collections;
 using System.Collections.Generic;
@@ -1769,7 +1768,7 @@ public class LayerControls : Singleton<LayerControls>
         // Passes when values are not loading and the layer is visible, or when the first selected
         // item paints a single map (PaintMap neither None nor All). The second branch ignores
         // LoadingValues and visibility, so painted-map edits push a remix even on hidden layers.
-        if (!LoadingValues && layer && layer.Settings.Visible || (layerOrganizer.SelectedLayerStackItems.First().PaintMap != global::PaintingExtensions.SoloMap.None && layerOrganizer.SelectedLayerStackItems.First().PaintMap != global::PaintingExtensions.SoloMap.All))
+        if (!LoadingValues && layer && layer.Settings.Visible || (layerOrganizer.SelectedLayerStackItems.First().PaintMap != global::PaintingExtensions.SoloMap.Off && layerOrganizer.SelectedLayerStackItems.First().PaintMap != global::PaintingExtensions.SoloMap.All))
         {
             bool lastTweaking = tweaking;
 

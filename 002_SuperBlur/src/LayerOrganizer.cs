@@ -193,7 +193,7 @@ public class LayerOrganizer : MonoBehaviour
     internal bool PaintLayersSelected()
     {
         // True for an empty selection, because All returns true when there are no items.
-        return this.SelectedLayerStackItems.All(x => x.PaintMap != PaintingExtensions.SoloMap.None && x.PaintMap != PaintingExtensions.SoloMap.All);
+        return this.SelectedLayerStackItems.All(x => x.PaintMap != PaintingExtensions.SoloMap.Off && x.PaintMap != PaintingExtensions.SoloMap.All);
     }
     internal void DeselectAllLayers()
     {
@@ -1105,7 +1105,7 @@ public class LayerOrganizer : MonoBehaviour
 
         ScanLayers.Clear();
         RedrawLayerStackUI();
-        this.layerControls.ToggleControls();
+        this.layerControls.ToggleControls(null);
         Debug.Log("Removing all layers");
     }
 

@@ -18,11 +18,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using UITools;
-using Popup = UITools.Popup;
 using ProgressBar = Evvezo.ProgressBar;
-using Assimp;
-using FreeImageAPI;
 using System.Globalization;
 
 public class MixerManager : Singleton<MixerManager>

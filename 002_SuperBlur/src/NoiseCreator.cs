@@ -74,7 +74,7 @@ public class NoiseCreator : MonoBehaviour
 		//Calculate scale
 		//Factor in the base type - ground scale is larger atlasscale
 		float textureScale;
-		if (BaseLayer.CurrentBaseType == BaseLayer.BaseTypes.Ground)
+		if (BaseLayer.CurrentBaseType == BaseLayer.BaseType.Plane)
 		{
 			// Frequency is multiplied by this below, so on ground the noise is spread over the
 			// whole plane width instead of one unit.

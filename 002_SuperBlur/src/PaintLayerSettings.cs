@@ -52,7 +52,7 @@ public class PaintLayerSettings : Context
 
             // Recreate preinitiated target maps for the plane painter.
             if (Singleton<PaintingManager>.Instance.UsePlanePainter &&
-                BaseLayer.CurrentBaseType == BaseLayer.BaseTypes.Plane && PlanePainter.Instance)
+                BaseLayer.CurrentBaseType == BaseLayer.BaseType.Plane && PlanePainter.Instance)
 			{
 				PlanePainter.Instance.RecreatePreInitiedTargetMaps();
 			}

@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using Evvezo;
-using EvvezoSupport;
 
 /// <summary>
 /// Singleton that clones popups and error panels onto the popup canvas and fades that canvas out

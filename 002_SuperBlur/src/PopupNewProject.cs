@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using Evvezo;
-using Evvezo.AmplifyBridge;
 using UnityEngine.SceneManagement;
 
 

@@ -3,8 +3,6 @@ using UnityEngine.UI;
 
 using System;
 using System.IO;
-using EvvezoSupport;
-using MegascansSupport;
 using UnityEngine.Events;
 
 
@@ -46,7 +44,7 @@ public class PrefsMegascansLibrary : MonoBehaviour {
             DataPathField.text = oldDataPath;
         }
 
-        oldDataPath = PlayerPrefs.GetString(PathManager.LibraryFolder, string.Empty);
+        oldLibPath = PlayerPrefs.GetString(PathManager.LibraryFolderPref, string.Empty);
 
         if (string.IsNullOrEmpty(oldLibPath))
         {

@@ -3,7 +3,6 @@ using System.IO;
 using UnityEngine;
 using UnityEngine.Events;
 using System;
-using UnityEngine.UI.Extensions;
 
 
 /// <summary>

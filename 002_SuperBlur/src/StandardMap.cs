@@ -1,4 +1,3 @@
-using FreeImageAPI;
 using Newtonsoft.Json.Linq;
 using Evvezo;
 using System;

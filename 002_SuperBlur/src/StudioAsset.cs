@@ -4,7 +4,6 @@ using System.IO;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
-using ConstantsDotNet;
 using System.Diagnostics;
 
 /// <summary>

@@ -108,7 +108,7 @@ public class TextureExporter : MonoBehaviour
         // Gloss and Roughness read the same alpha channel of NormalsRT. Roughness only differs by
         // the invert flag.
         ChannelData gloss = new ChannelData(true, "Gloss", "NormalsRT", packer.ExtractA, 1, 1);
-        ChannelData roughness = new ChannelData(true, "Roughness", "NormalsRT", packer.ExtractA, 1, 1, invert: true);
+        ChannelData roughness = new ChannelData(true, "Roughness", "NormalsRT", packer.ExtractA, 1, 1, invertExtraction: true);
         ChannelData NormX = new ChannelData(true, "Normal X", "NormalsRT", packer.ExtractR, 1, 1);
         ChannelData NormY = new ChannelData(true, "Normal Y", "NormalsRT", packer.ExtractG, 1, 1);
         ChannelData NormZ = new ChannelData(true, "Normal Z", "NormalsRT", packer.ExtractB, 1, 1);

@@ -1,7 +1,5 @@
 using System.IO;
-using ALVITIA;
 using UnityEngine;
-using UnityEngine.Profiling;
 using UnityEngine.UI;
 
 /// <summary>

@@ -8,7 +8,7 @@ namespace Slash.Unity.DataBind.UI.Unity.Setters
 	/// Sets the value of a <see cref="UI.InputField"/> component based on a float value.
 	/// </summary>
 	[AddComponentMenu("Data Bind/UnityUI/Setters/[DB] Input Field Float Setter (Unity)")]
-	public class InputFieldFloatSetter : ComponentSingleSetter<UI.InputField, float>
+	public class InputFieldFloatSetter : ComponentSingleSetter<UnityEngine.UI.InputField, float>
 	{
 		/// <summary>
 		/// Format used for converting value to string.

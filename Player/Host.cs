@@ -1,0 +1,227 @@
+// The engine's part of a scene file and of the user's hands: fills the components' fields as a scene does, and
+// carries out the input lines (call, set, click, key, frames, quit).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
+
+namespace Player
+{
+    public class Host
+    {
+        int framesToWait;
+        public bool Waiting { get { return framesToWait > 0; } }
+        public void Tick() { framesToWait--; }
+
+        /// <summary>Carries out one input line, echoing it.</summary>
+        public void Execute(string line)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) return;
+            Console.WriteLine("> " + line);
+            var parts = line.Split(new[] { ' ' }, 2);
+            string rest = parts.Length > 1 ? parts[1].Trim() : "";
+            try
+            {
+                switch (parts[0])
+                {
+                    case "call": Call(rest); break;
+                    case "set": Set(rest); break;
+                    case "click": Click(rest); break;
+                    case "key": foreach (var k in rest.Split('+')) Input.Tap((KeyCode)Enum.Parse(typeof(KeyCode), k, true)); break;
+                    case "frames": framesToWait = int.Parse(rest); break;
+                    case "quit": Engine.Quit(); break;
+                    default: Debug.LogError("Unknown input line: " + line); break;
+                }
+            }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+            catch (Exception e) { Debug.LogError(e.Message); }
+        }
+
+        /// <summary>Runs lines and frames without a clock: what the tests use.</summary>
+        public void Run(params string[] lines)
+        {
+            foreach (var l in lines)
+            {
+                Execute(l);
+                do { Engine.Frame(); if (Waiting) Tick(); } while (Waiting);
+            }
+        }
+
+        /// <summary>The scene's component of that type: the newest active one, else the newest.</summary>
+        public static Component Find(string typeName)
+        {
+            var all = Engine.FindAllComponents().Where(c => c.GetType().Name == typeName || c.GetType().FullName == typeName).ToList();
+            var found = all.LastOrDefault(c => c.gameObject.activeInHierarchy) ?? all.LastOrDefault();
+            if (found == null) throw new ArgumentException("No " + typeName + " in the scene");
+            return found;
+        }
+
+        static void Split(string target, out Component component, out string member)
+        {
+            int dot = target.LastIndexOf('.');
+            component = Find(target.Substring(0, dot));
+            member = target.Substring(dot + 1);
+        }
+
+        void Call(string rest)
+        {
+            var words = rest.Split(new[] { ' ' }, 2);
+            Component c; string name;
+            Split(words[0], out c, out name);
+            var methods = c.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public).Where(m => m.Name == name).ToList();
+            var method = methods.FirstOrDefault(m => m.GetParameters().Length == (words.Length > 1 ? 1 : 0))
+                ?? methods.FirstOrDefault(m => m.GetParameters().Length == 1 && m.GetParameters()[0].IsOptional);
+            if (method == null) throw new ArgumentException("No public method " + name + " on " + c.GetType().Name);
+            var args = method.GetParameters().Select(p => words.Length > 1 ? Convert(words[1], p.ParameterType) : p.DefaultValue).ToArray();
+            var result = method.Invoke(method.IsStatic ? null : c, args);
+            if (result is IEnumerator && c is MonoBehaviour) ((MonoBehaviour)c).StartCoroutine((IEnumerator)result);
+        }
+
+        static object FieldValue(string target)
+        {
+            Component c; string name;
+            Split(target, out c, out name);
+            // A field of the component, else of another component on its object (the window it belongs to).
+            foreach (var other in new[] { c }.Concat(c.GetComponents<Component>()))
+            {
+                var f = other.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                if (f != null) return f.GetValue(other);
+            }
+            throw new ArgumentException("No field " + name + " on " + c.GetType().Name);
+        }
+
+        /// <summary>Typing into, toggling or choosing in the widget that the field holds, firing its events.</summary>
+        void Set(string rest)
+        {
+            var words = rest.Split(new[] { ' ' }, 2);
+            string value = words.Length > 1 ? words[1] : "";
+            var widget = FieldValue(words[0]);
+            if (widget is InputField) { var f = (InputField)widget; f.text = value; f.onEndEdit.Invoke(value); }
+            else if (widget is Toggle) ((Toggle)widget).isOn = bool.Parse(value);
+            else if (widget is Slider) ((Slider)widget).value = float.Parse(value, CultureInfo.InvariantCulture);
+            else if (widget is Dropdown)
+            {
+                var d = (Dropdown)widget;
+                int index = d.options.FindIndex(o => o.text == value);
+                d.value = index >= 0 ? index : int.Parse(value);
+            }
+            else throw new ArgumentException(words[0] + " holds no widget that takes a value");
+        }
+
+        void Click(string rest)
+        {
+            var button = FieldValue(rest) as Button;
+            if (button == null) throw new ArgumentException(rest + " holds no button");
+            if (button.interactable) button.onClick.Invoke();
+        }
+
+        static object Convert(string s, Type t)
+        {
+            if (t == typeof(string)) return s;
+            if (t.IsEnum) return Enum.Parse(t, s, true);
+            if (t == typeof(bool)) return bool.Parse(s);
+            return System.Convert.ChangeType(s, t, CultureInfo.InvariantCulture);
+        }
+
+        // ---- the scene file's part ------------------------------------------------------------------------------
+
+        static readonly Assembly Project = Assembly.Load("Assembly-CSharp");
+
+        /// <summary>
+        /// Fills each component's null public and [SerializeField] fields as a scene file would: the scene's own
+        /// object of that type or name where there is one, else a new child named after the field.
+        /// </summary>
+        public static void FillFields(IList<GameObject> sceneObjects)
+        {
+            var queue = new Queue<Component>(sceneObjects.SelectMany(g => g.GetComponentsInChildren<Component>(true)));
+            var seen = new HashSet<Component>();
+            while (queue.Count > 0)
+            {
+                var c = queue.Dequeue();
+                if (!seen.Add(c) || c.GetType().Assembly != Project) continue;
+                for (var t = c.GetType(); t != null && t.Assembly == Project; t = t.BaseType)
+                    foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    {
+                        if (f.IsInitOnly || f.IsNotSerialized || !(f.IsPublic || f.IsDefined(typeof(SerializeField), true))) continue;
+                        if (f.GetValue(c) != null) continue;
+                        var v = Fill(c, f, sceneObjects);
+                        if (v == null) continue;
+                        f.SetValue(c, v);
+                        var made = v as Component ?? (v is GameObject ? ((GameObject)v).transform : null);
+                        if (made != null) foreach (var cc in made.GetComponentsInChildren<Component>(true)) queue.Enqueue(cc);
+                    }
+            }
+        }
+
+        static object Fill(Component owner, FieldInfo f, IList<GameObject> sceneObjects)
+        {
+            var t = f.FieldType;
+            if (t == typeof(string)) return "";
+            if (t.IsArray) return Array.CreateInstance(t.GetElementType(), 0);
+            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(t);
+            if (t == typeof(Shader)) return Shader.Find(f.Name);
+            if (t == typeof(Material)) return new Material(Shader.Find(f.Name)) { name = f.Name };
+            if (t == typeof(Sprite)) return Sprite.Create(Blank(), new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f));
+            if (t == typeof(RenderTexture)) return new RenderTexture(4, 4, 0) { name = f.Name };
+            if (typeof(Texture).IsAssignableFrom(t) && t.IsAssignableFrom(typeof(Texture2D))) return Blank();
+            if (t == typeof(Mesh)) return new Mesh { name = f.Name };
+            if (t == typeof(TextAsset)) return Scenes.TextAssetNamed(f.Name);
+            if (!typeof(Object).IsAssignableFrom(t))
+                return t.IsClass && t.IsSerializable && t.GetConstructor(Type.EmptyTypes) != null ? Activator.CreateInstance(t) : null;
+
+            var named = sceneObjects.SelectMany(g => g.GetComponentsInChildren<Transform>(true)).FirstOrDefault(x => x.name == f.Name);
+            if (t == typeof(GameObject)) return named != null ? named.gameObject : Child(owner, f.Name, null);
+            if (typeof(Transform).IsAssignableFrom(t))
+                return named != null && t.IsInstanceOfType(named) ? named : Child(owner, f.Name, t == typeof(RectTransform) ? typeof(RectTransform) : null).transform;
+            if (!typeof(Component).IsAssignableFrom(t)) return null;
+            var concrete = Concrete(t);
+            if (concrete == null) return null;
+            if (named != null && named.GetComponent(t) != null) return named.GetComponent(t);
+            if (t.Assembly == Project || t == typeof(Camera))
+            {
+                var own = sceneObjects.SelectMany(g => g.GetComponentsInChildren<Component>(true)).FirstOrDefault(t.IsInstanceOfType);
+                if (own != null) return own;
+            }
+            return Widget(Child(owner, f.Name, concrete), concrete);
+        }
+
+        static Texture2D Blank() { return new Texture2D(4, 4); }
+
+        static Type Concrete(Type t)
+        {
+            if (!t.IsAbstract) return t;
+            if (t == typeof(Graphic)) return typeof(Image);
+            return t.Assembly.GetTypes().FirstOrDefault(x => t.IsAssignableFrom(x) && !x.IsAbstract && !x.IsGenericType);
+        }
+
+        static bool IsUi(Type t) { return t != null && (t.Namespace == "UnityEngine.UI" || typeof(RectTransform) == t); }
+
+        static GameObject Child(Component owner, string name, Type component)
+        {
+            bool rect = IsUi(component) || owner.transform is RectTransform;
+            var go = rect ? new GameObject(name, typeof(RectTransform)) : new GameObject(name);
+            go.transform.SetParent(owner.transform, false);
+            if (name.Contains("Template") || name.Contains("Prefab")) go.SetActive(false);
+            return go;
+        }
+
+        /// <summary>A new widget carries the parts that the engine's own widget of that kind has (its label).</summary>
+        static Component Widget(GameObject go, Type type)
+        {
+            var c = go.GetComponent(type) ?? go.AddComponent(type);
+            if (c is Button || c is Toggle || c is InputField || c is Dropdown)
+            {
+                var label = new GameObject("Text", typeof(RectTransform)).AddComponent<Text>();
+                label.transform.SetParent(go.transform, false);
+                if (c is InputField) ((InputField)c).textComponent = label;
+            }
+            return c;
+        }
+    }
+}
