@@ -33,6 +33,7 @@ namespace Player
                     case "call": Call(rest); break;
                     case "set": Set(rest); break;
                     case "click": Click(rest); break;
+                    case "show": Show(rest); break;
                     case "key": foreach (var k in rest.Split('+')) Input.Tap((KeyCode)Enum.Parse(typeof(KeyCode), k, true)); break;
                     case "frames": framesToWait = int.Parse(rest); break;
                     case "quit": Engine.Quit(); break;
@@ -119,6 +120,14 @@ namespace Player
             var button = FieldValue(rest) as Button;
             if (button == null) throw new ArgumentException(rest + " holds no button");
             if (button.interactable) button.onClick.Invoke();
+        }
+
+        /// <summary>What the user sees of a window: the texts shown under the newest active component of that type.</summary>
+        static void Show(string typeName)
+        {
+            var c = Find(typeName);
+            var texts = c.GetComponentsInChildren<Text>().Select(t => t.text).Where(t => !string.IsNullOrEmpty(t));
+            Console.WriteLine("[" + c.name + "] " + string.Join(" | ", texts.ToArray()));
         }
 
         static object Convert(string s, Type t)

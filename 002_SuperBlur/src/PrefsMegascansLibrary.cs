@@ -44,7 +44,7 @@ public class PrefsMegascansLibrary : MonoBehaviour {
             DataPathField.text = oldDataPath;
         }
 
-        oldLibPath = PlayerPrefs.GetString(PathManager.LibraryFolderPref, string.Empty);
+        oldDataPath = PlayerPrefs.GetString(PathManager.LibraryFolder, string.Empty);
 
         if (string.IsNullOrEmpty(oldLibPath))
         {

@@ -42,6 +42,7 @@ namespace UnityEngine
             s_PendingScene = null;
             foreach (var go in s_Objects.Where(g => g.transform.parent == null && !g.m_DontDestroyOnLoad).ToList()) DestroyNow(go);
             ActiveScene = name;
+            Console.WriteLine("Scene loaded: " + name);
             BuildScene(s_Scenes[name]);
         }
         /// <summary>Runs build with waking deferred, then wakes every new active object in order, as a scene load does.</summary>
