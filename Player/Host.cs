@@ -34,6 +34,7 @@ namespace Player
                     case "set": Set(rest); break;
                     case "click": Click(rest); break;
                     case "show": Show(rest); break;
+                    case "browse": NativeDialog.Answer(rest); break;
                     case "key": foreach (var k in rest.Split('+')) Input.Tap((KeyCode)Enum.Parse(typeof(KeyCode), k, true)); break;
                     case "frames": framesToWait = int.Parse(rest); break;
                     case "quit": Engine.Quit(); break;
@@ -76,10 +77,12 @@ namespace Player
             Component c; string name;
             Split(words[0], out c, out name);
             var methods = c.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public).Where(m => m.Name == name).ToList();
-            var method = methods.FirstOrDefault(m => m.GetParameters().Length == (words.Length > 1 ? 1 : 0))
-                ?? methods.FirstOrDefault(m => m.GetParameters().Length == 1 && m.GetParameters()[0].IsOptional);
+            int given = words.Length > 1 ? 1 : 0;
+            // A button passes at most one argument; the method's other parameters take their defaults.
+            var method = methods.OrderBy(m => m.GetParameters().Length).FirstOrDefault(m =>
+                m.GetParameters().Length >= given && m.GetParameters().Skip(given).All(p => p.IsOptional));
             if (method == null) throw new ArgumentException("No public method " + name + " on " + c.GetType().Name);
-            var args = method.GetParameters().Select(p => words.Length > 1 ? Convert(words[1], p.ParameterType) : p.DefaultValue).ToArray();
+            var args = method.GetParameters().Select((p, i) => i < given ? Convert(words[1], p.ParameterType) : p.DefaultValue).ToArray();
             var result = method.Invoke(method.IsStatic ? null : c, args);
             if (result is IEnumerator && c is MonoBehaviour) ((MonoBehaviour)c).StartCoroutine((IEnumerator)result);
         }
@@ -184,7 +187,8 @@ namespace Player
             if (!typeof(Object).IsAssignableFrom(t))
                 return t.IsClass && t.IsSerializable && t.GetConstructor(Type.EmptyTypes) != null ? Activator.CreateInstance(t) : null;
 
-            var named = sceneObjects.SelectMany(g => g.GetComponentsInChildren<Transform>(true)).FirstOrDefault(x => x.name == f.Name);
+            // Only the scene's own (listed) objects are found by name, not the children made for other fields.
+            var named = sceneObjects.Where(g => g).Select(g => g.transform).FirstOrDefault(x => x.name == f.Name);
             if (t == typeof(GameObject)) return named != null ? named.gameObject : Child(owner, f.Name, null);
             if (typeof(Transform).IsAssignableFrom(t))
                 return named != null && t.IsInstanceOfType(named) ? named : Child(owner, f.Name, t == typeof(RectTransform) ? typeof(RectTransform) : null).transform;
@@ -192,10 +196,11 @@ namespace Player
             var concrete = Concrete(t);
             if (concrete == null) return null;
             if (named != null && named.GetComponent(t) != null) return named.GetComponent(t);
+            if (!IsUi(t) && owner.GetComponent(t) != null) return owner.GetComponent(t);
             if (t.Assembly == Project || t == typeof(Camera))
             {
                 var own = sceneObjects.SelectMany(g => g.GetComponentsInChildren<Component>(true)).FirstOrDefault(t.IsInstanceOfType);
-                if (own != null) return own;
+                if (own != null || Scenes.SceneLevel.Contains(t.Name)) return own;
             }
             return Widget(Child(owner, f.Name, concrete), concrete);
         }
@@ -211,12 +216,23 @@ namespace Player
 
         static bool IsUi(Type t) { return t != null && (t.Namespace == "UnityEngine.UI" || typeof(RectTransform) == t); }
 
+        /// <summary>
+        /// A new object for a field: a child of the field's owner; a template starts inactive; a prefab is kept
+        /// active under an inactive holder, as a prefab lies outside the scene and its copies start active.
+        /// </summary>
         static GameObject Child(Component owner, string name, Type component)
         {
             bool rect = IsUi(component) || owner.transform is RectTransform;
             var go = rect ? new GameObject(name, typeof(RectTransform)) : new GameObject(name);
-            go.transform.SetParent(owner.transform, false);
-            if (name.Contains("Template") || name.Contains("Prefab")) go.SetActive(false);
+            bool prefab = name.Contains("Prefab");
+            if (prefab)
+            {
+                var holder = Engine.FindAllComponents().OfType<Transform>().Select(t => t.gameObject).FirstOrDefault(g => g.name == "Prefabs");
+                if (holder == null) { holder = new GameObject("Prefabs"); holder.SetActive(false); }
+                go.transform.SetParent(holder.transform, false);
+            }
+            else go.transform.SetParent(owner.transform, false);
+            if (name.Contains("Template")) go.SetActive(false);
             return go;
         }
 
@@ -224,6 +240,7 @@ namespace Player
         static Component Widget(GameObject go, Type type)
         {
             var c = go.GetComponent(type) ?? go.AddComponent(type);
+            if (c is Renderer) ((Renderer)c).sharedMaterial = new Material(Shader.Find(go.name)) { name = go.name };
             if (c is Button || c is Toggle || c is InputField || c is Dropdown)
             {
                 var label = new GameObject("Text", typeof(RectTransform)).AddComponent<Text>();

@@ -1,6 +1,8 @@
 // The two scenes that the code loads, as lists of GameObjects carrying the project's components, in the place of
 // the engine's scene files. An entry is "Path: Component Component ...": "!" before the path starts the object
-// inactive, "-" before a component starts it disabled, "#Tag" tags the object.
+// inactive, "-" before a component starts it disabled, "#Tag" tags the object, "ContextHolder=Type" gives a
+// data-binding holder the context type it makes when it wakes. A renderer gets a material of the object's name.
+// An entry "=Type.field: Object Object ..." sets that field of the scene's component to those listed objects.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,7 +21,7 @@ namespace Player
             "EventSystem: EventSystem",
             "PopupCanvas: Canvas CanvasGroup CanvasFader",
             "PopupCanvas/!ErrorTemplate: ErrorPanel2",
-            "PopupManager: PopupManager",
+            "PopupCanvas/PopupManager: PopupManager",
             "SetupPathsCanvas: Canvas",
             "SetupPathsCanvas/SetupPaths: PrefsMegascansLibrary InitialPathsSetup",
             "BrowseWrapper: BrowseWrapper",
@@ -30,11 +32,11 @@ namespace Player
             "EventSystem: EventSystem",
             "PopupCanvas: Canvas CanvasGroup CanvasFader",
             "PopupCanvas/!ErrorTemplate: ErrorPanel2",
-            "PopupManager: PopupManager",
+            "PopupCanvas/PopupManager: PopupManager",
             "BusyCanvas: Canvas BusyCanvas",
             "MixerManager: MixerManager",
             "MixerMainCamera#MainCamera: Camera CameraMovement2",
-            "StoredFrameQuad: MeshRenderer",
+            "StoredFrameQuad: MeshFilter MeshRenderer",
             "ViewportObjects:",
             "MainCanvas: Canvas MainCanvas CamRectController",
             "MainCanvas/ProjectName: Text",
@@ -47,7 +49,7 @@ namespace Player
             "LayerDataLoader: LayerDataLoader",
             "LayerOrganizer: LayerOrganizer",
             "LayerControls: LayerControls",
-            "BaseLayer: LayerStackItem ContextHolder BaseLayer",
+            "BaseLayer: LayerStackItem ContextHolder=BaseLayerUIContext BaseLayer CustomMeshLoader",
             "TextureExporter: TextureExporter",
             "ChannelPacker: ChannelPacker",
             "LayerPrePacker: LayerPrePacker",
@@ -58,6 +60,8 @@ namespace Player
             "TweakResLoop: BlitLoop",
             "ViewportFader: ViewportFader",
             "GroundPlanes: GroundPlanes",
+            "GroundPlanes/!TemplatePlane: MeshFilter MeshRenderer GroundPlane",
+            "GroundPlanes/!TemplatePlane/BottomPlane: MeshFilter MeshRenderer",
             "PaintingManager: -PaintingManager",
             "PlanePainter: PlanePainter",
             "PaintCursor: PaintCursor",
@@ -66,16 +70,17 @@ namespace Player
             "ThumbCamera: Camera ThumbCamera",
             "ObjectCamera: Camera ObjectCamera",
             "RenderModeController: RenderModeController",
-            "CameraSettings: ContextHolder CameraSettings",
+            "CameraSettings: ContextHolder=CameraUIContext CameraSettings",
+            "CameraSettings/BackgroundDropdown: Dropdown DropdownTab",
             "SkyboxController: SkyboxController",
-            "CustomMeshLoader: CustomMeshLoader",
             "HotkeyListener: HotkeyListener",
             "TopMenu: TopMenu",
             "MouseCursorManager: MouseCursorManager",
-            "PivotBall: PivotBall",
+            "PivotBall: MeshFilter MeshRenderer PivotBall",
             "HexaPlanarGizmo: HexaPlanarGizmo",
             "SimpleColorPicker: SimpleColorPicker",
             "FreeImageManager: FreeImageManager",
+            "BridgeBrowser: BridgeBrowser",
             "BrowseWrapper: BrowseWrapper",
             "ProjectsCanvas: Canvas CanvasGroup CanvasFader ProjectsCanvas",
             "!PopupNewProject: Canvas CanvasGroup CanvasFader PopupNewProject",
@@ -86,13 +91,39 @@ namespace Player
             "!AboutCanvas: Canvas AboutCanvas",
             "LicenseWindow: Canvas LicenseWindow",
             "MegascansAPIManager: MegascansAPIManager",
-            "!MegascansBrowser: Canvas MegascansBrowser",
+            "!MegascansBrowser: Canvas ScrollRect MegascansBrowser",
+            "!MegascansBrowser/Grid: RectTransform GridLayoutScaler",
+            "!MegascansBrowser/DownloadSettingsSurface: ContextHolder=DownloadSettingsUIContext",
+            "!MegascansBrowser/DownloadSettingsBrush: ContextHolder=DownloadSettingsUIContext",
+            "!MegascansBrowser/DownloadSettingsAtlas: ContextHolder=DownloadSettingsUIContext",
+            "=MegascansBrowser.DownloadSettingsContextHolders: DownloadSettingsSurface DownloadSettingsBrush DownloadSettingsAtlas",
             "AcquireAndDownloadManager: AcquireAndDownloadManager",
             "Updater2: Updater2",
             "AnalyticsManager: AnalyticsManager",
             "WindowChange: WindowChange",
             "RunInBackgroundController: RunInBackgroundController",
+            "PerformanceSettings: ContextHolder=PerformanceSettings",
         };
+
+        /// <summary>The classes that a scene holds as objects of its own: a field of such a type is only ever one of those.</summary>
+        public static readonly HashSet<string> SceneLevel = new HashSet<string>(SetupScene.Concat(MainScene)
+            .SelectMany(e => e.Split(new[] { ':' }, 2)[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+            .Select(n => n.TrimStart('-').Split('=')[0]));
+
+        static void Assign(string entry, List<GameObject> objects)
+        {
+            var parts = entry.Substring(1).Split(new[] { ':' }, 2);
+            var target = Host.Find(parts[0].Substring(0, parts[0].LastIndexOf('.')));
+            var field = target.GetType().GetField(parts[0].Substring(parts[0].LastIndexOf('.') + 1));
+            var type = field.FieldType.IsArray ? field.FieldType.GetElementType() : field.FieldType;
+            var values = parts[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(n => objects.First(o => o.name == n))
+                .Select(o => type == typeof(GameObject) ? (object)o : o.GetComponent(type)).ToArray();
+            if (!field.FieldType.IsArray) { field.SetValue(target, values[0]); return; }
+            var array = Array.CreateInstance(type, values.Length);
+            Array.Copy(values, array, values.Length);
+            field.SetValue(target, array);
+        }
 
         public static void Register()
         {
@@ -116,10 +147,11 @@ namespace Player
             var objects = new List<GameObject>();
             foreach (var entry in entries)
             {
+                if (entry.StartsWith("=")) { Assign(entry, objects); continue; }
                 var parts = entry.Split(new[] { ':' }, 2);
                 var path = parts[0].Split('/');
                 var names = parts[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                var types = names.Select(n => Resolve(n.TrimStart('-'))).ToArray();
+                var types = names.Select(n => Resolve(n.TrimStart('-').Split('=')[0])).ToArray();
                 var missing = names.Where((n, i) => types[i] == null).ToArray();
                 if (missing.Length > 0)
                 {
@@ -129,19 +161,19 @@ namespace Player
                 string leaf = path.Last();
                 bool inactive = leaf.StartsWith("!");
                 var nameAndTag = leaf.TrimStart('!').Split('#');
-                bool ui = types.Any(t => t != null && (t.Namespace == "UnityEngine.UI" || t == typeof(Canvas) || t == typeof(RectTransform)));
+                var parentObject = path.Length > 1 ? objects.First(o => o.name == path[path.Length - 2].TrimStart('!').Split('#')[0]) : null;
+                bool ui = (parentObject != null && parentObject.transform is RectTransform)
+                    || types.Any(t => t != null && (t.Namespace == "UnityEngine.UI" || t == typeof(Canvas) || t == typeof(RectTransform)));
                 var go = ui ? new GameObject(nameAndTag[0], typeof(RectTransform)) : new GameObject(nameAndTag[0]);
                 if (nameAndTag.Length > 1) go.tag = nameAndTag[1];
-                if (path.Length > 1)
-                {
-                    var parent = objects.First(o => o.name == path[path.Length - 2].TrimStart('!').Split('#')[0]);
-                    go.transform.SetParent(parent.transform, false);
-                }
+                if (parentObject != null) go.transform.SetParent(parentObject.transform, false);
                 for (int i = 0; i < names.Length; i++)
                 {
                     if (types[i] == null || types[i] == typeof(RectTransform)) continue;
                     var c = go.GetComponent(types[i]) ?? go.AddComponent(types[i]);
                     if (names[i].StartsWith("-")) ((Behaviour)c).enabled = false;
+                    if (c is Renderer) ((Renderer)c).sharedMaterial = new Material(Shader.Find(go.name)) { name = go.name };
+                    if (names[i].Contains("=")) ((Slash.Unity.DataBind.Core.Presentation.ContextHolder)c).ContextType = names[i].Split('=')[1];
                 }
                 if (inactive) go.SetActive(false);
                 objects.Add(go);

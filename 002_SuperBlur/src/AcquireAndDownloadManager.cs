@@ -46,7 +46,7 @@ public class AcquireAndDownloadManager : Singleton<AcquireAndDownloadManager>
 		AcquireDownloadCanvas.SetActive(true);
 		StartCoroutine(LoadImageURL(previewURL));
 		pointsText.text = "Points: " + points;
-		currentQuotaText.text = "Wallet: " + Singleton<MegascansAPI.MegascansAPIManager>.Instance.currentQuota;
+		currentQuotaText.text = "Wallet: " + Singleton<Evvezo.MegascansAPI.MegascansAPIManager>.Instance.currentQuota;
 		assetNameText.text = assetName + ", " + physicalSize + " m";
 		
 		headerText.text = assetName;
@@ -54,7 +54,7 @@ public class AcquireAndDownloadManager : Singleton<AcquireAndDownloadManager>
 		// The dropdown index maps to a power of two starting at 256: index 0 gives 256 and index 4
 		// gives 4096.
 		int selectedResolution = (int) Mathf.Pow(2, (Singleton<MegascansBrowser>.Instance.DownloadSettings(type).ResolutionDropdownSelection + 8));
-		int accessResolution = Singleton<MegascansAPI.MegascansAPIManager>.Instance.AccessResolution;
+		int accessResolution = Singleton<Evvezo.MegascansAPI.MegascansAPIManager>.Instance.AccessResolution;
 		int resolutionLimit = Mathf.Min(new int[] { maxAllowedResolutionAsset, selectedResolution, accessResolution });
 
 		// A limit of zero or below never raises the resolution warning.

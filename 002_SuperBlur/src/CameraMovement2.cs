@@ -237,7 +237,7 @@ public class CameraMovement2 : MonoBehaviour
 
             // If we are looking from underneath we just want to start at the top
             Vector3 oldCam;
-            if (BaseLayer.CurrentBaseType == BaseShapes.Plane) {
+            if (BaseLayer.CurrentBaseType == BaseLayer.BaseType.Plane) {
                 // On a plane base without backfaces, a camera below the ground is moved back to
                 // the start height so it does not frame the hidden underside.
                 if (transform.localPosition.y < 0 && !CameraSettings.Instance.DrawBackfaces) {
@@ -294,7 +294,7 @@ public class CameraMovement2 : MonoBehaviour
 
     void UpdateOrbitPoint ()
     {
-        if (BaseLayer.CurrentBaseType == BaseShapes.Plane) {
+        if (BaseLayer.CurrentBaseType == BaseLayer.BaseType.Plane) {
             orbitPoint = FlatGroundOrbitPoint ();
         } else {
             Ray ray = Camera.main.ViewportPointToRay (new Vector3 (.5f, .5f, 0));

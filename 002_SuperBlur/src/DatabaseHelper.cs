@@ -29,7 +29,11 @@ public static class DatabaseHelper
 		get
 		{
 			if (megascansDB == null)
-				megascansDB = new SqliteDatabase(megascansDBName);
+			{
+				megascansDB = new SqliteDatabase(PathManager.StudioDBPath);
+				megascansDB.ExecuteNonQuery("CREATE TABLE IF NOT EXISTS assets (id TEXT, name TEXT, jsonPath TEXT, hashTagType TEXT, color TEXT, filterType TEXT, categories TEXT, downloadTime TEXT, region TEXT, biome TEXT)");
+				megascansDB.ExecuteNonQuery("CREATE TABLE IF NOT EXISTS `assets-tags` (assetId TEXT, tagId TEXT)");
+			}
 			
 			return megascansDB;
 		}

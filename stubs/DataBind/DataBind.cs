@@ -1,6 +1,7 @@
 // Stand-in for the data-binding library (see README.md): data contexts, properties that notify when their value changes, holders and setters.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace Slash.Unity.DataBind.Core.Data
@@ -39,10 +40,25 @@ namespace Slash.Unity.DataBind.Core.Data
 
 namespace Slash.Unity.DataBind.Core.Presentation
 {
-    /// <summary>Holds the data context of its game object; the scene (the host) gives it one.</summary>
+    /// <summary>
+    /// Holds the data context of its game object. Set up in a scene with a context type, it makes a new context of
+    /// that type when it wakes.
+    /// </summary>
     public class ContextHolder : MonoBehaviour
     {
         private object context;
+
+        /// <summary>The scene's setting: full name of the context type to create on Awake.</summary>
+        public string ContextType;
+
+        private void Awake()
+        {
+            if (this.context == null && !string.IsNullOrEmpty(this.ContextType))
+            {
+                this.context = Activator.CreateInstance(AppDomain.CurrentDomain.GetAssemblies()
+                    .Select(a => a.GetType(this.ContextType)).First(t => t != null));
+            }
+        }
 
         public object Context
         {

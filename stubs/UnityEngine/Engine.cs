@@ -269,7 +269,7 @@ namespace UnityEngine
         public static bool Quit()
         {
             Application.s_QuitCancelled = false;
-            foreach (var go in s_Objects.ToList()) if (go) Message(go, "OnApplicationQuit");
+            foreach (var b in Live()) if (b) Message(b, "OnApplicationQuit");
             if (Application.s_QuitCancelled) { Debug.Log("Quit cancelled"); return false; }
             PlayerPrefs.Save();
             HasQuit = true;

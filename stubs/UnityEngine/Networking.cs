@@ -1,5 +1,6 @@
 // Stand-in for the engine's WWW and UnityEngine.Networking (see README.md): System.Net requests to the hosts UNITY_HOST_MAP gives.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -16,6 +17,13 @@ namespace UnityEngine
         {
             this.url = url;
             ThreadPool.QueueUserWorkItem(_ => result = HostMap.Fetch("GET", url, null, null));
+        }
+
+        // POST when postData is given, else GET; the headers go with the request.
+        public WWW(string url, byte[] postData, Dictionary<string, string> headers)
+        {
+            this.url = url;
+            ThreadPool.QueueUserWorkItem(_ => result = HostMap.Fetch(postData != null ? "POST" : "GET", url, postData, null, headers));
         }
 
         public string url { get; private set; }
@@ -73,7 +81,7 @@ namespace UnityEngine.Networking
             return new Uri("http://" + target + uri.PathAndQuery);
         }
 
-        internal static Result Fetch(string method, string url, byte[] body, string contentType)
+        internal static Result Fetch(string method, string url, byte[] body, string contentType, Dictionary<string, string> headers = null)
         {
             var result = new Result();
             try
@@ -84,6 +92,13 @@ namespace UnityEngine.Networking
                 request.Proxy = null;
                 request.AllowAutoRedirect = false;
                 request.Headers["X-Original-Host"] = host;
+                if (headers != null)
+                {
+                    foreach (var h in headers)
+                    {
+                        if (h.Key == "Content-Type") contentType = h.Value; else request.Headers[h.Key] = h.Value;
+                    }
+                }
                 if (body != null)
                 {
                     request.ContentType = contentType;

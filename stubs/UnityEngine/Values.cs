@@ -456,6 +456,11 @@ namespace UnityEngine
                 new Vector3(Math.Max(hi.x, p.x), Math.Max(hi.y, p.y), Math.Max(hi.z, p.z)));
         }
         public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
+        public bool Intersects(Bounds b)
+        {
+            Vector3 a0 = min, a1 = max, b0 = b.min, b1 = b.max;
+            return a0.x <= b1.x && a1.x >= b0.x && a0.y <= b1.y && a1.y >= b0.y && a0.z <= b1.z && a1.z >= b0.z;
+        }
     }
 
     public struct Ray
@@ -560,6 +565,7 @@ namespace UnityEngine
         public static float Round(float f) { return (float)Math.Round(f); }
         public static int RoundToInt(float f) { return (int)Math.Round(f); }
         public static int CeilToInt(float f) { return (int)Math.Ceiling(f); }
+        public static int FloorToInt(float f) { return (int)Math.Floor(f); }
 
         // IEEE 754 binary16 bits of f, rounded to nearest even.
         public static ushort FloatToHalf(float f)

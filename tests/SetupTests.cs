@@ -1,0 +1,45 @@
+using System.IO;
+using Xunit;
+
+public class SetupTests
+{
+    [Fact]
+    public void FirstStartSetsUpTheFoldersThenTheSecondGoesStraightToTheMix()
+    {
+        using (var run = new PlayerRun())
+        {
+            string lib = run.PathOf("Library"), data = run.PathOf("Files");
+            var log = run.Start(
+                "set InitialPathsSetup.LibraryPathField " + lib,
+                "set InitialPathsSetup.DataPathField " + data,
+                "call InitialPathsSetup.PressedOK",
+                "click Popup.ButtonOK",
+                "frames 5");
+            Assert.Contains("Asking user to enter library and save paths", log);
+            foreach (var dir in new[] { "Projects", "Presets/Export/Specular", "Presets/Export/Metalness", "Presets/Colors", "Presets/Download Settings" })
+                Assert.True(Directory.Exists(Path.Combine(data, dir)), dir + "\n" + log);
+            Assert.True(File.Exists(Path.Combine(lib, "library.qms")), log);
+            Assert.Contains("Scene loaded: Mixer/Mixer", log);
+
+            log = run.Start("frames 5");
+            Assert.DoesNotContain("Asking user to enter library and save paths", log);
+            Assert.Contains("Scene loaded: Mixer/Mixer", log);
+        }
+    }
+
+    [Fact]
+    public void AnEmptyLibraryPathGivesTheErrorPopup()
+    {
+        using (var run = new PlayerRun())
+        {
+            var log = run.Start(
+                "set InitialPathsSetup.LibraryPathField",
+                "set InitialPathsSetup.DataPathField " + run.PathOf("Files"),
+                "call InitialPathsSetup.PressedOK",
+                "frames 3",
+                "show ErrorPanel2");
+            Assert.DoesNotContain("Scene loaded: Mixer/Mixer", log);
+            Assert.Contains("[Local Library] Path cannot be the empty string", log);
+        }
+    }
+}
