@@ -151,6 +151,7 @@ namespace Player
         /// </summary>
         public static void FillFields(IList<GameObject> sceneObjects)
         {
+            var sceneLevel = Scenes.SceneLevel;
             var queue = new Queue<Component>(sceneObjects.SelectMany(g => g.GetComponentsInChildren<Component>(true)));
             var seen = new HashSet<Component>();
             while (queue.Count > 0)
@@ -162,7 +163,7 @@ namespace Player
                     {
                         if (f.IsInitOnly || f.IsNotSerialized || !(f.IsPublic || f.IsDefined(typeof(SerializeField), true))) continue;
                         if (f.GetValue(c) != null) continue;
-                        var v = Fill(c, f, sceneObjects);
+                        var v = Fill(c, f, sceneObjects, sceneLevel);
                         if (v == null) continue;
                         f.SetValue(c, v);
                         var made = v as Component ?? (v is GameObject ? ((GameObject)v).transform : null);
@@ -171,7 +172,7 @@ namespace Player
             }
         }
 
-        static object Fill(Component owner, FieldInfo f, IList<GameObject> sceneObjects)
+        static object Fill(Component owner, FieldInfo f, IList<GameObject> sceneObjects, HashSet<string> sceneLevel)
         {
             var t = f.FieldType;
             if (t == typeof(string)) return "";
@@ -200,7 +201,7 @@ namespace Player
             if (t.Assembly == Project || t == typeof(Camera))
             {
                 var own = sceneObjects.SelectMany(g => g.GetComponentsInChildren<Component>(true)).FirstOrDefault(t.IsInstanceOfType);
-                if (own != null || Scenes.SceneLevel.Contains(t.Name)) return own;
+                if (own != null || sceneLevel.Contains(t.Name)) return own;
             }
             return Widget(Child(owner, f.Name, concrete), concrete);
         }

@@ -2,6 +2,7 @@
 // standard input (see README.md for the lines it takes).
 using System;
 using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
 using System.Threading;
 using UnityEngine;
 
@@ -9,8 +10,13 @@ namespace Player
 {
     public static class Program
     {
+        // The window-title stand-in (stubs/User32): the program's window opens under the product name.
+        [DllImport("user32")]
+        static extern void SetProgramWindowTitle(string title);
+
         public static int Main(string[] args)
         {
+            SetProgramWindowTitle(Application.productName);
             Scenes.Register();
             Engine.LoadScene(Scenes.Setup);
             var host = new Host();

@@ -12,7 +12,7 @@ using UnityEngine.EventSystems;
 
 namespace Player
 {
-    public static class Scenes
+    public static partial class Scenes
     {
         public const string Setup = "Setup", Main = "Mixer/Mixer";
 
@@ -106,9 +106,20 @@ namespace Player
         };
 
         /// <summary>The classes that a scene holds as objects of its own: a field of such a type is only ever one of those.</summary>
-        public static readonly HashSet<string> SceneLevel = new HashSet<string>(SetupScene.Concat(MainScene)
-            .SelectMany(e => e.Split(new[] { ':' }, 2)[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
-            .Select(n => n.TrimStart('-').Split('=')[0]));
+        public static HashSet<string> SceneLevel
+        {
+            get
+            {
+                return new HashSet<string>(SetupScene.Concat(MainEntries()).Where(e => !e.StartsWith("="))
+                    .SelectMany(e => e.Split(new[] { ':' }, 2)[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                    .Select(n => n.TrimStart('-').Split('=')[0]));
+            }
+        }
+
+        static string[] MainEntries()
+        {
+            return MainScene.Concat(MixObjects).Concat(LibraryObjects).Concat(PaintObjects).Concat(ViewObjects).Concat(OnlineObjects).ToArray();
+        }
 
         static void Assign(string entry, List<GameObject> objects)
         {
@@ -128,7 +139,7 @@ namespace Player
         public static void Register()
         {
             Engine.RegisterScene(Setup, () => Build(SetupScene));
-            Engine.RegisterScene(Main, () => Build(MainScene));
+            Engine.RegisterScene(Main, () => Build(MainEntries()));
         }
 
         static readonly System.Reflection.Assembly[] Assemblies =

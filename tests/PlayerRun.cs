@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 
 /// <summary>Starts the program (build/Player.exe under Mono) in a home folder of its own, feeding it input lines.</summary>
 public sealed class PlayerRun : IDisposable
@@ -32,6 +33,20 @@ public sealed class PlayerRun : IDisposable
             if (!p.WaitForExit(120000)) { p.Kill(); throw new TimeoutException("The program did not quit:\n" + output.Result); }
             return output.Result + err.Result;
         }
+    }
+
+    /// <summary>A first start: the setup scene gets a library and a data folder, then the main scene runs the lines.</summary>
+    public string FirstStart(params string[] lines)
+    {
+        var setup = new[]
+        {
+            "set InitialPathsSetup.LibraryPathField " + PathOf("Library"),
+            "set InitialPathsSetup.DataPathField " + PathOf("Files"),
+            "call InitialPathsSetup.PressedOK",
+            "click Popup.ButtonOK",
+            "frames 3",
+        };
+        return Start(setup.Concat(lines).ToArray());
     }
 
     public void Dispose() { try { Directory.Delete(Home, true); } catch (IOException) { } }
