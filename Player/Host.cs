@@ -7,6 +7,7 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
@@ -55,14 +56,24 @@ namespace Player
             }
         }
 
-        /// <summary>The scene's component of that type: the newest active one, else the newest.</summary>
+        /// <summary>
+        /// The scene's component of that type: the newest active one, else the newest. "Type#N" is the one at index N of
+        /// that type's active components (oldest first), "Type#Name" the one on the object of that name (or path end).
+        /// </summary>
         public static Component Find(string typeName)
         {
+            string key = typeName.Contains("#") ? typeName.Substring(typeName.IndexOf('#') + 1) : null;
+            if (key != null) typeName = typeName.Substring(0, typeName.IndexOf('#'));
             var all = Engine.FindAllComponents().Where(c => c.GetType().Name == typeName || c.GetType().FullName == typeName).ToList();
+            int index;
+            if (key != null && int.TryParse(key, out index)) all = all.Where(c => c.gameObject.activeInHierarchy).Skip(index).Take(1).ToList();
+            else if (key != null) all = all.Where(c => PathOf(c.transform).EndsWith("/" + key)).ToList();
             var found = all.LastOrDefault(c => c.gameObject.activeInHierarchy) ?? all.LastOrDefault();
             if (found == null) throw new ArgumentException("No " + typeName + " in the scene");
             return found;
         }
+
+        public static string PathOf(Transform t) { return t == null ? "" : PathOf(t.parent) + "/" + t.name; }
 
         static void Split(string target, out Component component, out string member)
         {
@@ -78,11 +89,14 @@ namespace Player
             Split(words[0], out c, out name);
             var methods = c.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public).Where(m => m.Name == name).ToList();
             int given = words.Length > 1 ? 1 : 0;
-            // A button passes at most one argument; the method's other parameters take their defaults.
+            // A button passes at most one argument; the method's other parameters take their defaults, and a pointer
+            // handler's event data is the pointer's.
+            Func<ParameterInfo, bool> pointer = p => typeof(BaseEventData).IsAssignableFrom(p.ParameterType);
             var method = methods.OrderBy(m => m.GetParameters().Length).FirstOrDefault(m =>
-                m.GetParameters().Length >= given && m.GetParameters().Skip(given).All(p => p.IsOptional));
+                m.GetParameters().Length >= given && m.GetParameters().Skip(given).All(p => p.IsOptional || pointer(p)));
             if (method == null) throw new ArgumentException("No public method " + name + " on " + c.GetType().Name);
-            var args = method.GetParameters().Select((p, i) => i < given ? Convert(words[1], p.ParameterType) : p.DefaultValue).ToArray();
+            var args = method.GetParameters().Select((p, i) => i < given ? Convert(words[1], p.ParameterType)
+                : pointer(p) ? new PointerEventData(EventSystem.current) { position = Input.mousePosition } : p.DefaultValue).ToArray();
             var result = method.Invoke(method.IsStatic ? null : c, args);
             if (result is IEnumerator && c is MonoBehaviour) ((MonoBehaviour)c).StartCoroutine((IEnumerator)result);
         }
@@ -188,8 +202,12 @@ namespace Player
             if (!typeof(Object).IsAssignableFrom(t))
                 return t.IsClass && t.IsSerializable && t.GetConstructor(Type.EmptyTypes) != null ? Activator.CreateInstance(t) : null;
 
-            // Only the scene's own (listed) objects are found by name, not the children made for other fields.
-            var named = sceneObjects.Where(g => g).Select(g => g.transform).FirstOrDefault(x => x.name == f.Name);
+            // Only the scene's own (listed) objects are found by name, not the children made for other fields; a prefab's
+            // listed insides only from within that prefab, the owner's own children first (a prefab by type not at all).
+            var prefab = PrefabOf(owner.transform);
+            Func<Transform, bool> visible = x => PrefabOf(x.parent) == null || PrefabOf(x.parent) == prefab;
+            var named = sceneObjects.Where(g => g).Select(g => g.transform).Where(x => x.name == f.Name && visible(x))
+                .OrderBy(x => x.IsChildOf(owner.transform) ? 0 : 1).FirstOrDefault();
             if (t == typeof(GameObject)) return named != null ? named.gameObject : Child(owner, f.Name, null);
             if (typeof(Transform).IsAssignableFrom(t))
                 return named != null && t.IsInstanceOfType(named) ? named : Child(owner, f.Name, t == typeof(RectTransform) ? typeof(RectTransform) : null).transform;
@@ -200,11 +218,13 @@ namespace Player
             if (!IsUi(t) && owner.GetComponent(t) != null) return owner.GetComponent(t);
             if (t.Assembly == Project || t == typeof(Camera))
             {
-                var own = sceneObjects.SelectMany(g => g.GetComponentsInChildren<Component>(true)).FirstOrDefault(t.IsInstanceOfType);
+                var own = sceneObjects.SelectMany(g => g.GetComponentsInChildren<Component>(true)).FirstOrDefault(x => t.IsInstanceOfType(x) && (PrefabOf(x.transform) == null || PrefabOf(x.transform) == prefab));
                 if (own != null || sceneLevel.Contains(t.Name)) return own;
             }
             return Widget(Child(owner, f.Name, concrete), concrete);
         }
+
+        static Transform PrefabOf(Transform t) { return t == null || t.name.Contains("Prefab") ? t : PrefabOf(t.parent); }
 
         static Texture2D Blank() { return new Texture2D(4, 4); }
 

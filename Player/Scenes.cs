@@ -2,7 +2,10 @@
 // the engine's scene files. An entry is "Path: Component Component ...": "!" before the path starts the object
 // inactive, "-" before a component starts it disabled, "#Tag" tags the object, "ContextHolder=Type" gives a
 // data-binding holder the context type it makes when it wakes. A renderer gets a material of the object's name.
-// An entry "=Type.field: Object Object ..." sets that field of the scene's component to those listed objects.
+// An entry "=Type.field: Object Object ..." sets that field of the scene's component (Type#Name: the one on the object
+// of that name, as in Host.Find) to those listed objects; a field of values (an enum, a number, a list or array of
+// them; shaders by name) takes the values instead, e.g. "=LayerStackItem#Diffuse.PaintMap: Diffuse", and
+// "+Object: A|B|C" gives the dropdown on that listed object its options.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -48,7 +51,7 @@ namespace Player
             "Mixer: Mixer",
             "LayerDataLoader: LayerDataLoader",
             "LayerOrganizer: LayerOrganizer",
-            "LayerControls: LayerControls",
+            "LayerControls: RectTransform LayerControls",
             "BaseLayer: LayerStackItem ContextHolder=BaseLayerUIContext BaseLayer CustomMeshLoader",
             "TextureExporter: TextureExporter",
             "ChannelPacker: ChannelPacker",
@@ -78,7 +81,7 @@ namespace Player
             "MouseCursorManager: MouseCursorManager",
             "PivotBall: MeshFilter MeshRenderer PivotBall",
             "HexaPlanarGizmo: HexaPlanarGizmo",
-            "SimpleColorPicker: SimpleColorPicker",
+            "SimpleColorPicker: RectTransform SimpleColorPicker",
             "FreeImageManager: FreeImageManager",
             "BridgeBrowser: BridgeBrowser",
             "BrowseWrapper: BrowseWrapper",
@@ -110,7 +113,7 @@ namespace Player
         {
             get
             {
-                return new HashSet<string>(SetupScene.Concat(MainEntries()).Where(e => !e.StartsWith("="))
+                return new HashSet<string>(SetupScene.Concat(MainEntries()).Where(e => !e.StartsWith("=") && !e.StartsWith("+"))
                     .SelectMany(e => e.Split(new[] { ':' }, 2)[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
                     .Select(n => n.TrimStart('-').Split('=')[0]));
             }
@@ -126,14 +129,31 @@ namespace Player
             var parts = entry.Substring(1).Split(new[] { ':' }, 2);
             var target = Host.Find(parts[0].Substring(0, parts[0].LastIndexOf('.')));
             var field = target.GetType().GetField(parts[0].Substring(parts[0].LastIndexOf('.') + 1));
-            var type = field.FieldType.IsArray ? field.FieldType.GetElementType() : field.FieldType;
-            var values = parts[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
+            bool list = field.FieldType.IsGenericType && field.FieldType.GetGenericTypeDefinition() == typeof(List<>);
+            var type = field.FieldType.IsArray ? field.FieldType.GetElementType() : list ? field.FieldType.GetGenericArguments()[0] : field.FieldType;
+            var words = parts[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            bool value = !typeof(UnityEngine.Object).IsAssignableFrom(type) || type == typeof(Shader);
+            if (value && !field.FieldType.IsArray && !list) { field.SetValue(target, Parse(parts[1].Trim(), type)); return; }
+            var values = value ? words.Select(w => Parse(w, type)).ToArray() : words
                 .Select(n => objects.First(o => o.name == n))
                 .Select(o => type == typeof(GameObject) ? (object)o : o.GetComponent(type)).ToArray();
+            if (list)
+            {
+                var l = (System.Collections.IList)Activator.CreateInstance(field.FieldType);
+                foreach (var v in values) l.Add(v);
+                field.SetValue(target, l);
+                return;
+            }
             if (!field.FieldType.IsArray) { field.SetValue(target, values[0]); return; }
             var array = Array.CreateInstance(type, values.Length);
             Array.Copy(values, array, values.Length);
             field.SetValue(target, array);
+        }
+
+        static object Parse(string s, Type t)
+        {
+            if (t == typeof(Shader)) return Shader.Find(s);
+            return t.IsEnum ? Enum.Parse(t, s, true) : System.Convert.ChangeType(s, t, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public static void Register()
@@ -159,6 +179,12 @@ namespace Player
             foreach (var entry in entries)
             {
                 if (entry.StartsWith("=")) { Assign(entry, objects); continue; }
+                if (entry.StartsWith("+"))
+                {
+                    var list = entry.Substring(1).Split(new[] { ':' }, 2);
+                    objects.First(o => o.name == list[0]).GetComponent<UnityEngine.UI.Dropdown>().options = list[1].Trim().Split('|').Select(t => new UnityEngine.UI.Dropdown.OptionData(t)).ToList();
+                    continue;
+                }
                 var parts = entry.Split(new[] { ':' }, 2);
                 var path = parts[0].Split('/');
                 var names = parts[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -172,7 +198,9 @@ namespace Player
                 string leaf = path.Last();
                 bool inactive = leaf.StartsWith("!");
                 var nameAndTag = leaf.TrimStart('!').Split('#');
-                var parentObject = path.Length > 1 ? objects.First(o => o.name == path[path.Length - 2].TrimStart('!').Split('#')[0]) : null;
+                var parentPath = string.Concat(path.Take(path.Length - 1).Select(p => "/" + p.TrimStart('!').Split('#')[0]));
+                var parentObject = path.Length > 1 ? objects.FirstOrDefault(o => Host.PathOf(o.transform) == parentPath)
+                    ?? objects.First(o => o.name == path[path.Length - 2].TrimStart('!').Split('#')[0]) : null;
                 bool ui = (parentObject != null && parentObject.transform is RectTransform)
                     || types.Any(t => t != null && (t.Namespace == "UnityEngine.UI" || t == typeof(Canvas) || t == typeof(RectTransform)));
                 var go = ui ? new GameObject(nameAndTag[0], typeof(RectTransform)) : new GameObject(nameAndTag[0]);

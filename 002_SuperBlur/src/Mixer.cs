@@ -163,6 +163,7 @@ public class Mixer : MonoBehaviour
                 RunPendingTotalUpdate();
             return;
         }
+        Debug.Log("Mixed " + LayerOrganizer.Instance.ScanLayers.Count + " layers at " + WorkingResolution + " px");
         Singleton<GroundPlanes>.Instance.UpdateBounds();
         if (!LayerOrganizer.Instance.LoadingStuff())
             ViewportFader.Instance.HideStoredFrame();

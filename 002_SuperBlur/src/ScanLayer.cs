@@ -28,6 +28,7 @@ public class ScanLayer : MonoBehaviour
 
     // Scene-wired parts of the layer's stack item.
     public Toggle VisibilityToggle;
+    public Toggle ClippingToggle;
     public Image Icon;
     public GameObject IconBackground;
     public Image MaskImage;
@@ -138,6 +139,11 @@ public class ScanLayer : MonoBehaviour
             VisibilityToggle.onValueChanged.AddListener(VisibilityChanged);
         }
 
+        if (ClippingToggle)
+        {
+            ClippingToggle.onValueChanged.AddListener(ClippingChanged);
+        }
+
         WireDropZone(DropZoneBelow, 0);
         WireDropZone(DropZoneAbove, 1);
         ToggleDropZones();
@@ -177,6 +183,34 @@ public class ScanLayer : MonoBehaviour
         if (ClipTargetLayer)
         {
             LayerPrePacker.Instance.AdjustLayerTextures(ClipTargetLayer);
+        }
+        Mixer.Instance.TotalUpdate();
+    }
+
+    /// <summary>
+    /// The stack item's clip toggle. A refused clip turns the toggle off again; the target gains or
+    /// loses this layer's blit, so it is repacked before the remix.
+    /// </summary>
+    void ClippingChanged(bool clip)
+    {
+        if (clip == (Settings.Clipping && ClipTargetLayer))
+        {
+            return;
+        }
+        ScanLayer target = ClipTargetLayer;
+        if (clip && !StartClipping())
+        {
+            ClippingToggle.isOn = false;
+            return;
+        }
+        if (!clip)
+        {
+            StopClipping(false);
+        }
+        target = clip ? ClipTargetLayer : target;
+        if (target)
+        {
+            LayerPrePacker.Instance.AdjustLayerTextures(target);
         }
         Mixer.Instance.TotalUpdate();
     }

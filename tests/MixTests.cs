@@ -1,0 +1,141 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+public class MixTests
+{
+    /// <summary>Opens the new-mix window as its button does, names the mix and presses OK.</summary>
+    internal static readonly string[] NewMix =
+    {
+        "call CanvasFader#PopupNewProject.FadeIn",
+        "set PopupNewProject.ProjectName Rocks",
+        "set PopupNewProject.Resolution 256 px",
+        "set PopupNewProject.Workflow Metalness",
+        "call PopupNewProject.PressedOK",
+        "frames 5",
+    };
+
+    /// <summary>A scanned surface in the library: a json naming an albedo and a normal map (4x4 PNGs).</summary>
+    internal static string AddRockToLibrary(PlayerRun run)
+    {
+        var dir = run.PathOf("Library/Downloaded/surface/Rock");
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "rock.json"), "{\"id\":\"rock1\",\"name\":\"Rock\",\"categories\":[\"surface\"],\"tags\":[],\"averageColor\":\"#968c3c\","
+            + "\"version\":2,\"maps\":[{\"type\":\"albedo\",\"uri\":\"rock_albedo.png\"},{\"type\":\"normal\",\"uri\":\"rock_normal.png\"}]}");
+        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAQAAAAECAIAAAAmkwkpAAAAEElEQVR4nGOYlmIDRwzEcQD9oxNh1vOqEgAAAABJRU5ErkJggg==");
+        File.WriteAllBytes(Path.Combine(dir, "rock_albedo.png"), png);
+        File.WriteAllBytes(Path.Combine(dir, "rock_normal.png"), png);
+        return dir;
+    }
+
+    [Fact]
+    public void ANewMixTakesEveryKindOfLayer()
+    {
+        using (var run = new PlayerRun())
+        {
+            var log = run.FirstStart(NewMix.Concat(new[]
+            {
+                "show MainCanvas",
+                "call LayerOrganizer.AddDefaultSolid", "call LayerOrganizer.AddDefaultLiquid", "call LayerOrganizer.AddDefaultNoise",
+                "call LayerOrganizer.AddDefaultPaint", "call LayerOrganizer.AddGenerateMap", "frames 5",
+                "show LayerOrganizer",
+            }).ToArray());
+            Assert.Contains("[MainCanvas] Rocks — Metalness Workflow", log);
+            Assert.Contains("WorkResLoop creating RenderTexture maps with 256 resolution.", log);
+            Assert.Contains("[LayerOrganizer] Generate Normals | Paint | Noise | Liquid | Solid", log);
+            Assert.Contains("Mixed 5 layers at 256 px", log);
+        }
+    }
+
+    [Fact]
+    public void LayerControlsChangeTheLayersSettingsAndRemix()
+    {
+        using (var run = new PlayerRun())
+        {
+            var rock = AddRockToLibrary(run);
+            var log = run.FirstStart(NewMix.Concat(new[]
+            {
+                "call LayerOrganizer.AddLayerFromFolder " + rock, "frames 3",
+                "call LayerControls.SetTilingX true", "call LayerControls.SetRepetitions 3", "call LayerControls.SetOffsetU 0.3",
+                "call LayerControls.SelectAlbedoColor", "set SimpleColorPicker.HueSlider 0.6", "call SimpleColorPicker.Apply",
+                "call LayerOrganizer.AddDefaultSolid",
+                "call LayerControls.SetOpacity 0.25", "call LayerControls.SetLayerStyle 2", "call LayerControls.SetAmount 0.4",
+                "call LayerControls.SetBorderFade 0.1",
+                "call LayerOrganizer.AddDefaultNoise", "call LayerControls.SetNoiseAmplitude 0.7", "frames 3",
+                "call LayerStackItem#Rock.SelectMe", "show LayerControls",
+                "call LayerStackItem#Solid.SelectMe", "show LayerControls",
+                "call LayerStackItem#Noise.SelectMe", "show LayerControls",
+            }).ToArray());
+            // Opacity, blend amount and border, offset U and V, rotation, repetitions; noise amplitude.
+            Assert.Contains("[LayerControls] 1 | 0 | 0 | 0.3 | 0 | 0 | 3 | Scaled to 66.7% of correct size.", log);
+            Assert.Contains("[LayerControls] 0.25 | 0.4 | 0.1", log);
+            Assert.Contains("[LayerControls] 1 | 0.7", log);
+            Assert.True(log.Split('\n').Count(l => l.StartsWith("Mixed ")) >= 10, log);
+        }
+    }
+
+    [Fact]
+    public void LayersAreSelectedReorderedHiddenClippedAndDeleted()
+    {
+        using (var run = new PlayerRun())
+        {
+            var log = run.FirstStart(NewMix.Concat(new[]
+            {
+                "call LayerOrganizer.AddDefaultSolid", "call LayerOrganizer.AddDefaultLiquid", "call LayerOrganizer.AddDefaultNoise", "frames 3",
+                // Dragging Noise onto the drop zone below Solid makes it the bottom layer.
+                "call LayerStackItem#Noise.OnBeginDrag", "call HoverClickListener#Solid/DropZoneBelow.OnPointerEnter", "key Mouse0",
+                "call LayerStackItem#Noise.OnEndDrag", "frames 3", "show LayerOrganizer",
+                "set ScanLayer#Liquid.ClippingToggle true", "frames 3",
+                "set ScanLayer#Liquid.VisibilityToggle false", "frames 3",
+                "call LayerStackItem#Solid.SelectMe", "call LayerOrganizer.HotKeyDelete", "frames 3", "show LayerOrganizer",
+            }).ToArray());
+            Assert.Contains("[LayerOrganizer] Liquid | Solid | Noise", log);
+            Assert.Contains("Blitting Liquid to Solid", log);
+            Assert.Contains("[LayerOrganizer] Liquid | Noise", log);
+            Assert.Contains("Mixed 2 layers at 256 px", log);
+        }
+    }
+
+    [Fact]
+    public void SwitchingTheWorkflowConvertsTheSurfacesMaps()
+    {
+        using (var run = new PlayerRun())
+        {
+            var rock = AddRockToLibrary(run);
+            var log = run.FirstStart(NewMix.Concat(new[]
+            {
+                "call LayerOrganizer.AddLayerFromFolder " + rock, "call LayerOrganizer.AddDefaultSolid", "frames 3",
+                "call LayerOrganizer.SetWorkflow 0", "frames 10", "show MainCanvas",
+            }).ToArray());
+            Assert.Contains("Generating black Metalness", log);
+            Assert.Contains("Generating specular from albedo", log);
+            Assert.Contains("[MainCanvas] Rocks — Specular Workflow", log);
+            Assert.Contains("Mixed 2 layers at 256 px", log.Substring(log.IndexOf("Generating specular from albedo")));
+        }
+    }
+
+    [Fact]
+    public void MixRulesRefuseWhatTheCodeChecks()
+    {
+        using (var run = new PlayerRun())
+        {
+            var log = run.FirstStart(new[]
+            {
+                "call CanvasFader#PopupNewProject.FadeIn", "set PopupNewProject.ProjectName", "call PopupNewProject.PressedOK", "show ErrorPanel2",
+            }.Concat(NewMix).Concat(new[]
+            {
+                // The bottom layer has nothing to clip onto; liquid does not clip onto paint, noise does.
+                "call LayerOrganizer.AddDefaultSolid", "set ScanLayer#Solid.ClippingToggle true",
+                "call LayerOrganizer.AddDefaultPaint", "call LayerOrganizer.AddDefaultLiquid", "set ScanLayer#Liquid.ClippingToggle true",
+                "call LayerStackItem#Paint.SelectMe", "call LayerOrganizer.AddDefaultNoise", "set ScanLayer#Noise.ClippingToggle true", "frames 3",
+                "show LayerOrganizer",
+            }).ToArray());
+            Assert.Contains("[No Project Name] Please name your project", log);
+            Assert.DoesNotContain("Blitting Solid", log);
+            Assert.DoesNotContain("Blitting Liquid", log);
+            Assert.Contains("[LayerOrganizer] Liquid | Noise | Paint | Solid", log);
+            Assert.Contains("Blitting Noise to Paint", log);
+        }
+    }
+}
