@@ -106,6 +106,8 @@ namespace Player
             var words = rest.Split(new[] { ' ' }, 2);
             string value = words.Length > 1 ? words[1] : "";
             var widget = FieldValue(words[0]);
+            // A field holding a widget's helper component (e.g. a DatabaseDropdown beside its Dropdown) means that widget.
+            if (widget is Component && !(widget is Selectable)) widget = ((Component)widget).GetComponent<Selectable>() ?? widget;
             if (widget is InputField) { var f = (InputField)widget; f.text = value; f.onEndEdit.Invoke(value); }
             else if (widget is Toggle) ((Toggle)widget).isOn = bool.Parse(value);
             else if (widget is Slider) ((Slider)widget).value = float.Parse(value, CultureInfo.InvariantCulture);

@@ -300,7 +300,7 @@ public static class DatabaseHelper
 			sqlDB.ExecuteNonQuery(tagsInsertQuery);
 		}
 
-		return jsonO ["id"].ToString ();
+		return (jsonO["_id"] ?? jsonO["id"]).ToString();
     }
 
     private static System.Random random = new System.Random();
