@@ -35,7 +35,11 @@ namespace Player
                     case "click": Click(rest); break;
                     case "show": Show(rest); break;
                     case "browse": NativeDialog.Answer(rest); break;
-                    case "key": foreach (var k in rest.Split('+')) Input.Tap((KeyCode)Enum.Parse(typeof(KeyCode), k, true)); break;
+                    case "key":
+                        var keyed = rest.Split(new[] { ' ' }, 2);
+                        foreach (var k in keyed[0].Split('+')) Input.Tap((KeyCode)Enum.Parse(typeof(KeyCode), k, true));
+                        if (keyed.Length > 1) Execute(keyed[1]); // a line carried out while the keys are down
+                        break;
                     case "frames": framesToWait = int.Parse(rest); break;
                     case "quit": Engine.Quit(); break;
                     default: Debug.LogError("Unknown input line: " + line); break;
