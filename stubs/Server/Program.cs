@@ -260,17 +260,22 @@ namespace Server
             Json(context, new JObject { { "fileName", fileName }, { "url", "http://" + host + "/downloads/" + id + ".zip" }, { "points", WalletPoints } });
         }
 
-        // Counts by type ("<type>_nbHits") at the root, in each category and in each subcategory.
+        // Counts by type ("<type>_nbHits", 0 where a type has none) at the root, in each category and in each subcategory.
         static JObject CategoryTree()
         {
             var root = new JObject();
+            string[] counts = assets.Values.Select(a => a["type"] + "_nbHits").Distinct().ToArray();
             foreach (JObject asset in assets.Values)
             {
                 string count = asset["type"] + "_nbHits";
                 JObject category = Child(root, asset["category"].ToString());
                 foreach (JObject node in new[] { root, category, Child(category, asset["subCategory"].ToString()) })
                 {
-                    node[count] = (node[count] == null ? 0 : node[count].ToObject<int>()) + 1;
+                    foreach (string each in counts.Where(c => node[c] == null))
+                    {
+                        node[each] = 0;
+                    }
+                    node[count] = node[count].ToObject<int>() + 1;
                 }
             }
             return root;
