@@ -5,6 +5,23 @@ namespace Player
         /// <summary>The main scene's objects for the online store, sign-in, licence and update check (entries as in Scenes.cs), after its core objects.</summary>
         static readonly string[] OnlineObjects =
         {
+            "!MegascansBrowser/TypesDropdown: Dropdown",
+            "+TypesDropdown: All Types|Surface|Brush|Atlas",
+            "=MegascansBrowser/ScrollRect.m_Content: Grid",
+            "!MegascansBrowser/CategoriesParentPanel: RectTransform ToggleGroup",
+            "!MegascansBrowser/!MegascansLoginWindow: MegascansLoginWindow",
+            "!OnlinePrefabs:",
+            "!OnlinePrefabs/ButtonPrefab: Button MegascansBrowserButton",
+            "!OnlinePrefabs/CategoryButtonPrefab: MultiImageToggle CategoryViewButton",
+            "!OnlinePrefabs/SubCategoryButtonPrefab: MultiImageToggle CategoryNameCount",
+            "PopupCanvas/PopupManager/!PopupTemplate: Popup",
+            "LicenseWindow/!SubscriptionPopup: Popup",
+            "LicenseWindow/!SubscriptionPopup/SubscriptionInputRow:",
+            "LicenseWindow/!SubscriptionPopup/SubscriptionInputRow/SubscriptionInput: InputField",
+            "=SubscriptionPopup/Popup.UserInputField: SubscriptionInput",
+            "AcquireAndDownloadManager/!AcquireDownloadCanvas: Canvas CanvasGroup CanvasFader",
+            "AcquireAndDownloadManager/!AcquireDownloadCanvas/PreviewFrame: Image",
+            "AcquireAndDownloadManager/!AcquireDownloadCanvas/PreviewFrame/previewImage: Image",
         };
     }
 }

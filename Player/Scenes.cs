@@ -2,7 +2,9 @@
 // the engine's scene files. An entry is "Path: Component Component ...": "!" before the path starts the object
 // inactive, "-" before a component starts it disabled, "#Tag" tags the object, "ContextHolder=Type" gives a
 // data-binding holder the context type it makes when it wakes. A renderer gets a material of the object's name.
-// An entry "=Type.field: Object Object ..." sets that field of the scene's component to those listed objects.
+// An entry "=Type.field: Object Object ..." sets that field of the scene's component to those listed objects
+// ("=Object/Type.field: ..." that field of the component on that listed object), and
+// "+Object: A|B|C" gives the dropdown on that listed object its options.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,6 +24,7 @@ namespace Player
             "PopupCanvas: Canvas CanvasGroup CanvasFader",
             "PopupCanvas/!ErrorTemplate: ErrorPanel2",
             "PopupCanvas/PopupManager: PopupManager",
+            "PopupCanvas/PopupManager/!PopupTemplate: Popup",
             "SetupPathsCanvas: Canvas",
             "SetupPathsCanvas/SetupPaths: PrefsMegascansLibrary InitialPathsSetup",
             "BrowseWrapper: BrowseWrapper",
@@ -110,7 +113,7 @@ namespace Player
         {
             get
             {
-                return new HashSet<string>(SetupScene.Concat(MainEntries()).Where(e => !e.StartsWith("="))
+                return new HashSet<string>(SetupScene.Concat(MainEntries()).Where(e => !e.StartsWith("=") && !e.StartsWith("+"))
                     .SelectMany(e => e.Split(new[] { ':' }, 2)[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
                     .Select(n => n.TrimStart('-').Split('=')[0]));
             }
@@ -124,8 +127,9 @@ namespace Player
         static void Assign(string entry, List<GameObject> objects)
         {
             var parts = entry.Substring(1).Split(new[] { ':' }, 2);
-            var target = Host.Find(parts[0].Substring(0, parts[0].LastIndexOf('.')));
-            var field = target.GetType().GetField(parts[0].Substring(parts[0].LastIndexOf('.') + 1));
+            var owner = parts[0].Substring(0, parts[0].LastIndexOf('.')).Split('/');
+            var target = owner.Length > 1 ? objects.First(o => o.name == owner[0]).GetComponent(Resolve(owner[1])) : Host.Find(owner[0]);
+            var field = target.GetType().GetField(parts[0].Substring(parts[0].LastIndexOf('.') + 1), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
             var type = field.FieldType.IsArray ? field.FieldType.GetElementType() : field.FieldType;
             var values = parts[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(n => objects.First(o => o.name == n))
@@ -159,6 +163,12 @@ namespace Player
             foreach (var entry in entries)
             {
                 if (entry.StartsWith("=")) { Assign(entry, objects); continue; }
+                if (entry.StartsWith("+"))
+                {
+                    var list = entry.Substring(1).Split(new[] { ':' }, 2);
+                    objects.First(o => o.name == list[0]).GetComponent<UnityEngine.UI.Dropdown>().options = list[1].Trim().Split('|').Select(t => new UnityEngine.UI.Dropdown.OptionData(t)).ToList();
+                    continue;
+                }
                 var parts = entry.Split(new[] { ':' }, 2);
                 var path = parts[0].Split('/');
                 var names = parts[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
