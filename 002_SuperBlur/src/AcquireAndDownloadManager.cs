@@ -51,9 +51,9 @@ public class AcquireAndDownloadManager : Singleton<AcquireAndDownloadManager>
 		
 		headerText.text = assetName;
 
-		// The dropdown index maps to a power of two starting at 256: index 0 gives 256 and index 4
-		// gives 4096.
-		int selectedResolution = (int) Mathf.Pow(2, (Singleton<MegascansBrowser>.Instance.DownloadSettings(type).ResolutionDropdownSelection + 8));
+		// The dropdown index maps to a power of two starting at 1024, as in the download settings:
+		// index 0 gives 1024 and index 3 gives 8192.
+		int selectedResolution = (int) Mathf.Pow(2, (Singleton<MegascansBrowser>.Instance.DownloadSettings(type).ResolutionDropdownSelection + 10));
 		int accessResolution = Singleton<Evvezo.MegascansAPI.MegascansAPIManager>.Instance.AccessResolution;
 		int resolutionLimit = Mathf.Min(new int[] { maxAllowedResolutionAsset, selectedResolution, accessResolution });
 

@@ -491,7 +491,8 @@ public class MegascansBrowser : Singleton<MegascansBrowser> {
                 asset.id = acqAsset["assetID"].ToString();
                 asset.exrAccess = acqAsset["exrAccess"].ToString();
                 asset.resolution = (int)acqAsset["resolution"].ToObject<int>();
-                acquiredAssetsList.Add(asset);
+                // Opening, signing in and the bulk download each ask for the list: an asset is listed once.
+                if (!acquiredAssetsList.Any(x => x.id == asset.id)) acquiredAssetsList.Add(asset);
             }
         }, (string failureString) => {
             PopupManager.Instance.ShowErrorPanel("Error getting acquired list", failureString);
