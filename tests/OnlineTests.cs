@@ -135,13 +135,15 @@ public class OnlineAccountTests
         using (var run = new PlayerRun())
         {
             run.Env["UNITY_APP_VERSION"] = "0.9.0";
-            var log = run.FirstStart("frames 250", "show Updater2", "call Updater2.OpenFromMenu", "show Updater2", "frames 30", "show Updater2");
+            var log = run.FirstStart("frames 250", "show Updater2", "call Updater2.OpenFromMenu", "show Updater2", "frames 30", "show Updater2",
+                "click Updater2.DownloadButton");
             var shown = OnlineStoreTests.Shown(log, "Updater2");
             // The startup check opens the window only because the server lists a newer version.
             Assert.Contains("Opening Updater UI", log.Substring(0, log.IndexOf("> show Updater2")));
             Assert.StartsWith("[Updater2] New version available: 1.0.0", shown[0]);
             Assert.StartsWith("[Updater2] Looking for new versions...", shown[1]);
             Assert.StartsWith("[Updater2] New version available: 1.0.0 | DOWNLOAD", shown[2]);
+            Assert.Contains("OpenURL: https://library.example/library/account/", log);
         }
     }
 
