@@ -16,8 +16,22 @@ namespace Player
     public class Host
     {
         int framesToWait;
-        public bool Waiting { get { return framesToWait > 0; } }
-        public void Tick() { framesToWait--; }
+        string waitFor;
+        bool seen;
+        DateTime waitUntil;
+
+        public Host() { Engine.Logged += (type, text) => { if (waitFor != null && text.Contains(waitFor)) seen = true; }; }
+
+        public bool Waiting { get { return framesToWait > 0 || waitFor != null; } }
+
+        /// <summary>One frame has passed: counts down `frames N`, or ends `wait TEXT` once seen (or after a minute).</summary>
+        public void Tick()
+        {
+            if (framesToWait > 0) { framesToWait--; return; }
+            if (!seen && DateTime.Now < waitUntil) return;
+            if (!seen) Debug.LogWarning("Waited in vain for: " + waitFor);
+            waitFor = null;
+        }
 
         /// <summary>Carries out one input line, echoing it.</summary>
         public void Execute(string line)
@@ -36,8 +50,13 @@ namespace Player
                     case "click": Click(rest); break;
                     case "show": Show(rest); break;
                     case "browse": NativeDialog.Answer(rest); break;
-                    case "key": foreach (var k in rest.Split('+')) Input.Tap((KeyCode)Enum.Parse(typeof(KeyCode), k, true)); break;
+                    case "key":
+                        var keyed = rest.Split(new[] { ' ' }, 2);
+                        foreach (var k in keyed[0].Split('+')) Input.Tap((KeyCode)Enum.Parse(typeof(KeyCode), k, true));
+                        if (keyed.Length > 1) Execute(keyed[1]); // a line carried out while the keys are down
+                        break;
                     case "frames": framesToWait = int.Parse(rest); break;
+                    case "wait": waitFor = rest; seen = false; waitUntil = DateTime.Now.AddMinutes(1); break;
                     case "quit": Engine.Quit(); break;
                     default: Debug.LogError("Unknown input line: " + line); break;
                 }

@@ -3,8 +3,9 @@
 // inactive, "-" before a component starts it disabled, "#Tag" tags the object, "ContextHolder=Type" gives a
 // data-binding holder the context type it makes when it wakes. A renderer gets a material of the object's name.
 // An entry "=Type.field: Object Object ..." sets that field of the scene's component (Type#Name: the one on the object
-// of that name, as in Host.Find) to those listed objects; a field of values (an enum, a number, a list or array of
-// them; shaders by name) takes the values instead, e.g. "=LayerStackItem#Diffuse.PaintMap: Diffuse", and
+// of that name, as in Host.Find; "=Object/Type.field: ..." that field, public or not, of the component on that listed
+// object) to those listed objects; a field of values (an enum, a number, a list or array of them; shaders by name)
+// takes the values instead, e.g. "=LayerStackItem#Diffuse.PaintMap: Diffuse", and
 // "+Object: A|B|C" gives the dropdown on that listed object its options.
 using System;
 using System.Collections.Generic;
@@ -25,6 +26,7 @@ namespace Player
             "PopupCanvas: Canvas CanvasGroup CanvasFader",
             "PopupCanvas/!ErrorTemplate: ErrorPanel2",
             "PopupCanvas/PopupManager: PopupManager",
+            "PopupCanvas/PopupManager/!PopupTemplate: Popup",
             "SetupPathsCanvas: Canvas",
             "SetupPathsCanvas/SetupPaths: PrefsMegascansLibrary InitialPathsSetup",
             "BrowseWrapper: BrowseWrapper",
@@ -127,8 +129,10 @@ namespace Player
         static void Assign(string entry, List<GameObject> objects)
         {
             var parts = entry.Substring(1).Split(new[] { ':' }, 2);
-            var target = Host.Find(parts[0].Substring(0, parts[0].LastIndexOf('.')));
-            var field = target.GetType().GetField(parts[0].Substring(parts[0].LastIndexOf('.') + 1));
+            string who = parts[0].Substring(0, parts[0].LastIndexOf('.'));
+            var owner = who.Split('/');
+            var target = owner.Length > 1 && !who.Contains("#") ? objects.First(o => o.name == owner[0]).GetComponent(Resolve(owner[1])) : Host.Find(who);
+            var field = target.GetType().GetField(parts[0].Substring(parts[0].LastIndexOf('.') + 1), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
             bool list = field.FieldType.IsGenericType && field.FieldType.GetGenericTypeDefinition() == typeof(List<>);
             var type = field.FieldType.IsArray ? field.FieldType.GetElementType() : list ? field.FieldType.GetGenericArguments()[0] : field.FieldType;
             var words = parts[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -178,7 +182,7 @@ namespace Player
             var objects = new List<GameObject>();
             foreach (var entry in entries)
             {
-                if (entry.StartsWith("=")) { Assign(entry, objects); continue; }
+                if (entry.StartsWith("=")) { try { Assign(entry, objects); } catch (Exception e) { throw new ArgumentException("Scene entry " + entry, e); } continue; }
                 if (entry.StartsWith("+"))
                 {
                     var list = entry.Substring(1).Split(new[] { ':' }, 2);

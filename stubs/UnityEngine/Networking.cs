@@ -16,14 +16,14 @@ namespace UnityEngine
         public WWW(string url)
         {
             this.url = url;
-            ThreadPool.QueueUserWorkItem(_ => result = HostMap.Fetch("GET", url, null, null));
+            HostMap.Run(() => result = HostMap.Fetch("GET", url, null, null));
         }
 
         // POST when postData is given, else GET; the headers go with the request.
         public WWW(string url, byte[] postData, Dictionary<string, string> headers)
         {
             this.url = url;
-            ThreadPool.QueueUserWorkItem(_ => result = HostMap.Fetch(postData != null ? "POST" : "GET", url, postData, null, headers));
+            HostMap.Run(() => result = HostMap.Fetch(postData != null ? "POST" : "GET", url, postData, null, headers));
         }
 
         public string url { get; private set; }
@@ -48,6 +48,9 @@ namespace UnityEngine.Networking
             public string error;
             public bool networkError;
         }
+
+        // Each request on a thread of its own: blocking requests do not wait for the thread pool to grow.
+        internal static void Run(Action request) { new Thread(() => request()) { IsBackground = true }.Start(); }
 
         internal static Uri Map(string url, out string host)
         {
@@ -172,7 +175,7 @@ namespace UnityEngine.Networking
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            ThreadPool.QueueUserWorkItem(_ =>
+            HostMap.Run(() =>
             {
                 HostMap.Result r = HostMap.Fetch("GET", url, null, null);
                 if (downloadHandler != null)

@@ -344,7 +344,7 @@ namespace UnityEngine.Analytics
             byte[] body = Encoding.UTF8.GetBytes(sb.Append("}}").ToString());
             string url = Environment.GetEnvironmentVariable("UNITY_ANALYTICS_URL");
             url = string.IsNullOrEmpty(url) ? "http://127.0.0.1:8765/analytics" : url;
-            ThreadPool.QueueUserWorkItem(_ => HostMap.Fetch("POST", url, body, "application/json"));
+            UnityEngine.Networking.HostMap.Run(() => HostMap.Fetch("POST", url, body, "application/json"));
             return AnalyticsResult.Ok;
         }
 
