@@ -41,6 +41,14 @@ namespace Player
                 "=LayerControls.ScaleSliderInput: ScaleSlider",
                 "LayerControls/NoiseControls: TweakObject", "=TweakObject#NoiseControls.ControlTypes: HeightNoise",
                 "LayerControls/NoiseControls/NoiseAmplitudeSlider: SliderInputField", "=LayerControls.NoiseAmplitudeSliderInput: NoiseAmplitudeSlider",
+                // The start screen's project and mix rows, and the colour preset menus of layers and brushes.
+                "ProjectsCanvas/ProjectsRect: RectTransform", "ProjectsCanvas/ProjectsRect/!ProjectTemplate: Image StudioProject",
+                "ProjectsCanvas/ProjectsRect/!ProjectTemplate/DeleteButton: Button",
+                "ProjectsCanvas/AssetsRect: RectTransform", "ProjectsCanvas/AssetsRect/!AssetTemplate: Image StudioAsset",
+                "LayerControls/LayerColorPresets: PresetMenu", "=PresetMenu#LayerColorPresets.Type: MaterialValuesLayer",
+                "=PresetMenu#LayerColorPresets.SelectedPathEvent: LayerControls.LoadMaterialPreset",
+                "BrushManager/BrushColorPresets: RectTransform PresetMenu", "=PresetMenu#BrushColorPresets.Type: MaterialValues",
+                "=PresetMenu#BrushColorPresets.SelectedPathEvent: BrushManager.LoadColorPreset",
                 // A new mix's mesh update rescales through the base layer's mesh scale field, and its workflow picks a
                 // view mode of that workflow.
                 "MainCanvas/CustomMeshScale: InputField MeshScaleListener",

@@ -4,7 +4,8 @@
 // data-binding holder the context type it makes when it wakes. A renderer gets a material of the object's name.
 // An entry "=Type.field: Object Object ..." sets that field of the scene's component (Type#Name: the one on the object
 // of that name, as in Host.Find) to those listed objects; a field of values (an enum, a number, a list or array of
-// them; shaders by name) takes the values instead, e.g. "=LayerStackItem#Diffuse.PaintMap: Diffuse", and
+// them; shaders by name) takes the values instead, e.g. "=LayerStackItem#Diffuse.PaintMap: Diffuse", an event field
+// "Type.Method ..." listeners (e.g. "=PresetMenu.SelectedPathEvent: LayerControls.LoadMaterialPreset"), and
 // "+Object: A|B|C" gives the dropdown on that listed object its options.
 using System;
 using System.Collections.Generic;
@@ -132,6 +133,14 @@ namespace Player
             bool list = field.FieldType.IsGenericType && field.FieldType.GetGenericTypeDefinition() == typeof(List<>);
             var type = field.FieldType.IsArray ? field.FieldType.GetElementType() : list ? field.FieldType.GetGenericArguments()[0] : field.FieldType;
             var words = parts[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (typeof(UnityEngine.Events.UnityEventBase).IsAssignableFrom(field.FieldType))
+            {
+                // An event calls Type.Method on the scene's component, as a scene's persistent listener does.
+                var e = (UnityEngine.Events.UnityEventBase)(field.GetValue(target) ?? Activator.CreateInstance(field.FieldType));
+                foreach (var w in words) e.AddPersistentListener(Host.Find(w.Substring(0, w.LastIndexOf('.'))), w.Substring(w.LastIndexOf('.') + 1));
+                field.SetValue(target, e);
+                return;
+            }
             bool value = !typeof(UnityEngine.Object).IsAssignableFrom(type) || type == typeof(Shader);
             if (value && !field.FieldType.IsArray && !list) { field.SetValue(target, Parse(parts[1].Trim(), type)); return; }
             var values = value ? words.Select(w => Parse(w, type)).ToArray() : words

@@ -94,8 +94,9 @@ public class ProjectsCanvas : MonoBehaviour
         CurrentTask = Task.Open;
         AddAssetObject.SetActive(false);
         Title.text = "Open";
-        PopulateUI();
+        // The panel is shown first: its rows find the panel only while it is active.
         ReusePanel();
+        PopulateUI();
     }
 
     public void ShowSaveAsset()

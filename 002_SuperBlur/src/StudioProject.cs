@@ -60,7 +60,8 @@ public class StudioProject : MonoBehaviour, IPointerEnterHandler, IPointerExitHa
 	public void Initialize(string directoryPath) {
 		backgroundImage = GetComponent<Image>();
 		projectsCanvas = FindObjectOfType<ProjectsCanvas>();
-		nameField = GetComponentInChildren<InputField>();
+		// The row is still inactive here, so inactive children are searched too.
+		nameField = GetComponentInChildren<InputField>(true);
 		nameField.enabled = false;
 		nameField.selectionColor = ColorPalette.TextSelection;
 		deleteButton = transform.Find("DeleteButton").GetComponent<Button>();

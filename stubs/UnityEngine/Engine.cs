@@ -302,6 +302,7 @@ namespace UnityEngine
             var copy = CloneTree(go, map);
             copy.name = go.name + "(Clone)";
             foreach (var pair in map.ToList()) if (pair.Key is Component) CopyFields(pair.Key, pair.Value, map, 0);
+            copy.transform.m_Parent = null; // the copied field still names the original's parent: the copy starts at the root
             Engine.Register(copy);
             RegisterChildren(copy.transform);
             if (parent != null) copy.transform.SetParent(parent, worldPositionStays);
