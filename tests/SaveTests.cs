@@ -38,6 +38,12 @@ public class SaveTests
             Assert.Equal(new[] { "Albedo", "Displacement", "Gloss" }, maps.OrderBy(m => m));
             Assert.Contains("> call TopMenu.ExitApplication\nQuit cancelled", log);
             Assert.DoesNotContain("> show LayerOrganizer", log);
+
+            // Opened again, the paint layer has its maps back, so saving writes them again.
+            log = run.Start("call ProjectsCanvas.ShowOpenAsset", "call StudioAsset#Rocks.ClickedMe", "call ProjectsCanvas.ClickedOpen", "frames 20",
+                "call LayerOrganizer.SaveAsset", "frames 10");
+            Assert.Contains("Moving from", log);
+            Assert.Equal(3, Directory.GetFiles(Directory.GetDirectories(Path.Combine(mix, "Paint")).Single()).Length);
         }
     }
 
