@@ -1,5 +1,5 @@
 // The engine's part of a scene file and of the user's hands: fills the components' fields as a scene does, and
-// carries out the input lines (call, set, click, key, frames, quit).
+// carries out the input lines (call, set, click, key, mouse, down, up, scroll, frames, quit).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -36,6 +36,10 @@ namespace Player
                     case "show": Show(rest); break;
                     case "browse": NativeDialog.Answer(rest); break;
                     case "key": foreach (var k in rest.Split('+')) Input.Tap((KeyCode)Enum.Parse(typeof(KeyCode), k, true)); break;
+                    case "mouse": var xy = rest.Split(' '); Input.MoveMouse(new Vector3(Number(xy[0]), Number(xy[1]), 0f)); break;
+                    case "down": Input.Press(Button(rest)); break;
+                    case "up": Input.Release(Button(rest)); break;
+                    case "scroll": Input.Scroll(Number(rest)); break;
                     case "frames": framesToWait = int.Parse(rest); break;
                     case "quit": Engine.Quit(); break;
                     default: Debug.LogError("Unknown input line: " + line); break;
@@ -43,6 +47,16 @@ namespace Player
             }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
             catch (Exception e) { Debug.LogError(e.Message); }
+        }
+
+        static float Number(string s) { return float.Parse(s, CultureInfo.InvariantCulture); }
+
+        /// <summary>A mouse button by number (none: the left one), or a key held by name.</summary>
+        static KeyCode Button(string s)
+        {
+            int n;
+            if (s.Length == 0) return KeyCode.Mouse0;
+            return int.TryParse(s, out n) ? KeyCode.Mouse0 + n : (KeyCode)Enum.Parse(typeof(KeyCode), s, true);
         }
 
         /// <summary>Runs lines and frames without a clock: what the tests use.</summary>
@@ -120,6 +134,16 @@ namespace Player
 
         void Click(string rest)
         {
+            if (!rest.Contains("."))
+            {
+                // A click on the scene's object of that name (a menu item, a menu's title): what the pointer does there.
+                var target = GameObject.Find(rest);
+                if (target == null) throw new ArgumentException("No active " + rest + " in the scene");
+                var data = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { position = Input.mousePosition };
+                UnityEngine.EventSystems.ExecuteEvents.Execute(target, data, UnityEngine.EventSystems.ExecuteEvents.pointerDownHandler);
+                UnityEngine.EventSystems.ExecuteEvents.Execute(target, data, UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
+                return;
+            }
             var button = FieldValue(rest) as Button;
             if (button == null) throw new ArgumentException(rest + " holds no button");
             if (button.interactable) button.onClick.Invoke();
@@ -130,7 +154,19 @@ namespace Player
         {
             var c = Find(typeName);
             var texts = c.GetComponentsInChildren<Text>().Select(t => t.text).Where(t => !string.IsNullOrEmpty(t));
+            var cam = c.GetComponent<Camera>();
+            if (cam != null) texts = texts.Concat(new[] { View(cam) });
             Console.WriteLine("[" + c.name + "] " + string.Join(" | ", texts.ToArray()));
+        }
+
+        /// <summary>What a camera shows: where it stands and looks, the part of the screen it fills, its background, the sky and the lights.</summary>
+        static string View(Camera cam)
+        {
+            var r = cam.pixelRect;
+            string background = cam.clearFlags == CameraClearFlags.Skybox && RenderSettings.skybox != null ? RenderSettings.skybox.name : "flat " + cam.backgroundColor;
+            var lights = Object.FindObjectsOfType<Light>().Select(l => l.name + " " + l.intensity.ToString("0.##", CultureInfo.InvariantCulture) + " from " + l.transform.forward);
+            return "at " + cam.transform.position + " facing " + cam.transform.forward + " on " + r.width + "x" + r.height + " showing " + background
+                + (RenderSettings.customReflection != null ? " reflecting " + RenderSettings.customReflection.name : "") + " lit by " + string.Join(", ", lights.ToArray());
         }
 
         static object Convert(string s, Type t)
@@ -176,6 +212,8 @@ namespace Player
         {
             var t = f.FieldType;
             if (t == typeof(string)) return "";
+            // Missing art: skies are two blank cubes.
+            if (t == typeof(Cubemap[])) return new[] { new Cubemap(4, TextureFormat.RGBA32, false) { name = f.Name + "0" }, new Cubemap(4, TextureFormat.RGBA32, false) { name = f.Name + "1" } };
             if (t.IsArray) return Array.CreateInstance(t.GetElementType(), 0);
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(t);
             if (t == typeof(Shader)) return Shader.Find(f.Name);

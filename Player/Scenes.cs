@@ -1,8 +1,13 @@
 // The two scenes that the code loads, as lists of GameObjects carrying the project's components, in the place of
 // the engine's scene files. An entry is "Path: Component Component ...": "!" before the path starts the object
-// inactive, "-" before a component starts it disabled, "#Tag" tags the object, "ContextHolder=Type" gives a
+// inactive, "-" before a component starts it disabled, "#Tag" tags the object, "@x,y,z" places it (local
+// position), "ContextHolder=Type" gives a
 // data-binding holder the context type it makes when it wakes. A renderer gets a material of the object's name.
-// An entry "=Type.field: Object Object ..." sets that field of the scene's component to those listed objects.
+// An entry "=Type.field: Object Object ..." sets that field of the scene's component to those listed objects (a field
+// of values, e.g. keys, names or shaders by name, to those values). An entry "+Object.event: Object.Method [value]" is
+// a listener wired in the scene: the event of a component on the first object calls the method of the second object
+// (of one of its components, "Object.Type.Method" of that one, or of the object itself, as SetActive), with that
+// value or else the event's own.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -35,7 +40,8 @@ namespace Player
             "PopupCanvas/PopupManager: PopupManager",
             "BusyCanvas: Canvas BusyCanvas",
             "MixerManager: MixerManager",
-            "MixerMainCamera#MainCamera: Camera CameraMovement2",
+            "CameraRig:",
+            "CameraRig/MixerMainCamera#MainCamera@0,2,-3: Camera CameraMovement2",
             "StoredFrameQuad: MeshFilter MeshRenderer",
             "ViewportObjects:",
             "MainCanvas: Canvas MainCanvas CamRectController",
@@ -59,8 +65,8 @@ namespace Player
             "WorkResLoop: BlitLoop",
             "TweakResLoop: BlitLoop",
             "ViewportFader: ViewportFader",
-            "GroundPlanes: GroundPlanes",
-            "GroundPlanes/!TemplatePlane: MeshFilter MeshRenderer GroundPlane",
+            "ViewportObjects/GroundPlanes: GroundPlanes",
+            "GroundPlanes/!TemplatePlane#FrontFaces: MeshFilter MeshRenderer GroundPlane",
             "GroundPlanes/!TemplatePlane/BottomPlane: MeshFilter MeshRenderer",
             "PaintingManager: -PaintingManager",
             "PlanePainter: PlanePainter",
@@ -78,7 +84,7 @@ namespace Player
             "MouseCursorManager: MouseCursorManager",
             "PivotBall: MeshFilter MeshRenderer PivotBall",
             "HexaPlanarGizmo: HexaPlanarGizmo",
-            "SimpleColorPicker: SimpleColorPicker",
+            "SimpleColorPicker: RectTransform SimpleColorPicker",
             "FreeImageManager: FreeImageManager",
             "BridgeBrowser: BridgeBrowser",
             "BrowseWrapper: BrowseWrapper",
@@ -110,7 +116,7 @@ namespace Player
         {
             get
             {
-                return new HashSet<string>(SetupScene.Concat(MainEntries()).Where(e => !e.StartsWith("="))
+                return new HashSet<string>(SetupScene.Concat(MainEntries()).Where(e => !e.StartsWith("=") && !e.StartsWith("+"))
                     .SelectMany(e => e.Split(new[] { ':' }, 2)[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
                     .Select(n => n.TrimStart('-').Split('=')[0]));
             }
@@ -127,13 +133,42 @@ namespace Player
             var target = Host.Find(parts[0].Substring(0, parts[0].LastIndexOf('.')));
             var field = target.GetType().GetField(parts[0].Substring(parts[0].LastIndexOf('.') + 1));
             var type = field.FieldType.IsArray ? field.FieldType.GetElementType() : field.FieldType;
-            var values = parts[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(n => objects.First(o => o.name == n))
-                .Select(o => type == typeof(GameObject) ? (object)o : o.GetComponent(type)).ToArray();
+            var words = parts[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            var values = typeof(UnityEngine.Object).IsAssignableFrom(type) && type != typeof(Shader)
+                ? words.Select(n => objects.First(o => o.name == n)).Select(o => type == typeof(GameObject) ? (object)o : o.GetComponent(type)).ToArray()
+                : words.Select(w => type == typeof(Shader) ? Shader.Find(w) : type.IsEnum ? Enum.Parse(type, w, true)
+                    : System.Convert.ChangeType(w, type, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
             if (!field.FieldType.IsArray) { field.SetValue(target, values[0]); return; }
             var array = Array.CreateInstance(type, values.Length);
             Array.Copy(values, array, values.Length);
             field.SetValue(target, array);
+        }
+
+        static void Wire(string entry, List<GameObject> objects)
+        {
+            var parts = entry.Substring(1).Split(new[] { ':' }, 2);
+            var call = parts[1].Trim().Split(new[] { ' ' }, 2);
+            int dot = parts[0].LastIndexOf('.'), to = call[0].LastIndexOf('.');
+            Func<string, IEnumerable<UnityEngine.Object>> on = name =>
+            {
+                var go = objects.First(o => o.name == name);
+                return go.GetComponents<Component>().Cast<UnityEngine.Object>().Concat(new[] { go });
+            };
+            string member = parts[0].Substring(dot + 1);
+            var ev = on(parts[0].Substring(0, dot)).OfType<Component>().Select(c => c.GetType().GetProperty(member)?.GetValue(c) ?? Event(c, c.GetType().GetField(member)))
+                .OfType<UnityEngine.Events.UnityEventBase>().First();
+            string method = call[0].Substring(to + 1), owner = call[0].Substring(0, to), type = null;
+            if (owner.Contains(".")) { type = owner.Substring(owner.IndexOf('.') + 1); owner = owner.Substring(0, owner.IndexOf('.')); }
+            var target = on(owner).First(o => (type == null || o.GetType().Name == type) && o.GetType().GetMethods().Any(m => m.Name == method));
+            ev.AddPersistentListener(target, method, call.Length > 1 ? call[1] : null);
+        }
+
+        /// <summary>An event field, made now if the scene's filling has not made it yet.</summary>
+        static object Event(Component c, System.Reflection.FieldInfo f)
+        {
+            if (f == null || !typeof(UnityEngine.Events.UnityEventBase).IsAssignableFrom(f.FieldType)) return null;
+            if (f.GetValue(c) == null) f.SetValue(c, Activator.CreateInstance(f.FieldType));
+            return f.GetValue(c);
         }
 
         public static void Register()
@@ -159,6 +194,7 @@ namespace Player
             foreach (var entry in entries)
             {
                 if (entry.StartsWith("=")) { Assign(entry, objects); continue; }
+                if (entry.StartsWith("+")) { Wire(entry, objects); continue; }
                 var parts = entry.Split(new[] { ':' }, 2);
                 var path = parts[0].Split('/');
                 var names = parts[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -171,13 +207,15 @@ namespace Player
                 }
                 string leaf = path.Last();
                 bool inactive = leaf.StartsWith("!");
-                var nameAndTag = leaf.TrimStart('!').Split('#');
-                var parentObject = path.Length > 1 ? objects.First(o => o.name == path[path.Length - 2].TrimStart('!').Split('#')[0]) : null;
+                var at = leaf.Split('@');
+                var nameAndTag = at[0].TrimStart('!').Split('#');
+                var parentObject = path.Length > 1 ? objects.First(o => o.name == path[path.Length - 2].TrimStart('!').Split('#', '@')[0]) : null;
                 bool ui = (parentObject != null && parentObject.transform is RectTransform)
                     || types.Any(t => t != null && (t.Namespace == "UnityEngine.UI" || t == typeof(Canvas) || t == typeof(RectTransform)));
                 var go = ui ? new GameObject(nameAndTag[0], typeof(RectTransform)) : new GameObject(nameAndTag[0]);
                 if (nameAndTag.Length > 1) go.tag = nameAndTag[1];
                 if (parentObject != null) go.transform.SetParent(parentObject.transform, false);
+                if (at.Length > 1) go.transform.localPosition = Vector3Of(at[1]);
                 for (int i = 0; i < names.Length; i++)
                 {
                     if (types[i] == null || types[i] == typeof(RectTransform)) continue;
@@ -190,6 +228,12 @@ namespace Player
                 objects.Add(go);
             }
             Host.FillFields(objects);
+        }
+
+        static Vector3 Vector3Of(string xyz)
+        {
+            var v = xyz.Split(',').Select(n => float.Parse(n, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            return new Vector3(v[0], v[1], v[2]);
         }
 
         /// <summary>A TextAsset field's file: the file of that name in the project's Resources folder.</summary>

@@ -302,6 +302,7 @@ namespace UnityEngine
             var copy = CloneTree(go, map);
             copy.name = go.name + "(Clone)";
             foreach (var pair in map.ToList()) if (pair.Key is Component) CopyFields(pair.Key, pair.Value, map, 0);
+            copy.transform.m_Parent = null; // the copy starts unparented, whatever its original's parent
             Engine.Register(copy);
             RegisterChildren(copy.transform);
             if (parent != null) copy.transform.SetParent(parent, worldPositionStays);

@@ -83,10 +83,19 @@ namespace UnityEngine.EventSystems
             return hostPointerOverUI;
         }
 
-        // No raycaster exists in the stand-in, so nothing is hit.
+        // The graphics of enabled canvases whose rects hold the point, the last drawn (latest in the hierarchy) first.
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
         {
             raycastResults.Clear();
+            var drawn = new List<UI.Graphic>();
+            foreach (var go in Engine.s_Objects.ToArray())
+                if (go && go.transform.parent == null && go.activeInHierarchy) drawn.AddRange(go.GetComponentsInChildren<UI.Graphic>());
+            for (int i = drawn.Count - 1; i >= 0; i--)
+            {
+                var canvas = drawn[i].GetComponentInParent<Canvas>();
+                if ((canvas == null || canvas.enabled) && RectTransformUtility.RectangleContainsScreenPoint((RectTransform)drawn[i].transform, eventData.position))
+                    raycastResults.Add(new RaycastResult { gameObject = drawn[i].gameObject });
+            }
         }
     }
 

@@ -217,11 +217,12 @@ namespace UnityEngine
 
         public Mesh sharedMesh { get { return m_SharedMesh; } set { m_SharedMesh = value; } }
 
-        // The first read makes this filter its own copy of a shared mesh.
+        // The first read makes this filter its own copy of a shared mesh, or a new empty one when it has none.
         public Mesh mesh
         {
             get
             {
+                if (m_SharedMesh == null) ownMesh = m_SharedMesh = new Mesh();
                 if (m_SharedMesh != null && !ReferenceEquals(m_SharedMesh, ownMesh))
                 {
                     Mesh s = m_SharedMesh;
