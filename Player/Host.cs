@@ -88,8 +88,10 @@ namespace Player
         void Call(string rest)
         {
             var words = rest.Split(new[] { ' ' }, 2);
-            Component c; string name;
-            Split(words[0], out c, out name);
+            // A data context held in the scene (what its bound widgets set), else the scene's component of that type.
+            string type = words[0].Substring(0, words[0].LastIndexOf('.')), name = words[0].Substring(type.Length + 1);
+            object c = Engine.FindAllComponents().OfType<Slash.Unity.DataBind.Core.Presentation.ContextHolder>()
+                .Select(h => h.Context).LastOrDefault(x => x != null && x.GetType().Name == type) ?? Find(type);
             var methods = c.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public).Where(m => m.Name == name).ToList();
             int given = words.Length > 1 ? 1 : 0;
             // A button passes at most one argument; the method's other parameters take their defaults.

@@ -8,6 +8,10 @@ namespace Player
             "CameraRig/focusTransform:",
             "ViewportObjects/customMeshParent:",
             "ViewportObjects/_3DMeshParent:",
+            // What each base type shows: the ground, the 3D asset's mesh or the custom mesh.
+            "=BaseLayer.PlaneObjects: GroundPlanes",
+            "=BaseLayer.MeshAssetObjects: _3DMeshParent",
+            "=BaseLayer.MeshCustomObjects: customMeshParent",
             "Sun: Light",
             "MainCanvas/LeftPanelEdge: Image ResizePanel",
             "MainCanvas/CustomMeshScale: InputField MeshScaleListener",

@@ -93,7 +93,7 @@ namespace Player
             "!PopupSaveAs: Canvas CanvasGroup CanvasFader PopupSaveAs",
             "!SaveAsSurface: Canvas CanvasGroup CanvasFader SaveAsSurface",
             "!ImportSurface: Canvas CanvasGroup CanvasFader ImportSurface",
-            "!Preferences: Canvas Preferences PrefsMegascansLibrary PrefsUI PrefsGraphics",
+            "!Preferences: Canvas CanvasGroup CanvasFader Preferences PrefsMegascansLibrary PrefsUI PrefsGraphics",
             "!AboutCanvas: Canvas AboutCanvas",
             "LicenseWindow: Canvas LicenseWindow",
             "MegascansAPIManager: MegascansAPIManager",

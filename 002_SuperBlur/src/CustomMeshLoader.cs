@@ -22,8 +22,24 @@ public class CustomMeshLoader : Singleton<CustomMeshLoader>
     public Material MeshMaterial;
     public Material BackfaceMaterial;
 
-    /// <summary>The 3D asset's mesh path up to the LOD label, e.g. ".../rock_" for ".../rock_LOD1.obj".</summary>
-    public string Custom3DAssetMeshPrePath;
+    /// <summary>
+    /// The 3D asset's mesh path up to the LOD label, e.g. ".../rock_" for ".../rock_LOD1.obj". It is set right after the
+    /// context's MeshLODsList, and LODDropdown then lists those labels (the options follow that list, as bound in the scene).
+    /// </summary>
+    public string Custom3DAssetMeshPrePath
+    {
+        get { return meshPrePath; }
+        set
+        {
+            meshPrePath = value;
+            LODDropdown.ClearOptions();
+            if (UIContext != null)
+            {
+                LODDropdown.AddOptions(UIContext.MeshLODsList.Select(label => new Dropdown.OptionData(label)).ToList());
+            }
+        }
+    }
+    string meshPrePath;
 
     public event Action PostMeshLoadEvent;
 
@@ -104,7 +120,6 @@ public class CustomMeshLoader : Singleton<CustomMeshLoader>
     {
         DestroyChildren(customMeshParent);
         DestroyChildren(_3DMeshParent);
-        Custom3DAssetMeshPrePath = string.Empty;
         if (UIContext != null)
         {
             UIContext.CustomMeshPath = string.Empty;
@@ -112,6 +127,7 @@ public class CustomMeshLoader : Singleton<CustomMeshLoader>
             UIContext.MeshLODsList = new List<string>();
             UIContext.MeshBoundsSizeText = string.Empty;
         }
+        Custom3DAssetMeshPrePath = string.Empty;
     }
 
     /// <summary>Writes the custom mesh's size as shown now (scale included) into MeshBoundsSizeText.</summary>

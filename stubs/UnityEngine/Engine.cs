@@ -253,7 +253,7 @@ namespace UnityEngine
             foreach (var inv in s_Invokes.Where(i => i.at <= Time.time).ToList())
             {
                 if (inv.repeat > 0) inv.at += inv.repeat; else s_Invokes.Remove(inv);
-                if (inv.owner && inv.owner.isActiveAndEnabled) Message(inv.owner, inv.method);
+                if (inv.owner) Message(inv.owner, inv.method); // as in the engine, also once disabled
             }
             RunCoroutines(false);
             foreach (var b in Live()) if (b && b.m_Started && b.isActiveAndEnabled) Message(b, "LateUpdate");
