@@ -37,8 +37,8 @@ namespace Player
                     case "browse": NativeDialog.Answer(rest); break;
                     case "key": foreach (var k in rest.Split('+')) Input.Tap((KeyCode)Enum.Parse(typeof(KeyCode), k, true)); break;
                     case "mouse": var xy = rest.Split(' '); Input.MoveMouse(new Vector3(Number(xy[0]), Number(xy[1]), 0f)); break;
-                    case "down": Input.Press(Button(rest)); break;
-                    case "up": Input.Release(Button(rest)); break;
+                    case "down": Input.Press(KeyOf(rest)); break;
+                    case "up": Input.Release(KeyOf(rest)); break;
                     case "scroll": Input.Scroll(Number(rest)); break;
                     case "frames": framesToWait = int.Parse(rest); break;
                     case "quit": Engine.Quit(); break;
@@ -52,7 +52,7 @@ namespace Player
         static float Number(string s) { return float.Parse(s, CultureInfo.InvariantCulture); }
 
         /// <summary>A mouse button by number (none: the left one), or a key held by name.</summary>
-        static KeyCode Button(string s)
+        static KeyCode KeyOf(string s)
         {
             int n;
             if (s.Length == 0) return KeyCode.Mouse0;

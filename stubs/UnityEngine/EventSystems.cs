@@ -93,7 +93,8 @@ namespace UnityEngine.EventSystems
             for (int i = drawn.Count - 1; i >= 0; i--)
             {
                 var canvas = drawn[i].GetComponentInParent<Canvas>();
-                if ((canvas == null || canvas.enabled) && RectTransformUtility.RectangleContainsScreenPoint((RectTransform)drawn[i].transform, eventData.position))
+                var rect = drawn[i].transform as RectTransform;
+                if ((canvas == null || canvas.enabled) && rect != null && RectTransformUtility.RectangleContainsScreenPoint(rect, eventData.position))
                     raycastResults.Add(new RaycastResult { gameObject = drawn[i].gameObject });
             }
         }
