@@ -50,10 +50,7 @@ namespace Player
                 "BrushManager/BrushColorPresets: RectTransform PresetMenu", "=PresetMenu#BrushColorPresets.Type: MaterialValues",
                 "=PresetMenu#BrushColorPresets.SelectedPathEvent: BrushManager.LoadColorPreset",
                 // A new mix's mesh update rescales through the base layer's mesh scale field, and its workflow picks a
-                // view mode of that workflow.
-                "MainCanvas/CustomMeshScale: InputField MeshScaleListener",
-                "=RenderModeController.NamesSpecular: Lit", "=RenderModeController.ShadersSpecular: Lit",
-                "=RenderModeController.NamesMetalness: Lit", "=RenderModeController.ShadersMetalness: Lit",
+                // view mode of that workflow (both in Scenes.View.cs).
             }).ToArray();
 
         /// <summary>A layer template that LayerOrganizer copies into the stack: the stack item's parts and its drop zones.</summary>

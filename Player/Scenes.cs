@@ -1,13 +1,17 @@
 // The two scenes that the code loads, as lists of GameObjects carrying the project's components, in the place of
 // the engine's scene files. An entry is "Path: Component Component ...": "!" before the path starts the object
-// inactive, "-" before a component starts it disabled, "#Tag" tags the object, "ContextHolder=Type" gives a
+// inactive, "-" before a component starts it disabled, "#Tag" tags the object, "@x,y,z" places it (local
+// position), "ContextHolder=Type" gives a
 // data-binding holder the context type it makes when it wakes. A renderer gets a material of the object's name.
 // An entry "=Type.field: Object Object ..." sets that field of the scene's component (Type#Name: the one on the object
 // of that name, as in Host.Find; "=Object/Type.field: ..." that field, public or not, of the component on that listed
 // object) to those listed objects; a field of values (an enum, a number, a list or array of them; shaders by name)
 // takes the values instead, e.g. "=LayerStackItem#Diffuse.PaintMap: Diffuse", an event field "Type.Method ..."
 // listeners (e.g. "=PresetMenu.SelectedPathEvent: LayerControls.LoadMaterialPreset"), and
-// "+Object: A|B|C" gives the dropdown on that listed object its options.
+// "+Object: A|B|C" gives the dropdown on that listed object its options. An entry "+Object.event: Object.Method [value]"
+// is a listener wired in the scene: the event of a component on the first object calls the method of the second
+// object (of one of its components, "Object.Type.Method" of that one, or of the object itself, as SetActive), with
+// that value or else the event's own.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -41,7 +45,8 @@ namespace Player
             "PopupCanvas/PopupManager: PopupManager",
             "BusyCanvas: Canvas BusyCanvas",
             "MixerManager: MixerManager",
-            "MixerMainCamera#MainCamera: Camera CameraMovement2",
+            "CameraRig:",
+            "CameraRig/MixerMainCamera#MainCamera@0,2,-3: Camera CameraMovement2",
             "StoredFrameQuad: MeshFilter MeshRenderer",
             "ViewportObjects:",
             "MainCanvas: Canvas MainCanvas CamRectController",
@@ -65,8 +70,8 @@ namespace Player
             "WorkResLoop: BlitLoop",
             "TweakResLoop: BlitLoop",
             "ViewportFader: ViewportFader",
-            "GroundPlanes: GroundPlanes",
-            "GroundPlanes/!TemplatePlane: MeshFilter MeshRenderer GroundPlane",
+            "ViewportObjects/GroundPlanes: GroundPlanes",
+            "GroundPlanes/!TemplatePlane#FrontFaces: MeshFilter MeshRenderer GroundPlane",
             "GroundPlanes/!TemplatePlane/BottomPlane: MeshFilter MeshRenderer",
             "PaintingManager: -PaintingManager",
             "PlanePainter: PlanePainter",
@@ -93,7 +98,7 @@ namespace Player
             "!PopupSaveAs: Canvas CanvasGroup CanvasFader PopupSaveAs",
             "!SaveAsSurface: Canvas CanvasGroup CanvasFader SaveAsSurface",
             "!ImportSurface: Canvas CanvasGroup CanvasFader ImportSurface",
-            "!Preferences: Canvas Preferences PrefsMegascansLibrary PrefsUI PrefsGraphics",
+            "!Preferences: Canvas CanvasGroup CanvasFader Preferences PrefsMegascansLibrary PrefsUI PrefsGraphics",
             "!AboutCanvas: Canvas AboutCanvas",
             "LicenseWindow: Canvas LicenseWindow",
             "MegascansAPIManager: MegascansAPIManager",
@@ -169,6 +174,33 @@ namespace Player
             return t.IsEnum ? Enum.Parse(t, s, true) : System.Convert.ChangeType(s, t, System.Globalization.CultureInfo.InvariantCulture);
         }
 
+        static void Wire(string entry, List<GameObject> objects)
+        {
+            var parts = entry.Substring(1).Split(new[] { ':' }, 2);
+            var call = parts[1].Trim().Split(new[] { ' ' }, 2);
+            int dot = parts[0].LastIndexOf('.'), to = call[0].LastIndexOf('.');
+            Func<string, IEnumerable<UnityEngine.Object>> on = name =>
+            {
+                var go = objects.First(o => o.name == name);
+                return go.GetComponents<Component>().Cast<UnityEngine.Object>().Concat(new[] { go });
+            };
+            string member = parts[0].Substring(dot + 1);
+            var ev = on(parts[0].Substring(0, dot)).OfType<Component>().Select(c => c.GetType().GetProperty(member)?.GetValue(c) ?? Event(c, c.GetType().GetField(member)))
+                .OfType<UnityEngine.Events.UnityEventBase>().First();
+            string method = call[0].Substring(to + 1), owner = call[0].Substring(0, to), type = null;
+            if (owner.Contains(".")) { type = owner.Substring(owner.IndexOf('.') + 1); owner = owner.Substring(0, owner.IndexOf('.')); }
+            var target = on(owner).First(o => (type == null || o.GetType().Name == type) && o.GetType().GetMethods().Any(m => m.Name == method));
+            ev.AddPersistentListener(target, method, call.Length > 1 ? call[1] : null);
+        }
+
+        /// <summary>An event field, made now if the scene's filling has not made it yet.</summary>
+        static object Event(Component c, System.Reflection.FieldInfo f)
+        {
+            if (f == null || !typeof(UnityEngine.Events.UnityEventBase).IsAssignableFrom(f.FieldType)) return null;
+            if (f.GetValue(c) == null) f.SetValue(c, Activator.CreateInstance(f.FieldType));
+            return f.GetValue(c);
+        }
+
         public static void Register()
         {
             Engine.RegisterScene(Setup, () => Build(SetupScene));
@@ -192,6 +224,7 @@ namespace Player
             foreach (var entry in entries)
             {
                 if (entry.StartsWith("=")) { try { Assign(entry, objects); } catch (Exception e) { throw new ArgumentException("Scene entry " + entry, e); } continue; }
+                if (entry.StartsWith("+") && entry.Split(':')[0].Contains(".")) { Wire(entry, objects); continue; }
                 if (entry.StartsWith("+"))
                 {
                     var list = entry.Substring(1).Split(new[] { ':' }, 2);
@@ -210,15 +243,17 @@ namespace Player
                 }
                 string leaf = path.Last();
                 bool inactive = leaf.StartsWith("!");
-                var nameAndTag = leaf.TrimStart('!').Split('#');
-                var parentPath = string.Concat(path.Take(path.Length - 1).Select(p => "/" + p.TrimStart('!').Split('#')[0]));
+                var at = leaf.Split('@');
+                var nameAndTag = at[0].TrimStart('!').Split('#');
+                var parentPath = string.Concat(path.Take(path.Length - 1).Select(p => "/" + p.TrimStart('!').Split('#', '@')[0]));
                 var parentObject = path.Length > 1 ? objects.FirstOrDefault(o => Host.PathOf(o.transform) == parentPath)
-                    ?? objects.First(o => o.name == path[path.Length - 2].TrimStart('!').Split('#')[0]) : null;
+                    ?? objects.First(o => o.name == path[path.Length - 2].TrimStart('!').Split('#', '@')[0]) : null;
                 bool ui = (parentObject != null && parentObject.transform is RectTransform)
                     || types.Any(t => t != null && (t.Namespace == "UnityEngine.UI" || t == typeof(Canvas) || t == typeof(RectTransform)));
                 var go = ui ? new GameObject(nameAndTag[0], typeof(RectTransform)) : new GameObject(nameAndTag[0]);
                 if (nameAndTag.Length > 1) go.tag = nameAndTag[1];
                 if (parentObject != null) go.transform.SetParent(parentObject.transform, false);
+                if (at.Length > 1) go.transform.localPosition = Vector3Of(at[1]);
                 for (int i = 0; i < names.Length; i++)
                 {
                     if (types[i] == null || types[i] == typeof(RectTransform)) continue;
@@ -231,6 +266,12 @@ namespace Player
                 objects.Add(go);
             }
             Host.FillFields(objects);
+        }
+
+        static Vector3 Vector3Of(string xyz)
+        {
+            var v = xyz.Split(',').Select(n => float.Parse(n, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            return new Vector3(v[0], v[1], v[2]);
         }
 
         /// <summary>A TextAsset field's file: the file of that name in the project's Resources folder.</summary>

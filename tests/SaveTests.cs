@@ -109,7 +109,7 @@ public class SaveTests
             var copy = string.Concat(File.ReadAllText(Path.Combine(colors, "Copy.xml")).Where(c => !char.IsWhiteSpace(c)));
             Assert.Contains("<Albedo><r>0.5</r><g>0.2</g><b>0.1</b>", copy);
             Assert.Contains("<Metalness><r>0.3</r>", copy);
-            Assert.Contains("[No Input!] Please enter text to proceed.", log);
+            Assert.Contains("> show ErrorPanel2\n[No Input!]", log);
         }
     }
 

@@ -253,7 +253,7 @@ namespace UnityEngine
             foreach (var inv in s_Invokes.Where(i => i.at <= Time.time).ToList())
             {
                 if (inv.repeat > 0) inv.at += inv.repeat; else s_Invokes.Remove(inv);
-                if (inv.owner && inv.owner.isActiveAndEnabled) Message(inv.owner, inv.method);
+                if (inv.owner) Message(inv.owner, inv.method); // as in the engine, also once disabled
             }
             RunCoroutines(false);
             foreach (var b in Live()) if (b && b.m_Started && b.isActiveAndEnabled) Message(b, "LateUpdate");
@@ -302,7 +302,7 @@ namespace UnityEngine
             var copy = CloneTree(go, map);
             copy.name = go.name + "(Clone)";
             foreach (var pair in map.ToList()) if (pair.Key is Component) CopyFields(pair.Key, pair.Value, map, 0);
-            copy.transform.m_Parent = null; // the copied field still names the original's parent: the copy starts at the root
+            copy.transform.m_Parent = null; // the copy starts unparented, whatever its original's parent
             Engine.Register(copy);
             RegisterChildren(copy.transform);
             if (parent != null) copy.transform.SetParent(parent, worldPositionStays);
