@@ -15,6 +15,8 @@ namespace Player
             "!StoreButtons/CategoryButtonPrefab: MultiImageToggle CategoryViewButton",
             "!StoreButtons/SubCategoryButtonPrefab: MultiImageToggle CategoryNameCount",
             "PopupCanvas/PopupManager/!PopupTemplate: Popup",
+            "PopupCanvas/PopupManager/!PopupTemplate/UserInputRow: RectTransform",
+            "PopupCanvas/PopupManager/!PopupTemplate/UserInputRow/UserInputField: InputField",
             "LicenseWindow/!SubscriptionPopup: Popup",
             "LicenseWindow/!SubscriptionPopup/SubscriptionInputRow:",
             "LicenseWindow/!SubscriptionPopup/SubscriptionInputRow/SubscriptionInput: InputField",

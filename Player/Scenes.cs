@@ -32,6 +32,8 @@ namespace Player
             "PopupCanvas/!ErrorTemplate: ErrorPanel2",
             "PopupCanvas/PopupManager: PopupManager",
             "PopupCanvas/PopupManager/!PopupTemplate: Popup",
+            "PopupCanvas/PopupManager/!PopupTemplate/UserInputRow: RectTransform",
+            "PopupCanvas/PopupManager/!PopupTemplate/UserInputRow/UserInputField: InputField",
             "SetupPathsCanvas: Canvas",
             "SetupPathsCanvas/SetupPaths: PrefsMegascansLibrary InitialPathsSetup",
             "BrowseWrapper: BrowseWrapper",

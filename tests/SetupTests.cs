@@ -13,9 +13,11 @@ public class SetupTests
                 "set InitialPathsSetup.LibraryPathField " + lib,
                 "set InitialPathsSetup.DataPathField " + data,
                 "call InitialPathsSetup.PressedOK",
+                "show Popup",
                 "click Popup.ButtonOK",
                 "frames 5");
             Assert.Contains("Asking user to enter library and save paths", log);
+            Assert.Contains("[PopupTemplate(Clone)] LIBRARY UPDATE | Your Library structure needs an update", log);
             foreach (var dir in new[] { "Projects", "Presets/Export/Specular", "Presets/Export/Metalness", "Presets/Colors", "Presets/Download Settings" })
                 Assert.True(Directory.Exists(Path.Combine(data, dir)), dir + "\n" + log);
             Assert.True(File.Exists(Path.Combine(lib, "library.qms")), log);
