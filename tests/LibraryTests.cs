@@ -94,6 +94,22 @@ public class LibraryTests
         }
     }
 
+    [Fact(Skip = "Needs LayerOrganizer.DefaultSurface (Resources/DefaultSurface.xml) and the layer templates of branch mix")]
+    public void TheSampleAssetIsAddedAsASurfaceLayerWithItsMaps()
+    {
+        using (var run = new PlayerRun())
+        {
+            // A new mix at the smallest working resolution first, so the layer's maps are small.
+            var log = run.FirstStart("call CanvasFader#PopupNewProject.FadeIn", "set PopupNewProject.ProjectName Sample",
+                "set PopupNewProject.Resolution 256 px", "call PopupNewProject.PressedOK", "frames 5",
+                "call LayerOrganizer.AddLayerFromFolder " + run.PathOf("Library/Downloaded/surface/Ground_sample01"), "frames 5");
+            Assert.Contains("Albedo - best matched file: " + run.PathOf("Library/Downloaded/surface/Ground_sample01/sample01_Albedo.png"), log);
+            Assert.Contains("Normal - best matched file: " + run.PathOf("Library/Downloaded/surface/Ground_sample01/sample01_Normal.png"), log);
+            // Only a layer whose maps all loaded or were made gets its meta.
+            Assert.Contains("Setting up meta for Sample Ground", log);
+        }
+    }
+
     [Fact]
     public void AnOldLibraryLayoutIsUpgraded()
     {
