@@ -94,7 +94,7 @@ public class LibraryTests
         }
     }
 
-    [Fact(Skip = "Needs LayerOrganizer.DefaultSurface (Resources/DefaultSurface.xml) and the layer templates of branch mix")]
+    [Fact]
     public void TheSampleAssetIsAddedAsASurfaceLayerWithItsMaps()
     {
         using (var run = new PlayerRun())
