@@ -189,7 +189,9 @@ public class TextureExporter : MonoBehaviour
         {
             // This index follows the order of ExportFormats (JPG, TGA, PNG, TIFF, EXR), not the
             // order of the FileExtension enum. For example, a regular pick of 2 means PNG.
-            map.Settings.FileFormatSelection = sel;
+            // A map already on it is skipped: setting it again re-evaluates the dropdown, whose value set calls back here.
+            if (map.Settings.FileFormatSelection != sel)
+                map.Settings.FileFormatSelection = sel;
         }
     }
     
