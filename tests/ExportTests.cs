@@ -29,4 +29,30 @@ public class ExportTests
             Assert.Contains("Mixed 2 layers at 256 px", log.Substring(log.IndexOf("Packing")));
         }
     }
+
+    [Fact]
+    public void AnExportPresetIsSavedWithANewRowAndLoadedBack()
+    {
+        using (var run = new PlayerRun())
+        {
+            var log = run.FirstStart(MixTests.NewMix.Concat(new[]
+            {
+                "call TextureExporter.AddMapPressed", "set ChannelSetup#6.NameField Height",
+                "set ChannelSetup#6.ChannelsDropdown Grayscale", "set ChannelSetup#6.RedContent Displacement",
+                "call PresetMenu#ExportPresets.TogglePressed", "call PresetMenu#ExportPresets.SavePreset",
+                "set Popup.UserInputField Mine", "click Popup.ButtonOK", "frames 3",
+                "call ChannelSetup#6.DeletePressed", "call ChannelSetup#0.DeletePressed", "frames 2", "show TextureExporter",
+                "call PresetMenu#ExportPresets.TogglePressed", "frames 2", "call PresetMenu#ExportPresets.TogglePressed",
+                "show PresetMenu#ExportPresets", "call PresetLoaderButton#0.LoadPresetClick", "frames 2", "show TextureExporter",
+            }).ToArray());
+            // The row's name names the file; its channel's content name is what the preset keeps of the channel.
+            var xml = File.ReadAllText(run.PathOf("Files/Presets/Export/Metalness/Mine.xml"));
+            Assert.Contains("<MapName>Height</MapName>", xml);
+            Assert.Contains("<UsedChannels>Grayscale</UsedChannels>\n      <RedChannel>\n        <ContentName>Displacement</ContentName>", xml.Replace("\r", ""));
+            Assert.Contains("[TextureExporter] Export 5 maps | Load DefaultMapsMetalness | Normal", log);
+            Assert.Contains("[ExportPresets] Mine", log);
+            Assert.Contains("[TextureExporter] Export 7 maps | Load DefaultMapsMetalness | Albedo", log);
+            Assert.Contains("| AO | Height", log);
+        }
+    }
 }
