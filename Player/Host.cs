@@ -218,6 +218,9 @@ namespace Player
 
         static readonly Assembly Project = Assembly.Load("Assembly-CSharp");
 
+        /// <summary>Fields a scene entry leaves empty ("=Type.field:" with nothing listed): not filled.</summary>
+        public static readonly HashSet<KeyValuePair<Component, FieldInfo>> LeftEmpty = new HashSet<KeyValuePair<Component, FieldInfo>>();
+
         /// <summary>
         /// Fills each component's null public and [SerializeField] fields as a scene file would: the scene's own
         /// object of that type or name where there is one, else a new child named after the field.
@@ -235,7 +238,7 @@ namespace Player
                     foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
                         if (f.IsInitOnly || f.IsNotSerialized || !(f.IsPublic || f.IsDefined(typeof(SerializeField), true))) continue;
-                        if (f.GetValue(c) != null) continue;
+                        if (f.GetValue(c) != null || LeftEmpty.Contains(new KeyValuePair<Component, FieldInfo>(c, f))) continue;
                         var v = Fill(c, f, sceneObjects, sceneLevel);
                         if (v == null) continue;
                         f.SetValue(c, v);

@@ -22,7 +22,7 @@ namespace Player
             menu + "/ToggleObject: RectTransform", menu + "/ToggleObject/!TemplateLoaderButton: PresetLoaderButton",
         })).Concat(new[]
         {
-            // The import window's map slots, one of each type, and its category choice.
+            // The import window's map slots, one of each type (with no map loaded yet), and its category choice.
             "ImportSurface/MapsPanel: RectTransform", "ImportSurface/MaterialDropdown: Dropdown DatabaseDropdown",
             // Save as surface: its map row template and the maps it offers in each workflow.
             "SaveAsSurface/!MapTemplate: StandardMap", "SaveAsSurface/Material: Dropdown DatabaseDropdown",
@@ -30,6 +30,7 @@ namespace Player
             "=SaveAsSurface.Resolution: SurfaceResolution",
             "=SaveAsSurface.SpecularMaps: Diffuse Specular Gloss Roughness AO Normal Displacement",
             "=SaveAsSurface.MetalnessMaps: Albedo Metalness Gloss Roughness AO Normal Displacement",
-        }.Concat(ImportMaps.SelectMany(m => new[] { "ImportSurface/MapsPanel/" + m + ": StandardMap", "=StandardMap#MapsPanel/" + m + ".MyMapType: " + m }))).ToArray();
+        }.Concat(ImportMaps.SelectMany(m => new[] { "ImportSurface/MapsPanel/" + m + ": StandardMap", "=StandardMap#MapsPanel/" + m + ".MyMapType: " + m,
+            "=StandardMap#MapsPanel/" + m + ".LoadedMap:" }))).ToArray();
     }
 }

@@ -11,7 +11,7 @@
 // "+Object: A|B|C" gives the dropdown on that listed object its options. An entry "+Object.event: Object.Method [value]"
 // is a listener wired in the scene: the event of a component on the first object calls the method of the second
 // object (of one of its components, "Object.Type.Method" of that one, or of the object itself, as SetActive), with
-// that value or else the event's own.
+// that value or else the event's own. An entry "=Type.field:" with nothing listed leaves that field empty.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -142,6 +142,7 @@ namespace Player
             bool list = field.FieldType.IsGenericType && field.FieldType.GetGenericTypeDefinition() == typeof(List<>);
             var type = field.FieldType.IsArray ? field.FieldType.GetElementType() : list ? field.FieldType.GetGenericArguments()[0] : field.FieldType;
             var words = parts[1].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0 && !field.FieldType.IsValueType) { Host.LeftEmpty.Add(new KeyValuePair<Component, System.Reflection.FieldInfo>(target, field)); return; }
             if (typeof(UnityEngine.Events.UnityEventBase).IsAssignableFrom(field.FieldType))
             {
                 // An event calls Type.Method on the scene's component, as a scene's persistent listener does.

@@ -55,4 +55,40 @@ public class ExportTests
             Assert.Contains("| AO | Height", log);
         }
     }
+
+    /// <summary>256 px PNGs of one colour each, named for their maps, in a folder of their own.</summary>
+    static string Images(PlayerRun run, params string[] maps)
+    {
+        var dir = run.PathOf("images");
+        Directory.CreateDirectory(dir);
+        foreach (var map in maps)
+        {
+            var tex = new UnityEngine.Texture2D(256, 256);
+            tex.SetPixels(Enumerable.Repeat(new UnityEngine.Color(0.6f, 0.4f, 0.2f), 256 * 256).ToArray());
+            File.WriteAllBytes(Path.Combine(dir, "slate_" + map + ".png"), tex.EncodeToPNG());
+        }
+        return dir;
+    }
+
+    [Fact]
+    public void ImagesAreImportedAsALibrarySurface()
+    {
+        using (var run = new PlayerRun())
+        {
+            var dir = Images(run, "albedo", "normal", "roughness", "displacement");
+            var log = run.FirstStart("call ImportSurface.Open", "call StandardMap#MapsPanel/Normal.BrowseDisk",
+                "browse " + Path.Combine(dir, "slate_normal.png"), "frames 5", "click ImportSurface.ProgressButton",
+                "set ImportSurface.NameField Slate", "set ImportSurface.LengthField 2", "set ImportSurface.MaterialDropdown Ground",
+                "click ImportSurface.ProgressButton", "frames 20");
+            // One browse finds the other maps by their names.
+            Assert.Contains("Browsed to " + Path.Combine(dir, "slate_roughness.png"), log);
+            var folder = run.PathOf("Library/Custom/surface/Slate");
+            var json = Directory.GetFiles(folder, "*.json").Single();
+            var id = Path.GetFileNameWithoutExtension(json);
+            foreach (var map in new[] { "Albedo", "Normal", "Roughness", "Displacement" })
+                Assert.True(File.Exists(Path.Combine(folder, id + "_256_" + map + ".png")), map + "\n" + log);
+            Assert.Contains("\"averageColor\": \"#996633\"", File.ReadAllText(json));
+            Assert.Contains("Library shows 2 assets: Slate (" + id + "), Sample Ground (sample01)", log);
+        }
+    }
 }
