@@ -91,4 +91,40 @@ public class ExportTests
             Assert.Contains("Library shows 2 assets: Slate (" + id + "), Sample Ground (sample01)", log);
         }
     }
+
+    [Fact]
+    public void AMixIsSavedAsALibrarySurface()
+    {
+        using (var run = new PlayerRun())
+        {
+            var log = run.FirstStart(Mix("call SaveAsSurface.Open", "set SaveAsSurface.Material Ground", "call SaveAsSurface.Save", "frames 60"));
+            var folder = run.PathOf("Library/Custom/surface/Rocks");
+            var json = Directory.GetFiles(folder, "*.json").Single();
+            var id = Path.GetFileNameWithoutExtension(json);
+            // Each map in its own format and as a JPG copy, both in the JSON.
+            foreach (var map in new[] { "Albedo.png", "Normal.png", "Roughness.png", "Metalness.png", "AO.png", "Displacement.exr", "Normal.jpg" })
+            {
+                Assert.True(File.Exists(Path.Combine(folder, id + "_256_" + map)), map + "\n" + log);
+                Assert.Contains(id + "_256_" + map, File.ReadAllText(json));
+            }
+            Assert.True(File.Exists(Path.Combine(folder, "Ground_Mixer_" + id + "_surface_Preview.png")), log);
+            Assert.Contains("Library shows 2 assets: Rocks (" + id + "), Sample Ground (sample01)", log);
+        }
+    }
+
+    [Fact]
+    public void AnExportWithoutLocationAndAnImportWithoutAlbedoGiveTheCodesMessages()
+    {
+        using (var run = new PlayerRun())
+        {
+            var dir = Images(run, "normal", "roughness", "displacement");
+            var log = run.FirstStart(Mix("set TextureExporter.exportNameField Rocks", "call TextureExporter.ExportMaps", "frames 2", "show ErrorPanel2",
+                "call ErrorPanel2.OkPressed", "call ImportSurface.Open", "call StandardMap#MapsPanel/Normal.BrowseDisk",
+                "browse " + Path.Combine(dir, "slate_normal.png"), "frames 5", "click ImportSurface.ProgressButton", "show ErrorPanel2", "show ImportSurface"));
+            Assert.Contains("[Missing Location] No export location selected!", log);
+            Assert.DoesNotContain("Packing", log);
+            Assert.Contains("[Missing Maps!] Content required by Mixer is missing:\n\n• Albedo (specular or metalness workflow)", log);
+            Assert.Contains("| Next | Cancel", log);
+        }
+    }
 }
