@@ -469,8 +469,7 @@ public class PaintHistoryManager : MonoBehaviour
                     bool affectGloss = (thisStep >= lastGlossEdit) ? step.AffectGloss : false;
                     bool affectDisplacement = (thisStep >= lastDisplaceEdit) ? step.AffectDisplacement : false;
 
-                    // Strokes that end up touching only diffuse or metalness are dropped here.
-                    if (affectAlbedo || affectDisplacement || affectGloss || affectSpecular)
+                    if (affectAlbedo || affectDisplacement || affectGloss || affectSpecular || affectDiffuse || affectMetalness)
                     {
                         StrokeBase newStroke = (StrokeBase)step.Clone();
                         newStroke.AffectGloss = affectGloss;

@@ -120,6 +120,10 @@ public class PaintingManager : Singleton<PaintingManager>
     public bool PaintGloss => output.Settings.Visible && (PaintingExtensions.AnyOptionSet(BrushManager.Instance.Settings.ControlVisibility.Solo, PaintingExtensions.SoloMap.Gloss) || BrushManager.Instance.Settings.GlossOn) && output.Settings.GlossChannel.Visible && !BrushManager.Instance.Settings.ControlVisibility.FadeGloss;
     public bool PaintDisplacement => output.Settings.Visible && (PaintingExtensions.AnyOptionSet(BrushManager.Instance.Settings.ControlVisibility.Solo, PaintingExtensions.SoloMap.Displacement) || BrushManager.Instance.Settings.DisplacementOn) && output.Settings.DisplacementChannel.Visible && !BrushManager.Instance.Settings.ControlVisibility.FadeDisplacement;
 
+    // The colour map the mesh path paints: albedo in the metalness workflow, diffuse in the specular one.
+    bool PaintColor => Mixer.UsingMetalnessWorkflow ? PaintAlbedo : PaintDiffuse;
+    ref RenderTexture SourceColor => ref (Mixer.UsingMetalnessWorkflow ? ref output.SourceAlbedo : ref output.SourceDiffuse);
+
     public RenderTexture OrigDiffuse;
     public RenderTexture OrigSpecular;
     public RenderTexture OrigGloss;
@@ -678,7 +682,7 @@ public class PaintingManager : Singleton<PaintingManager>
 
             bFirstStroke = true;
 
-            StartCoroutine(AddUndo(PaintAlbedo, PaintSpecular, PaintGloss, PaintDisplacement));
+            StartCoroutine(AddUndo(PaintColor, PaintSpecular, PaintGloss, PaintDisplacement));
         }
 
         output.SetIcon();
@@ -695,8 +699,8 @@ public class PaintingManager : Singleton<PaintingManager>
 
         if (paintAlbedo)
         {
-            if (output.SourceDiffuse != null)
-                list.Add(new PaintUndoRenderTexturePair(ref output.SourceDiffuse, output));
+            if (SourceColor != null)
+                list.Add(new PaintUndoRenderTexturePair(ref SourceColor, output));
         }
 
         yield return null;
@@ -1186,14 +1190,14 @@ public class PaintingManager : Singleton<PaintingManager>
 
     public void InitializePaintMaps()
     {
-        if (PaintAlbedo)
+        if (PaintColor)
         {
             SetupMap(ref OrigDiffuse, 
-                ref output.SourceDiffuse, 
+                ref SourceColor, 
                 RenderTextureFormat.ARGBHalf,
                 RenderTextureReadWrite.Linear,
                 Color.clear);
-            output.SourceDiffuse.name = "Diffuse";
+            SourceColor.name = "Diffuse";
         }
         
         if (PaintSpecular)
@@ -1246,9 +1250,9 @@ public class PaintingManager : Singleton<PaintingManager>
             TextureHelper.BleedExtrapolatedWithMask(strokeRT, strokeEnded ? LayerPrePacker.Instance.DilationBleeding : 1, BaseLayer.Instance.uvMask, Color.black);
         }
 
-        if (PaintAlbedo && output.SourceDiffuse != null)
+        if (PaintColor && SourceColor != null)
         {
-            AddStrokeToMap(ref OrigDiffuse, ref output.SourceDiffuse, ref strokeRT, BrushManager.Instance.Settings.Colors.Albedo.linear);
+            AddStrokeToMap(ref OrigDiffuse, ref SourceColor, ref strokeRT, BrushManager.Instance.Settings.Colors.Albedo.linear);
         }
 
         if (PaintSpecular && output.SourceSpecular != null)

@@ -1,0 +1,71 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+public class PaintTests
+{
+    /// <summary>A project to save into, a new 256 px metalness mix and a paint layer (selected, so painting is on).</summary>
+    static readonly string[] PaintMix = new[] { "call ProjectsCanvas.ClickedAddProject", "set Popup.UserInputField Walls", "click Popup.ButtonOK", "frames 3" }
+        .Concat(MixTests.NewMix).Concat(new[] { "call LayerOrganizer.AddDefaultPaint", "frames 3" }).ToArray();
+
+    static readonly string[] Save = { "call LayerOrganizer.SaveAsset", "call ProjectsCanvas.ClickedSave", "frames 20" };
+
+    /// <summary>A stroke with the left button from one screen point to another (the view looks down on the plane).</summary>
+    static string[] Stroke(int x0, int y0, int x1, int y1)
+    {
+        return new[] { "mouse " + x0 + " " + y0, "down", "mouse " + x1 + " " + y1, "frames 2", "up", "frames 3" };
+    }
+
+    static string[] Lines(params string[][] parts)
+    {
+        return parts.SelectMany(p => p).ToArray();
+    }
+
+    /// <summary>The saved paint maps of the mix: name, and the size of the PNG ones.</summary>
+    static string Maps(PlayerRun run)
+    {
+        var dir = Directory.GetDirectories(run.PathOf("Files/Projects/Walls/Rocks/Paint")).SingleOrDefault();
+        if (dir == null) return "";
+        return string.Join(" ", Directory.GetFiles(dir).OrderBy(f => f).Select(f => Path.GetFileName(f)
+            + (f.EndsWith(".png") ? " " + new Bitmap(f).Width : "")));
+    }
+
+    [Fact]
+    public void TwoStrokesWithALibraryBrushAndAColourPresetMakeThePaintMaps()
+    {
+        using (var run = new PlayerRun())
+        {
+            Directory.CreateDirectory(run.PathOf("Library/Custom/brush/Dots"));
+            File.Copy(Path.Combine(MixTests.AddRockToLibrary(run), "rock_albedo.png"), run.PathOf("Library/Custom/brush/Dots/dots_alpha.png"));
+            File.WriteAllText(run.PathOf("Rust.xml"), "<MaterialValues PresetVersion=\"1\"><Albedo><r>0.5</r><g>0.2</g><b>0.1</b><a>1</a></Albedo></MaterialValues>");
+            var log = run.FirstStart(Lines(PaintMix,
+                new[] { "call BrushManager.SelectBrush 0", "show BrushManager", "call BrushManager.LoadColorPreset " + run.PathOf("Rust.xml") },
+                Stroke(900, 300, 1000, 300), Stroke(900, 400, 1000, 450), Save));
+            Assert.Contains("Loaded 1 brushes", log);
+            Assert.Contains("[BrushManager] Dots", log);
+            Assert.Equal(2, log.Split('\n').Count(l => l == "Mixed 1 layers at 256 px"));
+            Assert.Equal("Albedo.png 256 Displacement.exr Gloss.png 256 Metalness.png 256", Maps(run));
+        }
+    }
+
+    [Fact]
+    public void OnAMeshStrokesGoToTheWorkflowsColourMapAndAMetalnessOnlyStrokeIsReplayedByUndo()
+    {
+        using (var run = new PlayerRun())
+        {
+            // A quad with UVs as a custom mesh: its strokes take the mesh path (PaintStroke).
+            File.WriteAllText(run.PathOf("quad.obj"), "v -1 0 -1\nv 1 0 -1\nv 1 0 1\nv -1 0 1\nvt 0 0\nvt 1 0\nvt 1 1\nvt 0 1\nf 1/1 4/4 3/3 2/2\n");
+            run.FirstStart(Lines(PaintMix.Take(4).ToArray(), MixTests.NewMix,
+                new[] { "call BaseLayer.set_MeshType 2", "call BaseLayer.LoadCustomMesh", "browse " + run.PathOf("quad.obj"), "call LayerOrganizer.AddDefaultPaint", "frames 3" },
+                Stroke(900, 300, 1000, 300), Save));
+            Assert.Equal("Albedo.png 256 Displacement.exr Gloss.png 256", Maps(run));
+
+            // Painting only the metalness map (its channel selected): undoing the second stroke replays the first.
+            var log = run.Start(Lines(MixTests.NewMix, new[] { "call LayerOrganizer.AddDefaultPaint", "frames 3", "call LayerStackItem#Metalness.SelectMe" },
+                Stroke(900, 300, 1000, 300), Stroke(900, 400, 1000, 450), new[] { "key LeftControl+Z", "frames 3" }));
+            Assert.Contains("Undoing stroke indexed 1\nRecreate Paint using 1 useful history steps", log);
+        }
+    }
+}
