@@ -68,4 +68,88 @@ public class PaintTests
             Assert.Contains("Undoing stroke indexed 1\nRecreate Paint using 1 useful history steps", log);
         }
     }
+
+    [Fact]
+    public void UndoAndRedoTakeTheStrokesBackAndForth()
+    {
+        using (var run = new PlayerRun())
+        {
+            var log = run.FirstStart(Lines(PaintMix, Stroke(900, 300, 1000, 300), Stroke(900, 400, 1000, 450),
+                new[] { "key LeftControl+Z", "frames 3", "key LeftControl+Z", "frames 3", "key LeftControl+Y", "frames 3", "key LeftControl+Y", "frames 3" }, Save));
+            Assert.Contains("Undoing stroke indexed 1\nRecreate Paint using 1 useful history steps", log);
+            Assert.Contains("Undoing stroke indexed 0\nRecreate Paint using 0 useful history steps", log);
+            Assert.Contains("> key LeftControl+Y\nMixed 1 layers at 256 px\n> frames 3\n> key LeftControl+Y\nMixed 1 layers", log);
+            Assert.Equal("Albedo.png 256 Displacement.exr Gloss.png 256 Metalness.png 256", Maps(run));
+        }
+    }
+
+    [Fact]
+    public void UndoAndRedoWithNothingToUndoAreHarmless()
+    {
+        using (var run = new PlayerRun())
+        {
+            var log = run.FirstStart(Lines(new[] { "key LeftControl+Z", "call PaintHistoryManager.DoUndo", "call PaintHistoryManager.DoRedo" }, PaintMix,
+                new[] { "key LeftControl+Z", "frames 3", "key LeftControl+Y", "frames 3" }, Stroke(900, 300, 1000, 300), new[] { "key LeftControl+Z", "frames 3" }));
+            Assert.Equal(2, log.Split('\n').Count(l => l == "Warning: Undo paint not valid"));
+            Assert.Equal(2, log.Split('\n').Count(l => l == "Warning: Redo paint not valid"));
+            Assert.Contains("Undoing stroke indexed 0", log);
+            Assert.DoesNotContain("Exception", log);
+        }
+    }
+
+    [Fact]
+    public void AnEraseStrokeOverAPaintStrokeIsAStepOfItsOwn()
+    {
+        using (var run = new PlayerRun())
+        {
+            var log = run.FirstStart(Lines(PaintMix, Stroke(900, 300, 1000, 300), new[] { "call BrushSettings.set_Erase true" }, Stroke(950, 250, 950, 450),
+                new[] { "key LeftControl+Z", "frames 3", "key LeftControl+Y", "frames 3" }, Save));
+            Assert.Contains("Undoing stroke indexed 1\nRecreate Paint using 1 useful history steps", log);
+            Assert.Equal("Albedo.png 256 Displacement.exr Gloss.png 256 Metalness.png 256", Maps(run));
+        }
+    }
+
+    [Fact]
+    public void AClearedMapTakesALoadedImage()
+    {
+        using (var run = new PlayerRun())
+        {
+            var image = Path.Combine(MixTests.AddRockToLibrary(run), "rock_albedo.png");
+            var log = run.FirstStart(Lines(PaintMix, Stroke(900, 300, 1000, 300), new[]
+            {
+                "call LayerStackItem#Albedo.SelectMe", "call LayerOrganizer.ButtonDelete",
+                "call LayerStackItem#Metalness.SelectMe", "call LayerOrganizer.ButtonDelete", "call LayerOrganizer.ButtonLoadImage", "browse " + image, "frames 3",
+            }, Save));
+            Assert.Contains("Adding clear map call to painting history: Albedo", log);
+            Assert.Equal("Displacement.exr Gloss.png 256 Metalness.png 256", Maps(run));
+            var dir = Directory.GetDirectories(run.PathOf("Files/Projects/Walls/Rocks/Paint")).Single();
+            Assert.Equal(Color.FromArgb(255, 150, 100, 60), new Bitmap(Path.Combine(dir, "Metalness.png")).GetPixel(100, 100));
+        }
+    }
+
+    [Fact]
+    public void ThePaintResolutionResizesThePaintMaps()
+    {
+        using (var run = new PlayerRun())
+        {
+            run.FirstStart(Lines(PaintMix, Stroke(900, 300, 1000, 300), new[] { "call LayerControls.SetPaintLayerResolution 1", "frames 3" }, Save));
+            Assert.Equal("Albedo.png 512 Displacement.exr Gloss.png 512 Metalness.png 512", Maps(run));
+        }
+    }
+
+    [Fact]
+    public void TheBrushColoursAreSavedAsAPreset()
+    {
+        using (var run = new PlayerRun())
+        {
+            File.WriteAllText(run.PathOf("Rust.xml"), "<MaterialValues PresetVersion=\"1\"><Albedo><r>0.5</r><g>0.2</g><b>0.1</b><a>1</a></Albedo></MaterialValues>");
+            run.FirstStart(Lines(PaintMix, new[]
+            {
+                "call BrushManager.LoadColorPreset " + run.PathOf("Rust.xml"), "call PresetMenu#BrushColorPresets.TogglePressed",
+                "call PresetMenu#BrushColorPresets.SavePreset", "set Popup.UserInputField Red", "click Popup.ButtonOK", "frames 3",
+            }));
+            var red = string.Concat(File.ReadAllText(run.PathOf("Files/Presets/Colors/Red.xml")).Where(c => !char.IsWhiteSpace(c)));
+            Assert.Contains("<Albedo><r>0.5</r><g>0.2</g><b>0.1</b>", red);
+        }
+    }
 }
