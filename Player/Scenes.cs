@@ -73,7 +73,7 @@ namespace Player
             "ViewportObjects/GroundPlanes: GroundPlanes",
             "GroundPlanes/!TemplatePlane#FrontFaces: MeshFilter MeshRenderer GroundPlane",
             "GroundPlanes/!TemplatePlane/BottomPlane: MeshFilter MeshRenderer",
-            "PaintingManager: -PaintingManager",
+            "ViewportObjects/PaintingManager: -PaintingManager",
             "PlanePainter: PlanePainter",
             "PaintCursor: PaintCursor",
             "PaintHistoryManager: PaintHistoryManager",

@@ -51,19 +51,29 @@ public class PaintTests
     }
 
     [Fact]
-    public void OnAMeshStrokesGoToTheWorkflowsColourMapAndAMetalnessOnlyStrokeIsReplayedByUndo()
+    public void StrokesOnAMeshPaintTheWorkflowsColourMapAndShiftDrawsOn()
     {
         using (var run = new PlayerRun())
         {
             // A quad with UVs as a custom mesh: its strokes take the mesh path (PaintStroke).
             File.WriteAllText(run.PathOf("quad.obj"), "v -1 0 -1\nv 1 0 -1\nv 1 0 1\nv -1 0 1\nvt 0 0\nvt 1 0\nvt 1 1\nvt 0 1\nf 1/1 4/4 3/3 2/2\n");
-            run.FirstStart(Lines(PaintMix.Take(4).ToArray(), MixTests.NewMix,
+            // A second stroke with Shift held draws a line on from where the first ended.
+            var log = run.FirstStart(Lines(PaintMix.Take(4).ToArray(), MixTests.NewMix,
                 new[] { "call BaseLayer.set_MeshType 2", "call BaseLayer.LoadCustomMesh", "browse " + run.PathOf("quad.obj"), "call LayerOrganizer.AddDefaultPaint", "frames 3" },
-                Stroke(900, 300, 1000, 300), Save));
+                Stroke(900, 300, 1000, 300), new[] { "down LeftShift" }, Stroke(900, 400, 900, 400), new[] { "up LeftShift" }, Save));
             Assert.Equal("Albedo.png 256 Displacement.exr Gloss.png 256", Maps(run));
+            Assert.Equal(2, log.Split('\n').Count(l => l == "Mixed 1 layers at 256 px"));
+            Assert.DoesNotContain("Exception", log);
+        }
+    }
 
-            // Painting only the metalness map (its channel selected): undoing the second stroke replays the first.
-            var log = run.Start(Lines(MixTests.NewMix, new[] { "call LayerOrganizer.AddDefaultPaint", "frames 3", "call LayerStackItem#Metalness.SelectMe" },
+    [Fact]
+    public void AStrokeOnTheMetalnessMapAloneIsReplayedByUndo()
+    {
+        using (var run = new PlayerRun())
+        {
+            // Undoing the second stroke replays the first.
+            var log = run.FirstStart(Lines(PaintMix, new[] { "call LayerStackItem#Metalness.SelectMe" },
                 Stroke(900, 300, 1000, 300), Stroke(900, 400, 1000, 450), new[] { "key LeftControl+Z", "frames 3" }));
             Assert.Contains("Undoing stroke indexed 1\nRecreate Paint using 1 useful history steps", log);
         }
