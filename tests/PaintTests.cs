@@ -51,7 +51,7 @@ public class PaintTests
     }
 
     [Fact]
-    public void StrokesOnAMeshPaintTheWorkflowsColourMapAndShiftDrawsOn()
+    public void StrokesOnAMeshPaintTheWorkflowsMapsAndShiftDrawsOn()
     {
         using (var run = new PlayerRun())
         {
@@ -61,7 +61,7 @@ public class PaintTests
             var log = run.FirstStart(Lines(PaintMix.Take(4).ToArray(), MixTests.NewMix,
                 new[] { "call BaseLayer.set_MeshType 2", "call BaseLayer.LoadCustomMesh", "browse " + run.PathOf("quad.obj"), "call LayerOrganizer.AddDefaultPaint", "frames 3" },
                 Stroke(900, 300, 1000, 300), new[] { "down LeftShift" }, Stroke(900, 400, 900, 400), new[] { "up LeftShift" }, Save));
-            Assert.Equal("Albedo.png 256 Displacement.exr Gloss.png 256", Maps(run));
+            Assert.Equal("Albedo.png 256 Displacement.exr Gloss.png 256 Metalness.png 256", Maps(run));
             Assert.Equal(2, log.Split('\n').Count(l => l == "Mixed 1 layers at 256 px"));
             Assert.DoesNotContain("Exception", log);
         }

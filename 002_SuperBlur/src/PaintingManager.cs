@@ -120,9 +120,11 @@ public class PaintingManager : Singleton<PaintingManager>
     public bool PaintGloss => output.Settings.Visible && (PaintingExtensions.AnyOptionSet(BrushManager.Instance.Settings.ControlVisibility.Solo, PaintingExtensions.SoloMap.Gloss) || BrushManager.Instance.Settings.GlossOn) && output.Settings.GlossChannel.Visible && !BrushManager.Instance.Settings.ControlVisibility.FadeGloss;
     public bool PaintDisplacement => output.Settings.Visible && (PaintingExtensions.AnyOptionSet(BrushManager.Instance.Settings.ControlVisibility.Solo, PaintingExtensions.SoloMap.Displacement) || BrushManager.Instance.Settings.DisplacementOn) && output.Settings.DisplacementChannel.Visible && !BrushManager.Instance.Settings.ControlVisibility.FadeDisplacement;
 
-    // The colour map the mesh path paints: albedo in the metalness workflow, diffuse in the specular one.
+    // The maps the mesh path paints: albedo and metalness in the metalness workflow, diffuse and specular in the other.
     bool PaintColor => Mixer.UsingMetalnessWorkflow ? PaintAlbedo : PaintDiffuse;
     ref RenderTexture SourceColor => ref (Mixer.UsingMetalnessWorkflow ? ref output.SourceAlbedo : ref output.SourceDiffuse);
+    bool PaintSpecMetal => Mixer.UsingMetalnessWorkflow ? PaintMetalness : PaintSpecular;
+    ref RenderTexture SourceSpecMetal => ref (Mixer.UsingMetalnessWorkflow ? ref output.SourceMetalness : ref output.SourceSpecular);
 
     public RenderTexture OrigDiffuse;
     public RenderTexture OrigSpecular;
@@ -682,7 +684,7 @@ public class PaintingManager : Singleton<PaintingManager>
 
             bFirstStroke = true;
 
-            StartCoroutine(AddUndo(PaintColor, PaintSpecular, PaintGloss, PaintDisplacement));
+            StartCoroutine(AddUndo(PaintColor, PaintSpecMetal, PaintGloss, PaintDisplacement));
         }
 
         output.SetIcon();
@@ -707,8 +709,8 @@ public class PaintingManager : Singleton<PaintingManager>
 
         if (paintSpecular)
         {
-            if (output.SourceSpecular != null)
-                list.Add(new PaintUndoRenderTexturePair(ref output.SourceSpecular, output));
+            if (SourceSpecMetal != null)
+                list.Add(new PaintUndoRenderTexturePair(ref SourceSpecMetal, output));
         }
 
         yield return null;
@@ -1200,14 +1202,14 @@ public class PaintingManager : Singleton<PaintingManager>
             SourceColor.name = "Diffuse";
         }
         
-        if (PaintSpecular)
+        if (PaintSpecMetal)
         {
             SetupMap(ref OrigSpecular,
-                ref output.SourceSpecular,
+                ref SourceSpecMetal,
                 RenderTextureFormat.ARGBHalf,
                 RenderTextureReadWrite.Linear,
                 Color.clear);
-            output.SourceSpecular.name = "Specular";
+            SourceSpecMetal.name = "Specular";
         }
 
         if (PaintGloss)
@@ -1255,9 +1257,9 @@ public class PaintingManager : Singleton<PaintingManager>
             AddStrokeToMap(ref OrigDiffuse, ref SourceColor, ref strokeRT, BrushManager.Instance.Settings.Colors.Albedo.linear);
         }
 
-        if (PaintSpecular && output.SourceSpecular != null)
+        if (PaintSpecMetal && SourceSpecMetal != null)
         {
-            AddStrokeToMap(ref OrigSpecular, ref output.SourceSpecular, ref strokeRT, BrushManager.Instance.Settings.Colors.Specular.linear);
+            AddStrokeToMap(ref OrigSpecular, ref SourceSpecMetal, ref strokeRT, (Mixer.UsingMetalnessWorkflow ? BrushManager.Instance.Settings.Colors.Metalness : BrushManager.Instance.Settings.Colors.Specular).linear);
         }
 
         if (PaintGloss && output.SourceGloss != null)
