@@ -120,6 +120,12 @@ public class PaintingManager : Singleton<PaintingManager>
     public bool PaintGloss => output.Settings.Visible && (PaintingExtensions.AnyOptionSet(BrushManager.Instance.Settings.ControlVisibility.Solo, PaintingExtensions.SoloMap.Gloss) || BrushManager.Instance.Settings.GlossOn) && output.Settings.GlossChannel.Visible && !BrushManager.Instance.Settings.ControlVisibility.FadeGloss;
     public bool PaintDisplacement => output.Settings.Visible && (PaintingExtensions.AnyOptionSet(BrushManager.Instance.Settings.ControlVisibility.Solo, PaintingExtensions.SoloMap.Displacement) || BrushManager.Instance.Settings.DisplacementOn) && output.Settings.DisplacementChannel.Visible && !BrushManager.Instance.Settings.ControlVisibility.FadeDisplacement;
 
+    // The maps the mesh path paints: albedo and metalness in the metalness workflow, diffuse and specular in the other.
+    bool PaintColor => Mixer.UsingMetalnessWorkflow ? PaintAlbedo : PaintDiffuse;
+    ref RenderTexture SourceColor => ref (Mixer.UsingMetalnessWorkflow ? ref output.SourceAlbedo : ref output.SourceDiffuse);
+    bool PaintSpecMetal => Mixer.UsingMetalnessWorkflow ? PaintMetalness : PaintSpecular;
+    ref RenderTexture SourceSpecMetal => ref (Mixer.UsingMetalnessWorkflow ? ref output.SourceMetalness : ref output.SourceSpecular);
+
     public RenderTexture OrigDiffuse;
     public RenderTexture OrigSpecular;
     public RenderTexture OrigGloss;
@@ -678,7 +684,7 @@ public class PaintingManager : Singleton<PaintingManager>
 
             bFirstStroke = true;
 
-            StartCoroutine(AddUndo(PaintAlbedo, PaintSpecular, PaintGloss, PaintDisplacement));
+            StartCoroutine(AddUndo(PaintColor, PaintSpecMetal, PaintGloss, PaintDisplacement));
         }
 
         output.SetIcon();
@@ -695,16 +701,16 @@ public class PaintingManager : Singleton<PaintingManager>
 
         if (paintAlbedo)
         {
-            if (output.SourceDiffuse != null)
-                list.Add(new PaintUndoRenderTexturePair(ref output.SourceDiffuse, output));
+            if (SourceColor != null)
+                list.Add(new PaintUndoRenderTexturePair(ref SourceColor, output));
         }
 
         yield return null;
 
         if (paintSpecular)
         {
-            if (output.SourceSpecular != null)
-                list.Add(new PaintUndoRenderTexturePair(ref output.SourceSpecular, output));
+            if (SourceSpecMetal != null)
+                list.Add(new PaintUndoRenderTexturePair(ref SourceSpecMetal, output));
         }
 
         yield return null;
@@ -1186,24 +1192,24 @@ public class PaintingManager : Singleton<PaintingManager>
 
     public void InitializePaintMaps()
     {
-        if (PaintAlbedo)
+        if (PaintColor)
         {
             SetupMap(ref OrigDiffuse, 
-                ref output.SourceDiffuse, 
+                ref SourceColor, 
                 RenderTextureFormat.ARGBHalf,
                 RenderTextureReadWrite.Linear,
                 Color.clear);
-            output.SourceDiffuse.name = "Diffuse";
+            SourceColor.name = "Diffuse";
         }
         
-        if (PaintSpecular)
+        if (PaintSpecMetal)
         {
             SetupMap(ref OrigSpecular,
-                ref output.SourceSpecular,
+                ref SourceSpecMetal,
                 RenderTextureFormat.ARGBHalf,
                 RenderTextureReadWrite.Linear,
                 Color.clear);
-            output.SourceSpecular.name = "Specular";
+            SourceSpecMetal.name = "Specular";
         }
 
         if (PaintGloss)
@@ -1246,14 +1252,14 @@ public class PaintingManager : Singleton<PaintingManager>
             TextureHelper.BleedExtrapolatedWithMask(strokeRT, strokeEnded ? LayerPrePacker.Instance.DilationBleeding : 1, BaseLayer.Instance.uvMask, Color.black);
         }
 
-        if (PaintAlbedo && output.SourceDiffuse != null)
+        if (PaintColor && SourceColor != null)
         {
-            AddStrokeToMap(ref OrigDiffuse, ref output.SourceDiffuse, ref strokeRT, BrushManager.Instance.Settings.Colors.Albedo.linear);
+            AddStrokeToMap(ref OrigDiffuse, ref SourceColor, ref strokeRT, BrushManager.Instance.Settings.Colors.Albedo.linear);
         }
 
-        if (PaintSpecular && output.SourceSpecular != null)
+        if (PaintSpecMetal && SourceSpecMetal != null)
         {
-            AddStrokeToMap(ref OrigSpecular, ref output.SourceSpecular, ref strokeRT, BrushManager.Instance.Settings.Colors.Specular.linear);
+            AddStrokeToMap(ref OrigSpecular, ref SourceSpecMetal, ref strokeRT, (Mixer.UsingMetalnessWorkflow ? BrushManager.Instance.Settings.Colors.Metalness : BrushManager.Instance.Settings.Colors.Specular).linear);
         }
 
         if (PaintGloss && output.SourceGloss != null)
