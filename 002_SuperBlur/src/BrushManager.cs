@@ -390,12 +390,7 @@ public class BrushManager : MonoBehaviour
         target = new RenderTexture(resolution, resolution, 0, RenderTextureFormat.RHalf, RenderTextureReadWrite.Linear);
         target.name = "ProceduralBrush";
         target.wrapMode = TextureWrapMode.Clamp;
-        Texture2D tex = new Texture2D(resolution, resolution, TextureFormat.RGBAFloat, false, true);
-        tex.SetPixels(pixels);
-        tex.Apply();
-        Graphics.Blit(tex, target);
-        RenderTexture.active = null;
-        Destroy(tex);
+        TextureHelper.Write(target, pixels);
     }
 
     private void ApplyBrush(Brush brush, int index)

@@ -167,12 +167,7 @@ public class ChannelPacker : MonoBehaviour
             : bitDepth > 8 ? (grey ? RenderTextureFormat.RHalf : RenderTextureFormat.ARGBHalf) : (grey ? RenderTextureFormat.R8 : RenderTextureFormat.ARGB32);
         RenderTexture packed = new RenderTexture(width, height, 0, format, RenderTextureReadWrite.Linear);
         packed.Create();
-        Texture2D tex = new Texture2D(width, height, TextureFormat.RGBAFloat, false, true);
-        tex.SetPixels(pixels);
-        tex.Apply();
-        Graphics.Blit(tex, packed);
-        RenderTexture.active = null;
-        Destroy(tex);
+        TextureHelper.Write(packed, pixels);
         return packed;
     }
 

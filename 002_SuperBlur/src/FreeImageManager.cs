@@ -67,12 +67,7 @@ public class FreeImageManager : Singleton<FreeImageManager>
         rt.useMipMap = mipMaps;
         rt.Create();
 
-        Texture2D tex = new Texture2D(width, height, TextureFormat.RGBAFloat, false, true);
-        tex.SetPixels(pixels);
-        tex.Apply();
-        Graphics.Blit(tex, rt);
-        RenderTexture.active = null;
-        Destroy(tex);
+        TextureHelper.Write(rt, pixels);
         return rt;
     }
 
