@@ -30,9 +30,6 @@ namespace UnityEngine.EventSystems
             get { return s_Systems.Count > 0 ? s_Systems[0] : null; }
         }
 
-        // Host hook: whether the pointer is over the UI (there are no raycasters to find it out).
-        public static bool hostPointerOverUI { get; set; }
-
         public GameObject currentSelectedGameObject
         {
             get { return currentSelected; }
@@ -78,9 +75,10 @@ namespace UnityEngine.EventSystems
             }
         }
 
+        // The stand-in draws no UI, so the pointer is never over it.
         public bool IsPointerOverGameObject()
         {
-            return hostPointerOverUI;
+            return false;
         }
 
         // The graphics of enabled canvases whose rects hold the point, the last drawn (latest in the hierarchy) first.

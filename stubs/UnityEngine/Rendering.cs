@@ -84,16 +84,10 @@ namespace UnityEngine
 
         public static void SetGlobalFloat(string name, float value) { SetGlobalFloat(PropertyToID(name), value); }
         public static void SetGlobalFloat(int nameID, float value) { s_Floats[nameID] = value; }
-        public static float GetGlobalFloat(string name) { return GetGlobalFloat(PropertyToID(name)); }
-        public static float GetGlobalFloat(int nameID) { float v; return s_Floats.TryGetValue(nameID, out v) ? v : 0f; }
         public static void SetGlobalInt(string name, int value) { SetGlobalFloat(name, value); }
         public static void SetGlobalInt(int nameID, int value) { SetGlobalFloat(nameID, value); }
-        public static int GetGlobalInt(string name) { return (int)GetGlobalFloat(name); }
-        public static int GetGlobalInt(int nameID) { return (int)GetGlobalFloat(nameID); }
         public static void SetGlobalTexture(string name, Texture value) { SetGlobalTexture(PropertyToID(name), value); }
         public static void SetGlobalTexture(int nameID, Texture value) { s_Textures[nameID] = value; }
-        public static Texture GetGlobalTexture(string name) { return GetGlobalTexture(PropertyToID(name)); }
-        public static Texture GetGlobalTexture(int nameID) { Texture t; return s_Textures.TryGetValue(nameID, out t) ? t : null; }
     }
 
     public class Material : Object

@@ -819,20 +819,6 @@ namespace UnityEngine.UI
             m_OnEndEdit.Invoke(m_Text);
         }
 
-        // Host hook: the user selects the field, types value and presses Enter.
-        public void SubmitText(string value)
-        {
-            if (!IsActive() || !IsInteractable())
-            {
-                Debug.LogWarning("Input field " + name + " takes no input now.");
-                return;
-            }
-            Select();
-            ActivateInputField();
-            text = value;
-            DeactivateInputField();
-        }
-
         public override void OnSelect(BaseEventData eventData)
         {
             base.OnSelect(eventData);

@@ -14,11 +14,6 @@ void SetProgramWindowTitle(const char *text)
     strncpy(title, text ? text : "", sizeof(title) - 1);
 }
 
-const char *GetProgramWindowTitle(void)
-{
-    return title;
-}
-
 /* The class name is not checked; a NULL window name matches any title. */
 void *FindWindow(const char *className, const char *windowName)
 {
