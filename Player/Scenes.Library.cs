@@ -31,6 +31,11 @@ namespace Player
             "=SaveAsSurface.SpecularMaps: Diffuse Specular Gloss Roughness AO Normal Displacement",
             "=SaveAsSurface.MetalnessMaps: Albedo Metalness Gloss Roughness AO Normal Displacement",
         }.Concat(ImportMaps.SelectMany(m => new[] { "ImportSurface/MapsPanel/" + m + ": StandardMap", "=StandardMap#MapsPanel/" + m + ".MyMapType: " + m,
-            "=StandardMap#MapsPanel/" + m + ".LoadedMap:" }))).ToArray();
+            "=StandardMap#MapsPanel/" + m + ".LoadedMap:" }))).Concat(new[]
+        {
+            // The library browser's row template: a row is dragged out over the main canvas.
+            "BridgeBrowser/!ItemTemplate: Image CanvasGroup DragObject", "BridgeBrowser/!ItemTemplate/Label: Text",
+            "=DragObject#ItemTemplate.DragParent: MainCanvas",
+        }).ToArray();
     }
 }

@@ -62,7 +62,7 @@ namespace Player
             "LayerDataLoader: LayerDataLoader",
             "LayerOrganizer: LayerOrganizer",
             "LayerControls: RectTransform LayerControls",
-            "BaseLayer: LayerStackItem ContextHolder=BaseLayerUIContext BaseLayer CustomMeshLoader",
+            "BaseLayer: RectTransform LayerStackItem ContextHolder=BaseLayerUIContext BaseLayer CustomMeshLoader",
             "TextureExporter: TextureExporter",
             "ChannelPacker: ChannelPacker",
             "LayerPrePacker: LayerPrePacker",

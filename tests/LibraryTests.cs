@@ -111,6 +111,32 @@ public class LibraryTests
     }
 
     [Fact]
+    public void DraggingARowOntoTheLayerStackAddsItsAssetAsALayerOfItsType()
+    {
+        using (var run = new PlayerRun())
+        {
+            Asset(run.PathOf("Library/Downloaded/surface/Rock_rock01"), "rock01", "Mossy Rock", "surface rock", "moss");
+            var json = Path.Combine(Asset(run.PathOf("Library/Downloaded/atlas/Leaves_lf03"), "lf03", "Oak Leaves", "atlas leaf", "green"), "lf03.json");
+            // An atlas has an opacity map as well.
+            File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(json), "lf03_Opacity.png"), Png);
+            File.WriteAllText(json, File.ReadAllText(json).Replace("\"maps\": [", "\"maps\": [{\"type\": \"opacity\", \"uri\": \"lf03_Opacity.png\"}, "));
+            var log = run.FirstStart(MixTests.NewMix.Concat(new[]
+            {
+                "set BridgeBrowser.TypeDropdown surface", "frames 2", "show BridgeBrowser",
+                "call DragObject#rock01.OnBeginDrag", "mouse 20 20", "call DragObject#rock01.OnEndDrag", "frames 5",
+                "set BridgeBrowser.TypeDropdown All Types", "frames 2", "call DragObject#lf03.OnBeginDrag", "call DragObject#lf03.OnEndDrag", "frames 5",
+                // Let go outside the layer stack.
+                "call DragObject#sample01.OnBeginDrag", "mouse 900 500", "call DragObject#sample01.OnEndDrag", "frames 5", "show LayerOrganizer",
+            }).ToArray());
+            Assert.Contains("[BridgeBrowser] Mossy Rock | Sample Ground", log);
+            Assert.Contains("Setting up meta for Mossy Rock", log);
+            // Only an atlas layer fits its opacity map, after the frequency tweaks.
+            Assert.Contains("Adjusting normalmap frequencies\nTwo step UV adjust\nDirect UV adjust\nSetting up meta for Oak Leaves", log);
+            Assert.Contains("[LayerOrganizer] Mossy Rock | Oak Leaves", log);
+        }
+    }
+
+    [Fact]
     public void AnOldLibraryLayoutIsUpgraded()
     {
         using (var run = new PlayerRun())

@@ -6,8 +6,8 @@ using UnityEngine.UI;
 
 /// <summary>
 /// The local library browser: lists the library's assets from the database, newest first, filtered by type,
-/// material category and search text (over name, categories and tags), and adds the chosen one to the mix.
-/// Every change only marks the list stale; it is read again once in the next frame.
+/// material category and search text (over name, categories and tags), one row each, and adds the one whose row is
+/// dragged onto the layer stack to the mix. Every change only marks the list stale; it is read again once in the next frame.
 /// </summary>
 public class BridgeBrowser : MonoBehaviour
 {
@@ -25,6 +25,12 @@ public class BridgeBrowser : MonoBehaviour
     /// </summary>
     public List<DataRow> Items = new List<DataRow>();
 
+    /// <summary>
+    /// The row copied for each asset shown, beside it: its Text shows the asset's name.
+    /// </summary>
+    public DragObject ItemTemplate;
+
+    List<DragObject> rows = new List<DragObject>();
     bool stale = true;
 
     void Awake()
@@ -89,6 +95,32 @@ public class BridgeBrowser : MonoBehaviour
         Items = DatabaseHelper.MegascansDB.ExecuteQuery(assetsQuery, type, search).Rows
             .Where(r => material == string.Empty || Material(r) == material).ToList();
         Debug.Log("Library shows " + Items.Count + " assets: " + string.Join(", ", Items.Select(r => r["name"] + " (" + r["id"] + ")")));
+
+        foreach (DragObject row in rows)
+        {
+            Destroy(row.gameObject);
+        }
+        rows.Clear();
+        foreach (DataRow item in Items)
+        {
+            string id = (string)item["id"];
+            DragObject row = Instantiate(ItemTemplate, ItemTemplate.transform.parent);
+            row.name = id;
+            row.gameObject.SetActive(true);
+            row.GetComponentInChildren<Text>().text = (string)item["name"];
+            row.StartDrag.AddListener(LayerOrganizer.Instance.DragNewLayer);
+            row.EndDrag.AddListener(() => DropAsset(id));
+            rows.Add(row);
+        }
+    }
+
+    // A row let go over the layer stack: its asset comes in above the slot the drop chose, as a layer of its type.
+    void DropAsset(string id)
+    {
+        if (LayerOrganizer.Instance.DropNewLayer())
+        {
+            LayerOrganizer.Instance.AddLayerFromFolder(DatabaseHelper.DirectoryFromID(id), null, null, false, null, false, DatabaseHelper.LayerTypeFromID(id));
+        }
     }
 
     // The second category, as DatabaseHelper.MaterialsInDatabase reads it.
