@@ -264,7 +264,8 @@ namespace Server
         static JObject CategoryTree()
         {
             var root = new JObject();
-            string[] counts = assets.Values.Select(a => a["type"] + "_nbHits").Distinct().ToArray();
+            // Every type the client reads is named, 0 where the store has none.
+            string[] counts = new[] { "surface", "atlas", "brush" }.Concat(assets.Values.Select(a => a["type"].ToString())).Distinct().Select(t => t + "_nbHits").ToArray();
             foreach (JObject asset in assets.Values)
             {
                 string count = asset["type"] + "_nbHits";
