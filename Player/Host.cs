@@ -118,10 +118,14 @@ namespace Player
         void Call(string rest)
         {
             var words = rest.Split(new[] { ' ' }, 2);
-            // A data context held in the scene (what its bound widgets set), else the scene's component of that type.
+            // A data context held in the scene, or one within it (what its bound widgets set), "Type#Name" by its holder's
+            // name; else the scene's component of that type.
             string type = words[0].Substring(0, words[0].LastIndexOf('.')), name = words[0].Substring(type.Length + 1);
+            string holder = type.Contains("#") ? type.Substring(type.IndexOf('#') + 1) : null, bare = holder == null ? type : type.Remove(type.IndexOf('#'));
             object c = Engine.FindAllComponents().OfType<Slash.Unity.DataBind.Core.Presentation.ContextHolder>()
-                .Select(h => h.Context).LastOrDefault(x => x != null && x.GetType().Name == type) ?? Find(type);
+                .Where(h => h.Context != null && (holder == null || PathOf(h.transform).EndsWith("/" + holder)))
+                .SelectMany(h => new[] { h.Context }.Concat(h.Context.GetType().GetProperties().Where(p => typeof(Slash.Unity.DataBind.Core.Data.Context).IsAssignableFrom(p.PropertyType)).Select(p => p.GetValue(h.Context, null))))
+                .LastOrDefault(x => x != null && x.GetType().Name == bare) ?? Find(type);
             var methods = c.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public).Where(m => m.Name == name).ToList();
             int given = words.Length > 1 ? 1 : 0;
             // A button passes at most one argument; the method's other parameters take their defaults, and a pointer

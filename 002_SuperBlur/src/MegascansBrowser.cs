@@ -57,7 +57,7 @@ public class MegascansBrowser : Singleton<MegascansBrowser> {
     int ballSize = -1;
     string lastSearch = string.Empty;
 
-    private List<AcquiredAssetData> acquiredAssetsList = new List<AcquiredAssetData>();
+    internal List<AcquiredAssetData> acquiredAssetsList = new List<AcquiredAssetData>();
 
     ScrollRect scrollRect;
     GridLayoutScaler GridScaler;
@@ -627,6 +627,8 @@ public class MegascansBrowser : Singleton<MegascansBrowser> {
                         string type = assetJobject["type"].ToString();
 
                         string[] tags = (assetJobject["tags"] !=null) ? assetJobject["tags"].ToObject<string[]>() : assetJobject["_tags"].ToObject<string[]>();
+                        // The map types the asset comes with, which the download settings choose from.
+                        List<string> maps = (assetJobject["maps"] != null) ? assetJobject["maps"].ToObject<List<string>>() : null;
 
                         var categoryList = new List<string> { type, cat, subCat };
 
@@ -642,7 +644,7 @@ public class MegascansBrowser : Singleton<MegascansBrowser> {
                         int daysSinceCreated = DaysSinceCreated(createdDate);
 
                         button.Initialize(thumbnailUrl, tinyUrl, name, previewUrl, id, physSize, 
-                            categoryList.Where(x => !string.IsNullOrEmpty(x)).ToArray(), tags, downloaded, points, maxRes, daysSinceCreated);
+                            categoryList.Where(x => !string.IsNullOrEmpty(x)).ToArray(), tags, downloaded, points, maxRes, daysSinceCreated, maps);
                     }
                 }
                 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using Evvezo.MegascansAPI;
 using UnityEngine;
@@ -34,6 +35,7 @@ public class MegascansBrowserButton : MonoBehaviour
     bool downloaded;
     int points;
     int maxResolution;
+    List<string> maps;
 
     int iconSize;
     IEnumerator iconLoad;
@@ -47,7 +49,7 @@ public class MegascansBrowserButton : MonoBehaviour
         }
     }
 
-    public void Initialize(string thumbnailUrl, string tinyUrl, string name, string previewUrl, string id, string physSize, string[] categories, string[] tags, bool downloaded, int points, int maxRes, int daysSinceCreated)
+    public void Initialize(string thumbnailUrl, string tinyUrl, string name, string previewUrl, string id, string physSize, string[] categories, string[] tags, bool downloaded, int points, int maxRes, int daysSinceCreated, List<string> maps)
     {
         this.thumbnailUrl = string.IsNullOrEmpty(thumbnailUrl) ? tinyUrl : thumbnailUrl;
         this.previewUrl = previewUrl;
@@ -58,6 +60,7 @@ public class MegascansBrowserButton : MonoBehaviour
         assetType = categories.Length > 0 ? categories[0].ToLowerInvariant() : string.Empty;
         this.points = points;
         maxResolution = maxRes;
+        this.maps = maps;
         NameText.text = name;
         NewMark.SetActive(daysSinceCreated < NewAssetDays);
         SetDownloaded(downloaded);
@@ -135,10 +138,13 @@ public class MegascansBrowserButton : MonoBehaviour
         DownloadSettingsUIContext settings = browser.DownloadSettings(settingsType);
         browser.ActiveDownloadsList[ID] = this;
         DownloadingMark.SetActive(true);
+        AcquiredAssetData asset = new AcquiredAssetData(ID, maxResolution, string.Empty);
         // The download runs on the store client, which stays active while the browser hides this cell.
-        MegascansAPIManager.Instance.StartCoroutine(MegascansAPIManager.Instance.DownloadAsset(new AcquiredAssetData(ID, maxResolution, string.Empty),
-            settings.GetConfigJSON(), settings.GetComponentsJSON(maxResolution), !downloaded, assetName, delegate ()
+        MegascansAPIManager.Instance.StartCoroutine(MegascansAPIManager.Instance.DownloadAsset(asset,
+            settings.GetConfigJSON(), settings.GetComponentsJSON(maxResolution, maps), !downloaded, assetName, delegate ()
             {
+                // Acquired now: later searches show it so.
+                if (!browser.acquiredAssetsList.Any(x => x.id == ID)) browser.acquiredAssetsList.Add(asset);
                 browser.ActiveDownloadsList.Remove(ID);
                 DownloadingMark.SetActive(false);
                 SetDownloaded(true);

@@ -19,7 +19,6 @@ namespace Server
 
         static string dataFolder;
         static readonly Dictionary<string, JObject> assets = new Dictionary<string, JObject>();
-        static readonly Dictionary<string, byte[]> zips = new Dictionary<string, byte[]>();
         static readonly Dictionary<string, string> sessions = new Dictionary<string, string>();
         static readonly Dictionary<string, Dictionary<string, int>> acquired = new Dictionary<string, Dictionary<string, int>>();
 
@@ -55,8 +54,8 @@ namespace Server
             }
         }
 
-        // Each data/assets/<id>.json is a store record; the files in data/assets/<id>/ plus a library JSON
-        // made from the record become the asset's zip.
+        // Each data/assets/<id>.json is a store record; its maps are the files in data/assets/<id>/ but its preview,
+        // each of the type that ends its name (rkmsy01_2K_Normal.png: normal).
         static void LoadAssets()
         {
             string folder = Path.Combine(dataFolder, "assets");
@@ -65,31 +64,48 @@ namespace Server
                 JObject record = JObject.Parse(File.ReadAllText(path));
                 string id = record["id"].ToString();
                 assets[id] = record;
-                var library = new JObject
+                record["maps"] = new JArray(Files(id).Where(f => Path.GetFileName(f) != (string)record["preview"]).Select(MapType));
+            }
+        }
+
+        static string[] Files(string id)
+        {
+            string files = Path.Combine(dataFolder, "assets", id);
+            return Directory.Exists(files) ? Directory.GetFiles(files) : new string[0];
+        }
+
+        static string MapType(string file)
+        {
+            return Path.GetFileNameWithoutExtension(file).Split('_').Last().ToLowerInvariant();
+        }
+
+        // The asset's zip: a library JSON made from the record, its preview and the maps named (all when none is).
+        static byte[] Zip(string id, string[] maps)
+        {
+            JObject record = assets[id];
+            var library = new JObject
+            {
+                { "id", id }, { "name", record["name"] }, { "averageColor", record["averageColor"] }, { "tags", record["tags"] },
+                { "categories", new JArray(record["type"], record["category"], record["subCategory"]) },
+            };
+            using (var memory = new MemoryStream())
+            {
+                using (var zip = new ZipArchive(memory, ZipArchiveMode.Create))
                 {
-                    { "id", id }, { "name", record["name"] }, { "averageColor", record["averageColor"] }, { "tags", record["tags"] },
-                    { "categories", new JArray(record["type"], record["category"], record["subCategory"]) },
-                };
-                using (var memory = new MemoryStream())
-                {
-                    using (var zip = new ZipArchive(memory, ZipArchiveMode.Create))
+                    using (var writer = new StreamWriter(zip.CreateEntry(id + ".json").Open()))
                     {
-                        using (var writer = new StreamWriter(zip.CreateEntry(id + ".json").Open()))
+                        writer.Write(library.ToString());
+                    }
+                    foreach (string file in Files(id).Where(f => maps.Length == 0 || maps.Contains(MapType(f)) || Path.GetFileName(f) == (string)record["preview"]))
+                    {
+                        using (Stream entry = zip.CreateEntry(Path.GetFileName(file)).Open())
                         {
-                            writer.Write(library.ToString());
-                        }
-                        string files = Path.Combine(folder, id);
-                        foreach (string file in Directory.Exists(files) ? Directory.GetFiles(files) : new string[0])
-                        {
-                            using (Stream entry = zip.CreateEntry(Path.GetFileName(file)).Open())
-                            {
-                                byte[] bytes = File.ReadAllBytes(file);
-                                entry.Write(bytes, 0, bytes.Length);
-                            }
+                            byte[] bytes = File.ReadAllBytes(file);
+                            entry.Write(bytes, 0, bytes.Length);
                         }
                     }
-                    zips[id] = memory.ToArray();
                 }
+                return memory.ToArray();
             }
         }
 
@@ -125,9 +141,10 @@ namespace Server
                     Error(context, 404, "No such file");
                 }
             }
-            else if (parts.Length == 2 && parts[0] == "downloads" && zips.ContainsKey(Path.GetFileNameWithoutExtension(parts[1])))
+            else if (parts.Length == 2 && parts[0] == "downloads" && assets.ContainsKey(Path.GetFileNameWithoutExtension(parts[1])))
             {
-                Send(context, 200, "application/zip", zips[Path.GetFileNameWithoutExtension(parts[1])]);
+                string[] maps = (request.QueryString["maps"] ?? string.Empty).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                Send(context, 200, "application/zip", Zip(Path.GetFileNameWithoutExtension(parts[1]), maps));
             }
             else
             {
@@ -230,7 +247,7 @@ namespace Server
         }
 
         // Acquiring costs the asset's points; the zip is then named as the library's unzip reads it:
-        // <name>_<id>_<resolution>_<type>_ms.zip.
+        // <name>_<id>_<resolution>_<type>_ms.zip, and holds the maps that the request's components name.
         static void Download(HttpListenerContext context, string email, string id, string host)
         {
             JObject body = Body(context);
@@ -257,7 +274,9 @@ namespace Server
             }
             string name = new string(asset["name"].ToString().ToLowerInvariant().Select(c => char.IsLetterOrDigit(c) ? c : '-').ToArray());
             string fileName = string.Format("{0}_{1}_{2}K_{3}_ms.zip", name, id, Math.Max(1, owned[id] / 1024), asset["type"]);
-            Json(context, new JObject { { "fileName", fileName }, { "url", "http://" + host + "/downloads/" + id + ".zip" }, { "points", WalletPoints } });
+            string maps = string.Join(",", ((body ?? new JObject())["components"] ?? new JArray()).Select(c => (string)c["type"]));
+            string url = "http://" + host + "/downloads/" + id + ".zip" + (maps.Length > 0 ? "?maps=" + maps : string.Empty);
+            Json(context, new JObject { { "fileName", fileName }, { "url", url }, { "points", WalletPoints } });
         }
 
         // Counts by type ("<type>_nbHits", 0 where a type has none) at the root, in each category and in each subcategory.
