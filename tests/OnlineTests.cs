@@ -102,6 +102,60 @@ public class OnlineStoreTests
             Assert.Contains("Library shows 3 assets: ", log); // the two and the sample library's one
         }
     }
+
+    [Fact]
+    public void TheDownloadSettingsReachTheDownloadAndTheAssetShowsAcquired()
+    {
+        using (var run = new PlayerRun())
+        {
+            var log = run.FirstStart(new[] { "call MegascansBrowser.Open", "wait RebuildGrid" }.Concat(SignIn("dee@example.org")).Concat(new[] {
+                "call DownloadSettingsMaps#DownloadSettingsSurface.set_IsNormalMapSelected false",
+                "call DownloadSettingsUIContext#DownloadSettingsSurface.set_ResolutionDropdownSelection 0",
+                "key Return call MegascansBrowser.SearchFieldEnter rock", "frames 30", "call MegascansBrowserButton.Clicked", "frames 10",
+                "click AcquireAndDownloadManager.OkButton", "frames 60",
+                "key Return call MegascansBrowser.SearchFieldEnter moss", "frames 30", "show MegascansBrowser" }).ToArray());
+            Assert.Contains("resolutionFromDownloadSettings:1024", log);
+            Assert.True(File.Exists(run.PathOf("Library/Downloaded/surface/mossy-rock_rkmsy01/rkmsy01_2K_Albedo.png")), log);
+            Assert.False(File.Exists(run.PathOf("Library/Downloaded/surface/mossy-rock_rkmsy01/rkmsy01_2K_Normal.png")), log);
+            Assert.StartsWith("[MegascansBrowser] Mossy Rock | Acquired", Shown(log, "MegascansBrowser")[0]);
+        }
+    }
+
+    [Fact]
+    public void TheBrushFilterOnAStoreWithoutBrushesCountsNone()
+    {
+        using (var run = new PlayerRun())
+        {
+            var log = run.FirstStart("call MegascansBrowser.Open", "wait RebuildGrid",
+                "set MegascansBrowser.TypesDropdown Brush", "call MegascansBrowser.TypeUpdated 2", "frames 30", "show MegascansBrowser");
+            // Every category counts 0 brushes and hides.
+            Assert.Equal("[MegascansBrowser] ", Shown(log, "MegascansBrowser")[0]);
+        }
+    }
+
+    [Fact]
+    public void ASearchAfterACategorySearchesAll()
+    {
+        using (var run = new PlayerRun())
+        {
+            // The toggle of the Rock category, then a search for sand.
+            var log = run.FirstStart("call MegascansBrowser.Open", "wait RebuildGrid", "call MultiImageToggle#3.OnPointerClick", "frames 30",
+                "show MegascansBrowser", "key Return call MegascansBrowser.SearchFieldEnter sand", "frames 30", "show MegascansBrowser");
+            Assert.StartsWith("[MegascansBrowser] Mossy Rock | 0 pts | All", Shown(log, "MegascansBrowser")[0]);
+            Assert.StartsWith("[MegascansBrowser] Beach Sand | 0 pts | All", Shown(log, "MegascansBrowser")[1]);
+        }
+    }
+
+    [Fact]
+    public void ScrollingTheListShowsTheNextPage()
+    {
+        using (var run = new PlayerRun())
+        {
+            // The pointer starts over the list; a page holds two of the three assets.
+            var log = run.FirstStart("call MegascansBrowser.Open", "wait RebuildGrid", "scroll -1000", "frames 30", "show MegascansBrowser");
+            Assert.StartsWith("[MegascansBrowser] Maple Leaves | 30 pts | Beach Sand | 0 pts | Mossy Rock | 0 pts | All", Shown(log, "MegascansBrowser")[0]);
+        }
+    }
 }
 
 public class OnlineAccountTests
@@ -143,6 +197,22 @@ public class OnlineAccountTests
             Assert.StartsWith("[Updater2] Looking for new versions...", shown[1]);
             Assert.StartsWith("[Updater2] New version available: 1.0.0 | DOWNLOAD", shown[2]);
             Assert.Contains("OpenURL: https://library.example/library/account/", log);
+        }
+    }
+
+    [Fact]
+    public void TheLicenceAndUpdateWindowsClose()
+    {
+        using (var run = new PlayerRun())
+        {
+            var log = run.FirstStart("call LicenseWindow.OpenFromMenu", "set LicenseWindow.username ann@example.org", "call LicenseWindow.CancelPressed",
+                "frames 30", "show LicenseWindow", "call Updater2.OpenFromMenu", "wait Highest version online", "frames 2", "show Updater2",
+                "click Updater2.DownloadButton", "frames 30", "click Canvas");
+            Assert.Equal("[LicenseWindow] ", OnlineStoreTests.Shown(log, "LicenseWindow")[0]);
+            // The window's OK (no newer version) fades its canvas out.
+            Assert.EndsWith("| OK", OnlineStoreTests.Shown(log, "Updater2")[0]);
+            Assert.Contains("No active Canvas in the scene", log);
+            Assert.DoesNotContain("NullReferenceException", log);
         }
     }
 
