@@ -56,7 +56,11 @@ namespace Player
                         if (keyed.Length > 1) Execute(keyed[1]); // a line carried out while the keys are down
                         break;
                     case "mouse": var xy = rest.Split(' '); Input.MoveMouse(new Vector3(Number(xy[0]), Number(xy[1]), 0f)); break;
-                    case "down": Input.Press(KeyOf(rest)); break;
+                    case "down":
+                        var pressed = KeyOf(rest);
+                        if (pressed >= KeyCode.Mouse0 && pressed <= KeyCode.Mouse6) Press(Under(Input.mousePosition));
+                        Input.Press(pressed);
+                        break;
                     case "up": Input.Release(KeyOf(rest)); break;
                     case "scroll": Input.Scroll(Number(rest)); break;
                     case "frames": framesToWait = int.Parse(rest); break;
@@ -177,6 +181,7 @@ namespace Player
                 var target = GameObject.Find(rest);
                 if (target == null) throw new ArgumentException("No active " + rest + " in the scene");
                 var data = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { position = Input.mousePosition };
+                Press(target);
                 UnityEngine.EventSystems.ExecuteEvents.Execute(target, data, UnityEngine.EventSystems.ExecuteEvents.pointerDownHandler);
                 UnityEngine.EventSystems.ExecuteEvents.Execute(target, data, UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
                 return;
@@ -184,6 +189,25 @@ namespace Player
             var button = FieldValue(rest) as Button;
             if (button == null) throw new ArgumentException(rest + " holds no button");
             if (button.interactable) button.onClick.Invoke();
+        }
+
+        /// <summary>
+        /// A pointer press on that object (null: on nothing): as the engine's event system does, it clears the selection
+        /// unless the press lands on the selected object; a selectable pressed then selects itself.
+        /// </summary>
+        static void Press(GameObject over)
+        {
+            var es = EventSystem.current;
+            var selectable = over != null ? over.GetComponentInParent<Selectable>() : null;
+            if (es != null && (selectable != null ? selectable.gameObject : null) != es.currentSelectedGameObject) es.SetSelectedGameObject(null);
+        }
+
+        /// <summary>The topmost graphic under a screen point, as the engine's event system finds it.</summary>
+        static GameObject Under(Vector2 point)
+        {
+            var hits = new List<RaycastResult>();
+            if (EventSystem.current != null) EventSystem.current.RaycastAll(new PointerEventData(EventSystem.current) { position = point }, hits);
+            return hits.Count > 0 ? hits[0].gameObject : null;
         }
 
         /// <summary>What the user sees of a window: the texts shown under the newest active component of that type.</summary>
