@@ -750,7 +750,7 @@ namespace UnityEngine.UI
         [SerializeField] Color m_SelectionColor = new Color(0.65882355f, 0.80784315f, 1f, 0.7529412f);
         [SerializeField] SubmitEvent m_OnEndEdit = new SubmitEvent();
         [SerializeField] OnChangeEvent m_OnValueChanged = new OnChangeEvent();
-        bool allowInput;
+        bool allowInput, activateNextUpdate;
 
         public string text
         {
@@ -800,10 +800,20 @@ namespace UnityEngine.UI
             get { return allowInput; }
         }
 
+        // As in the engine, the field takes the focus on the next update, not at once.
         public void ActivateInputField()
         {
             if (IsActive() && IsInteractable())
             {
+                activateNextUpdate = true;
+            }
+        }
+
+        protected virtual void LateUpdate()
+        {
+            if (activateNextUpdate)
+            {
+                activateNextUpdate = false;
                 allowInput = true;
             }
         }
