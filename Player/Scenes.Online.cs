@@ -21,7 +21,7 @@ namespace Player
             "LicenseWindow/!SubscriptionPopup/SubscriptionInputRow:",
             "LicenseWindow/!SubscriptionPopup/SubscriptionInputRow/SubscriptionInput: InputField",
             "=SubscriptionPopup/Popup.UserInputField: SubscriptionInput",
-            "AcquireAndDownloadManager/!AcquireDownloadCanvas: Canvas CanvasGroup CanvasFader",
+            "AcquireAndDownloadManager/!AcquireDownloadCanvas: Canvas CanvasScaler RetinaConroller CanvasGroup CanvasFader",
             "AcquireAndDownloadManager/!AcquireDownloadCanvas/PreviewFrame: Image",
             "AcquireAndDownloadManager/!AcquireDownloadCanvas/PreviewFrame/previewImage: Image",
         };

@@ -25,33 +25,33 @@ namespace Player
     {
         public const string Setup = "Setup", Main = "Mixer/Mixer";
 
-        static readonly string[] SetupScene =
+        static readonly string[] SetupScene = new[]
         {
             "EventSystem: EventSystem",
-            "PopupCanvas: Canvas CanvasGroup CanvasFader",
+            "PopupCanvas: Canvas CanvasScaler RetinaConroller CanvasGroup CanvasFader",
             "PopupCanvas/!ErrorTemplate: ErrorPanel2",
             "PopupCanvas/PopupManager: PopupManager",
             "PopupCanvas/PopupManager/!PopupTemplate: Popup",
             "PopupCanvas/PopupManager/!PopupTemplate/UserInputRow: RectTransform",
             "PopupCanvas/PopupManager/!PopupTemplate/UserInputRow/UserInputField: InputField",
-            "SetupPathsCanvas: Canvas",
+            "SetupPathsCanvas: Canvas CanvasScaler RetinaConroller",
             "SetupPathsCanvas/SetupPaths: PrefsMegascansLibrary InitialPathsSetup",
             "BrowseWrapper: BrowseWrapper",
-        };
+        }.Concat(PathFields("SetupPathsCanvas/SetupPaths")).ToArray();
 
-        static readonly string[] MainScene =
+        static readonly string[] MainScene = new[]
         {
             "EventSystem: EventSystem",
-            "PopupCanvas: Canvas CanvasGroup CanvasFader",
+            "PopupCanvas: Canvas CanvasScaler RetinaConroller CanvasGroup CanvasFader",
             "PopupCanvas/!ErrorTemplate: ErrorPanel2",
             "PopupCanvas/PopupManager: PopupManager",
-            "BusyCanvas: Canvas BusyCanvas",
+            "BusyCanvas: Canvas CanvasScaler RetinaConroller BusyCanvas",
             "MixerManager: MixerManager",
             "CameraRig:",
             "CameraRig/MixerMainCamera#MainCamera@0,2,-3: Camera CameraMovement2",
             "StoredFrameQuad: MeshFilter MeshRenderer",
             "ViewportObjects:",
-            "MainCanvas: Canvas MainCanvas CamRectController",
+            "MainCanvas: Canvas CanvasScaler RetinaConroller MainCanvas CamRectController",
             "MainCanvas/ProjectName: Text",
             "MainCanvas/MoveLayerIndicator: RectTransform",
             "MainCanvas/ExportLocationInputField: InputField",
@@ -95,16 +95,16 @@ namespace Player
             "FreeImageManager: FreeImageManager",
             "BridgeBrowser: BridgeBrowser",
             "BrowseWrapper: BrowseWrapper",
-            "ProjectsCanvas: Canvas CanvasGroup CanvasFader ProjectsCanvas",
-            "!PopupNewProject: Canvas CanvasGroup CanvasFader PopupNewProject",
-            "!PopupSaveAs: Canvas CanvasGroup CanvasFader PopupSaveAs",
-            "!SaveAsSurface: Canvas CanvasGroup CanvasFader SaveAsSurface",
-            "!ImportSurface: Canvas CanvasGroup CanvasFader ImportSurface",
-            "!Preferences: Canvas CanvasGroup CanvasFader Preferences PrefsMegascansLibrary PrefsUI PrefsGraphics",
-            "!AboutCanvas: Canvas AboutCanvas",
-            "LicenseWindow: Canvas LicenseWindow",
+            "ProjectsCanvas: Canvas CanvasScaler RetinaConroller CamToggle CanvasGroup CanvasFader ProjectsCanvas",
+            "!PopupNewProject: Canvas CanvasScaler RetinaConroller CanvasGroup CanvasFader PopupNewProject",
+            "!PopupSaveAs: Canvas CanvasScaler RetinaConroller CanvasGroup CanvasFader PopupSaveAs",
+            "!SaveAsSurface: Canvas CanvasScaler RetinaConroller CamToggle CanvasGroup CanvasFader SaveAsSurface",
+            "!ImportSurface: Canvas CanvasScaler RetinaConroller CamToggle CanvasGroup CanvasFader ImportSurface",
+            "!Preferences: Canvas CanvasScaler RetinaConroller CamToggle CanvasGroup CanvasFader Preferences PrefsMegascansLibrary PrefsUI PrefsGraphics",
+            "!AboutCanvas: Canvas CanvasScaler RetinaConroller AboutCanvas",
+            "LicenseWindow: Canvas CanvasScaler RetinaConroller LicenseWindow",
             "MegascansAPIManager: MegascansAPIManager",
-            "!MegascansBrowser: Canvas ScrollRect MegascansBrowser",
+            "!MegascansBrowser: Canvas CanvasScaler RetinaConroller ScrollRect MegascansBrowser",
             "!MegascansBrowser/Grid: RectTransform GridLayoutScaler",
             "!MegascansBrowser/DownloadSettingsSurface: ContextHolder=DownloadSettingsUIContext",
             "!MegascansBrowser/DownloadSettingsBrush: ContextHolder=DownloadSettingsUIContext",
@@ -116,7 +116,18 @@ namespace Player
             "WindowChange: WindowChange",
             "RunInBackgroundController: RunInBackgroundController",
             "PerformanceSettings: ContextHolder=PerformanceSettings",
-        };
+        }.Concat(PathFields("Preferences")).ToArray();
+
+        /// <summary>A window's library and data path fields, with their labels: each warns of a missing folder and passes Tab to the other.</summary>
+        static string[] PathFields(string window)
+        {
+            var fields = new[] { "LibraryPathField", "DataPathField" };
+            return fields.Select(f => window + "/" + f + ": InputField InputFieldExtras").Concat(fields.SelectMany(f => new[]
+            {
+                window + "/" + f + "/" + f + "Label: Text", "=" + f + "/InputField.m_TextComponent: " + f + "Label",
+                "=" + f + "/InputFieldExtras.NoPathWarning: true", "=" + f + "/InputFieldExtras.nextField: " + fields.First(other => other != f),
+            })).ToArray();
+        }
 
         /// <summary>The classes that a scene holds as objects of its own: a field of such a type is only ever one of those.</summary>
         public static HashSet<string> SceneLevel

@@ -44,4 +44,17 @@ public class SetupTests
             Assert.Contains("[Local Library] Path cannot be the empty string", log);
         }
     }
+
+    [Fact]
+    public void ThePathFieldsWarnOfAMissingFolderAndTabMovesToTheOther()
+    {
+        using (var run = new PlayerRun())
+        {
+            string lib = run.PathOf("Library");
+            var log = run.Start("set InitialPathsSetup.LibraryPathField " + lib, "set InitialPathsSetup.DataPathField " + run.Home,
+                "click LibraryPathField", "frames 2", "key Tab", "frames 2", "mouse 960 500", "down 0");
+            // Leaving a field ends its edit: Tab leaves the library field for the data field, a press elsewhere leaves that.
+            Assert.Contains("> key Tab\n" + lib + " does not exist.\n> frames 2\n> mouse 960 500\n> down 0\n" + run.Home + " exists.\n", log);
+        }
+    }
 }

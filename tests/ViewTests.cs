@@ -21,7 +21,9 @@ public class ViewTests
     {
         using (var run = new PlayerRun())
         {
-            var log = run.FirstStart("show CameraMovement2", "key F", "frames 40", "show CameraMovement2",
+            // A new mix closes the mixes window, under which the camera stays still.
+            var log = run.FirstStart("key LeftControl+N", "frames 3", "set PopupNewProject.ProjectName View", "key Return", "frames 5",
+                "show CameraMovement2", "key F", "frames 40", "show CameraMovement2",
                 "down LeftAlt", "mouse 960 500", "down 0", "mouse 1060 500", "up 0", "up LeftAlt", "show CameraMovement2",
                 "mouse 900 500", "scroll 0.5", "show CameraMovement2", "down 2", "mouse 1000 600", "up 2", "show CameraMovement2",
                 "key Space", "show CameraMovement2", "key Space", "show CameraMovement2");
@@ -227,6 +229,19 @@ public class ViewTests
         finally
         {
             File.Delete(sky);
+        }
+    }
+
+    [Fact]
+    public void TheCameraStaysUnderTheMixesWindowAndAPressInTheViewEndsAMenuItemsSelection()
+    {
+        using (var run = new PlayerRun())
+        {
+            var log = run.FirstStart("down LeftAlt", "mouse 960 500", "down 0", "mouse 1060 500", "up 0", "up LeftAlt", "show CameraMovement2",
+                "click File", "click MenuAbout", "down 0", "up 0", "key LeftControl+N", "frames 3", "key Return", "frames 2", "show ErrorPanel2");
+            Assert.Contains("at (0.00, 2.00, -3.00) facing (0.00, -0.55, 0.83)", ViewLine(log, 0));
+            // Ctrl+N opened the new-mix window, which Return confirms without a name.
+            Assert.Contains("[No Project Name] Please name your project", log);
         }
     }
 }
