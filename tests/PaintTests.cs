@@ -161,4 +161,16 @@ public class PaintTests
             Assert.Contains("<Albedo><r>0.5</r><g>0.2</g><b>0.1</b>", red);
         }
     }
+
+    [Fact]
+    public void AnUnreadableImageGivesTheLayersOwnWarning()
+    {
+        using (var run = new PlayerRun())
+        {
+            File.WriteAllText(run.PathOf("notes.txt"), "notes");
+            var log = run.FirstStart(Lines(PaintMix, new[]
+                { "call LayerStackItem#Metalness.SelectMe", "call LayerOrganizer.ButtonLoadImage", "browse " + run.PathOf("notes.txt"), "frames 3" }));
+            Assert.Contains("Warning: Could not load " + run.PathOf("notes.txt") + " into Metalness", log);
+        }
+    }
 }

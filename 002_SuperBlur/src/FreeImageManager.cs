@@ -18,12 +18,22 @@ public class FreeImageManager : Singleton<FreeImageManager>
 
     /// <summary>
     /// linear: the file holds data, not sRGB colour (an 8-bit colour file gives an sRGB texture). grayscale: one
-    /// channel of luminance. floatPrecision: always a 32-bit float texture. Throws when the file cannot be read.
+    /// channel of luminance. floatPrecision: always a 32-bit float texture. Null when the file cannot be read, as
+    /// the callers check.
     /// </summary>
     public RenderTexture LoadImage(string path, bool linear = false, bool grayscale = false, bool floatPrecision = false, bool mipMaps = false, bool flipVertically = false)
     {
         int width, height, bits;
-        Color[] pixels = ReadFile(path, out width, out height, out bits);
+        Color[] pixels;
+        try
+        {
+            pixels = ReadFile(path, out width, out height, out bits);
+        }
+        catch (Exception e)
+        {
+            Debug.LogWarning(e.Message);
+            return null;
+        }
         if (floatPrecision)
         {
             bits = 32;
