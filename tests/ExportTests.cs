@@ -127,4 +127,19 @@ public class ExportTests
             Assert.Contains("| Next | Cancel", log);
         }
     }
+
+    [Fact]
+    public void PngAndExrFilesHaveTheChannelsOfTheirRows()
+    {
+        using (var run = new PlayerRun())
+        {
+            run.FirstStart(MixTests.NewMix.Concat(new[] { "set ChannelSetup#1.FormatDropdown EXR", "set TextureExporter.exportLocationField " + run.PathOf("out"),
+                "set TextureExporter.exportNameField Rocks", "call TextureExporter.ExportMaps", "frames 40" }).ToArray());
+            // The PNG colour type of the RGB albedo and the grayscale roughness: 2 RGB, 0 grey.
+            Assert.Equal(2, File.ReadAllBytes(run.PathOf("out/Rocks_Albedo.png"))[25]);
+            Assert.Equal(0, File.ReadAllBytes(run.PathOf("out/Rocks_Roughness.png"))[25]);
+            // The RGB normal EXR's channel list: B, G and R of 18 bytes each, and its end.
+            Assert.Equal(55, BitConverter.ToInt32(File.ReadAllBytes(run.PathOf("out/Rocks_Normal.exr")), 24));
+        }
+    }
 }

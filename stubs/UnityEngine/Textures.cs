@@ -244,7 +244,8 @@ namespace UnityEngine
                     bytes[at + 3] = format == ImageFormat.Jpeg ? (byte)255 : B(c.a);
                 }
             }
-            using (var bmp = new Bitmap(m_Width, m_Height, PixelFormat.Format32bppArgb))
+            // An RGB texture gives an image without alpha, as in the engine.
+            using (var bmp = new Bitmap(m_Width, m_Height, m_Channels == 3 ? PixelFormat.Format24bppRgb : PixelFormat.Format32bppArgb))
             using (var ms = new MemoryStream())
             {
                 Lock(bmp, ImageLockMode.WriteOnly, bytes);
