@@ -89,9 +89,12 @@ public class MixTests
                 "set ScanLayer#Liquid.ClippingToggle true", "frames 3",
                 "set ScanLayer#Liquid.VisibilityToggle false", "frames 3",
                 "call LayerStackItem#Solid.SelectMe", "call LayerOrganizer.HotKeyDelete", "frames 3", "show LayerOrganizer",
+                // Unclipped with its target gone, the toggle shows it, so ticking it clips again.
+                "set ScanLayer#Liquid.VisibilityToggle true", "set ScanLayer#Liquid.ClippingToggle true", "frames 3",
             }).ToArray());
             Assert.Contains("[LayerOrganizer] Liquid | Solid | Noise", log);
             Assert.Contains("Blitting Liquid to Solid", log);
+            Assert.Contains("Blitting Liquid to Noise", log);
             Assert.Contains("[LayerOrganizer] Liquid | Noise", log);
             Assert.Contains("Mixed 2 layers at 256 px", log);
         }

@@ -188,6 +188,18 @@ public class ScanLayer : MonoBehaviour
     }
 
     /// <summary>
+    /// The clip toggle shows whether the layer clips, also after the code unclipped it (as when its
+    /// target is deleted); its event then finds nothing to change.
+    /// </summary>
+    void Update()
+    {
+        if (ClippingToggle)
+        {
+            ClippingToggle.isOn = Settings.Clipping && ClipTargetLayer;
+        }
+    }
+
+    /// <summary>
     /// The stack item's clip toggle. A refused clip turns the toggle off again; the target gains or
     /// loses this layer's blit, so it is repacked before the remix.
     /// </summary>
