@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using UnityEngine;
 using Xunit;
 
 public class MixTests
@@ -115,6 +116,30 @@ public class MixTests
             Assert.Contains("Generating specular from albedo", log);
             Assert.Contains("[MainCanvas] Rocks — Specular Workflow", log);
             Assert.Contains("Mixed 2 layers at 256 px", log.Substring(log.IndexOf("Generating specular from albedo")));
+        }
+    }
+
+    [Fact]
+    public void AFreshSurfaceLayerIsExportedWithItsDisplacementsRange()
+    {
+        using (var run = new PlayerRun())
+        {
+            // A ridge of 40 and 220 in the surface's displacement map.
+            var rock = AddRockToLibrary(run);
+            var ridge = new Texture2D(8, 8);
+            for (int i = 0; i < 64; i++) ridge.SetPixel(i % 8, i / 8, Color.Lerp(Color.black, Color.white, i % 8 < 4 ? 40 / 255f : 220 / 255f));
+            File.WriteAllBytes(Path.Combine(rock, "rock_displacement.png"), ridge.EncodeToPNG());
+            var json = Path.Combine(rock, "rock.json");
+            File.WriteAllText(json, File.ReadAllText(json).Replace("}]}", "},{\"type\":\"displacement\",\"uri\":\"rock_displacement.png\"}]}"));
+            run.FirstStart(NewMix.Concat(new[]
+            {
+                "call LayerOrganizer.AddLayerFromFolder " + rock, "frames 3", "set TextureExporter.exportLocationField " + run.PathOf("out"),
+                "set TextureExporter.exportNameField Rocks", "call TextureExporter.ExportMaps", "frames 40",
+            }).ToArray());
+            var map = new Texture2D(2, 2);
+            map.LoadImage(File.ReadAllBytes(run.PathOf("out/Rocks_Displacement.png")));
+            var heights = map.GetPixels().Select(c => c.r).ToList();
+            Assert.True(heights.Min() < 0.2f && heights.Max() > 0.8f, heights.Min() + " to " + heights.Max());
         }
     }
 
