@@ -57,19 +57,21 @@ public class MixTests
             var rock = AddRockToLibrary(run);
             var log = run.FirstStart(NewMix.Concat(new[]
             {
+                // The controls as the user types, ticks and chooses: a rotation of 3 quarter turns, a blend style of Masked.
                 "call LayerOrganizer.AddLayerFromFolder " + rock, "frames 3",
-                "call LayerControls.SetTilingX true", "call LayerControls.SetRepetitions 3", "call LayerControls.SetOffsetU 0.3",
+                "set LayerControls.TilingToggleX true", "set SliderInputField#RepetitionSlider.inputField 3",
+                "set SliderInputField#OffsetUSlider.inputField 0.3", "set SliderInputField#RotateSlider.inputField 3",
                 "call LayerControls.SelectAlbedoColor", "set SimpleColorPicker.HueSlider 0.6", "call SimpleColorPicker.Apply",
                 "call LayerOrganizer.AddDefaultSolid",
-                "call LayerControls.SetOpacity 0.25", "call LayerControls.SetLayerStyle 2", "call LayerControls.SetAmount 0.4",
-                "call LayerControls.SetBorderFade 0.1",
-                "call LayerOrganizer.AddDefaultNoise", "call LayerControls.SetNoiseAmplitude 0.7", "frames 3",
+                "set SliderInputField#OpacitySlider.inputField 0.25", "call Dropdown#BlendModeDropdown.set_value 2",
+                "set SliderInputField#AmountSlider.inputField 0.4", "set SliderInputField#BorderFadeSlider.inputField 0.1",
+                "call LayerOrganizer.AddDefaultNoise", "set SliderInputField#NoiseAmplitudeSlider.inputField 0.7", "frames 3",
                 "call LayerStackItem#Rock.SelectMe", "show LayerControls",
                 "call LayerStackItem#Solid.SelectMe", "show LayerControls",
                 "call LayerStackItem#Noise.SelectMe", "show LayerControls",
             }).ToArray());
-            // Opacity, blend amount and border, offset U and V, rotation, repetitions; noise amplitude.
-            Assert.Contains("[LayerControls] 1 | 0 | 0 | 0.3 | 0 | 0 | 3 | Scaled to 66.7% of correct size.", log);
+            // The frequencies (high, low, balance), repetitions, offset U and V, rotation; opacity, blend amount and border; noise amplitude.
+            Assert.Contains("| 1 | 1 | 6 | 3 | 0.3 | 0 | 3 | Scaled to 66.7% of correct size.", log);
             Assert.Contains("[LayerControls] 0.25 | 0.4 | 0.1", log);
             Assert.Contains("[LayerControls] 1 | 0.7", log);
             Assert.True(log.Split('\n').Count(l => l.StartsWith("Mixed ")) >= 10, log);
@@ -110,7 +112,7 @@ public class MixTests
             var log = run.FirstStart(NewMix.Concat(new[]
             {
                 "call LayerOrganizer.AddLayerFromFolder " + rock, "call LayerOrganizer.AddDefaultSolid", "frames 3",
-                "call LayerOrganizer.SetWorkflow 0", "frames 10", "show MainCanvas",
+                "set LayerOrganizer.PBRWorkflowDropdown Specular", "frames 10", "show MainCanvas",
             }).ToArray());
             Assert.Contains("Generating black Metalness", log);
             Assert.Contains("Generating specular from albedo", log);

@@ -6,11 +6,12 @@ public class SaveTests
 {
     static readonly string[] AddProjectWalls = { "call ProjectsCanvas.ClickedAddProject", "set Popup.UserInputField Walls", "click Popup.ButtonOK", "frames 3" };
 
-    /// <summary>A new mix with a solid at opacity 0.25, a noise of amplitude 0.7 and a paint layer, saved as Rocks in Walls.</summary>
+    /// <summary>A new mix with a masked solid at opacity 0.25, a noise of amplitude 0.7 and a paint layer (set in their controls),
+    /// saved as Rocks in Walls.</summary>
     static readonly string[] SavedRocks = AddProjectWalls.Concat(MixTests.NewMix).Concat(new[]
     {
-        "call LayerOrganizer.AddDefaultSolid", "call LayerControls.SetOpacity 0.25",
-        "call LayerOrganizer.AddDefaultNoise", "call LayerControls.SetNoiseAmplitude 0.7",
+        "call LayerOrganizer.AddDefaultSolid", "set SliderInputField#OpacitySlider.inputField 0.25", "call Dropdown#BlendModeDropdown.set_value 2",
+        "call LayerOrganizer.AddDefaultNoise", "set SliderInputField#NoiseAmplitudeSlider.inputField 0.7",
         "call LayerOrganizer.AddDefaultPaint", "frames 3",
         "call LayerOrganizer.SaveAsset", "call ProjectsCanvas.ClickedSave", "frames 30",
     }).ToArray();
@@ -33,6 +34,7 @@ public class SaveTests
             var xml = File.ReadAllText(Path.Combine(mix, "Rocks.xml"));
             Assert.Contains("<Opacity>0.25</Opacity>", xml);
             Assert.Contains("<Amplitude>0.7</Amplitude>", xml);
+            Assert.Contains("<LayerStyle>Masked</LayerStyle>", xml);
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(Path.Combine(mix, "Preview.png")).Take(4));
             var maps = Directory.GetFiles(Directory.GetDirectories(Path.Combine(mix, "Paint")).Single()).Select(Path.GetFileNameWithoutExtension);
             Assert.Equal(new[] { "Albedo", "Displacement", "Gloss" }, maps.OrderBy(m => m));
@@ -72,7 +74,7 @@ public class SaveTests
             var log = run.FirstStart(SavedRocks.Concat(new[]
             {
                 "call ProjectsCanvas.ClickedAddProject", "set Popup.UserInputField Floors", "click Popup.ButtonOK", "frames 3",
-                "call ProjectsCanvas.ShowOpenAsset", "call StudioProject#Walls.Rename Stones",
+                "call ProjectsCanvas.ShowOpenAsset", "call StudioProject#Walls.EnableRename", "set StudioProject#Walls.nameField Stones",
                 "call StudioAsset#Rocks.DoubleClickedMe", "set StudioAsset#Rocks.NameField Pebbles",
                 "call StudioAsset#Pebbles.StartDrag", "call StudioProject#Floors.OnPointerEnter", "call StudioAsset#Pebbles.EndDrag", "frames 3",
                 "call ProjectsCanvas.ShowOpenAsset", "call StudioProject#Floors.SelectMe", "show ProjectsCanvas",
