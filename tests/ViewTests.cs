@@ -229,4 +229,25 @@ public class ViewTests
             File.Delete(sky);
         }
     }
+
+    [Fact]
+    public void A3DAssetsLodsAreListedInNameOrderAndEachBringsItsNormalMap()
+    {
+        using (var run = new PlayerRun())
+        {
+            string asset = run.PathOf("Stone");
+            Directory.CreateDirectory(asset);
+            foreach (var lod in new[] { "LOD1", "High", "LOD0" })
+            {
+                File.WriteAllText(Path.Combine(asset, "stone_" + lod + ".obj"), Cube);
+                File.WriteAllBytes(Path.Combine(asset, "stone_Normal_" + lod + ".png"), new Texture2D(4, 4).EncodeToPNG());
+            }
+            var log = run.FirstStart(MixTests.NewMix.Concat(new[] { "call BaseLayer.set_MeshType 1", "call BaseLayer.Load3DAsset " + asset, "frames 5",
+                "set CustomMeshLoader.LODDropdown LOD1", "frames 3" }).ToArray());
+            // Whatever order the folder lists them in, High comes first by name and is skipped, so LOD0 loads first.
+            string lod0 = "Loaded 1 mesh parts from " + Path.Combine(asset, "stone_LOD0.obj");
+            Assert.True(log.Contains(lod0) && log.IndexOf(lod0) < log.IndexOf("stone_LOD1.obj"), log);
+            Assert.Contains("UpdateNormalLOD::NormalMapLODPath = " + Path.Combine(asset, "stone_Normal_LOD1.png"), log);
+        }
+    }
 }

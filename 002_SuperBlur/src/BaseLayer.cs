@@ -412,7 +412,7 @@ public class BaseLayer : MonoBehaviour
 	{
 		Dictionary<string, string> pathsAll = new Dictionary<string, string>();
 		var meshesPaths = Directory.GetFiles(folderPath, "*.*")
-							.Where(s => s.ToLower().EndsWith(".obj") || s.ToLower().EndsWith(".fbx"));
+							.Where(s => s.ToLower().EndsWith(".obj") || s.ToLower().EndsWith(".fbx")).OrderBy(s => s);
 		if(meshesPaths.Count() == 0)
 		{
 			return -1;

@@ -83,7 +83,7 @@ public class CustomMeshLoader : Singleton<CustomMeshLoader>
 
     /// <summary>
     /// Loads the 3D asset's mesh of the LOD at index in LODDropdown: the file named prefix + label,
-    /// .obj before .fbx.
+    /// .obj before .fbx; the asset's layer then takes that LOD's normal map.
     /// </summary>
     public void OnLODchanged(int index)
     {
@@ -114,6 +114,7 @@ public class CustomMeshLoader : Singleton<CustomMeshLoader>
             UIContext.MeshLODPath = path;
         }
         PostMeshLoad();
+        FindObjectOfType<BaseLayer>().UpdateNormalLOD(index);
     }
 
     public void ClearLoadedMeshes()
