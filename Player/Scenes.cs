@@ -112,7 +112,7 @@ namespace Player
             "=MegascansBrowser.DownloadSettingsContextHolders: DownloadSettingsSurface DownloadSettingsBrush DownloadSettingsAtlas",
             "AcquireAndDownloadManager: AcquireAndDownloadManager",
             "Updater2: Updater2",
-            "Updater2/Canvas: Canvas CanvasGroup CanvasFader",
+            "Updater2/Canvas: Canvas CanvasScaler RetinaConroller CanvasGroup CanvasFader",
             "AnalyticsManager: AnalyticsManager",
             "WindowChange: WindowChange",
             "RunInBackgroundController: RunInBackgroundController",

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using UnityEngine;
 using Xunit;
 
 public class MixTests
@@ -56,19 +57,21 @@ public class MixTests
             var rock = AddRockToLibrary(run);
             var log = run.FirstStart(NewMix.Concat(new[]
             {
+                // The controls as the user types, ticks and chooses: a rotation of 3 quarter turns, a blend style of Masked.
                 "call LayerOrganizer.AddLayerFromFolder " + rock, "frames 3",
-                "call LayerControls.SetTilingX true", "call LayerControls.SetRepetitions 3", "call LayerControls.SetOffsetU 0.3",
+                "set LayerControls.TilingToggleX true", "set SliderInputField#RepetitionSlider.inputField 3",
+                "set SliderInputField#OffsetUSlider.inputField 0.3", "set SliderInputField#RotateSlider.inputField 3",
                 "call LayerControls.SelectAlbedoColor", "set SimpleColorPicker.HueSlider 0.6", "call SimpleColorPicker.Apply",
                 "call LayerOrganizer.AddDefaultSolid",
-                "call LayerControls.SetOpacity 0.25", "call LayerControls.SetLayerStyle 2", "call LayerControls.SetAmount 0.4",
-                "call LayerControls.SetBorderFade 0.1",
-                "call LayerOrganizer.AddDefaultNoise", "call LayerControls.SetNoiseAmplitude 0.7", "frames 3",
+                "set SliderInputField#OpacitySlider.inputField 0.25", "call Dropdown#BlendModeDropdown.set_value 2",
+                "set SliderInputField#AmountSlider.inputField 0.4", "set SliderInputField#BorderFadeSlider.inputField 0.1",
+                "call LayerOrganizer.AddDefaultNoise", "set SliderInputField#NoiseAmplitudeSlider.inputField 0.7", "frames 3",
                 "call LayerStackItem#Rock.SelectMe", "show LayerControls",
                 "call LayerStackItem#Solid.SelectMe", "show LayerControls",
                 "call LayerStackItem#Noise.SelectMe", "show LayerControls",
             }).ToArray());
-            // Opacity, blend amount and border, offset U and V, rotation, repetitions; noise amplitude.
-            Assert.Contains("[LayerControls] 1 | 0 | 0 | 0.3 | 0 | 0 | 3 | Scaled to 66.7% of correct size.", log);
+            // The frequencies (high, low, balance), repetitions, offset U and V, rotation; opacity, blend amount and border; noise amplitude.
+            Assert.Contains("| 1 | 1 | 6 | 3 | 0.3 | 0 | 3 | Scaled to 66.7% of correct size.", log);
             Assert.Contains("[LayerControls] 0.25 | 0.4 | 0.1", log);
             Assert.Contains("[LayerControls] 1 | 0.7", log);
             Assert.True(log.Split('\n').Count(l => l.StartsWith("Mixed ")) >= 10, log);
@@ -89,9 +92,12 @@ public class MixTests
                 "set ScanLayer#Liquid.ClippingToggle true", "frames 3",
                 "set ScanLayer#Liquid.VisibilityToggle false", "frames 3",
                 "call LayerStackItem#Solid.SelectMe", "call LayerOrganizer.HotKeyDelete", "frames 3", "show LayerOrganizer",
+                // Unclipped with its target gone, the toggle shows it, so ticking it clips again.
+                "set ScanLayer#Liquid.VisibilityToggle true", "set ScanLayer#Liquid.ClippingToggle true", "frames 3",
             }).ToArray());
             Assert.Contains("[LayerOrganizer] Liquid | Solid | Noise", log);
             Assert.Contains("Blitting Liquid to Solid", log);
+            Assert.Contains("Blitting Liquid to Noise", log);
             Assert.Contains("[LayerOrganizer] Liquid | Noise", log);
             Assert.Contains("Mixed 2 layers at 256 px", log);
         }
@@ -106,12 +112,36 @@ public class MixTests
             var log = run.FirstStart(NewMix.Concat(new[]
             {
                 "call LayerOrganizer.AddLayerFromFolder " + rock, "call LayerOrganizer.AddDefaultSolid", "frames 3",
-                "call LayerOrganizer.SetWorkflow 0", "frames 10", "show MainCanvas",
+                "set LayerOrganizer.PBRWorkflowDropdown Specular", "frames 10", "show MainCanvas",
             }).ToArray());
             Assert.Contains("Generating black Metalness", log);
             Assert.Contains("Generating specular from albedo", log);
             Assert.Contains("[MainCanvas] Rocks — Specular Workflow", log);
             Assert.Contains("Mixed 2 layers at 256 px", log.Substring(log.IndexOf("Generating specular from albedo")));
+        }
+    }
+
+    [Fact]
+    public void AFreshSurfaceLayerIsExportedWithItsDisplacementsRange()
+    {
+        using (var run = new PlayerRun())
+        {
+            // A ridge of 40 and 220 in the surface's displacement map.
+            var rock = AddRockToLibrary(run);
+            var ridge = new Texture2D(8, 8);
+            for (int i = 0; i < 64; i++) ridge.SetPixel(i % 8, i / 8, Color.Lerp(Color.black, Color.white, i % 8 < 4 ? 40 / 255f : 220 / 255f));
+            File.WriteAllBytes(Path.Combine(rock, "rock_displacement.png"), ridge.EncodeToPNG());
+            var json = Path.Combine(rock, "rock.json");
+            File.WriteAllText(json, File.ReadAllText(json).Replace("}]}", "},{\"type\":\"displacement\",\"uri\":\"rock_displacement.png\"}]}"));
+            run.FirstStart(NewMix.Concat(new[]
+            {
+                "call LayerOrganizer.AddLayerFromFolder " + rock, "frames 3", "set TextureExporter.exportLocationField " + run.PathOf("out"),
+                "set TextureExporter.exportNameField Rocks", "call TextureExporter.ExportMaps", "frames 40",
+            }).ToArray());
+            var map = new Texture2D(2, 2);
+            map.LoadImage(File.ReadAllBytes(run.PathOf("out/Rocks_Displacement.png")));
+            var heights = map.GetPixels().Select(c => c.r).ToList();
+            Assert.True(heights.Min() < 0.2f && heights.Max() > 0.8f, heights.Min() + " to " + heights.Max());
         }
     }
 
