@@ -34,7 +34,7 @@ namespace Player
             "=StandardMap#MapsPanel/" + m + ".LoadedMap:" }))).Concat(new[]
         {
             // The library browser's row template: a row is dragged out over the main canvas.
-            "BridgeBrowser/!ItemTemplate: Image CanvasGroup DragObject", "BridgeBrowser/!ItemTemplate/Label: Text",
+            "BridgeBrowser/!ItemTemplate: Image CanvasGroup DragObject", "BridgeBrowser/!ItemTemplate/RowText: Text",
             "=DragObject#ItemTemplate.DragParent: MainCanvas",
         }).ToArray();
     }

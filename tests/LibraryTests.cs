@@ -131,7 +131,7 @@ public class LibraryTests
             Assert.Contains("[BridgeBrowser] Mossy Rock | Sample Ground", log);
             Assert.Contains("Setting up meta for Mossy Rock", log);
             // Only an atlas layer fits its opacity map, after the frequency tweaks.
-            Assert.Contains("Adjusting normalmap frequencies\nTwo step UV adjust\nDirect UV adjust\nSetting up meta for Oak Leaves", log);
+            Assert.Contains("Adjusting displacement frequencies\nTwo step UV adjust\nDirect UV adjust\nSetting up meta for Oak Leaves", log);
             Assert.Contains("[LayerOrganizer] Mossy Rock | Oak Leaves", log);
         }
     }
