@@ -643,7 +643,14 @@ namespace UnityEngine.UI
         }
 
         // The mouse wheel over the view scrolls its content a pixel a unit, within bounds (the engine's OnScroll).
-        void Update() { float wheel = Input.GetAxis("Mouse ScrollWheel"); if (wheel != 0f && m_Content != null && HiddenHeight > 0f && RectTransformUtility.RectangleContainsScreenPoint((RectTransform)transform, Input.mousePosition)) verticalNormalizedPosition = Mathf.Clamp01(verticalNormalizedPosition + wheel / HiddenHeight); }
+        void Update()
+        {
+            float wheel = Input.GetAxis("Mouse ScrollWheel");
+            if (wheel != 0f && m_Content != null && HiddenHeight > 0f && RectTransformUtility.RectangleContainsScreenPoint((RectTransform)transform, Input.mousePosition))
+            {
+                verticalNormalizedPosition = Mathf.Clamp01(verticalNormalizedPosition + wheel / HiddenHeight);
+            }
+        }
 
         // Bounds are read when needed, so there is nothing to lay out horizontally.
         public virtual void SetLayoutHorizontal()
