@@ -163,6 +163,8 @@ namespace Player
             var words = rest.Split(new[] { ' ' }, 2);
             string value = words.Length > 1 ? words[1] : "";
             var widget = FieldValue(words[0]);
+            // A field holding one widget a panel (e.g. LayerControls.OpacitySliderInput) means the one the user sees.
+            if (widget is Array) widget = ((Array)widget).OfType<Component>().FirstOrDefault(x => x.gameObject.activeInHierarchy);
             // A field holding a widget's helper component (e.g. a DatabaseDropdown beside its Dropdown) means that widget.
             if (widget is Component && !(widget is Selectable)) widget = ((Component)widget).GetComponent<Selectable>() ?? widget;
             if (widget is InputField) { var f = (InputField)widget; f.text = value; f.onEndEdit.Invoke(value); }

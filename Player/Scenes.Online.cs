@@ -6,7 +6,13 @@ namespace Player
         static readonly string[] OnlineObjects =
         {
             "!MegascansBrowser/TypesDropdown: Dropdown",
-            "+TypesDropdown: All Types|Surface|Brush|Atlas",
+            "+TypesDropdown: All Types|Surface|Brush|Atlas", "+TypesDropdown.onValueChanged: MegascansBrowser.TypeUpdated",
+            "!MegascansBrowser/SortingDropdown: Dropdown", "+SortingDropdown.onValueChanged: MegascansBrowser.SortingUpdated",
+            "!MegascansBrowser/BallSizeDropdown: Dropdown", "+BallSizeDropdown: Small|Medium|Large",
+            "+BallSizeDropdown.onValueChanged: MegascansBrowser.SetBallSize",
+            // BridgeBrowser has a Searchbar of its own.
+            "!MegascansBrowser/StoreSearchbar: InputField", "=MegascansBrowser.Searchbar: StoreSearchbar",
+            "+StoreSearchbar.onValueChanged: MegascansBrowser.SearchFieldUpdate", "+StoreSearchbar.onEndEdit: MegascansBrowser.SearchFieldEnter",
             "=MegascansBrowser/ScrollRect.m_Content: Grid",
             "!MegascansBrowser/CategoriesParentPanel: RectTransform ToggleGroup",
             "!MegascansBrowser/!MegascansLoginWindow: MegascansLoginWindow",

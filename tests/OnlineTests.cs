@@ -26,9 +26,9 @@ public class OnlineStoreTests
         using (var run = new PlayerRun())
         {
             var log = run.FirstStart("call MegascansBrowser.Open", "wait RebuildGrid", "show MegascansBrowser",
-                "key Return call MegascansBrowser.SearchFieldEnter leaves", "frames 30", "show MegascansBrowser",
+                "key Return set MegascansBrowser.Searchbar leaves", "frames 30", "show MegascansBrowser",
                 "call CategoryViewButton.ShowSubCategories", "frames 30", "show MegascansBrowser",
-                "set MegascansBrowser.TypesDropdown Atlas", "call MegascansBrowser.TypeUpdated 3", "frames 30", "show MegascansBrowser",
+                "set MegascansBrowser.TypesDropdown Atlas", "frames 30", "show MegascansBrowser",
                 "call CategoryViewButton.ShowSubCategories", "call MegascansBrowser.OpenAssetInBrowser lvsmp02", "frames 30", "show MegascansBrowser");
             var shown = Shown(log, "MegascansBrowser");
             // Newest first, a page of two of the three assets; the category tree counts all three.
@@ -127,7 +127,7 @@ public class OnlineStoreTests
         using (var run = new PlayerRun())
         {
             var log = run.FirstStart("call MegascansBrowser.Open", "wait RebuildGrid",
-                "set MegascansBrowser.TypesDropdown Brush", "call MegascansBrowser.TypeUpdated 2", "frames 30", "show MegascansBrowser");
+                "set MegascansBrowser.TypesDropdown Brush", "frames 30", "show MegascansBrowser");
             // Every category counts 0 brushes and hides.
             Assert.Equal("[MegascansBrowser] ", Shown(log, "MegascansBrowser")[0]);
         }
