@@ -57,7 +57,7 @@ public class MegascansBrowser : Singleton<MegascansBrowser> {
     int ballSize = -1;
     string lastSearch = string.Empty;
 
-    internal List<AcquiredAssetData> acquiredAssetsList = new List<AcquiredAssetData>();
+    private List<AcquiredAssetData> acquiredAssetsList = new List<AcquiredAssetData>();
 
     ScrollRect scrollRect;
     GridLayoutScaler GridScaler;
@@ -492,7 +492,7 @@ public class MegascansBrowser : Singleton<MegascansBrowser> {
                 asset.exrAccess = acqAsset["exrAccess"].ToString();
                 asset.resolution = (int)acqAsset["resolution"].ToObject<int>();
                 // Opening, signing in and the bulk download each ask for the list: an asset is listed once.
-                if (!acquiredAssetsList.Any(x => x.id == asset.id)) acquiredAssetsList.Add(asset);
+                AddAcquired(asset);
             }
         }, (string failureString) => {
             PopupManager.Instance.ShowErrorPanel("Error getting acquired list", failureString);
@@ -691,6 +691,11 @@ public class MegascansBrowser : Singleton<MegascansBrowser> {
         } catch (Exception e) {
             Debug.LogException(e);
         }
+    }
+
+    /// <summary>Lists an acquired asset, once.</summary>
+    internal void AddAcquired(AcquiredAssetData asset) {
+        if (!acquiredAssetsList.Any(x => x.id == asset.id)) acquiredAssetsList.Add(asset);
     }
 
     public void DownloadAllAcquriedAssets() {

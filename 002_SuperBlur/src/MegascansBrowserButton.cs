@@ -144,7 +144,7 @@ public class MegascansBrowserButton : MonoBehaviour
             settings.GetConfigJSON(), settings.GetComponentsJSON(maxResolution, maps), !downloaded, assetName, delegate ()
             {
                 // Acquired now: later searches show it so.
-                if (!browser.acquiredAssetsList.Any(x => x.id == ID)) browser.acquiredAssetsList.Add(asset);
+                browser.AddAcquired(asset);
                 browser.ActiveDownloadsList.Remove(ID);
                 DownloadingMark.SetActive(false);
                 SetDownloaded(true);
