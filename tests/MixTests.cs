@@ -70,10 +70,11 @@ public class MixTests
                 "call LayerStackItem#Solid.SelectMe", "show LayerControls",
                 "call LayerStackItem#Noise.SelectMe", "show LayerControls",
             }).ToArray());
-            // The frequencies (high, low, balance), repetitions, offset U and V, rotation; opacity, blend amount and border; noise amplitude.
+            // The frequencies (high, low, balance), repetitions, offset U and V, rotation; opacity, blend amount and border; noise amplitude,
+            // then frequency, octaves, lacunarity, persistance, cuts and clamp as a new noise layer has them.
             Assert.Contains("| 1 | 1 | 6 | 3 | 0.3 | 0 | 3 | Scaled to 66.7% of correct size.", log);
             Assert.Contains("[LayerControls] 0.25 | 0.4 | 0.1", log);
-            Assert.Contains("[LayerControls] 1 | 0.7", log);
+            Assert.Contains("[LayerControls] 1 | 0.7 | 2 | 3 | 2 | 0.5 | -1 | 1 | 0", log);
             Assert.True(log.Split('\n').Count(l => l.StartsWith("Mixed ")) >= 10, log);
         }
     }

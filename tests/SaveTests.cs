@@ -62,7 +62,7 @@ public class SaveTests
             Assert.Contains("[LayerOrganizer] Paint | Noise | Solid", log);
             Assert.Contains("[MainCanvas] Rocks — Metalness Workflow", log);
             Assert.Contains("[LayerControls] 0.25 | 0 | 0", log);
-            Assert.Contains("[LayerControls] 1 | 0.7", log);
+            Assert.Contains("[LayerControls] 1 | 0.7 | 2 | 3 | 2 | 0.5 | -1 | 1 | 0", log);
         }
     }
 
