@@ -114,7 +114,7 @@ public class CustomMeshLoader : Singleton<CustomMeshLoader>
             UIContext.MeshLODPath = path;
         }
         PostMeshLoad();
-        FindObjectOfType<BaseLayer>().UpdateNormalLOD(index);
+        BaseLayer.Instance.UpdateNormalLOD(index);
     }
 
     public void ClearLoadedMeshes()
