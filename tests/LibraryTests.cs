@@ -144,7 +144,14 @@ public class LibraryTests
             Asset(run.PathOf("Library/Megascans/surfaces/Wood_wood01"), "wood01", "Old Planks", "surface wood", "planks");
             Asset(run.PathOf("Library/Imported/surfaces/Blue Tiles"), "tile8", "Blue Tiles", "surfaces tile", "floor");
             Asset(run.PathOf("Library/My Assets/atlases/Leaves"), "leaf7", "Leaves", "atlases leaf", "green");
-            var log = run.FirstStart("frames 5");
+            // A folder that cannot be moved stops the upgrade; OK on the popup to close files offers it again for the chosen library.
+            string locked = run.PathOf("Library/Megascans/surfaces"), log;
+            System.Diagnostics.Process.Start("chattr", "+i \"" + locked + "\"").WaitForExit();
+            try { log = run.FirstStart("show Popup", "click Popup.ButtonOK", "frames 3"); }
+            finally { System.Diagnostics.Process.Start("chattr", "-i \"" + locked + "\"").WaitForExit(); }
+            Assert.Contains("UPGRADING LIBRARY FOLDER STRUCTURE", log);
+            Assert.Contains(" to " + run.PathOf("Library/Downloaded"), log.Substring(log.LastIndexOf("> click Popup.ButtonOK")));
+            log = run.FirstStart("frames 5");
             foreach (var old in new[] { "Megascans", "Imported", "My Assets" })
                 Assert.False(Directory.Exists(run.PathOf("Library/" + old)), old + "\n" + log);
             Assert.True(File.Exists(run.PathOf("Library/Downloaded/surface/Wood_wood01/wood01.json")), log);

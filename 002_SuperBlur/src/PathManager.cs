@@ -409,7 +409,7 @@ public static class PathManager
         {
             // Accepting re-enters SetLibraryPath, which detects the version and prompts again. The
             // cancel action is null, so CancelUpgradeEvent is not raised from this popup.
-            SetLibraryPath(LibraryFolder, AfterUpgradeEvent, CancelUpgradeEvent);
+            SetLibraryPath(path, AfterUpgradeEvent, CancelUpgradeEvent);
         }, null, "Upgrading Library Folder Structure",
             message + "\n" + "Please close any files being accessed in \n" + path + "\n and then continue.",
             "OK", "Cancel");
