@@ -26,6 +26,12 @@ public class SetupTests
             log = run.Start("frames 5");
             Assert.DoesNotContain("Asking user to enter library and save paths", log);
             Assert.Contains("Scene loaded: Mixer/Mixer", log);
+
+            // A library folder gone since: the setup shows the stored folders again.
+            Directory.Delete(lib, true);
+            log = run.Start("show InitialPathsSetup");
+            Assert.Contains("Asking user to enter library and save paths", log);
+            Assert.Contains(lib, log.Substring(log.IndexOf("> show")));
         }
     }
 

@@ -44,7 +44,8 @@ public class PrefsMegascansLibrary : MonoBehaviour {
             DataPathField.text = oldDataPath;
         }
 
-        oldDataPath = PlayerPrefs.GetString(PathManager.LibraryFolder, string.Empty);
+        // Null while no library was ever set, so an emptied field still counts as a change.
+        oldLibPath = PlayerPrefs.GetString(PathManager.LibraryFolderPref, null);
 
         if (string.IsNullOrEmpty(oldLibPath))
         {
