@@ -66,6 +66,8 @@ public class LibraryTests
             }
             Asset(Path.Combine(folder, "a"), "brick01", "Red Bricks", "surface brick red", "wall");
             Asset(Path.Combine(folder, "b"), "tile01", "Blue Tiles", "surface tile", "floor");
+            // A JSON without an id is skipped; the rest of the folder still goes in.
+            Asset(Path.Combine(folder, "c"), "x1", "No Id", "surface rock", "none", null);
             var log = run.FirstStart("call MixerManager.BrowseForZips", "browse " + zip, "frames 100",
                 "call MixerManager.BrowseForAssetsFolder", "browse " + folder, "frames 100");
             Assert.Contains("Dialog \"Choose Megascans zip(s) to add to Library\": choose a file (zip)", log);

@@ -233,34 +233,41 @@ public class MixerManager : Singleton<MixerManager>
 
             foreach (string file in files)
             {
-                string assetFolder = Path.GetDirectoryName(file);
-                string jsonText = File.ReadAllText(file);
-                JObject jData = JObject.Parse(jsonText);
-                // "id" and "name" are required. A json without them, or any unparsable json in the
-                // chosen tree, throws inside the worker and stops the rest of the batch.
-                string id = jData["id"].ToString();
-                string name = jData["name"].ToString();
-                string origin = (jData["origin"] ?? string.Empty).ToString();
-
-                if (DatabaseHelper.IsMegascansAsset(id, origin))
+                try
                 {
-                    LoadMegascansAsset(file, jData);
-                }
-                else
-                {
-                    //create Custom/Surfaces/{assetName} directory if not existing
-                    assetsDirectoryPath = Path.Combine(PathManager.CustomSurfacesDir(), name);
+                    string assetFolder = Path.GetDirectoryName(file);
+                    string jsonText = File.ReadAllText(file);
+                    JObject jData = JObject.Parse(jsonText);
+                    // "id" and "name" are required. A json without them, or any unparsable json in the
+                    // chosen tree, throws; that asset is logged and skipped, and the batch goes on.
+                    string id = jData["id"].ToString();
+                    string name = jData["name"].ToString();
+                    string origin = (jData["origin"] ?? string.Empty).ToString();
 
-                    // The asset name comes from the json, so the target is checked to stay inside
-                    // the custom surfaces folder before copying.
-                    if (IsPathInsideFolder(PathManager.CustomSurfacesDir(), assetsDirectoryPath))
+                    if (DatabaseHelper.IsMegascansAsset(id, origin))
                     {
-                        FileHelper.CopyAllFiles(assetFolder, assetsDirectoryPath, name);
+                        LoadMegascansAsset(file, jData);
                     }
                     else
                     {
-                        Debug.LogWarning("Skipping asset with invalid name: " + name);
+                        //create Custom/Surfaces/{assetName} directory if not existing
+                        assetsDirectoryPath = Path.Combine(PathManager.CustomSurfacesDir(), name);
+
+                        // The asset name comes from the json, so the target is checked to stay inside
+                        // the custom surfaces folder before copying.
+                        if (IsPathInsideFolder(PathManager.CustomSurfacesDir(), assetsDirectoryPath))
+                        {
+                            FileHelper.CopyAllFiles(assetFolder, assetsDirectoryPath, name);
+                        }
+                        else
+                        {
+                            Debug.LogWarning("Skipping asset with invalid name: " + name);
+                        }
                     }
+                }
+                catch (Exception ex)
+                {
+                    Debug.LogException(ex);
                 }
 
                 // j is captured by the closure and incremented when the dispatched action runs.
