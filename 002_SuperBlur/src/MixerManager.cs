@@ -465,7 +465,15 @@ public class MixerManager : Singleton<MixerManager>
             // Extraction runs on a worker thread, but database, browser and brush updates must run
             // on the Unity main thread, so they are sent through the dispatcher.
             worker.DoWork += delegate (object o, DoWorkEventArgs e) {
-                ZipUtil.Unzip(zipFilePath, exportLocation);
+                try
+                {
+                    ZipUtil.Unzip(zipFilePath, exportLocation);
+                }
+                catch (Exception ex)
+                {
+                    UnityThreadHelper.Dispatcher.Dispatch(() => PopupManager.Instance.ShowErrorPanel("Could not extract " + Path.GetFileName(zipFilePath), ex.Message));
+                    return;
+                }
 
                 //Get json file after unzipping it
                 string[] jsonFiles = Directory.GetFiles(exportLocation, "*.json");
