@@ -232,11 +232,12 @@ public static class DatabaseHelper
 		string jsonPathId = Path.GetDirectoryName(jsonPath);
 
 		// The existing folder's files are copied into the new folder without overwriting, then the
-		// old folder is deleted. Any copy that fails is lost when the folder is deleted.
+		// old folder is deleted, unless a file neither copied nor was there already.
 		if (AssetExists(id))
 		{	
 			if (dirPath != jsonPathId)
 			{
+				bool allCopied = true;
 				string[] files = Directory.GetFiles(dirPath, "*");
 				foreach (string s in files)
 				{
@@ -249,9 +250,11 @@ public static class DatabaseHelper
 					catch (IOException iox)
 					{
 						Debug.LogException(iox);
+						allCopied &= File.Exists(destFile);
 					}
 				}
-				Directory.Delete(dirPath, true);
+				if (allCopied)
+					Directory.Delete(dirPath, true);
 			}
 
 			Debug.Log("Updating Duplicate Asset with ID: " + id);
