@@ -291,8 +291,9 @@ public static class DatabaseHelper
 		{
 			Debug.LogError("Exception at query: " + insertQuery);
 			Debug.LogException(se);
+			return string.Empty;
 		}
-		// Tags are inserted even if the asset insert failed.
+		// Tags are inserted only once the asset is.
 		for (int i = 0; i < jsonO["tags"].Count(); i++)
 		{
 			string tag = jsonO["tags"][i].ToString();
