@@ -344,9 +344,10 @@ public static class PathManager
                 }                
                 catch (System.Exception e)
                 {
-                    // Other failures are only logged: no callback runs and the library path stays
+                    // Other failures are logged and end as a cancel: the library path stays
                     // unchanged.
                     Debug.LogException(e);
+                    if (CancelUpgradeEvent != null) CancelUpgradeEvent();
                 }
             },
             () =>
