@@ -13,7 +13,7 @@ public static class FileHelper {
         // so ".PNG" matches too. Only files directly in the folder are listed.
         HashSet<string> allowedExtensions = new HashSet<string>(extensions, StringComparer.OrdinalIgnoreCase);
         return dir.GetFiles()
-                   .Where(f => allowedExtensions.Contains(f.Extension));
+                   .Where(f => allowedExtensions.Contains(f.Extension) && (string.IsNullOrEmpty(skipFileNamesContaining) || !f.Name.Contains(skipFileNamesContaining)));
     }
 
     public static void CopyDirectory(string sourcePath, string destinationPath, bool overwrite=true) {      
