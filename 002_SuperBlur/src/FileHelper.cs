@@ -119,7 +119,8 @@ public static class FileHelper {
 
         foreach (var file in Directory.EnumerateFiles(source)) {
             var dest = Path.Combine(target, Path.GetFileName(file));
-            // An existing target file wins; the source file is deleted, not moved over it.
+            // An existing target file wins unless overwrite is set; else the source file is deleted, not moved over it.
+            if (overwrite && File.Exists(dest)) File.Delete(dest);
             if (!File.Exists(dest)) {
                 File.Move(file, dest);
             } else {
