@@ -13,7 +13,7 @@ public static class FileHelper {
         // so ".PNG" matches too. Only files directly in the folder are listed.
         HashSet<string> allowedExtensions = new HashSet<string>(extensions, StringComparer.OrdinalIgnoreCase);
         return dir.GetFiles()
-                   .Where(f => allowedExtensions.Contains(f.Extension));
+                   .Where(f => allowedExtensions.Contains(f.Extension) && (string.IsNullOrEmpty(skipFileNamesContaining) || !f.Name.Contains(skipFileNamesContaining)));
     }
 
     public static void CopyDirectory(string sourcePath, string destinationPath, bool overwrite=true) {      
@@ -119,7 +119,8 @@ public static class FileHelper {
 
         foreach (var file in Directory.EnumerateFiles(source)) {
             var dest = Path.Combine(target, Path.GetFileName(file));
-            // An existing target file wins; the source file is deleted, not moved over it.
+            // An existing target file wins unless overwrite is set; else the source file is deleted, not moved over it.
+            if (overwrite && File.Exists(dest)) File.Delete(dest);
             if (!File.Exists(dest)) {
                 File.Move(file, dest);
             } else {

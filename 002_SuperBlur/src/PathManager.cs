@@ -344,9 +344,10 @@ public static class PathManager
                 }                
                 catch (System.Exception e)
                 {
-                    // Other failures are only logged: no callback runs and the library path stays
+                    // Other failures are logged and end as a cancel: the library path stays
                     // unchanged.
                     Debug.LogException(e);
+                    if (CancelUpgradeEvent != null) CancelUpgradeEvent();
                 }
             },
             () =>
@@ -409,7 +410,7 @@ public static class PathManager
         {
             // Accepting re-enters SetLibraryPath, which detects the version and prompts again. The
             // cancel action is null, so CancelUpgradeEvent is not raised from this popup.
-            SetLibraryPath(LibraryFolder, AfterUpgradeEvent, CancelUpgradeEvent);
+            SetLibraryPath(path, AfterUpgradeEvent, CancelUpgradeEvent);
         }, null, "Upgrading Library Folder Structure",
             message + "\n" + "Please close any files being accessed in \n" + path + "\n and then continue.",
             "OK", "Cancel");
