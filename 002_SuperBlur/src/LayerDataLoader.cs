@@ -83,16 +83,10 @@ public class LayerDataLoader : MonoBehaviour
         if (Directory.GetFiles(folderPath, "*.json").Length == 0)
             return new[] { new LayerLoadFile { Content = Content.Json, Status = Status.NotFound } };
 
-        LayerLoadFileCollection files;
-        try
-        {
-            files = new LayerLoadFileCollection(layer.Settings.Type, folderPath);
-        }
-        catch (NullReferenceException)
-        {
-            // The collection leaves its map entries unset when the json does not load.
+        LayerLoadFileCollection files = new LayerLoadFileCollection(layer.Settings.Type, folderPath);
+        // The collection leaves its map entries unset when the json does not load.
+        if (files.Json.Status != Status.Loaded)
             return new[] { new LayerLoadFile { Content = Content.Json, Status = Status.LoadingFailed } };
-        }
 
         LayerJsonValues json = files.Json.JsonValues;
         if (awakeCall)

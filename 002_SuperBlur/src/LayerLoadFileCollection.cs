@@ -28,6 +28,9 @@ public class LayerLoadFileCollection
     public LayerLoadFileCollection(ScanLayer.LayerType layerType, string diskPath)
     {
         LoadStatusesFromPath(diskPath);
+        // Without a loaded json the map entries stay unset: the caller reads Json.Status.
+        if (Json.Status != Status.Loaded)
+            return;
 
         // Initialize LayerLoadingStatuses for each layer type based on what needs to be loaded.
         // Always load Previews, Normals, and Gloss/Roughness
