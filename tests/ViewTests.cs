@@ -26,7 +26,8 @@ public class ViewTests
                 "show CameraMovement2", "key F", "frames 40", "show CameraMovement2",
                 "down LeftAlt", "mouse 960 500", "down 0", "mouse 1060 500", "up 0", "up LeftAlt", "show CameraMovement2",
                 "mouse 900 500", "scroll 0.5", "show CameraMovement2", "down 2", "mouse 1000 600", "up 2", "show CameraMovement2",
-                "key Space", "show CameraMovement2", "key Space", "show CameraMovement2");
+                "key Space", "show CameraMovement2", "key Space", "show CameraMovement2",
+                "down LeftAlt", "mouse 960 500", "down 1", "mouse 960 300", "up 1", "up LeftAlt", "show CameraMovement2");
             Assert.Contains("Viewport object bounds = (2.00, 0.00, 2.00)", log);
             // A 2 m ground seen at 40 degrees: 2 / sin 40 = 3.11 m away, along the starting direction.
             Assert.Contains("at (0.00, 1.73, -2.59) facing (0.00, -0.55, 0.83) on 1820x969", ViewLine(log, 1));
@@ -35,6 +36,8 @@ public class ViewTests
             Assert.DoesNotContain("at (-0.07, 0.86, -1.29)", ViewLine(log, 4));
             Assert.Contains("on 1920x1080", ViewLine(log, 5));
             Assert.Contains("on 1820x969", ViewLine(log, 6));
+            // A fast zoom (200 px down with Alt and the right button) stops short of the orbit point, above the ground.
+            Assert.Contains("at (-0.05, 0.02, -0.17)", ViewLine(log, 7));
         }
     }
 

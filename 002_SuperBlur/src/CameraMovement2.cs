@@ -52,10 +52,11 @@ public class CameraMovement2 : MonoBehaviour
 
     void Zoom(float value) {
         float distance = DistanceToFocusPoint ();
-        // Zooming in is always allowed. Zooming out stops once the focus distance reaches half the
-        // far clip plane. The step scales with the distance, so 0.1 at distance 10 moves 1 unit.
+        // Zooming in is always allowed, by at most 0.9 of the distance so the camera stays in front of
+        // the focus point. Zooming out stops once the focus distance reaches half the far clip plane.
+        // The step scales with the distance, so 0.1 at distance 10 moves 1 unit.
         if (value > 0 || distance < cam.farClipPlane * 0.5f) {
-            transform.Translate (transform.forward * value * distance, Space.World);
+            transform.Translate (transform.forward * Mathf.Min (value, 0.9f) * distance, Space.World);
         }
     }
 
