@@ -236,6 +236,19 @@ public class ViewTests
     }
 
     [Fact]
+    public void AFieldGivesItsSliderTheNumberTypedAndNoneForADecimalComma()
+    {
+        UnityEngine.UI.Slider slider = null;
+        // A decimal comma is refused, not read as a thousands separator (0,5 as 5): the slider keeps 0.5.
+        RunScene(() =>
+        {
+            slider = new GameObject("my_slider", typeof(UnityEngine.UI.Slider)).GetComponent<UnityEngine.UI.Slider>();
+            slider.maxValue = 10;
+            return new List<GameObject> { new GameObject("Field", typeof(UnityEngine.UI.InputField), typeof(ForwardInputToSlider)), slider.gameObject };
+        }, () => Assert.Equal(0.5f, slider.value), "frames 1", "set ForwardInputToSlider.my_field 0.5", "set ForwardInputToSlider.my_field 0,5");
+    }
+
+    [Fact]
     public void TheCameraStaysUnderTheMixesWindowAndAPressInTheViewEndsAMenuItemsSelection()
     {
         using (var run = new PlayerRun())

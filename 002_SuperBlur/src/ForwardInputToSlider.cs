@@ -16,7 +16,7 @@ public class ForwardInputToSlider : MonoBehaviour
 
     /// <summary>
     /// An empty field resets the slider to EraseValue. Parsing uses the invariant culture, so "1.5"
-    /// works under any locale; any other unparsable text throws FormatException.
+    /// works under any locale; any other text, a decimal comma included, throws FormatException.
     /// </summary>
     void UpdateValueFromString(string value)
     {
@@ -27,7 +27,7 @@ public class ForwardInputToSlider : MonoBehaviour
         }
         else
         {
-            newValue = float.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
+            newValue = float.Parse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         if (my_slider)
