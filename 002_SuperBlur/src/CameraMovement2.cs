@@ -135,7 +135,6 @@ public class CameraMovement2 : MonoBehaviour
             // The pan offset is in viewport units times the focus distance, so a pan moves the
             // same share of the screen at any zoom.
             transform.Translate(move * DistanceToFocusPoint(), Space.Self);
-            mouseOrigin = Input.mousePosition; 
         } else if ( zom ) {
             Zoom (-mouseMoveY * ZoomSpeedDrag);
         } else if ( rot ) {
@@ -144,6 +143,8 @@ public class CameraMovement2 : MonoBehaviour
             // horizon stays level.
             transform.RotateAround (orbitPoint, transform.right, -mouseMoveY * RotateSpeed);
         }
+        // Kept on every frame, so a pan that begins during another drag starts from here.
+        mouseOrigin = Input.mousePosition;
     }
 
     #region Render Size
