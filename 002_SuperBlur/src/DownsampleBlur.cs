@@ -48,12 +48,9 @@ public class DownsampleBlur : MonoBehaviour {
             Graphics.Blit(prev, curr, BlurMat);
             RenderTexture.ReleaseTemporary(prev);
             prev = curr;
-            if (i == downsample - 1)
-            {
-                RenderTexture.ReleaseTemporary(curr);
-            }
         }
         Graphics.Blit(prev, output);
+        RenderTexture.ReleaseTemporary(prev);
         timer.Stop();
         UnityEngine.Debug.Log("D time: " + timer.Elapsed);
 
