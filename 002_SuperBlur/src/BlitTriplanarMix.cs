@@ -39,8 +39,10 @@ public class BlitTriplanarMix : MonoBehaviour
 
     void Sample() {
         Debug.Log("Sample now!");
-        // A new texture is made on every sample and the previous one is not released here; size is
-        // res by res with no depth buffer.
+        // A new texture is made on every sample and the previous one is destroyed; size is res by
+        // res with no depth buffer.
+        if (tex != null)
+            Destroy(tex);
         tex = new RenderTexture(res, res, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Linear);
         // The mesh is drawn with its world matrix so the material's MeshMatrix inverse can map
         // back to mesh space.

@@ -50,5 +50,6 @@ public class DilationTest : MonoBehaviour {
             Graphics.Blit(tmp, rt);
             RenderTexture.ReleaseTemporary(tmp);
         }
+        Destroy(mat);
     }
 }

@@ -128,11 +128,11 @@ public class Popup : MonoBehaviour
     }
 
     /// <summary>
-    /// Passes no runtime flag, so PopupManager deactivates the object rather than destroying it.
+    /// Passes its runtime flag, so PopupManager destroys a clone and only deactivates the template.
     /// </summary>
     void ClosePopup()
     {
-        PopupManager.Instance.RemovePopup(this.gameObject);
+        PopupManager.Instance.RemovePopup(this.gameObject, IsRuntimePopup);
 
     }
     

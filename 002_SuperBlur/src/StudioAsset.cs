@@ -24,6 +24,7 @@ public class StudioAsset : MonoBehaviour,
     private ProjectsCanvas projectsCanvas;
     private LayerOrganizer layerOrganizer;
     public Image PreviewImage;
+    private Sprite preview;
     private Image backgroundImage;
     public bool IsSelected;
     private bool hover;
@@ -82,11 +83,21 @@ public class StudioAsset : MonoBehaviour,
         // decodes.
         Texture2D previewTex = new Texture2D(2, 2, TextureFormat.RGB24, false);
         previewTex.LoadImage(imageBytes);
-        Sprite presImage = Sprite.Create(previewTex, new Rect(0, 0, previewTex.width, previewTex.height), new Vector2(0.5f, 0.5f));
-        PreviewImage.sprite = presImage;
+        preview = Sprite.Create(previewTex, new Rect(0, 0, previewTex.width, previewTex.height), new Vector2(0.5f, 0.5f));
+        PreviewImage.sprite = preview;
         PreviewImage.color = Color.white;
 
         yield return null;
+    }
+
+    private void OnDestroy()
+    {
+        // The preview made for this row goes with it.
+        if (preview)
+        {
+            Destroy(preview.texture);
+            Destroy(preview);
+        }
     }
 
     public void DoubleClickedMe()

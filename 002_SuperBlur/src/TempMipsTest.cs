@@ -2,6 +2,7 @@ using UnityEngine;
 
 public class TempMipsTest : MonoBehaviour {
     public Texture OriginalTex;
+    RenderTexture tempTex;
     // Use this for initialization
     void Start () {
         MakeTempTexWithMips();
@@ -20,9 +21,14 @@ public class TempMipsTest : MonoBehaviour {
         RenderTextureDescriptor rtd = new RenderTextureDescriptor(OriginalTex.width, OriginalTex.height, RenderTextureFormat.ARGBFloat, 0);
         rtd.useMipMap = true;
         rtd.autoGenerateMips = true;
-        RenderTexture tempTex = RenderTexture.GetTemporary(rtd);
+        tempTex = RenderTexture.GetTemporary(rtd);
         Graphics.Blit(OriginalTex, tempTex);
-        // The material keeps the temporary, so it is not released here.
+        // The material keeps the temporary, so it is released only when this is destroyed.
         rend.material.mainTexture = tempTex;
+    }
+
+    void OnDestroy () {
+        if (tempTex)
+            RenderTexture.ReleaseTemporary(tempTex);
     }
 }
