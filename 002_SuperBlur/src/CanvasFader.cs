@@ -14,6 +14,8 @@ public class CanvasFader : MonoBehaviour
 
     public bool FadeAtStart = true;
 
+    private Coroutine fadeIn;
+
     // Use this for initialization
     void Awake()
     {
@@ -25,7 +27,7 @@ public class CanvasFader : MonoBehaviour
         // Skipping the fade applies to one enable only; the flag resets so later enables fade
         // again.
         if(FadeAtStart)
-            StartCoroutine(FadeInRoutine());
+            fadeIn = StartCoroutine(FadeInRoutine());
         else 
             FadeAtStart = true;
     }
@@ -52,8 +54,10 @@ public class CanvasFader : MonoBehaviour
 
     IEnumerator FadeOutRoutine(UnityAction endAction)
     {
+        if (fadeIn != null)
+            StopCoroutine(fadeIn);
         cg.interactable = false;
-        // Always starts from fully opaque, even if a fade-in is still running.
+        // Always starts from fully opaque; a fade-in still running is stopped.
         float alpha = 1f;
         while (alpha > 0f)
         {

@@ -31,7 +31,7 @@ public class InputFieldExtras : MonoBehaviour
 	private void Update()
 	{
 		// f is null when Start found no InputField; the warning there flags that case.
-		if(f.isFocused && Input.GetKeyDown(KeyCode.Tab) && nextField != null)
+		if(f && f.isFocused && Input.GetKeyDown(KeyCode.Tab) && nextField != null)
 			nextField.Select();
 	}
 

@@ -30,6 +30,8 @@ namespace Evvezo
             gameObject.SetActive(true);
 
             doingText = status;
+            // maxValue is set before value, so the Slider does not clamp value to the old maximum.
+            Slider.maxValue = max;
             Slider.value = current;
 
             switch (msgFormat)
@@ -46,9 +48,6 @@ namespace Evvezo
                     Text.text = string.Format(status + " {0:F0} %", (current * 100) / max);
                     break;
             }
-
-            // maxValue is set after value, so the Slider may first clamp value to the old maximum.
-            Slider.maxValue = max;
         }
 
         public void UpdateProgress(float current, MessageFormat msgFormat = MessageFormat.CountMode)
