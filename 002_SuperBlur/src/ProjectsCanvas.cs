@@ -489,6 +489,12 @@ public class ProjectsCanvas : MonoBehaviour
 
     private void SaveAsset(string newName)
     {
+        // A mix needs a name: without one it would be written as .xml into the project folder itself.
+        if (string.IsNullOrEmpty(newName))
+        {
+            PopupManager.Instance.ShowErrorPanel("No Mix Name", "Please name your Mix.");
+            return;
+        }
         // The mix gets its own folder named after it, holding <name>.xml, e.g.
         // Projects/P/Rust/Rust.xml.
         string newAssetPath = Path.Combine(selectedProject.ProjectFolder, newName);

@@ -82,11 +82,11 @@ public class TopMenuButton : MonoBehaviour, IPointerDownHandler, IPointerEnterHa
 	}
     public void OnPointerDown(PointerEventData data)
     {
-        // A second press on an open button closes it; otherwise TopMenu is asked to make this one
-        // the visible button.
+        // A second press on an open button closes it and the background catcher; otherwise TopMenu
+        // is asked to make this one the visible button.
         if (ShowingStuff)
         {
-            ToggleStuff(false);
+            topMenu.UnselectAll();
         }
         else
         {
