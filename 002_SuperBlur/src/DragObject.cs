@@ -56,8 +56,7 @@ public class DragObject : MonoBehaviour, IDragHandler, IEndDragHandler, IBeginDr
         for (int i = 0; i < FadeArt.Length; i++)
 		{
 			FadeArt[i].enabled = true;
-			// FadeOpacity is not used; the fade-in target is fixed at 0.75.
-			FadeArt[i].CrossFadeAlpha(0.75f, FadeInTime, true);
+			FadeArt[i].CrossFadeAlpha(FadeOpacity, FadeInTime, true);
 		}
 		for (int i = 0; i < HideArt.Length; i++)
 		{

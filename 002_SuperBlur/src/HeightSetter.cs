@@ -25,6 +25,7 @@ public class HeightSetter : MonoBehaviour {
 
         yield return new WaitForEndOfFrame();
         float height = 0f;
+        int shown = 0;
         if (vertGroup)
         {
             height += vertGroup.padding.top + vertGroup.padding.bottom;
@@ -36,9 +37,8 @@ public class HeightSetter : MonoBehaviour {
             {
                 height += resizeRect.GetChild(i).GetComponent<RectTransform>().sizeDelta.y;
 
-                // Spacing is skipped for the first and last child index even when those are
-                // inactive, so the count can be off by one spacing when edge children are hidden.
-                if (vertGroup && i != 0 && i != resizeRect.childCount - 1)
+                // Spacing goes before each active child but the first: n-1 gaps for n children.
+                if (vertGroup && shown++ > 0)
                 {
                     height += vertGroup.spacing;
                 }

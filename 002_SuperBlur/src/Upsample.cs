@@ -1,7 +1,7 @@
 using UnityEngine;
 
 public class Upsample : MonoBehaviour {
-    [Range(0, 6)]
+    [Range(1, 6)]
     public int upsample = 1;
 
     private void Awake()
@@ -12,8 +12,7 @@ public class Upsample : MonoBehaviour {
     public void OnRenderImage(RenderTexture source, RenderTexture destination)
     {
         source.filterMode = FilterMode.Bilinear;
-        // Multiplies the size, e.g. 512 * 2 = 1024. The Range allows 0, which requests a 0x0
-        // texture.
+        // Multiplies the size, e.g. 512 * 2 = 1024.
         int rtW = source.width * upsample;
         int rtH = source.height * upsample;
         RenderTexture rt = RenderTexture.GetTemporary(rtW, rtH, 0, source.format);

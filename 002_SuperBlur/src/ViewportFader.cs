@@ -45,6 +45,10 @@ public class ViewportFader : MonoBehaviour {
             Debug.LogWarning("Already showing stored frame.");
             if (keepPotentialStoredFrame)
             {
+                // A hide fade still running is stopped, so the frame stays shown.
+                StopAllCoroutines();
+                storedFrameRenderer.material.SetFloat(opacityShaderID, 1);
+                cam.cullingMask = (int)WaitCulling;
                 return;
             }
             else
