@@ -11,6 +11,8 @@ public class VerticalLayoutGroupUpwards : VerticalLayoutGroup {
     protected override void OnTransformChildrenChanged()
     {
         base.OnTransformChildrenChanged();
+        // Gather the children now: the layout pass that would do it comes later.
+        CalculateLayoutInputHorizontal();
 
         Vector3 originalPosition = transform.position;
         float height = 10f;

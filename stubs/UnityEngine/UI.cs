@@ -898,6 +898,11 @@ namespace UnityEngine.UI
         protected virtual void OnTransformChildrenChanged()
         {
         }
+
+        // The layout pass that gathers the children: rectChildren gathers them on each read, so nothing is left to do.
+        public virtual void CalculateLayoutInputHorizontal()
+        {
+        }
     }
 
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
