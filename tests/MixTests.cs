@@ -105,6 +105,28 @@ public class MixTests
     }
 
     [Fact]
+    public void ChangingTheGroundSizeReloadsTheLayers()
+    {
+        using (var run = new PlayerRun())
+        {
+            // A surface whose displacement file cannot be read, and a liquid clipped onto a noise that had no opacity then.
+            var rock = AddRockToLibrary(run);
+            File.WriteAllText(Path.Combine(rock, "rock_displacement.png"), "");
+            var json = Path.Combine(rock, "rock.json");
+            File.WriteAllText(json, File.ReadAllText(json).Replace("}]}", "},{\"type\":\"displacement\",\"uri\":\"rock_displacement.png\"}]}"));
+            var log = run.FirstStart(NewMix.Concat(new[]
+            {
+                "call LayerOrganizer.AddLayerFromFolder " + rock, "call LayerOrganizer.AddDefaultNoise", "set SliderInputField#OpacitySlider.inputField 0",
+                "call LayerOrganizer.AddDefaultLiquid", "set ScanLayer#Liquid.ClippingToggle true", "frames 3",
+                "call LayerStackItem#Noise.SelectMe", "set SliderInputField#OpacitySlider.inputField 1", "frames 3",
+                "call BaseLayer.SelectGroundSize 2", "frames 30", "call BaseLayer.SelectGroundSize 1", "frames 30", "show LayerOrganizer",
+            }).ToArray());
+            Assert.Contains("[LayerOrganizer] Liquid | Noise | Rock", log);
+            Assert.Contains("Blitting Liquid to Noise", log.Substring(log.IndexOf("> call BaseLayer.SelectGroundSize 1")));
+        }
+    }
+
+    [Fact]
     public void SwitchingTheWorkflowConvertsTheSurfacesMaps()
     {
         using (var run = new PlayerRun())

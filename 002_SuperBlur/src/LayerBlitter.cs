@@ -152,16 +152,16 @@ public class LayerBlitter : MonoBehaviour
         newLayerToLayerBlit.Tweaking = tweaking;
         newLayerToLayerBlit.RealBlur = realBlur;
         // A new list and coroutine are started only when no queue is running and nothing is
-        // loading. Otherwise the blit is appended to the existing list. While loading with no
-        // queue running, it is appended to the previous list, which is only drained by the next
-        // started queue if that queue creates a fresh list, so such entries are dropped.
+        // loading. Otherwise the blit is appended to the running queue's list. While loading with
+        // no queue running, nothing is queued: every load ends by prepacking all layers, which
+        // asks for these blits again.
         if (!RunningLayerToLayerBlits && !LayerOrganizer.Instance.LoadingStuff())
         {
             QueuedLayerToLayerBlits = new List<QueuedLayerToLayerBlit>();
             QueuedLayerToLayerBlits.Add(newLayerToLayerBlit);
             StartCoroutine(RunLayerToLayerBlitQueue());
         }
-        else
+        else if (RunningLayerToLayerBlits)
         {
             QueuedLayerToLayerBlits.Add(newLayerToLayerBlit);
         }

@@ -546,14 +546,15 @@ public class LayerPrePacker : MonoBehaviour {
         // A width of 1 marks the placeholder texture allocated for Solid and Liquid layers that
         // have no clipping layers. It is filled with a constant colour instead of being
         // frequency-filtered.
-        if (layer.TweakedDisplacement.width == 1) {
+        if (layer.TweakedDisplacement && layer.TweakedDisplacement.width == 1) {
             TextureHelper.ClearRenderTexture(layer.TweakedDisplacement, new Color(.5f, 0f, 1, 1));
         } else {
             bool useHighQuality = PerformanceSettings.Instance.UseHighQualityBlur(exporting);
             Debug.Log("Adjusting displacement frequencies");
-            TextureHelper.AdjustRenderTextureFrequencies(layer.TweakedDisplacement, layer.TweakedDisplacement, layer.Settings.Blend.FrequencyHigh, layer.Settings.Blend.FrequencyLow, layer.Settings.Blend.FrequencyBalance, useHighQuality, false);
+            if (layer.TweakedDisplacement)
+                TextureHelper.AdjustRenderTextureFrequencies(layer.TweakedDisplacement, layer.TweakedDisplacement, layer.Settings.Blend.FrequencyHigh, layer.Settings.Blend.FrequencyLow, layer.Settings.Blend.FrequencyBalance, useHighQuality, false);
             // The normal map is filtered only when a high or low frequency value differs from 1.
-            // Displacement is always filtered on this path.
+            // Displacement, where the layer has one, is always filtered on this path.
             if (layer.Settings.Blend.FrequencyHigh != 1f || layer.Settings.Blend.FrequencyLow != 1f) {
                 Debug.Log("Adjusting normalmap frequencies");
                 TextureHelper.AdjustRenderTextureFrequencies(layer.TweakedNormalsGloss, layer.TweakedNormalsGloss, layer.Settings.Blend.FrequencyHigh, layer.Settings.Blend.FrequencyLow, layer.Settings.Blend.FrequencyBalance, useHighQuality, true);
