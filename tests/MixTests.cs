@@ -69,6 +69,9 @@ public class MixTests
                 "call LayerStackItem#Rock.SelectMe", "show LayerControls",
                 "call LayerStackItem#Solid.SelectMe", "show LayerControls",
                 "call LayerStackItem#Noise.SelectMe", "show LayerControls",
+                // A reset of the repetitions is no repetition change: the next drag ends without reloading the maps.
+                "call LayerStackItem#Rock.SelectMe", "call LayerControls.ResetRepetitions",
+                "down", "set SliderInputField#OffsetUSlider.inputField 0.2", "frames 2", "up", "frames 3",
             }).ToArray());
             // The frequencies (high, low, balance), repetitions, offset U and V, rotation; opacity, blend amount and border; noise amplitude,
             // then frequency, octaves, lacunarity, persistance, cuts and clamp as a new noise layer has them.
@@ -76,6 +79,7 @@ public class MixTests
             Assert.Contains("[LayerControls] 0.25 | 0.4 | 0.1", log);
             Assert.Contains("[LayerControls] 1 | 0.7 | 2 | 3 | 2 | 0.5 | -1 | 1 | 0", log);
             Assert.True(log.Split('\n').Count(l => l.StartsWith("Mixed ")) >= 10, log);
+            Assert.DoesNotContain("best matched file", log.Substring(log.IndexOf("> call LayerControls.ResetRepetitions")));
         }
     }
 

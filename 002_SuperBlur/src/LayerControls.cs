@@ -1206,10 +1206,10 @@ public class LayerControls : Singleton<LayerControls>
 
     public void ResetRepetitions()
     {
-        // The baseline is matched to the current value before the reset, so the slider callbacks
+        // The baseline is matched to the ideal value after the reset, so the slider callbacks
         // that follow do not count as a changed repetition.
-        repetitionsOnMouseDown = layerOrganizer.SelectedLayer.Settings.UV.Repetitions;
         layerOrganizer.SelectedLayer.UseIdealRepetitions();
+        repetitionsOnMouseDown = layerOrganizer.SelectedLayer.Settings.UV.Repetitions;
         UpdateLayerInfo(layerOrganizer.SelectedLayer);
         foreach (var repetitionSlider in RepetitionSliderInput)
         {
