@@ -99,12 +99,16 @@ public class MixTests
                 "call LayerStackItem#Solid.SelectMe", "call LayerOrganizer.HotKeyDelete", "frames 3", "show LayerOrganizer",
                 // Unclipped with its target gone, the toggle shows it, so ticking it clips again.
                 "set ScanLayer#Liquid.VisibilityToggle true", "set ScanLayer#Liquid.ClippingToggle true", "frames 3",
+                // Ctrl+click on the one selected paint channel deselects it.
+                "call LayerOrganizer.AddDefaultPaint", "call LayerStackItem#Albedo.SelectMe", "key LeftControl call LayerStackItem#Albedo.SelectMe", "show LayerControls",
             }).ToArray());
             Assert.Contains("[LayerOrganizer] Liquid | Solid | Noise", log);
             Assert.Contains("Blitting Liquid to Solid", log);
             Assert.Contains("Blitting Liquid to Noise", log);
             Assert.Contains("[LayerOrganizer] Liquid | Noise", log);
             Assert.Contains("Mixed 2 layers at 256 px", log);
+            Assert.DoesNotContain("Sequence contains no elements", log);
+            Assert.Contains("> show LayerControls\n[LayerControls] \n", log);
         }
     }
 

@@ -63,6 +63,16 @@ public class SaveTests
             Assert.Contains("[MainCanvas] Rocks — Metalness Workflow", log);
             Assert.Contains("[LayerControls] 0.25 | 0 | 0", log);
             Assert.Contains("[LayerControls] 1 | 0.7 | 2 | 3 | 2 | 0.5 | -1 | 1 | 0", log);
+
+            // A solid saved without its AO channel cannot be set up; the load shows why and goes on to the other layers.
+            var xml = run.PathOf("Files/Projects/Walls/Rocks/Rocks.xml");
+            var text = File.ReadAllText(xml);
+            int ao = text.IndexOf("<AOChannel>", text.IndexOf("<Type>Solid</Type>"));
+            File.WriteAllText(xml, text.Remove(ao, text.IndexOf("</AOChannel>", ao) + "</AOChannel>".Length - ao));
+            log = run.Start("call ProjectsCanvas.ShowOpenAsset", "call StudioAsset#Rocks.ClickedMe", "call ProjectsCanvas.ClickedOpen", "frames 20",
+                "show LayerOrganizer", "show ErrorPanel2");
+            Assert.Contains("[LayerOrganizer] Paint | Noise | Solid", log);
+            Assert.Contains("[Flat Error] Error setting up flat layer", log);
         }
     }
 

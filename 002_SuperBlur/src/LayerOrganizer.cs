@@ -1015,10 +1015,9 @@ public class LayerOrganizer : MonoBehaviour
     public void RemoveLayerStackItemFromSelectedList(LayerStackItem lsi)
     {
         this.SelectedLayerStackItems.Remove(lsi);
-        // Throws if removing this item empties the selection, because Last needs at least one
-        // element.
-        var nextInSelection = this.SelectedLayerStackItems.Last();
-        this.SelectedLayer = nextInSelection.GetComponent<ScanLayer>();
+        // Removing the only selected item leaves no layer selected, and the controls are hidden.
+        var nextInSelection = this.SelectedLayerStackItems.LastOrDefault();
+        this.SelectedLayer = nextInSelection ? nextInSelection.GetComponent<ScanLayer>() : null;
         this.layerControls.ToggleControls(nextInSelection, true);
     }
     /// <summary>
@@ -1376,12 +1375,13 @@ public class LayerOrganizer : MonoBehaviour
             newLayer.DisplacementScale = LayerPrePacker.StandardHeight;
             AssignFlatMaps(newLayer);
             LayerPrePacker.Instance.AdjustLayerTextures(newLayer,false);
-            this.LayerAdded(newLayer);
         }
         catch (System.Exception ex)
         {
             this.popupManager.ShowErrorPanel("Flat Error", "Error setting up flat layer\n\n" + ex.Message, this.popupManager.StudioLogo);
         }
+        // Reported even if setup threw, so a load counts this layer and goes on.
+        this.LayerAdded(newLayer);
 
         // Runs even if setup threw, so the layer still shows its label and icon.
         UpdateNameAndIcon(newLayer, newLayer.Settings.Label);
