@@ -305,6 +305,7 @@ public class LayerPrePacker : MonoBehaviour {
             RenderTexture.ReleaseTemporary(tempGlossTarget);
             RenderTexture.ReleaseTemporary(tempTarget);
         }
+        Destroy(packRedIntoAlpha);
 
         if (layer.TweakedDisplacement) {
             PreDilatedHexaplanarProject(layer, null, layer.TweakedDisplacement, layer.SourceDisplacement, displacementForce, worldPos, worldNormals, ref hexDisplacementMat, Color.gray);
@@ -481,10 +482,7 @@ public class LayerPrePacker : MonoBehaviour {
             }
             if (layer.SourceMetalness) {
                 if (layer.TweakedMetalness) {
-                    // Metalness goes through the UV material with only this plain blit. The scale,
-                    // offset and rotation set by the last AdjustUVBlit call on adjustUVMat still
-                    // apply to it.
-                    Graphics.Blit(layer.SourceMetalness, layer.TweakedMetalness, adjustUVMat);
+                    AdjustUVBlit(layer.SourceMetalness, layer.TweakedMetalness, adjustUVMat, offset, resultMultiply, rotate, halfRepeatOffset, tileX, tileY);
                 }
             }
         } else {
@@ -713,10 +711,11 @@ public class LayerPrePacker : MonoBehaviour {
             case ScanLayer.LayerType.Atlas:
                 if (Mixer.UsingMetalnessWorkflow) {
                     // If any required texture is missing, the whole set is reallocated, including
-                    // textures that already exist.
-                    newTextureNeeded = (!layer.TweakedDisplacement || !layer.TweakedAlbedoAO || !layer.TweakedNormalsGloss || !layer.TweakedMetalness || (!layer.TweakedOpacity && layer.SourceOpacity));
+                    // textures that already exist. Displacement, metalness, specular and opacity
+                    // are required only when their source exists.
+                    newTextureNeeded = ((!layer.TweakedDisplacement && layer.SourceDisplacement) || !layer.TweakedAlbedoAO || !layer.TweakedNormalsGloss || (!layer.TweakedMetalness && layer.SourceMetalness) || (!layer.TweakedOpacity && layer.SourceOpacity));
                 } else {
-                    newTextureNeeded = (!layer.TweakedDisplacement || !layer.TweakedDiffuseAO || !layer.TweakedNormalsGloss || !layer.TweakedSpecular || (!layer.TweakedOpacity && layer.SourceOpacity));
+                    newTextureNeeded = ((!layer.TweakedDisplacement && layer.SourceDisplacement) || !layer.TweakedDiffuseAO || !layer.TweakedNormalsGloss || (!layer.TweakedSpecular && layer.SourceSpecular) || (!layer.TweakedOpacity && layer.SourceOpacity));
                 }
                 if (newTextureNeeded) {
                     CreateTweakedTextures(layer, Mixer.Instance.WorkingResolution);
@@ -738,9 +737,8 @@ public class LayerPrePacker : MonoBehaviour {
                 newTextureNeeded = newTextureNeeded || slicingShift;
                 if (newTextureNeeded) {
                     // Solid and Liquid textures are allocated at working resolution only when
-                    // clipping layers exist and the state has just shifted. Otherwise they get 1 x
-                    // 1 placeholders.
-                    int res = layer.LinkedClippingLayers.Count > 0 && slicingShift ? Mixer.Instance.WorkingResolution : 1;
+                    // clipping layers exist. Otherwise they get 1 x 1 placeholders.
+                    int res = layer.LinkedClippingLayers.Count > 0 ? Mixer.Instance.WorkingResolution : 1;
                     CreateTweakedTextures(layer, res);
                 }
                 break;
@@ -749,13 +747,13 @@ public class LayerPrePacker : MonoBehaviour {
                 bool existingSources = layer.LinkedClippingLayers.Count > 0;
                 if (existingSources) {
                     // A Paint layer keeps paint copies only while it has clipping layers. It
-                    // reallocates when any source lacks its copy, and otherwise destroys every
-                    // paint copy.
+                    // reallocates when any source lacks its copy; without clipping layers it
+                    // destroys every paint copy.
                     newTextureNeeded = !layer.TweakedDiffusePaint && layer.SourceDiffuse || !layer.TweakedDisplacementPaint && layer.SourceDisplacement || !layer.TweakedGlossPaint && layer.SourceGloss || !layer.TweakedNormalsPaint && layer.SourceNormals || !layer.TweakedSpecularPaint && layer.SourceSpecular;
                 }
                 if (newTextureNeeded) {
                     CreateTweakedTextures(layer, Mixer.Instance.WorkingResolution);
-                } else {
+                } else if (!existingSources) {
                     if (layer.TweakedDiffusePaint) {
                         Destroy(layer.TweakedDiffusePaint);
                         layer.TweakedDiffusePaint = null;
@@ -783,16 +781,16 @@ public class LayerPrePacker : MonoBehaviour {
                 bool layerAmplifies = layer.Settings.Noise.Amplitude > 0;
                 bool isClipping = layer.LinkedClippingLayers.Count > 0;
                 bool isProjected = BaseLayer.CurrentBaseType != BaseLayer.BaseType.Plane;
-                // Noise textures are allocated only when the amplitude is positive, and either the
-                // base is projected or the layer clips while lacking either texture.
-                newTextureNeeded = layerAmplifies && (!tempTexNeeded && isClipping || isProjected);
+                // Noise textures are allocated only when the amplitude is positive, either texture
+                // is missing, and the base is projected or the layer clips.
+                newTextureNeeded = layerAmplifies && !tempTexNeeded && (isClipping || isProjected);
                 if (newTextureNeeded) {
                     CreateTweakedTextures(layer, Mixer.Instance.WorkingResolution);
                 } else {
                     // These textures are destroyed but the fields are not set to null. Code that
                     // tests them afterwards uses Unity's destroyed-object check, which treats them
                     // as false.
-                    if (tempTexNeeded && !isClipping) {
+                    if (tempTexNeeded && !isClipping && !(layerAmplifies && isProjected)) {
                         if (layer.TweakedNormalsGloss)
                             Destroy(layer.TweakedNormalsGloss);
                         if (layer.TweakedDisplacement)
