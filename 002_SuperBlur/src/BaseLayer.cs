@@ -247,6 +247,8 @@ public class BaseLayer : MonoBehaviour
 	{
 		if (CurrentBaseType == BaseType.Plane)
 		{
+			if (uvMask)
+				Destroy(uvMask);
 			uvMask = null;
 		}
 		else
@@ -267,6 +269,8 @@ public class BaseLayer : MonoBehaviour
 			rtDesc.useMipMap = false;
 			rtDesc.autoGenerateMips = false;
 
+			if (uvMask)
+				Destroy(uvMask);
 			uvMask = new RenderTexture(rtDesc);
 			uvMask.filterMode = FilterMode.Point;
 		}

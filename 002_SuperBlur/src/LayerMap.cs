@@ -41,9 +41,9 @@ public class LayerMap : Context
 		Opacity = 1;
 		Intensity = 10;
 		Visible = true;
-		// Overrides the flag set by the MapType setter above, so a displacement type passed with
-		// isDisplacement false has its Intensity left out of XML.
-		this.isDisplacement = isDisplacement;
+		// Adds to the flag set by the MapType setter above, so a displacement type keeps its
+		// Intensity in XML whatever is passed here.
+		this.isDisplacement |= isDisplacement;
 		blendModeListProperty.Value = new List<string>(blendModes);
 		// Assigned after MapType, so a caller's true here shows blend modes even for displacement.
 		showBlendModesProperty.Value = showBlendModes;

@@ -181,12 +181,13 @@ public class MapConverter : MonoBehaviour
         int albedoWidth = albedoInput != null ? albedoInput.width : 1;
         int metalnessWidth = metalnessInput != null ? metalnessInput.width : 1;
         int maxWidth = Mathf.Max(albedoWidth, metalnessWidth);
+        int maxHeight = Mathf.Max(albedoInput != null ? albedoInput.height : 1, metalnessInput != null ? metalnessInput.height : 1);
 
         int albedoFormat = albedoInput != null ? TextureHelper.TextureFormatBitDepth(albedoInput.format) : 8;
         int metalnessFormat = metalnessInput != null ? TextureHelper.TextureFormatBitDepth(metalnessInput.format) : 8;
         int maxBitDepth = Mathf.Max(albedoFormat, metalnessFormat);
         var format = TextureHelper.RenderTextureFormatFromChannels(3, maxBitDepth);
-        var descriptor = new RenderTextureDescriptor(maxWidth, maxWidth, format);
+        var descriptor = new RenderTextureDescriptor(maxWidth, maxHeight, format);
         RenderTexture newSpec = new RenderTexture(descriptor);
         createSpecMat.SetTexture(albedoShaderID, albedoInput);
         createSpecMat.SetTexture(metalnessShaderID, metalnessInput);

@@ -159,6 +159,7 @@ public class ObjectCamera : MonoBehaviour
 
 		//Output back to rt
 		Graphics.Blit(newDiffuseTex, oldTex, MatDiffuseToLoop);
+		Destroy(MatDiffuseToLoop);
 
 		//Release the snapshots
 		RenderTexture.ReleaseTemporary(newDiffuseTex);
@@ -187,6 +188,7 @@ public class ObjectCamera : MonoBehaviour
 		Shader.SetGlobalTexture(layerGloss, newGloss);
 
 		Graphics.Blit(newNormals, oldTex, MatNormalToLoop);
+		Destroy(MatNormalToLoop);
 
 		RenderTexture.ReleaseTemporary(newNormals);
 
