@@ -69,6 +69,9 @@ public class MixTests
                 "call LayerStackItem#Rock.SelectMe", "show LayerControls",
                 "call LayerStackItem#Solid.SelectMe", "show LayerControls",
                 "call LayerStackItem#Noise.SelectMe", "show LayerControls",
+                // A reset of the repetitions is no repetition change: the next drag ends without reloading the maps.
+                "call LayerStackItem#Rock.SelectMe", "call LayerControls.ResetRepetitions",
+                "down", "set SliderInputField#OffsetUSlider.inputField 0.2", "frames 2", "up", "frames 3",
             }).ToArray());
             // The frequencies (high, low, balance), repetitions, offset U and V, rotation; opacity, blend amount and border; noise amplitude,
             // then frequency, octaves, lacunarity, persistance, cuts and clamp as a new noise layer has them.
@@ -76,6 +79,7 @@ public class MixTests
             Assert.Contains("[LayerControls] 0.25 | 0.4 | 0.1", log);
             Assert.Contains("[LayerControls] 1 | 0.7 | 2 | 3 | 2 | 0.5 | -1 | 1 | 0", log);
             Assert.True(log.Split('\n').Count(l => l.StartsWith("Mixed ")) >= 10, log);
+            Assert.DoesNotContain("best matched file", log.Substring(log.IndexOf("> call LayerControls.ResetRepetitions")));
         }
     }
 
@@ -95,12 +99,38 @@ public class MixTests
                 "call LayerStackItem#Solid.SelectMe", "call LayerOrganizer.HotKeyDelete", "frames 3", "show LayerOrganizer",
                 // Unclipped with its target gone, the toggle shows it, so ticking it clips again.
                 "set ScanLayer#Liquid.VisibilityToggle true", "set ScanLayer#Liquid.ClippingToggle true", "frames 3",
+                // Ctrl+click on the one selected paint channel deselects it.
+                "call LayerOrganizer.AddDefaultPaint", "call LayerStackItem#Albedo.SelectMe", "key LeftControl call LayerStackItem#Albedo.SelectMe", "show LayerControls",
             }).ToArray());
             Assert.Contains("[LayerOrganizer] Liquid | Solid | Noise", log);
             Assert.Contains("Blitting Liquid to Solid", log);
             Assert.Contains("Blitting Liquid to Noise", log);
             Assert.Contains("[LayerOrganizer] Liquid | Noise", log);
             Assert.Contains("Mixed 2 layers at 256 px", log);
+            Assert.DoesNotContain("Sequence contains no elements", log);
+            Assert.Contains("> show LayerControls\n[LayerControls] \n", log);
+        }
+    }
+
+    [Fact]
+    public void ChangingTheGroundSizeReloadsTheLayers()
+    {
+        using (var run = new PlayerRun())
+        {
+            // A surface whose displacement file cannot be read, and a liquid clipped onto a noise that had no opacity then.
+            var rock = AddRockToLibrary(run);
+            File.WriteAllText(Path.Combine(rock, "rock_displacement.png"), "");
+            var json = Path.Combine(rock, "rock.json");
+            File.WriteAllText(json, File.ReadAllText(json).Replace("}]}", "},{\"type\":\"displacement\",\"uri\":\"rock_displacement.png\"}]}"));
+            var log = run.FirstStart(NewMix.Concat(new[]
+            {
+                "call LayerOrganizer.AddLayerFromFolder " + rock, "call LayerOrganizer.AddDefaultNoise", "set SliderInputField#OpacitySlider.inputField 0",
+                "call LayerOrganizer.AddDefaultLiquid", "set ScanLayer#Liquid.ClippingToggle true", "frames 3",
+                "call LayerStackItem#Noise.SelectMe", "set SliderInputField#OpacitySlider.inputField 1", "frames 3",
+                "call BaseLayer.SelectGroundSize 2", "frames 30", "call BaseLayer.SelectGroundSize 1", "frames 30", "show LayerOrganizer",
+            }).ToArray());
+            Assert.Contains("[LayerOrganizer] Liquid | Noise | Rock", log);
+            Assert.Contains("Blitting Liquid to Noise", log.Substring(log.IndexOf("> call BaseLayer.SelectGroundSize 1")));
         }
     }
 
