@@ -26,8 +26,8 @@ public class SaveTests
                 { "call LayerStackItem#" + c + ".SelectMe", "call LayerOrganizer.ButtonLoadImage", "browse " + image }).ToArray();
             var log = run.FirstStart(SavedRocks.Concat(paint).Concat(new[]
             {
-                // Saving again goes to the same file; three paint maps take three frames to write.
-                "call LayerOrganizer.SaveAsset", "call TopMenu.ExitApplication", "frames 5",
+                // Saving again goes to the same file; three paint maps take three frames to write, also with a paint layer without maps.
+                "call LayerOrganizer.AddDefaultPaint", "frames 3", "call LayerOrganizer.SaveAsset", "call TopMenu.ExitApplication", "frames 5",
                 "call TopMenu.ExitApplication", "frames 3", "show LayerOrganizer",
             }).ToArray());
             var mix = run.PathOf("Files/Projects/Walls/Rocks");
@@ -36,7 +36,7 @@ public class SaveTests
             Assert.Contains("<Amplitude>0.7</Amplitude>", xml);
             Assert.Contains("<LayerStyle>Masked</LayerStyle>", xml);
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(Path.Combine(mix, "Preview.png")).Take(4));
-            var maps = Directory.GetFiles(Directory.GetDirectories(Path.Combine(mix, "Paint")).Single()).Select(Path.GetFileNameWithoutExtension);
+            var maps = Directory.GetFiles(Path.Combine(mix, "Paint"), "*", SearchOption.AllDirectories).Select(Path.GetFileNameWithoutExtension);
             Assert.Equal(new[] { "Albedo", "Displacement", "Gloss" }, maps.OrderBy(m => m));
             Assert.Contains("> call TopMenu.ExitApplication\nQuit cancelled", log);
             Assert.DoesNotContain("> show LayerOrganizer", log);
@@ -45,7 +45,7 @@ public class SaveTests
             log = run.Start("call ProjectsCanvas.ShowOpenAsset", "call StudioAsset#Rocks.ClickedMe", "call ProjectsCanvas.ClickedOpen", "frames 20",
                 "call LayerOrganizer.SaveAsset", "frames 10");
             Assert.Contains("Moving from", log);
-            Assert.Equal(3, Directory.GetFiles(Directory.GetDirectories(Path.Combine(mix, "Paint")).Single()).Length);
+            Assert.Equal(3, Directory.GetFiles(Path.Combine(mix, "Paint"), "*", SearchOption.AllDirectories).Length);
         }
     }
 

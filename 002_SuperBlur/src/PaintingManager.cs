@@ -785,6 +785,8 @@ public class PaintingManager : Singleton<PaintingManager>
     {
         bool started = false;
         string paintPath = Path.Combine(path, "Paint");
+        // Every paint layer's routine counts down once its maps are written, or at once without maps.
+        paintLayersSaving = layers.Count(layer => layer.Settings.Type == ScanLayer.LayerType.Paint);
 
         // Clear directory
         if (Directory.Exists(paintPath))
@@ -807,6 +809,7 @@ public class PaintingManager : Singleton<PaintingManager>
 
     private List<ProgressBar> paintProgressBars = new List<ProgressBar>();
     private bool savingPaintMaps = false;
+    private int paintLayersSaving;
     public IEnumerator SavePaintMapsRoutine(ScanLayer layer, string path)
     {
         if (!Directory.Exists(path))
@@ -853,12 +856,12 @@ public class PaintingManager : Singleton<PaintingManager>
             savingPaintMaps = true;
 
             ProgressBar progressBar = MixerManager.Instance.CreateNonBlockingProgressBar();
-            // The mix save finishes when the last open paint progress bar completes, not when a
-            // single layer does.
+            // The mix save finishes when the last paint layer's progress bar completes, not when a
+            // single layer's does.
             progressBar.OnCompleteEvent += () =>
             {
                 paintProgressBars.Remove(progressBar);
-                if (paintProgressBars.Count == 0)
+                if (--paintLayersSaving == 0)
                 {
                     LayerOrganizer.Instance.FinishSavingMix();
                 }
@@ -919,7 +922,7 @@ public class PaintingManager : Singleton<PaintingManager>
             
             savingPaintMaps = false;
         }
-        else
+        else if (--paintLayersSaving == 0)
         {
             LayerOrganizer.Instance.FinishSavingMix();
         }
