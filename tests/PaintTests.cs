@@ -71,10 +71,17 @@ public class PaintTests
     {
         using (var run = new PlayerRun())
         {
-            // Undoing the second stroke replays the first.
+            // Undoing the second stroke replays the first. Then eight more strokes on the map, a loaded image and two strokes:
+            // undoing the last trims the history to a starting point for the one before, and redo goes on from there.
+            var image = Path.Combine(MixTests.AddRockToLibrary(run), "rock_albedo.png");
             var log = run.FirstStart(Lines(PaintMix, new[] { "call LayerStackItem#Metalness.SelectMe" },
-                Stroke(900, 300, 1000, 300), Stroke(900, 400, 1000, 450), new[] { "key LeftControl+Z", "frames 3" }));
+                Stroke(900, 300, 1000, 300), Stroke(900, 400, 1000, 450), new[] { "key LeftControl+Z", "frames 3" },
+                Lines(Enumerable.Range(0, 8).Select(i => Stroke(900, 200 + 20 * i, 1000, 200 + 20 * i)).ToArray()),
+                new[] { "call LayerOrganizer.ButtonLoadImage", "browse " + image, "frames 3" }, Stroke(900, 420, 1000, 420), Stroke(900, 440, 1000, 440),
+                new[] { "key LeftControl+Z", "frames 3", "key LeftControl+Y", "frames 3" }));
             Assert.Contains("Undoing stroke indexed 1\nRecreate Paint using 1 useful history steps", log);
+            Assert.Contains("Undoing stroke indexed 11\nRecreate Paint using 2 useful history steps", log);
+            Assert.Contains("> key LeftControl+Y\nMixed 1 layers at 256 px", log);
         }
     }
 

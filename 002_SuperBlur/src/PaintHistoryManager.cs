@@ -223,6 +223,7 @@ public class PaintHistoryManager : MonoBehaviour
         Debug.Log("Undoing stroke indexed " + startStep);
 
         //Clear target layer maps
+        PaintHistoryBase undoneStep = PaintingHistory[startStep];
         ScanLayer undoLayer = PaintingHistory[startStep].TargetLayer;
         // All the layer's maps are cleared before replay; replay then rebuilds them from the
         // useful steps.
@@ -286,8 +287,9 @@ public class PaintHistoryManager : MonoBehaviour
         if (targetStep != null)
         {
             // Looked up by reference because inserts and removals during replay change its
-            // position.
-            currentHistoryIndex = PaintingHistory.IndexOf(targetStep);
+            // position. A target trimmed away was replaced by the starting point just before the
+            // undone step.
+            currentHistoryIndex = PaintingHistory.Contains(targetStep) ? PaintingHistory.IndexOf(targetStep) : PaintingHistory.IndexOf(undoneStep) - 1;
         }
         else
         {
