@@ -1284,22 +1284,27 @@ public class PaintingManager : Singleton<PaintingManager>
 
     internal void ReleaseOrigRTs()
     {
+        // Each is set to null once released, so a later stroke without that channel does not release it again.
         if (OrigDiffuse != null)
         {
             RenderTexture.ReleaseTemporary(OrigDiffuse);
+            OrigDiffuse = null;
         }
         if (OrigDisplacement != null)
         {
             RenderTexture.ReleaseTemporary(OrigDisplacement);
+            OrigDisplacement = null;
         }
 
         if (OrigGloss != null)
         {
             RenderTexture.ReleaseTemporary(OrigGloss);
+            OrigGloss = null;
         }
         if (OrigSpecular != null)
         {
             RenderTexture.ReleaseTemporary(OrigSpecular);
+            OrigSpecular = null;
         }
     }
 }
