@@ -530,6 +530,13 @@ public class PaintingManager : Singleton<PaintingManager>
         // base that each dab is recomposited onto.
         InitializePaintMaps();
 
+        // The first stroke first pushes the maps as they are, the baseline that undo returns to.
+        if (undoStack.Count == 0)
+        {
+            IEnumerator baseline = AddUndo(PaintColor, PaintSpecMetal, PaintGloss, PaintDisplacement);
+            while (baseline.MoveNext()) { }
+        }
+
         // Erase sets the source blend factor to zero, so the material removes colour instead of
         // adding it.
         if (BrushManager.Instance.Settings.Erase)
