@@ -57,14 +57,17 @@ public class PaintTests
             // A quad with UVs as a custom mesh: its strokes take the mesh path (PaintStroke).
             File.WriteAllText(run.PathOf("quad.obj"), "v -1 0 -1\nv 1 0 -1\nv 1 0 1\nv -1 0 1\nvt 0 0\nvt 1 0\nvt 1 1\nvt 0 1\nf 1/1 4/4 3/3 2/2\n");
             // A second stroke with Shift held draws a line on from where the first ended. Undo takes both back, the first
-            // to the clear maps from before it.
+            // to the clear maps from before it; a stroke then drops the two undone steps with their four maps' backups, and ten
+            // more let the oldest step fall off the undo stack with its backups.
             var log = run.FirstStart(Lines(PaintMix.Take(4).ToArray(), MixTests.NewMix,
                 new[] { "call BaseLayer.set_MeshType 2", "call BaseLayer.LoadCustomMesh", "browse " + run.PathOf("quad.obj"), "call LayerOrganizer.AddDefaultPaint", "frames 3" },
                 Stroke(900, 300, 1000, 300), new[] { "down LeftShift" }, Stroke(900, 400, 900, 400), new[] { "up LeftShift" }, Save,
-                new[] { "key LeftControl+Z", "frames 3", "key LeftControl+Z", "frames 3", "call LayerOrganizer.SaveAsset", "frames 20" }));
+                new[] { "key LeftControl+Z", "frames 3", "key LeftControl+Z", "frames 3", "call LayerOrganizer.SaveAsset", "frames 20" },
+                Lines(Enumerable.Range(0, 11).Select(i => Stroke(900, 300, 900, 300)).ToArray())));
             Assert.Equal("Albedo.png 256 Displacement.exr Gloss.png 256 Metalness.png 256", Maps(run));
             Assert.Equal(0, new Bitmap(Directory.GetFiles(run.PathOf("Files/Projects/Walls/Rocks/Paint"), "Albedo.png", SearchOption.AllDirectories).Single()).GetPixel(100, 100).A);
-            Assert.Equal(4, log.Split('\n').Count(l => l == "Mixed 1 layers at 256 px"));
+            Assert.Equal(15, log.Split('\n').Count(l => l == "Mixed 1 layers at 256 px"));
+            Assert.Equal(12, log.Split('\n').Count(l => l == "Warning: UNDO rt DISPOSE"));
             Assert.DoesNotContain("Exception", log);
         }
     }

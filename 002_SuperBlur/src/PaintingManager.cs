@@ -583,7 +583,9 @@ public class PaintingManager : Singleton<PaintingManager>
         // A new stroke clears the redo history, the same as any edit in linear undo.
         bFirstStroke = false;
 
-        // Clear redo dump
+        // Clear redo dump, releasing the backups of the dropped commands
+        foreach (PaintUndoCommand redoCommand in redoStack)
+            redoCommand.Dispose();
         redoStack.Clear();
 
         // Shift-click draws a straight line from where the previous stroke on this plane ended.
@@ -742,6 +744,9 @@ public class PaintingManager : Singleton<PaintingManager>
         // A command is pushed even when the list is empty. It then acts as a marker with nothing
         // to restore.
         PaintUndoCommand undoCommand = new PaintUndoCommand(list, paintAlbedo, paintSpecular, paintGloss, paintDisplacement);
+        // A full stack drops its oldest command, whose backups are released first.
+        if (undoStack.Count > UndoMaxCount)
+            undoStack.Last.Value.Dispose();
         undoStack.Push(undoCommand);
     }
 
@@ -1082,6 +1087,7 @@ public class PaintingManager : Singleton<PaintingManager>
 
         public void Dispose()
         {
+            listUndoRTPair.ForEach(x => x.Dispose());
             listUndoRTPair.Clear();
         }
 
