@@ -881,7 +881,7 @@ public class PlanePainter : MonoBehaviour
                 SetupMap(ref preInitedAlbedoDiffuse, RenderTextureFormat.ARGBHalf, RenderTextureReadWrite.Linear, Color.clear);
             }
 
-            if(CurrentTargetLayer.SourceMetalness == null && Singleton<PaintingManager>.Instance.PaintAlbedo)
+            if(CurrentTargetLayer.SourceMetalness == null && Singleton<PaintingManager>.Instance.PaintMetalness)
             {
                 SetupMap(ref preInitedSpecularMetalness, RenderTextureFormat.ARGBHalf, RenderTextureReadWrite.Linear, Color.clear);
             }
