@@ -206,7 +206,7 @@ public class BrushSettings : Context
     {
         var serializer = new XmlSerializer(typeof(BrushSettings));
 
-        using (var stream = new FileStream(path, FileMode.Open))
+        using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read))
         {
             return serializer.Deserialize(stream) as BrushSettings;
         }
