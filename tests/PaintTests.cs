@@ -56,12 +56,18 @@ public class PaintTests
         {
             // A quad with UVs as a custom mesh: its strokes take the mesh path (PaintStroke).
             File.WriteAllText(run.PathOf("quad.obj"), "v -1 0 -1\nv 1 0 -1\nv 1 0 1\nv -1 0 1\nvt 0 0\nvt 1 0\nvt 1 1\nvt 0 1\nf 1/1 4/4 3/3 2/2\n");
-            // A second stroke with Shift held draws a line on from where the first ended.
+            // A second stroke with Shift held draws a line on from where the first ended. Undo takes both back, the first
+            // to the clear maps from before it; a stroke then drops the two undone steps with their four maps' backups, and ten
+            // more let the oldest step fall off the undo stack with its backups.
             var log = run.FirstStart(Lines(PaintMix.Take(4).ToArray(), MixTests.NewMix,
                 new[] { "call BaseLayer.set_MeshType 2", "call BaseLayer.LoadCustomMesh", "browse " + run.PathOf("quad.obj"), "call LayerOrganizer.AddDefaultPaint", "frames 3" },
-                Stroke(900, 300, 1000, 300), new[] { "down LeftShift" }, Stroke(900, 400, 900, 400), new[] { "up LeftShift" }, Save));
+                Stroke(900, 300, 1000, 300), new[] { "down LeftShift" }, Stroke(900, 400, 900, 400), new[] { "up LeftShift" }, Save,
+                new[] { "key LeftControl+Z", "frames 3", "key LeftControl+Z", "frames 3", "call LayerOrganizer.SaveAsset", "frames 20" },
+                Lines(Enumerable.Range(0, 11).Select(i => Stroke(900, 300, 900, 300)).ToArray())));
             Assert.Equal("Albedo.png 256 Displacement.exr Gloss.png 256 Metalness.png 256", Maps(run));
-            Assert.Equal(2, log.Split('\n').Count(l => l == "Mixed 1 layers at 256 px"));
+            Assert.Equal(0, new Bitmap(Directory.GetFiles(run.PathOf("Files/Projects/Walls/Rocks/Paint"), "Albedo.png", SearchOption.AllDirectories).Single()).GetPixel(100, 100).A);
+            Assert.Equal(15, log.Split('\n').Count(l => l == "Mixed 1 layers at 256 px"));
+            Assert.Equal(12, log.Split('\n').Count(l => l == "Warning: UNDO rt DISPOSE"));
             Assert.DoesNotContain("Exception", log);
         }
     }
@@ -71,10 +77,17 @@ public class PaintTests
     {
         using (var run = new PlayerRun())
         {
-            // Undoing the second stroke replays the first.
+            // Undoing the second stroke replays the first. Then eight more strokes on the map, a loaded image and two strokes:
+            // undoing the last trims the history to a starting point for the one before, and redo goes on from there.
+            var image = Path.Combine(MixTests.AddRockToLibrary(run), "rock_albedo.png");
             var log = run.FirstStart(Lines(PaintMix, new[] { "call LayerStackItem#Metalness.SelectMe" },
-                Stroke(900, 300, 1000, 300), Stroke(900, 400, 1000, 450), new[] { "key LeftControl+Z", "frames 3" }));
+                Stroke(900, 300, 1000, 300), Stroke(900, 400, 1000, 450), new[] { "key LeftControl+Z", "frames 3" },
+                Lines(Enumerable.Range(0, 8).Select(i => Stroke(900, 200 + 20 * i, 1000, 200 + 20 * i)).ToArray()),
+                new[] { "call LayerOrganizer.ButtonLoadImage", "browse " + image, "frames 3" }, Stroke(900, 420, 1000, 420), Stroke(900, 440, 1000, 440),
+                new[] { "key LeftControl+Z", "frames 3", "key LeftControl+Y", "frames 3" }));
             Assert.Contains("Undoing stroke indexed 1\nRecreate Paint using 1 useful history steps", log);
+            Assert.Contains("Undoing stroke indexed 11\nRecreate Paint using 2 useful history steps", log);
+            Assert.Contains("> key LeftControl+Y\nMixed 1 layers at 256 px", log);
         }
     }
 

@@ -530,6 +530,13 @@ public class PaintingManager : Singleton<PaintingManager>
         // base that each dab is recomposited onto.
         InitializePaintMaps();
 
+        // The first stroke first pushes the maps as they are, the baseline that undo returns to.
+        if (undoStack.Count == 0)
+        {
+            IEnumerator baseline = AddUndo(PaintColor, PaintSpecMetal, PaintGloss, PaintDisplacement);
+            while (baseline.MoveNext()) { }
+        }
+
         // Erase sets the source blend factor to zero, so the material removes colour instead of
         // adding it.
         if (BrushManager.Instance.Settings.Erase)
@@ -576,7 +583,9 @@ public class PaintingManager : Singleton<PaintingManager>
         // A new stroke clears the redo history, the same as any edit in linear undo.
         bFirstStroke = false;
 
-        // Clear redo dump
+        // Clear redo dump, releasing the backups of the dropped commands
+        foreach (PaintUndoCommand redoCommand in redoStack)
+            redoCommand.Dispose();
         redoStack.Clear();
 
         // Shift-click draws a straight line from where the previous stroke on this plane ended.
@@ -735,6 +744,9 @@ public class PaintingManager : Singleton<PaintingManager>
         // A command is pushed even when the list is empty. It then acts as a marker with nothing
         // to restore.
         PaintUndoCommand undoCommand = new PaintUndoCommand(list, paintAlbedo, paintSpecular, paintGloss, paintDisplacement);
+        // A full stack drops its oldest command, whose backups are released first.
+        if (undoStack.Count > UndoMaxCount)
+            undoStack.Last.Value.Dispose();
         undoStack.Push(undoCommand);
     }
 
@@ -785,6 +797,8 @@ public class PaintingManager : Singleton<PaintingManager>
     {
         bool started = false;
         string paintPath = Path.Combine(path, "Paint");
+        // Every paint layer's routine counts down once its maps are written, or at once without maps.
+        paintLayersSaving = layers.Count(layer => layer.Settings.Type == ScanLayer.LayerType.Paint);
 
         // Clear directory
         if (Directory.Exists(paintPath))
@@ -807,6 +821,7 @@ public class PaintingManager : Singleton<PaintingManager>
 
     private List<ProgressBar> paintProgressBars = new List<ProgressBar>();
     private bool savingPaintMaps = false;
+    private int paintLayersSaving;
     public IEnumerator SavePaintMapsRoutine(ScanLayer layer, string path)
     {
         if (!Directory.Exists(path))
@@ -853,12 +868,12 @@ public class PaintingManager : Singleton<PaintingManager>
             savingPaintMaps = true;
 
             ProgressBar progressBar = MixerManager.Instance.CreateNonBlockingProgressBar();
-            // The mix save finishes when the last open paint progress bar completes, not when a
-            // single layer does.
+            // The mix save finishes when the last paint layer's progress bar completes, not when a
+            // single layer's does.
             progressBar.OnCompleteEvent += () =>
             {
                 paintProgressBars.Remove(progressBar);
-                if (paintProgressBars.Count == 0)
+                if (--paintLayersSaving == 0)
                 {
                     LayerOrganizer.Instance.FinishSavingMix();
                 }
@@ -919,7 +934,7 @@ public class PaintingManager : Singleton<PaintingManager>
             
             savingPaintMaps = false;
         }
-        else
+        else if (--paintLayersSaving == 0)
         {
             LayerOrganizer.Instance.FinishSavingMix();
         }
@@ -1072,6 +1087,7 @@ public class PaintingManager : Singleton<PaintingManager>
 
         public void Dispose()
         {
+            listUndoRTPair.ForEach(x => x.Dispose());
             listUndoRTPair.Clear();
         }
 
@@ -1281,22 +1297,27 @@ public class PaintingManager : Singleton<PaintingManager>
 
     internal void ReleaseOrigRTs()
     {
+        // Each is set to null once released, so a later stroke without that channel does not release it again.
         if (OrigDiffuse != null)
         {
             RenderTexture.ReleaseTemporary(OrigDiffuse);
+            OrigDiffuse = null;
         }
         if (OrigDisplacement != null)
         {
             RenderTexture.ReleaseTemporary(OrigDisplacement);
+            OrigDisplacement = null;
         }
 
         if (OrigGloss != null)
         {
             RenderTexture.ReleaseTemporary(OrigGloss);
+            OrigGloss = null;
         }
         if (OrigSpecular != null)
         {
             RenderTexture.ReleaseTemporary(OrigSpecular);
+            OrigSpecular = null;
         }
     }
 }
