@@ -79,7 +79,12 @@ public class ExportTests
             var log = run.FirstStart("call ImportSurface.Open", "call StandardMap#MapsPanel/Normal.BrowseDisk",
                 "browse " + Path.Combine(dir, "slate_normal.png"), "frames 5", "click ImportSurface.ProgressButton",
                 "set ImportSurface.NameField Slate", "set ImportSurface.LengthField 2", "set ImportSurface.MaterialDropdown Ground",
-                "click ImportSurface.ProgressButton", "frames 20");
+                "click ImportSurface.ProgressButton", "frames 20",
+                // Opened again, the length left empty: the area is asked for, not taken from the last import.
+                "call ImportSurface.Open", "call StandardMap#MapsPanel/Normal.BrowseDisk", "browse " + Path.Combine(dir, "slate_normal.png"), "frames 5",
+                "click ImportSurface.ProgressButton", "set ImportSurface.NameField Other", "set ImportSurface.MaterialDropdown Ground",
+                "click ImportSurface.ProgressButton", "frames 20", "show ErrorPanel2");
+            Assert.Contains("[No Area Specified] Please specify the area of your surface.", log);
             // One browse finds the other maps by their names.
             Assert.Contains("Browsed to " + Path.Combine(dir, "slate_roughness.png"), log);
             var folder = run.PathOf("Library/Custom/surface/Slate");

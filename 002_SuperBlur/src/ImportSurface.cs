@@ -187,6 +187,7 @@ public class ImportSurface : MonoBehaviour
 		// WidthUpdated handlers.
 		LengthField.onEndEdit.RemoveAllListeners();
 		LengthField.text = string.Empty;
+		areaSide = 0;
 		LengthField.onEndEdit.AddListener(WidthUpdated);
 		WidthField.text = string.Empty;//Set this last as the width slider isn't working when there are no maps.
 	}
