@@ -446,7 +446,7 @@ public class ImportSurface : MonoBehaviour
 	/// </summary>
 	private string ScanArea(float side)
 	{
-		return string.Format("{0}x{0} m", side);
+		return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}x{0} m", side);
 	}
 
 	#region UIButtons
