@@ -81,6 +81,8 @@ namespace Player
             "PaintHistoryManager: PaintHistoryManager",
             "BrushManager: BrushManager",
             "ThumbCamera: Camera ThumbCamera",
+            // The thumbnail camera copies the viewport's mesh into a parent of its own.
+            "ThumbCamera/ThumbMeshParent:", "=ThumbCamera.customMeshParent: ThumbMeshParent",
             "ObjectCamera: Camera ObjectCamera",
             "RenderModeController: RenderModeController",
             "CameraSettings: ContextHolder=CameraUIContext CameraSettings",

@@ -344,7 +344,7 @@ public class ThumbCamera : MonoBehaviour {
     /// </summary>
     public void SaveAssetThumb(string thumbPath, int resolution) {
         if (customMeshParent.childCount > 0) {
-            Destroy(customMeshParent.GetChild(0).gameObject);
+            DestroyImmediate(customMeshParent.GetChild(0).gameObject);
         }
         switch (BaseLayer.CurrentBaseType) {
             case BaseLayer.BaseType.Plane:
