@@ -67,6 +67,9 @@ public class ThumbCamera : MonoBehaviour {
             CustomMeshLoader.DestroyChildren(meshChild.gameObject);
         }
 
+        // The last copy's scale and place are undone first, as the bounds are measured in the world.
+        customMeshParent.localScale = Vector3.one;
+        customMeshParent.position = Vector3.zero;
         // A mesh with zero size on every axis makes longestSide zero and the scale below infinite.
         Bounds bounds = CustomMeshLoader.CalculateRendererBounds(customMeshParent.gameObject, false);
         Vector3 boundsSize = bounds.size;
