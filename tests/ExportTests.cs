@@ -39,10 +39,10 @@ public class ExportTests
             {
                 "call TextureExporter.AddMapPressed", "set ChannelSetup#6.NameField Height",
                 "set ChannelSetup#6.ChannelsDropdown Grayscale", "set ChannelSetup#6.RedContent Displacement",
-                "call PresetMenu#ExportPresets.TogglePressed", "call PresetMenu#ExportPresets.SavePreset",
-                "set Popup.UserInputField Mine", "click Popup.ButtonOK", "frames 3",
+                // Saved before the menu is ever opened.
+                "call PresetMenu#ExportPresets.SavePreset", "set Popup.UserInputField Mine", "click Popup.ButtonOK", "frames 3",
                 "call ChannelSetup#6.DeletePressed", "call ChannelSetup#0.DeletePressed", "frames 2", "show TextureExporter",
-                "call PresetMenu#ExportPresets.TogglePressed", "frames 2", "call PresetMenu#ExportPresets.TogglePressed",
+                "call PresetMenu#ExportPresets.TogglePressed", "call PresetMenu#ExportPresets.TogglePressed", "frames 2", "call PresetMenu#ExportPresets.TogglePressed",
                 "show PresetMenu#ExportPresets", "call PresetLoaderButton#0.LoadPresetClick", "frames 2", "show TextureExporter",
             }).ToArray());
             // The row's name names the file; its channel's content name is what the preset keeps of the channel.

@@ -179,12 +179,15 @@ public class PresetMenu : MonoBehaviour
         {
             case PresetType.TextureExport:
                 thing = "Export";
+                presetsPath = PathManager.CurrentExportPresetsPath();
                 break;
             case PresetType.MaterialValues:
                 thing = "Colors";
+                presetsPath = PathManager.ColorPresetsFolder;
                 break;
             default:
                 thing = "Preset";
+                presetsPath = PathManager.ColorPresetsFolder;
                 break;
         }
         string header = "Save " + thing;
@@ -203,8 +206,8 @@ public class PresetMenu : MonoBehaviour
     {
         try
         {
-            // presetsPath is only set in Populate, so saving assumes the menu has been opened at
-            // least once.
+            // presetsPath is set again by SavePreset, so the preset goes to the folder of the
+            // current workflow even if the menu was never opened.
             string writeTo = Path.Combine(presetsPath, presetName + xml);
             if (File.Exists(writeTo))
             {
