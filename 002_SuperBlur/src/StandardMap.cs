@@ -613,6 +613,7 @@ public class StandardMap : MonoBehaviour
 		}
 		// Waits one frame before the blocking load, likely so the UI can show the loading state.
 		yield return null;
+		UnityEngine.Object.Destroy(LoadedMap);
 		LoadedMap = Singleton<FreeImageManager>.Instance.LoadImage(path, linear, isGrayscale, false, false, false);
 		LoadedMap.filterMode = FilterMode.Trilinear;
 		CurrentlyLoading = false;
