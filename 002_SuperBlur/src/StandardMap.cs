@@ -259,8 +259,7 @@ public class StandardMap : MonoBehaviour
 		case MapType.Metalness:
 			Gamma.text = "sRGB";
 			Label.text = "Metalness";
-			// Metalness never calls SetupRequired, so its toggle keeps whatever state it had and
-			// its disable colors are never applied.
+			SetupRequired("StandardMapOnMetalness", required);
 			contentR = new ChannelData(true, null, "MetalnessRT", ChannelPacker.Instance.ExtractR, 0, 0, false, 0f, false, false);
 			contentG = contentR;
 			contentB = contentR;
