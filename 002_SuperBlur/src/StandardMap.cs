@@ -300,8 +300,8 @@ public class StandardMap : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Saves the toggle state under the map type's preference key. Diffuse has no case here, so its
-	/// toggle is never saved.
+	/// Saves the toggle state under the map type's preference key. Diffuse shares the Albedo key,
+	/// which it is set up from.
 	/// </summary>
 	public void ToggleExport(bool on)
 	{
@@ -312,6 +312,7 @@ public class StandardMap : MonoBehaviour
 		}
 		switch (MyMapType)
 		{
+		case MapType.Diffuse:
 		case MapType.Albedo:
 			PlayerPrefs.SetInt("StandardMapOnAlbedo", value);
 			break;
