@@ -355,12 +355,11 @@ public class StandardMap : MonoBehaviour
 		FilePath = Path.Combine(dir, assetID + "_" + ResolutionHelper.ResolutionNameFromIndex(sourceLoop.ResolutionIndex) + "_" + Label.text);
 		// Below 32 bits, displacement cannot hold values outside 0..1, so brightness is
 		// normalized. CheckForNormalizedHeightMultiplier then scales the reported height to match.
-		// This flag is never cleared, so it stays on for later exports of this slot.
-		if (MyMapType == MapType.Displacement && bitDepth < 32)
+		if (MyMapType == MapType.Displacement)
 		{
-			contentR.NormalizeBrightness = true;
-			contentG.NormalizeBrightness = true;
-			contentB.NormalizeBrightness = true;
+			contentR.NormalizeBrightness = bitDepth < 32;
+			contentG.NormalizeBrightness = bitDepth < 32;
+			contentB.NormalizeBrightness = bitDepth < 32;
 		}
 		ChannelPacker.Instance.Export(contentR, contentG, contentB, mask, FilePath, sourceLoop, exportFormat, bitDepth, progressBar);
 	}
