@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using UnityEngine.UI;
@@ -23,6 +24,8 @@ public class ThumbCamera : MonoBehaviour {
     int heightMultiID;
 
     Material currentMat;
+    // The flat and converted maps made for the import material; they go with it.
+    List<Texture> madeMaps = new List<Texture>();
 
     float brightestSample;
 
@@ -315,6 +318,8 @@ public class ThumbCamera : MonoBehaviour {
         mat.SetTexture(displaceID, displace);
 
         SetMaterial(mat);
+        foreach (Texture map in new Texture[] { diffuse, specular, albedo, metalness, gloss, AO, normal, displace })
+            if (map != null && !impSurf.AllMaps.Exists(m => m.LoadedMap == map)) madeMaps.Add(map);
 
         // displace is always set by this point, so the 0.5 fallback is never used here.
         brightestSample = displace != null ? displace.BrightestChannelValues(true, false, false, false, false).x : .5f;
@@ -333,9 +338,12 @@ public class ThumbCamera : MonoBehaviour {
 
     /// <summary>
     /// Assigns sharedMaterial, so every renderer in the current list shares this one material
-    /// instance.
+    /// instance. The material it replaces is destroyed, with the maps made for it.
     /// </summary>
     void SetMaterial(Material mat) {
+        Destroy(currentMat);
+        foreach (Texture made in madeMaps) Destroy(made);
+        madeMaps.Clear();
         currentMat = mat;
         foreach (Renderer m_rend in rend)
             m_rend.sharedMaterial = mat;
@@ -368,7 +376,7 @@ public class ThumbCamera : MonoBehaviour {
         byte[] bytes = newTex.EncodeToPNG();
         File.WriteAllBytes(thumbPath, bytes);
 
-        // Only the texture is destroyed here; the material made by CreateThumbForExport is not.
+        // The material made by CreateThumbForExport went with Finished.
         Destroy(newTex);
     }
 
