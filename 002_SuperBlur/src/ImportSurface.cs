@@ -181,7 +181,7 @@ public class ImportSurface : MonoBehaviour
 		HeightSlider.value = LayerPrePacker.StandardHeight * 100; //Our cm is the Unity m space.
 		HeightInputField.EmptyValue = HeightSlider.value;
 
-		PreviewCam.CreateThumbForImport(PreviewImage, 360, this, HeightSlider.value);
+		previewTex = PreviewCam.CreateThumbForImport(PreviewImage, 360, this, HeightSlider.value);
 
 		// Listeners are cleared before re-adding so that repeated Open calls don't stack
 		// WidthUpdated handlers.
@@ -562,6 +562,7 @@ public class ImportSurface : MonoBehaviour
 			yield return null;
 		}
 
+		Destroy(previewTex);
 		previewTex = PreviewCam.CreateThumbForImport(PreviewImage, 360, this, HeightSlider.value); //needs to account for changes
 		creatingPreview = false;
 		ProgressBar.BigInstaKill();
@@ -804,6 +805,7 @@ public class ImportSurface : MonoBehaviour
 	public void AdjustHeight(float val)
 	{
 		//I'm not actually relaoding the texture here, which saves us some performance!
+		Destroy(previewTex);
 		previewTex = PreviewCam.UpdateThumbWithHeight(PreviewImage, 360, val, true);
 
 		// Unity object bool check: it skips the slot when it is unassigned or destroyed.
