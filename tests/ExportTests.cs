@@ -39,10 +39,10 @@ public class ExportTests
             {
                 "call TextureExporter.AddMapPressed", "set ChannelSetup#6.NameField Height",
                 "set ChannelSetup#6.ChannelsDropdown Grayscale", "set ChannelSetup#6.RedContent Displacement",
-                "call PresetMenu#ExportPresets.TogglePressed", "call PresetMenu#ExportPresets.SavePreset",
-                "set Popup.UserInputField Mine", "click Popup.ButtonOK", "frames 3",
+                // Saved before the menu is ever opened.
+                "call PresetMenu#ExportPresets.SavePreset", "set Popup.UserInputField Mine", "click Popup.ButtonOK", "frames 3",
                 "call ChannelSetup#6.DeletePressed", "call ChannelSetup#0.DeletePressed", "frames 2", "show TextureExporter",
-                "call PresetMenu#ExportPresets.TogglePressed", "frames 2", "call PresetMenu#ExportPresets.TogglePressed",
+                "call PresetMenu#ExportPresets.TogglePressed", "call PresetMenu#ExportPresets.TogglePressed", "frames 2", "call PresetMenu#ExportPresets.TogglePressed",
                 "show PresetMenu#ExportPresets", "call PresetLoaderButton#0.LoadPresetClick", "frames 2", "show TextureExporter",
             }).ToArray());
             // The row's name names the file; its channel's content name is what the preset keeps of the channel.
@@ -79,7 +79,12 @@ public class ExportTests
             var log = run.FirstStart("call ImportSurface.Open", "call StandardMap#MapsPanel/Normal.BrowseDisk",
                 "browse " + Path.Combine(dir, "slate_normal.png"), "frames 5", "click ImportSurface.ProgressButton",
                 "set ImportSurface.NameField Slate", "set ImportSurface.LengthField 2", "set ImportSurface.MaterialDropdown Ground",
-                "click ImportSurface.ProgressButton", "frames 20");
+                "click ImportSurface.ProgressButton", "frames 20",
+                // Opened again, the length left empty: the area is asked for, not taken from the last import.
+                "call ImportSurface.Open", "call StandardMap#MapsPanel/Normal.BrowseDisk", "browse " + Path.Combine(dir, "slate_normal.png"), "frames 5",
+                "click ImportSurface.ProgressButton", "set ImportSurface.NameField Other", "set ImportSurface.MaterialDropdown Ground",
+                "click ImportSurface.ProgressButton", "frames 20", "show ErrorPanel2");
+            Assert.Contains("[No Area Specified] Please specify the area of your surface.", log);
             // One browse finds the other maps by their names.
             Assert.Contains("Browsed to " + Path.Combine(dir, "slate_roughness.png"), log);
             var folder = run.PathOf("Library/Custom/surface/Slate");

@@ -181,12 +181,13 @@ public class ImportSurface : MonoBehaviour
 		HeightSlider.value = LayerPrePacker.StandardHeight * 100; //Our cm is the Unity m space.
 		HeightInputField.EmptyValue = HeightSlider.value;
 
-		PreviewCam.CreateThumbForImport(PreviewImage, 360, this, HeightSlider.value);
+		previewTex = PreviewCam.CreateThumbForImport(PreviewImage, 360, this, HeightSlider.value);
 
 		// Listeners are cleared before re-adding so that repeated Open calls don't stack
 		// WidthUpdated handlers.
 		LengthField.onEndEdit.RemoveAllListeners();
 		LengthField.text = string.Empty;
+		areaSide = 0;
 		LengthField.onEndEdit.AddListener(WidthUpdated);
 		WidthField.text = string.Empty;//Set this last as the width slider isn't working when there are no maps.
 	}
@@ -445,7 +446,7 @@ public class ImportSurface : MonoBehaviour
 	/// </summary>
 	private string ScanArea(float side)
 	{
-		return string.Format("{0}x{0} m", side);
+		return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}x{0} m", side);
 	}
 
 	#region UIButtons
@@ -561,6 +562,7 @@ public class ImportSurface : MonoBehaviour
 			yield return null;
 		}
 
+		Destroy(previewTex);
 		previewTex = PreviewCam.CreateThumbForImport(PreviewImage, 360, this, HeightSlider.value); //needs to account for changes
 		creatingPreview = false;
 		ProgressBar.BigInstaKill();
@@ -803,6 +805,7 @@ public class ImportSurface : MonoBehaviour
 	public void AdjustHeight(float val)
 	{
 		//I'm not actually relaoding the texture here, which saves us some performance!
+		Destroy(previewTex);
 		previewTex = PreviewCam.UpdateThumbWithHeight(PreviewImage, 360, val, true);
 
 		// Unity object bool check: it skips the slot when it is unassigned or destroyed.

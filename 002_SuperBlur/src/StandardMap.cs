@@ -259,8 +259,7 @@ public class StandardMap : MonoBehaviour
 		case MapType.Metalness:
 			Gamma.text = "sRGB";
 			Label.text = "Metalness";
-			// Metalness never calls SetupRequired, so its toggle keeps whatever state it had and
-			// its disable colors are never applied.
+			SetupRequired("StandardMapOnMetalness", required);
 			contentR = new ChannelData(true, null, "MetalnessRT", ChannelPacker.Instance.ExtractR, 0, 0, false, 0f, false, false);
 			contentG = contentR;
 			contentB = contentR;
@@ -301,8 +300,8 @@ public class StandardMap : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Saves the toggle state under the map type's preference key. Diffuse has no case here, so its
-	/// toggle is never saved.
+	/// Saves the toggle state under the map type's preference key. Diffuse shares the Albedo key,
+	/// which it is set up from.
 	/// </summary>
 	public void ToggleExport(bool on)
 	{
@@ -313,6 +312,7 @@ public class StandardMap : MonoBehaviour
 		}
 		switch (MyMapType)
 		{
+		case MapType.Diffuse:
 		case MapType.Albedo:
 			PlayerPrefs.SetInt("StandardMapOnAlbedo", value);
 			break;
@@ -355,12 +355,11 @@ public class StandardMap : MonoBehaviour
 		FilePath = Path.Combine(dir, assetID + "_" + ResolutionHelper.ResolutionNameFromIndex(sourceLoop.ResolutionIndex) + "_" + Label.text);
 		// Below 32 bits, displacement cannot hold values outside 0..1, so brightness is
 		// normalized. CheckForNormalizedHeightMultiplier then scales the reported height to match.
-		// This flag is never cleared, so it stays on for later exports of this slot.
-		if (MyMapType == MapType.Displacement && bitDepth < 32)
+		if (MyMapType == MapType.Displacement)
 		{
-			contentR.NormalizeBrightness = true;
-			contentG.NormalizeBrightness = true;
-			contentB.NormalizeBrightness = true;
+			contentR.NormalizeBrightness = bitDepth < 32;
+			contentG.NormalizeBrightness = bitDepth < 32;
+			contentB.NormalizeBrightness = bitDepth < 32;
 		}
 		ChannelPacker.Instance.Export(contentR, contentG, contentB, mask, FilePath, sourceLoop, exportFormat, bitDepth, progressBar);
 	}
@@ -613,6 +612,7 @@ public class StandardMap : MonoBehaviour
 		}
 		// Waits one frame before the blocking load, likely so the UI can show the loading state.
 		yield return null;
+		UnityEngine.Object.Destroy(LoadedMap);
 		LoadedMap = Singleton<FreeImageManager>.Instance.LoadImage(path, linear, isGrayscale, false, false, false);
 		LoadedMap.filterMode = FilterMode.Trilinear;
 		CurrentlyLoading = false;
