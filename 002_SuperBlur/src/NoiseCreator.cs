@@ -66,7 +66,9 @@ public class NoiseCreator : MonoBehaviour
 		if (noiseTex == null || noiseTex.width != res)
 		{
 			// Only width is compared because the texture is always square. RFloat in linear space
-			// keeps raw float heights with no gamma conversion.
+			// keeps raw float heights with no gamma conversion. The texture it replaces is released.
+			if (noiseTex != null)
+				noiseTex.Release();
 			noiseTex = new RenderTexture(res, res, 0, RenderTextureFormat.RFloat, RenderTextureReadWrite.Linear);
 			noiseTex.wrapMode = TextureWrapMode.Repeat;
 		}
