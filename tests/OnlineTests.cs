@@ -152,8 +152,18 @@ public class OnlineStoreTests
         using (var run = new PlayerRun())
         {
             // The pointer starts over the list; a page holds two of the three assets.
-            var log = run.FirstStart("call MegascansBrowser.Open", "wait RebuildGrid", "scroll -1000", "frames 30", "show MegascansBrowser");
+            var log = run.FirstStart("call MegascansBrowser.Open", "wait RebuildGrid", "scroll -1000", "frames 30", "show MegascansBrowser",
+                "call MegascansBrowser.RebuildGrid", "frames 30", "call MegascansBrowser.RebuildGrid", "frames 10", "scroll -1000", "frames 30", "show MegascansBrowser");
             Assert.StartsWith("[MegascansBrowser] Maple Leaves | 30 pts | Beach Sand | 0 pts | Mossy Rock | 0 pts | All", Shown(log, "MegascansBrowser")[0]);
+            // A second rebuild with the same filters loads nothing, and scrolling still loads the next page.
+            Assert.StartsWith("[MegascansBrowser] Maple Leaves | 30 pts | Beach Sand | 0 pts | Mossy Rock | 0 pts | All", Shown(log, "MegascansBrowser")[1]);
+        }
+        using (var run = new PlayerRun())
+        {
+            // Offline (no host reaches a server): the failed request is asked for again by a reload.
+            run.Env["UNITY_HOST_MAP"] = "offline.example=127.0.0.1:1";
+            var log = run.FirstStart("call MegascansBrowser.Open", "wait Online store:", "frames 30", "call MegascansBrowser.RebuildGrid", "frames 30");
+            Assert.Equal(2, log.Split('\n').Count(l => l.StartsWith("Loading Megascans Materials: page:0")));
         }
     }
 }

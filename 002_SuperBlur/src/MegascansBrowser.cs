@@ -546,9 +546,10 @@ public class MegascansBrowser : Singleton<MegascansBrowser> {
         sortParam = sortParam.Remove(0, 3).ToLowerInvariant();
 
         // Scrolling and filter events can ask for the same page several times, so a request whose
-        // sort, page, size, type and query all match the last one is skipped. The isLoadingAssets
-        // flag stays set on this early exit.
+        // sort, page, size, type and query all match the last one is skipped. Nothing is loaded on
+        // this early exit, so the isLoadingAssets flag is cleared.
         if (sortParam == prevSortParam && currentPage == prevPageUsed && numberOfAssetsToLoad == prevNumAssetsToLoad && assetType == prevAssetType && query == prevQuery) {
+            isLoadingAssets = false;
             yield break;
         }
 
@@ -655,6 +656,10 @@ public class MegascansBrowser : Singleton<MegascansBrowser> {
         }, (string failureString) => {
             PopupManager.Instance.ShowErrorPanel("Error getting assets", failureString);
             LoadingBar.SetActive(false);
+            // Nothing was loaded: the same page can be asked for again, by scrolling or a reload.
+            isLoadingAssets = false;
+            prevQuery = null;
+            currentPage = Mathf.Max(currentPage - 1, 0);
         }));
     }
 
