@@ -119,6 +119,13 @@ public class OnlineStoreTests
             Assert.False(File.Exists(run.PathOf("Library/Downloaded/surface/mossy-rock_rkmsy01/rkmsy01_2K_Normal.png")), log);
             Assert.StartsWith("[MegascansBrowser] Mossy Rock | Acquired", Shown(log, "MegascansBrowser")[0]);
         }
+        // Another computer: the bulk download of the one acquired asset finishes its progress bar, which then hides.
+        using (var run = new PlayerRun())
+        {
+            var log = run.FirstStart(new[] { "call MegascansBrowser.Open", "wait RebuildGrid", "call MegascansBrowser.DownloadAllAcquriedAssets", "frames 10" }
+                .Concat(SignIn("dee@example.org")).Concat(new[] { "frames 100", "show ProgressBar#0" }).ToArray());
+            Assert.Contains("No ProgressBar in the scene", log);
+        }
     }
 
     [Fact]

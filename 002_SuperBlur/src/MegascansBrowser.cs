@@ -728,8 +728,8 @@ public class MegascansBrowser : Singleton<MegascansBrowser> {
                 MixerManager.Instance.AssetBeingWritten = string.Empty;
             };
 
-            progressBar.StartProgress("Downloading Acquired Asset(s)", 1.0f, acquiredAssetsList.Count, ProgressBar.MessageFormat.CountMode);
-            int index = 1;
+            progressBar.StartProgress("Downloading Acquired Asset(s)", 0, acquiredAssetsList.Count, ProgressBar.MessageFormat.CountMode);
+            int index = 0;
             int newAssetsCount = 0;
             foreach (var asset in acquiredAssetsList) {
                 Debug.Log("Checking " + asset);
@@ -750,9 +750,7 @@ public class MegascansBrowser : Singleton<MegascansBrowser> {
                     // finish.
                     yield return StartCoroutine(MegascansAPIManager.Instance.DownloadAsset(asset, config, components, false, string.Empty, delegate () {
                         index++;
-                        if (index == acquiredAssetsList.Count) {
-                            progressBar.DoneProgress(ProgressBar.MessageFormat.CountMode);
-                        }
+                        progressBar.Increment(ProgressBar.MessageFormat.CountMode);
                     }, delegate (string failureString) {
                         Debug.LogError("Download Asset failure: " + failureString + " AssetID: " + asset);
                     }));
