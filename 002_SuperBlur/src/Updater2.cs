@@ -147,9 +147,9 @@ public class Updater2 : MonoBehaviour {
         foreach (XmlNode releaseNode in releaseList)
         {
 
-            // A Release without a Version or Url attribute gets null here and throws on .Value.
+            // A Release without a Version or Url attribute gets null here and is skipped.
             var versionAttribute = releaseNode.Attributes["Version"];
-            var version = versionAttribute.Value;
+            var version = versionAttribute?.Value;
 
             
             Version parsedVersion;
@@ -157,7 +157,7 @@ public class Updater2 : MonoBehaviour {
             if (isVersion)
             {
                 string win = null;
-                win = releaseNode.Attributes["Url"].Value;
+                win = releaseNode.Attributes["Url"]?.Value;
 
                 // Version compares part by part, so 1.10 is above 1.9.
                 if (!string.IsNullOrEmpty(win) && parsedVersion>maxVersion)
