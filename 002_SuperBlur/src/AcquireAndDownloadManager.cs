@@ -38,8 +38,9 @@ public class AcquireAndDownloadManager : Singleton<AcquireAndDownloadManager>
 		Image parentImage = previewImage.transform.parent.GetComponent<Image>();
 		maxWidth = (int) parentImage.rectTransform.rect.width;
 		maxHeight = (int) parentImage.rectTransform.rect.height;
-		// Each load builds a new sprite, so the old one is destroyed first. The clear colour hides
-		// the empty image until the download finishes.
+		// Each load builds a new sprite from a new texture, so the old ones are destroyed first. The
+		// clear colour hides the empty image until the download finishes.
+		if (previewImage.sprite) Destroy(previewImage.sprite.texture);
 		Destroy(previewImage.sprite); //to Destroy the previous one
 		previewImage.sprite = null;
 		previewImage.color = Color.clear;
@@ -121,6 +122,7 @@ public class AcquireAndDownloadManager : Singleton<AcquireAndDownloadManager>
 			textureToLoad.wrapMode = TextureWrapMode.Clamp;
 			ChangeImage(textureToLoad);
 		}
+		www.Dispose();
 	}
 	
 	private void ChangeImage(Texture2D texture)
