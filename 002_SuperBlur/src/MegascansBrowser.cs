@@ -729,14 +729,12 @@ public class MegascansBrowser : Singleton<MegascansBrowser> {
             };
 
             progressBar.StartProgress("Downloading Acquired Asset(s)", 0, acquiredAssetsList.Count, ProgressBar.MessageFormat.CountMode);
-            int index = 0;
             int newAssetsCount = 0;
             foreach (var asset in acquiredAssetsList) {
                 Debug.Log("Checking " + asset);
                 // Assets already in the local library are counted for progress but not downloaded
                 // again.
                 if (DatabaseHelper.AssetExists(asset.id)) {
-                    index++;
                     progressBar.Increment(ProgressBar.MessageFormat.CountMode);
                 } else {
                     // The library layer type number is cast straight to DownloadSettingsType, so
@@ -749,7 +747,6 @@ public class MegascansBrowser : Singleton<MegascansBrowser> {
                     // Downloads run one after another, each waiting for the one before it to
                     // finish.
                     yield return StartCoroutine(MegascansAPIManager.Instance.DownloadAsset(asset, config, components, false, string.Empty, delegate () {
-                        index++;
                         progressBar.Increment(ProgressBar.MessageFormat.CountMode);
                     }, delegate (string failureString) {
                         Debug.LogError("Download Asset failure: " + failureString + " AssetID: " + asset);
