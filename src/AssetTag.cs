@@ -3,10 +3,10 @@ using UnityEngine.UI;
 
 public class AssetTag : MonoBehaviour {
 	public Text TagName;
-	AssetTagField myField;
+	AssetTagField tagField;
 	// Use this for initialization
 	public void Initialize (string tag, AssetTagField field) {
-		myField = field;
+		tagField = field;
 		TagName.text = tag;
 		gameObject.SetActive(true);
 		gameObject.name = tag;
@@ -14,6 +14,6 @@ public class AssetTag : MonoBehaviour {
 
 	public void DeleteTag()
 	{
-		myField.RemoveTag(this);
+		tagField.RemoveTag(this);
 	}
 }
