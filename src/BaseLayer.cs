@@ -233,8 +233,8 @@ public class BaseLayer : MonoBehaviour
 		Debug.Log("Running PostLoadMesh");
 		// A MeshScaleListener must exist in the scene. Scale is updated before the UV mask and
 		// prepacking.
-		var mslist = FindObjectOfType<MeshScaleListener>();
-		mslist.UpdateScale();
+		var meshScaleListener = FindObjectOfType<MeshScaleListener>();
+		meshScaleListener.UpdateScale();
 		UpdateUVMask();
 		LayerPrePacker.Instance.UpdateViewportMeshInfo();
 		LayerPrePacker.Instance.PrepackAllLayers(true, false);
@@ -432,8 +432,8 @@ public class BaseLayer : MonoBehaviour
 		var listFileNames = pathsAll.Values.Select(r => Path.GetFileNameWithoutExtension(r.Substring(r.LastIndexOf("_") + 1))).ToList();
 		string normalsPre = pathsAll.Values.First().Substring(0, pathsAll.Values.First().LastIndexOf("_") + 1); //all paths should have same prepath, so can use First
 
-		BaseLayerUIContext activeContextHolder = (BaseLayerUIContext)Singleton<CustomMeshLoader>.Instance.mainContextHolder.Context;
-		activeContextHolder.MeshLODsList = listFileNames;
+		BaseLayerUIContext baseLayerContext = (BaseLayerUIContext)Singleton<CustomMeshLoader>.Instance.mainContextHolder.Context;
+		baseLayerContext.MeshLODsList = listFileNames;
 
 		Singleton<CustomMeshLoader>.Instance.Custom3DAssetMeshPrePath = normalsPre;
 		int lodToLoad = 0;
