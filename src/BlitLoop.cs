@@ -417,15 +417,15 @@ public class BlitLoop : MonoBehaviour {
                 if (mBitNormals > maxBitDepthNormalsGloss)
                     maxBitDepthNormalsGloss = mBitNormals;
             }
-            var old_NormalTextureFormat = AlbedoTextureFormat;
-            var old_DiffuseTextureFormat = NormalTextureFormat;
-            var old_SpecularTextureFormat = MetalnessTextureFormat;
+            var old_AlbedoTextureFormat = AlbedoTextureFormat;
+            var old_NormalTextureFormat = NormalTextureFormat;
+            var old_MetalnessTextureFormat = MetalnessTextureFormat;
             NormalTextureFormat = TextureHelper.RenderTextureFormatFromChannels(4, maxBitDepthNormalsGloss);
             AlbedoTextureFormat = TextureHelper.RenderTextureFormatFromChannels(4, maxBitDepthAlbedoAO);
             MetalnessTextureFormat = TextureHelper.RenderTextureFormatFromChannels(1, maxBitDepthMetalness);
-            if (NormalTextureFormat != old_DiffuseTextureFormat) changed = true;
-            if (AlbedoTextureFormat != old_NormalTextureFormat) changed = true;
-            if (MetalnessTextureFormat != old_SpecularTextureFormat) changed = true;
+            if (NormalTextureFormat != old_NormalTextureFormat) changed = true;
+            if (AlbedoTextureFormat != old_AlbedoTextureFormat) changed = true;
+            if (MetalnessTextureFormat != old_MetalnessTextureFormat) changed = true;
         }
         else
         {
@@ -445,14 +445,14 @@ public class BlitLoop : MonoBehaviour {
                 if (mBitNormals > maxBitDepthNormalsGloss)
                     maxBitDepthNormalsGloss = mBitNormals;
             }
-            var old_NormalTextureFormat = DiffuseTextureFormat;
-            var old_DiffuseTextureFormat = NormalTextureFormat;
+            var old_DiffuseTextureFormat = DiffuseTextureFormat;
+            var old_NormalTextureFormat = NormalTextureFormat;
             var old_SpecularTextureFormat = SpecularTextureFormat;
             NormalTextureFormat = TextureHelper.RenderTextureFormatFromChannels(4, maxBitDepthNormalsGloss);
             DiffuseTextureFormat = TextureHelper.RenderTextureFormatFromChannels(4, maxBitDepthDiffuse);
             SpecularTextureFormat = TextureHelper.RenderTextureFormatFromChannels(3, maxBitDepthSpecular);
-            if (NormalTextureFormat != old_DiffuseTextureFormat) changed = true;
-            if (DiffuseTextureFormat != old_NormalTextureFormat) changed = true;
+            if (NormalTextureFormat != old_NormalTextureFormat) changed = true;
+            if (DiffuseTextureFormat != old_DiffuseTextureFormat) changed = true;
             if (SpecularTextureFormat != old_SpecularTextureFormat) changed = true;
         }
 
