@@ -3,7 +3,7 @@ using UnityEngine;
 public class BlockerCanvas : MonoBehaviour
 {
 	GameObject initiator;
-	const string mess = "BlockerPressed";
+	const string pressedMessage = "BlockerPressed";
 	public void Init(GameObject init)
 	{
 		initiator = init;
@@ -17,7 +17,7 @@ public class BlockerCanvas : MonoBehaviour
 	{
 		if (initiator)
 		{
-			initiator.SendMessage(mess);
+			initiator.SendMessage(pressedMessage);
 		}
 		Close();
 	}
