@@ -218,8 +218,7 @@ public class BrushSettings : Context
     public static BrushSettings LoadFromText(string text)
     {
         var serializer = new XmlSerializer(typeof(BrushSettings));
-        var model = serializer.Deserialize(new StringReader(text)) as BrushSettings;
-        return model;
+        return serializer.Deserialize(new StringReader(text)) as BrushSettings;
 
     }
 

@@ -133,8 +133,7 @@ public class BrushShape : Context
     public static BrushShape LoadFromText(string text)
     {
         var serializer = new XmlSerializer(typeof(BrushShape));
-        var model = serializer.Deserialize(new StringReader(text)) as BrushShape;
-        return model;
+        return serializer.Deserialize(new StringReader(text)) as BrushShape;
     }
 
     private readonly Property<float> spacingProperty = new Property<float>();
