@@ -54,7 +54,7 @@ public class CamRectController : MonoBehaviour
         fillingScreen = false;        
 		// Margins are in UI units and scaled to pixels. At scale 2 with TopMargin 111, 222 px are
 		// taken from the height.
-		Vector2 rect = new Vector2 (Screen.width - OccluderRight.sizeDelta.x*scale,  Screen.height - TopMargin*scale);
-		cam.pixelRect = new Rect (new Vector2 (0, 0), rect);
+		Vector2 rectSize = new Vector2 (Screen.width - OccluderRight.sizeDelta.x*scale,  Screen.height - TopMargin*scale);
+		cam.pixelRect = new Rect (new Vector2 (0, 0), rectSize);
     }
 }
