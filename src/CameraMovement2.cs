@@ -85,9 +85,9 @@ public class CameraMovement2 : MonoBehaviour
         bool rot = mouseL && alt;
 
         var eSystem = EventSystem.current;
-        var hotControl = eSystem.IsPointerOverGameObject();
+        var pointerOverUI = eSystem.IsPointerOverGameObject();
         if (Input.GetMouseButtonDown(0) || Input.GetMouseButtonDown(1) || Input.GetMouseButtonDown(2)) {
-            if (hotControl) {
+            if (pointerOverUI) {
                 firstClickOnUI = true;
                 return;
             }
@@ -118,7 +118,7 @@ public class CameraMovement2 : MonoBehaviour
 
         // Scroll zoom only applies while the pointer is inside the camera's pixel rect and not
         // over UI.
-        if (GetComponent<Camera> ().pixelRect.Contains (Input.mousePosition) && !ctrl && !hotControl) {
+        if (GetComponent<Camera> ().pixelRect.Contains (Input.mousePosition) && !ctrl && !pointerOverUI) {
 
             if (mouseSrollWheelValue != 0) {
                 Zoom (mouseSrollWheelValue*ZoomSpeedScroll);
