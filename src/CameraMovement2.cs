@@ -210,8 +210,7 @@ public class CameraMovement2 : MonoBehaviour
         // With a 30° FOV, sin is 0.5, so a largest extent of 2 gives a distance of 4.
         float dist = radius / Mathf.Sin(Camera.main.fieldOfView * Mathf.Deg2Rad);
 
-        Vector3 pos = (startPos.normalized * dist);
-        transform.localPosition = pos;
+        transform.localPosition = startPos.normalized * dist;
 
         transform.LookAt (focusTransform.position);
         BoundCenteredOrbit ();
@@ -323,7 +322,7 @@ public class CameraMovement2 : MonoBehaviour
     Vector3 FlatGroundOrbitPoint ()
     {
         Plane plane = new Plane (Vector3.up, 0);
-        Ray ray = Camera.main.ViewportPointToRay ((Vector2)new Vector3 (.5f, .5f));
+        Ray ray = Camera.main.ViewportPointToRay (new Vector3 (.5f, .5f));
         float dist;
  
         if (plane.Raycast (ray, out dist))
