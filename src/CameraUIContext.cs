@@ -19,20 +19,14 @@ public class CameraUIContext : Context
         // Only a stored 1 counts as on. AntiAlias and DrawBackfaces below treat any positive value
         // as on.
         this.Displace = PlayerPrefs.GetInt(prefsDisplacement, 1) == 1;
-        int tesselation = PlayerPrefs.GetInt(prefsTesselation, 1);
-        this.Tessellation = tesselation;
-        float fov = PlayerPrefs.GetFloat(prefsFOV, 40.0f);
-        this.CameraFieldOfView = fov;
-        float lightRotation = PlayerPrefs.GetFloat(prefsLightRotation, 0f);
-        this.LightRotation = lightRotation;
-        float lightIntensity = PlayerPrefs.GetFloat(prefsLightIntensity, 1f);
-        this.LightIntensity = lightIntensity;
-        int mip = PlayerPrefs.GetInt(prefsBackgroundMip, 0);
-        this.BackgroundBlur = mip;
+        this.Tessellation = PlayerPrefs.GetInt(prefsTesselation, 1);
+        this.CameraFieldOfView = PlayerPrefs.GetFloat(prefsFOV, 40.0f);
+        this.LightRotation = PlayerPrefs.GetFloat(prefsLightRotation, 0f);
+        this.LightIntensity = PlayerPrefs.GetFloat(prefsLightIntensity, 1f);
+        this.BackgroundBlur = PlayerPrefs.GetInt(prefsBackgroundMip, 0);
         int aa = PlayerPrefs.GetInt(prefsAntiAlias, 1);
         this.AntiAlias = (aa > 0) ? true : false;
-        bool drawBackfaces = PlayerPrefs.GetInt(prefsDrawBackfaces, 1) > 0;
-        this.DrawBackfaces = drawBackfaces;
+        this.DrawBackfaces = PlayerPrefs.GetInt(prefsDrawBackfaces, 1) > 0;
 
         // The list index is the ShadowResolution value: 0 Off through 4 Very High. Reordering it
         // breaks the mapping in the setter and in stored prefs.
@@ -45,8 +39,7 @@ public class CameraUIContext : Context
         this.ShadowResolutionList = types;
 
         // Default 1 means Low.
-        int resolution = PlayerPrefs.GetInt(prefsShadowResolution, 1);
-        this.ShadowResolution = resolution;
+        this.ShadowResolution = PlayerPrefs.GetInt(prefsShadowResolution, 1);
 
         // Index order is the BackgroundType value: 0 Gradient, 1 Flat, 2 Skybox.
         List<string> bgTypes = new List<string>();
@@ -55,8 +48,7 @@ public class CameraUIContext : Context
         bgTypes.Add("Skybox");
         this.BackgroundTypeList = bgTypes;
 
-        int bgType = PlayerPrefs.GetInt(prefsBackgroundType, 0);
-        this.BackgroundType = bgType;
+        this.BackgroundType = PlayerPrefs.GetInt(prefsBackgroundType, 0);
 }
 
     public bool Displace
