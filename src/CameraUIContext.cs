@@ -25,7 +25,7 @@ public class CameraUIContext : Context
         this.LightIntensity = PlayerPrefs.GetFloat(prefsLightIntensity, 1f);
         this.BackgroundBlur = PlayerPrefs.GetInt(prefsBackgroundMip, 0);
         int aa = PlayerPrefs.GetInt(prefsAntiAlias, 1);
-        this.AntiAlias = (aa > 0) ? true : false;
+        this.AntiAlias = aa > 0;
         this.DrawBackfaces = PlayerPrefs.GetInt(prefsDrawBackfaces, 1) > 0;
 
         // The list index is the ShadowResolution value: 0 Off through 4 Very High. Reordering it
@@ -63,7 +63,7 @@ public class CameraUIContext : Context
             int displaceVal = value ? 1 : 0;
             PlayerPrefs.SetInt(prefsDisplacement, displaceVal);
             // Shaders receive 1.0 or 0.0.
-            Shader.SetGlobalFloat("_UseDisplacement", (float)displaceVal);
+            Shader.SetGlobalFloat("_UseDisplacement", displaceVal);
         }
     }
 
