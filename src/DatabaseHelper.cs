@@ -89,9 +89,7 @@ public static class DatabaseHelper
         DataTable result = sqlDB.ExecuteQuery(string.Format("SELECT hashTagType from assets WHERE id = '{0}'", EscapeSql(id)));
 		if (result.Rows.Count > 0)
 		{
-			string tag = result.Rows[0][hashTagTypeConst].ToString();
-
-			return tag;
+			return result.Rows[0][hashTagTypeConst].ToString();
 		}
 		return string.Empty;
 	}
