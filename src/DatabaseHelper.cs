@@ -221,7 +221,7 @@ public static class DatabaseHelper
             throw new Exception("Unsupported Asset type: " + type);
         }
 
-        string canWriteTime = File.GetCreationTime(jsonPath).ToString("yyyy-MM-ddTHH:mm:ss.fff"); 
+        string creationTime = File.GetCreationTime(jsonPath).ToString("yyyy-MM-ddTHH:mm:ss.fff"); 
 
 		SqliteDatabase sqlDB = MegascansDB;
 
@@ -279,7 +279,7 @@ public static class DatabaseHelper
 		cats += "'";
 
 		string insertQuery = "INSERT INTO assets(id , name , jsonPath , hashTagType , color, filterType , categories, downloadTime) VALUES(" +
-			id + "," + name + "," + jPath + ",'" + EscapeSql(type) + "'," + averageColor + ",'" + EscapeSql(filterType) + "'," + cats + ",'" + canWriteTime + "')";
+			id + "," + name + "," + jPath + ",'" + EscapeSql(type) + "'," + averageColor + ",'" + EscapeSql(filterType) + "'," + cats + ",'" + creationTime + "')";
 
 		try
 		{
