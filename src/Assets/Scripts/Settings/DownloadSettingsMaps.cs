@@ -499,8 +499,8 @@ namespace Assets.Scripts.Settings {
 
                 // The writer is not disposed or flushed before the stream closes, so output still
                 // buffered in the writer may not reach the file.
-                XmlWriter xfs = XmlWriter.Create(fs, settings);
-                formatter.Serialize(xfs, this);
+                XmlWriter xmlWriter = XmlWriter.Create(fs, settings);
+                formatter.Serialize(xmlWriter, this);
             }
         }
 
@@ -549,8 +549,8 @@ namespace Assets.Scripts.Settings {
                  new System.Xml.Serialization.XmlSerializer(typeof(DownloadSettingsMaps));
 
             // Text must be a whole XML document; malformed or empty text makes Deserialize throw.
-            TextReader xfs = new StringReader(text);
-            XmlReader xmlReader = XmlReader.Create(xfs, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit });
+            TextReader textReader = new StringReader(text);
+            XmlReader xmlReader = XmlReader.Create(textReader, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit });
             return formatter.Deserialize(xmlReader) as DownloadSettingsMaps;
         }
     }

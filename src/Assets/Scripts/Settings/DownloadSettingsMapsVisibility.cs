@@ -83,8 +83,8 @@ namespace Assets.Scripts.Settings
 
                 // As in DownloadSettingsMaps, the writer is not flushed before the stream is
                 // closed.
-                System.Xml.XmlWriter xfs = System.Xml.XmlWriter.Create(fs, settings);
-                formatter.Serialize(xfs, this);
+                System.Xml.XmlWriter xmlWriter = System.Xml.XmlWriter.Create(fs, settings);
+                formatter.Serialize(xmlWriter, this);
             }
         }
 
@@ -110,8 +110,8 @@ namespace Assets.Scripts.Settings
             System.Xml.Serialization.XmlSerializer formatter =
                  new System.Xml.Serialization.XmlSerializer(typeof(DownloadSettingsMapsVisibility));
 
-            TextReader xfs = new StringReader(text);
-            System.Xml.XmlReader xmlReader = System.Xml.XmlReader.Create(xfs, new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Prohibit });
+            TextReader textReader = new StringReader(text);
+            System.Xml.XmlReader xmlReader = System.Xml.XmlReader.Create(textReader, new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Prohibit });
             return formatter.Deserialize(xmlReader) as DownloadSettingsMapsVisibility;
         }
     }
