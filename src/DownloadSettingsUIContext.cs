@@ -383,7 +383,7 @@ public class DownloadSettingsUIContext : global::Slash.Unity.DataBind.Core.Data.
 	/// </summary>
 	public void Load(string path)
 	{
-		string text = string.Empty;
+		string version = string.Empty;
 		XmlReaderSettings xmlReaderSettings = new XmlReaderSettings();
 		xmlReaderSettings.IgnoreWhitespace = true;
 		// First pass reads only the root attribute, so files without a version fail before full
@@ -393,10 +393,10 @@ public class DownloadSettingsUIContext : global::Slash.Unity.DataBind.Core.Data.
 			if (xmlReader.MoveToContent() == XmlNodeType.Element)
 			{
 				// Only the presence of the attribute is checked; its value is never compared.
-				text = xmlReader.GetAttribute("PresetVersion");
+				version = xmlReader.GetAttribute("PresetVersion");
 			}
 		}
-		if (string.IsNullOrEmpty(text))
+		if (string.IsNullOrEmpty(version))
 		{
 			throw new Exception("Empty version for DownloadSettings");
 		}
@@ -465,21 +465,21 @@ public class DownloadSettingsUIContext : global::Slash.Unity.DataBind.Core.Data.
 	{
 		JArray jArray = new JArray();
 		// Dropdown index n gives 2^(n+10): 0 is 1024, 1 is 2048, 2 is 4096, 3 is 8192.
-		int num = (int)Mathf.Pow(2f, ResolutionDropdownSelection + 10);
+		int selectedResolution = (int)Mathf.Pow(2f, ResolutionDropdownSelection + 10);
 		int accessResolution = global::Singleton<global::Evvezo.MegascansAPI.MegascansAPIManager>.Instance.AccessResolution;
 		Debug.Log("maxAllowedResolutionUser:" + accessResolution);
-		Debug.Log("resolutionFromDownloadSettings:" + num);
+		Debug.Log("resolutionFromDownloadSettings:" + selectedResolution);
 		Debug.Log("maxAllowedResolutionAsset:" + maxAllowedResolutionAsset);
 		// The smallest of asset cap, chosen resolution and account cap wins, e.g. min(8192, 4096,
 		// 2048) = 2048.
-		int num2 = Mathf.Min(maxAllowedResolutionAsset, num, accessResolution);
+		int resolution = Mathf.Min(maxAllowedResolutionAsset, selectedResolution, accessResolution);
 		// Default label is square, e.g. "2048x2048".
-		string text = num2 + "x" + num2;
+		string resolutionLabel = resolution + "x" + resolution;
 		if (availableResolutions != null)
 		{
 			// The dictionary must contain the clamped value as a key, otherwise a
 			// KeyNotFoundException is thrown.
-			text = availableResolutions[num2];
+			resolutionLabel = availableResolutions[resolution];
 		}
 		if (assetComponents == null)
 		{
@@ -491,99 +491,99 @@ public class DownloadSettingsUIContext : global::Slash.Unity.DataBind.Core.Data.
 		// component, using the asset's lowercase names.
 		if (DownloadSettingsMaps.IsAlbedoSelected && assetComponents.Contains("albedo"))
 		{
-			JObject jObject = new JObject();
-			jObject["type"] = "albedo";
-			jObject["resolution"] = text;
-			jObject["mimeType"] = ImageFormats[DownloadSettingsMaps.AlbedoFormatDropdownSelection];
-			jArray.Add(jObject);
+			JObject component = new JObject();
+			component["type"] = "albedo";
+			component["resolution"] = resolutionLabel;
+			component["mimeType"] = ImageFormats[DownloadSettingsMaps.AlbedoFormatDropdownSelection];
+			jArray.Add(component);
 		}
 		if (DownloadSettingsMaps.IsDiffuseSelected && assetComponents.Contains("diffuse"))
 		{
-			JObject jObject2 = new JObject();
-			jObject2["type"] = "diffuse";
-			jObject2["resolution"] = text;
-			jObject2["mimeType"] = ImageFormats[DownloadSettingsMaps.DiffuseFormatDropdownSelection];
-			jArray.Add(jObject2);
+			JObject component = new JObject();
+			component["type"] = "diffuse";
+			component["resolution"] = resolutionLabel;
+			component["mimeType"] = ImageFormats[DownloadSettingsMaps.DiffuseFormatDropdownSelection];
+			jArray.Add(component);
 		}
 		if (DownloadSettingsMaps.IsAOSelected && assetComponents.Contains("ao"))
 		{
-			JObject jObject3 = new JObject();
-			jObject3["type"] = "ao";
-			jObject3["resolution"] = text;
-			jObject3["mimeType"] = ImageFormats[DownloadSettingsMaps.AOFormatDropdownSelection];
-			jArray.Add(jObject3);
+			JObject component = new JObject();
+			component["type"] = "ao";
+			component["resolution"] = resolutionLabel;
+			component["mimeType"] = ImageFormats[DownloadSettingsMaps.AOFormatDropdownSelection];
+			jArray.Add(component);
 		}
 		if (DownloadSettingsMaps.IsCavitySelected && assetComponents.Contains("cavity"))
 		{
-			JObject jObject4 = new JObject();
-			jObject4["type"] = "cavity";
-			jObject4["resolution"] = text;
-			jObject4["mimeType"] = ImageFormats[DownloadSettingsMaps.CavityFormatDropdownSelection];
-			jArray.Add(jObject4);
+			JObject component = new JObject();
+			component["type"] = "cavity";
+			component["resolution"] = resolutionLabel;
+			component["mimeType"] = ImageFormats[DownloadSettingsMaps.CavityFormatDropdownSelection];
+			jArray.Add(component);
 		}
 		if (DownloadSettingsMaps.IsDisplacementSelected && assetComponents.Contains("displacement"))
 		{
-			JObject jObject5 = new JObject();
-			jObject5["type"] = "displacement";
-			jObject5["resolution"] = text;
-			jObject5["mimeType"] = ImageFormats[DownloadSettingsMaps.DisplacementFormatDropdownSelection];
-			jArray.Add(jObject5);
+			JObject component = new JObject();
+			component["type"] = "displacement";
+			component["resolution"] = resolutionLabel;
+			component["mimeType"] = ImageFormats[DownloadSettingsMaps.DisplacementFormatDropdownSelection];
+			jArray.Add(component);
 		}
 		if (DownloadSettingsMaps.IsGlossSelected && assetComponents.Contains("gloss"))
 		{
-			JObject jObject6 = new JObject();
-			jObject6["type"] = "gloss";
-			jObject6["resolution"] = text;
-			jObject6["mimeType"] = ImageFormats[DownloadSettingsMaps.GlossFormatDropdownSelection];
-			jArray.Add(jObject6);
+			JObject component = new JObject();
+			component["type"] = "gloss";
+			component["resolution"] = resolutionLabel;
+			component["mimeType"] = ImageFormats[DownloadSettingsMaps.GlossFormatDropdownSelection];
+			jArray.Add(component);
 		}
 		if (DownloadSettingsMaps.IsSpecularSelected && assetComponents.Contains("specular"))
 		{
-			JObject jObject7 = new JObject();
-			jObject7["type"] = "specular";
-			jObject7["resolution"] = text;
-			jObject7["mimeType"] = ImageFormats[DownloadSettingsMaps.SpecularFormatDropdownSelection];
-			jArray.Add(jObject7);
+			JObject component = new JObject();
+			component["type"] = "specular";
+			component["resolution"] = resolutionLabel;
+			component["mimeType"] = ImageFormats[DownloadSettingsMaps.SpecularFormatDropdownSelection];
+			jArray.Add(component);
 		}
 		if (DownloadSettingsMaps.IsRoughnessSelected && assetComponents.Contains("roughness"))
 		{
-			JObject jObject8 = new JObject();
-			jObject8["type"] = "roughness";
-			jObject8["resolution"] = text;
-			jObject8["mimeType"] = ImageFormats[DownloadSettingsMaps.RoughnessFormatDropdownSelection];
-			jArray.Add(jObject8);
+			JObject component = new JObject();
+			component["type"] = "roughness";
+			component["resolution"] = resolutionLabel;
+			component["mimeType"] = ImageFormats[DownloadSettingsMaps.RoughnessFormatDropdownSelection];
+			jArray.Add(component);
 		}
 		if (DownloadSettingsMaps.IsMetalnessSelected && assetComponents.Contains("metalness"))
 		{
-			JObject jObject9 = new JObject();
-			jObject9["type"] = "metalness";
-			jObject9["resolution"] = text;
-			jObject9["mimeType"] = ImageFormats[DownloadSettingsMaps.MetalnessFormatDropdownSelection];
-			jArray.Add(jObject9);
+			JObject component = new JObject();
+			component["type"] = "metalness";
+			component["resolution"] = resolutionLabel;
+			component["mimeType"] = ImageFormats[DownloadSettingsMaps.MetalnessFormatDropdownSelection];
+			jArray.Add(component);
 		}
 		if (DownloadSettingsMaps.IsNormalMapSelected && assetComponents.Contains("normal"))
 		{
-			JObject jObject10 = new JObject();
-			jObject10["type"] = "normal";
-			jObject10["resolution"] = text;
-			jObject10["mimeType"] = ImageFormats[DownloadSettingsMaps.NormalFormatDropdownSelection];
-			jArray.Add(jObject10);
+			JObject component = new JObject();
+			component["type"] = "normal";
+			component["resolution"] = resolutionLabel;
+			component["mimeType"] = ImageFormats[DownloadSettingsMaps.NormalFormatDropdownSelection];
+			jArray.Add(component);
 		}
 		if (DownloadSettingsMaps.IsBrushSelected && assetComponents.Contains("brush"))
 		{
-			JObject jObject11 = new JObject();
-			jObject11["type"] = "brush";
-			jObject11["resolution"] = text;
-			jObject11["mimeType"] = ImageFormats[DownloadSettingsMaps.BrushFormatDropdownSelection];
-			jArray.Add(jObject11);
+			JObject component = new JObject();
+			component["type"] = "brush";
+			component["resolution"] = resolutionLabel;
+			component["mimeType"] = ImageFormats[DownloadSettingsMaps.BrushFormatDropdownSelection];
+			jArray.Add(component);
 		}
 		if (DownloadSettingsMaps.IsOpacitySelected && assetComponents.Contains("opacity"))
 		{
-			JObject jObject12 = new JObject();
-			jObject12["type"] = "opacity";
-			jObject12["resolution"] = text;
-			jObject12["mimeType"] = ImageFormats[DownloadSettingsMaps.OpacityFormatDropdownSelection];
-			jArray.Add(jObject12);
+			JObject component = new JObject();
+			component["type"] = "opacity";
+			component["resolution"] = resolutionLabel;
+			component["mimeType"] = ImageFormats[DownloadSettingsMaps.OpacityFormatDropdownSelection];
+			jArray.Add(component);
 		}
 		return jArray.ToString();
 	}
