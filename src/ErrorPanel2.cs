@@ -13,10 +13,6 @@ public class ErrorPanel2 : MonoBehaviour
     public Button LinkButton;
     string gotoLink;
     
-	public ErrorPanel2()
-	{
-	}
-
 	public void OkPressed()
 	{
 		PopupManager.Instance.RemovePopup(gameObject, false);
