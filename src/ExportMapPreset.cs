@@ -37,8 +37,6 @@ public class ExportMapPreset : Context
 	readonly Property<ExportChannelPreset> blueChannelProperty = new Property<ExportChannelPreset>();
 	readonly Property<ExportChannelPreset> alphaChannelProperty = new Property<ExportChannelPreset>();
 
-	public ExportMapPreset() { }
-
 	/// <summary>
 	/// FileFormatSelection must be set after FileFormatsList and before BitDepthName, because its
 	/// setter fills BitDepthsList, which the following line indexes.

@@ -25,8 +25,6 @@ public class ExportPreset
 	public ExportMapPreset[] Maps;
 
 
-	public ExportPreset() { }
-
 	/// <summary>
 	/// FileMode.Create overwrites an existing file with the same name; ".xml" is appended to name.
 	/// </summary>

@@ -25,11 +25,6 @@ public class LayerBlendSettings : Context {
 
 	readonly Property<float> bendEdgesProperty = new Property<float>();
 
-	/// <summary>
-	/// Leaves every value at its default: 0 for the floats and the default LayerStyle.
-	/// </summary>
-	public LayerBlendSettings() { }
-
 	//bindings
 
 		public ScanLayer.LayerStyle LayerStyle
