@@ -349,10 +349,10 @@ public class ExportMapPreset : Context
 			// before this name when both change.
 			bitDepthNameProperty.Value = value;
 
-			if (RedChannel != null && RedChannel.Used == true) RedChannel.SetDefaultGammaForBitDepth(value);
-			if (GreenChannel != null && GreenChannel.Used == true) GreenChannel.SetDefaultGammaForBitDepth(value);
-			if (BlueChannel != null && BlueChannel.Used == true) BlueChannel.SetDefaultGammaForBitDepth(value);
-			if (AlphaChannel != null && AlphaChannel.Used == true) AlphaChannel.SetDefaultGammaForBitDepth(value);
+			if (RedChannel != null && RedChannel.Used) RedChannel.SetDefaultGammaForBitDepth(value);
+			if (GreenChannel != null && GreenChannel.Used) GreenChannel.SetDefaultGammaForBitDepth(value);
+			if (BlueChannel != null && BlueChannel.Used) BlueChannel.SetDefaultGammaForBitDepth(value);
+			if (AlphaChannel != null && AlphaChannel.Used) AlphaChannel.SetDefaultGammaForBitDepth(value);
 
 		}
 	}
