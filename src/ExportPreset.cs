@@ -85,8 +85,7 @@ public class ExportPreset
 		{
 			// Returns null if the root does not deserialise as ExportPreset; throws on malformed
 			// XML or a missing file.
-			ExportPreset export = serializer.Deserialize(xmlReader) as ExportPreset;
-			return export;
+			return serializer.Deserialize(xmlReader) as ExportPreset;
 		}
 	}
 
