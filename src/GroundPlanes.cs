@@ -106,19 +106,19 @@ public class GroundPlanes : Singleton<GroundPlanes>
     {
         if (BlitLoop.WorkResLoop.DisplaceRT && BlitLoop.WorkResLoop.DisplaceRT.IsCreated())
         {
-            float tallest = 0f;
-            float shortest = 0f;
-            TextureHelper.DisplacementRange(BlitLoop.WorkResLoop.DisplaceRT, ref tallest, ref shortest);
+            float lowest = 0f;
+            float highest = 0f;
+            TextureHelper.DisplacementRange(BlitLoop.WorkResLoop.DisplaceRT, ref lowest, ref highest);
             // The range is shifted so 0.5 maps to zero height, then scaled to world units.
-            // Arguments are passed to SetBounds as (tallest, shortest), which is bottom then top.
-            tallest -= 0.5f;
-            shortest -= 0.5f;
-            tallest *= LayerPrePacker.StandardHeight;
-            shortest *= LayerPrePacker.StandardHeight;
+            // Arguments are passed to SetBounds as (lowest, highest), which is bottom then top.
+            lowest -= 0.5f;
+            highest -= 0.5f;
+            lowest *= LayerPrePacker.StandardHeight;
+            highest *= LayerPrePacker.StandardHeight;
 
             for (int i = 0; i < myPlanes.Length; i++)
             {
-                myPlanes[i].SetBounds(tallest, shortest);
+                myPlanes[i].SetBounds(lowest, highest);
             }
         }
         else
