@@ -180,10 +180,10 @@ public class GroundPlanes : Singleton<GroundPlanes>
         }
 
         //caluclate # of pieces
-        int sidePlanes = Mathf.CeilToInt((float)tesselation / 128f);
+        int sidePlanes = Mathf.CeilToInt(tesselation / 128f);
         myPlanes = new GroundPlane[sidePlanes * sidePlanes];
 
-        float onePieceWidth = width / (float)sidePlanes;
+        float onePieceWidth = width / sidePlanes;
         int onePieceTesselation = tesselation / sidePlanes;
         TemplatePlane.Initialize(onePieceTesselation, onePieceWidth);
         Debug.Log("Creating " + myPlanes.Length + " ground pieces, width " + onePieceWidth + "m each.");
