@@ -96,7 +96,7 @@ public class GroundPlane : MonoBehaviour
             {
                 // UVs run from 1 down to 0 as the grid index grows, so the texture is flipped on
                 // both axes compared with position.
-                uvs[index] = new Vector2(1f - (float)v / (float)tesselation, 1f - (float)u / (float)tesselation);
+                uvs[index] = new Vector2(1f - (float)v / tesselation, 1f - (float)u / tesselation);
                 vertices[index] = new Vector3(v * tesselationInterval - this.planeWidth / 2f, 0, u * tesselationInterval - this.planeWidth / 2f);
                 index++;
             }
