@@ -254,7 +254,7 @@ public static class GraphicsExt
                     {		
 						// With w=4 and gradientVal=2, columns give -1, -0.5, 0, 0.5. The right
 						// edge never reaches +gradientVal/2.
-						float colorVal = gradientVal * ((float)col / (float)w - 0.5f);
+						float colorVal = gradientVal * ((float)col / w - 0.5f);
                         for (int chan = 0; chan < channels; ++chan)
                         {
                             if (singlePrecision)
