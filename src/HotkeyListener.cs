@@ -64,8 +64,8 @@ public class HotkeyListener : MonoBehaviour
                 if (Input.GetKeyDown(KeyCode.F))
                 {
                     // Holding Shift with F passes true to FrameObjects.
-                    bool console = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
-                    StartCoroutine(CameraMovement2.Instance.FrameObjects(console));
+                    bool useDefaultAngle = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
+                    StartCoroutine(CameraMovement2.Instance.FrameObjects(useDefaultAngle));
                 }
             }
             
