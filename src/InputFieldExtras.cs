@@ -13,16 +13,16 @@ public class InputFieldExtras : MonoBehaviour
 	public bool InstantUnselect;
 	public bool NoPathWarning;
 
-	InputField f;
+	InputField inputField;
 	public Selectable nextField;
 	public void Start()
 	{
-		f = GetComponent<InputField>();
+		inputField = GetComponent<InputField>();
 
-		if(f)
+		if(inputField)
 		{
-			f.onEndEdit.AddListener(DoneTyping);
-			f.onValueChanged.AddListener(Typing);
+			inputField.onEndEdit.AddListener(DoneTyping);
+			inputField.onValueChanged.AddListener(Typing);
 		}
 		else
 			Debug.LogWarning("InputFieldExtras has no input field on " + gameObject.name);
@@ -30,15 +30,15 @@ public class InputFieldExtras : MonoBehaviour
 
 	private void Update()
 	{
-		// f is null when Start found no InputField; the warning there flags that case.
-		if(f && f.isFocused && Input.GetKeyDown(KeyCode.Tab) && nextField != null)
+		// inputField is null when Start found no InputField; the warning there flags that case.
+		if(inputField && inputField.isFocused && Input.GetKeyDown(KeyCode.Tab) && nextField != null)
 			nextField.Select();
 	}
 
 	void Typing(string s)
 	{
 		if(NoPathWarning)
-			f.textComponent.color = ColorPalette.TextStandard;
+			inputField.textComponent.color = ColorPalette.TextStandard;
 	}
 
 	void DoneTyping(string s)
@@ -48,19 +48,19 @@ public class InputFieldExtras : MonoBehaviour
 			if(Directory.Exists(s))
 			{
 				Debug.Log(s + " exists.");
-				f.textComponent.color = ColorPalette.TextStandard;
+				inputField.textComponent.color = ColorPalette.TextStandard;
 			}
 			else
 			{
 				Debug.Log(s + " does not exist.");
-				f.textComponent.color = ColorPalette.Warning;
+				inputField.textComponent.color = ColorPalette.Warning;
 			}
 		}
 
 		// Deselect is skipped when Tab ended the edit, so Update can move the focus to nextField.
-		if(!Input.GetKeyDown(KeyCode.Tab) && f) //Complete the edit, even if entering partly off-screen
+		if(!Input.GetKeyDown(KeyCode.Tab) && inputField) //Complete the edit, even if entering partly off-screen
 		{
-			if(f.navigation.mode == Navigation.Mode.None)
+			if(inputField.navigation.mode == Navigation.Mode.None)
 			{
 				if(InstantUnselect)
 					Unselect();
