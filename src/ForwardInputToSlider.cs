@@ -4,14 +4,14 @@ using UnityEngine.UI;
 public class ForwardInputToSlider : MonoBehaviour
 {
     public Slider my_slider;
-    InputField my_field;
+    InputField inputField;
     public float EraseValue;
 
     private void Start()
     {
-        my_field = GetComponent<InputField>();
+        inputField = GetComponent<InputField>();
 
-        my_field.onEndEdit.AddListener(UpdateValueFromString);
+        inputField.onEndEdit.AddListener(UpdateValueFromString);
     }
 
     /// <summary>
