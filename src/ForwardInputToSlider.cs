@@ -4,14 +4,14 @@ using UnityEngine.UI;
 public class ForwardInputToSlider : MonoBehaviour
 {
     public Slider my_slider;
-    InputField inputField;
+    InputField my_field;
     public float EraseValue;
 
     private void Start()
     {
-        inputField = GetComponent<InputField>();
+        my_field = GetComponent<InputField>();
 
-        inputField.onEndEdit.AddListener(UpdateValueFromString);
+        my_field.onEndEdit.AddListener(UpdateValueFromString);
     }
 
     /// <summary>
