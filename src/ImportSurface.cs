@@ -707,7 +707,7 @@ public class ImportSurface : MonoBehaviour
 
 		// The outer loop runs over keyword index, the inner over files. All files are tested
 		// against each list's i-th word before any list moves to its next, less specific word.
-		for(int nrMatched = 0; nrMatched < longestList; nrMatched ++)
+		for(int keywordIndex = 0; keywordIndex < longestList; keywordIndex ++)
 		{
 			foreach(FileInfo fi in texturePathsInDir)
 			{
@@ -715,16 +715,16 @@ public class ImportSurface : MonoBehaviour
 				string fullName = fi.FullName;
 				string fileName = fi.Name.ToLower();
 
-				CheckMatch(ref matchedDiffusePath, matchDiffuse, nrMatched, ref takenPaths, fullName, fileName);
-				CheckMatch(ref matchedAlbedoPath, matchAlbedo, nrMatched, ref takenPaths, fullName, fileName);
-				CheckMatch(ref matchedSpecularPath, matchSpecular, nrMatched, ref takenPaths, fullName, fileName);
-				CheckMatch(ref matchedCavityPath, matchCavity, nrMatched, ref takenPaths, fullName, fileName);
-				CheckMatch(ref matchedOcclusionPath, matchOcclusion, nrMatched, ref takenPaths, fullName, fileName);
-				CheckMatch(ref matchedGlossPath, matchGloss, nrMatched, ref takenPaths, fullName, fileName);
-				CheckMatch(ref matchedRoughnessPath, matchRoughness, nrMatched, ref takenPaths, fullName, fileName);
-				CheckMatch(ref matchedNormalPath, matchNormal, nrMatched, ref takenPaths, fullName, fileName);
-				CheckMatch(ref matchedDisplacementPath, matchDisplacement, nrMatched, ref takenPaths, fullName, fileName);
-				CheckMatch(ref matchedMetalnessPath, matchMetalness, nrMatched, ref takenPaths, fullName, fileName);
+				CheckMatch(ref matchedDiffusePath, matchDiffuse, keywordIndex, ref takenPaths, fullName, fileName);
+				CheckMatch(ref matchedAlbedoPath, matchAlbedo, keywordIndex, ref takenPaths, fullName, fileName);
+				CheckMatch(ref matchedSpecularPath, matchSpecular, keywordIndex, ref takenPaths, fullName, fileName);
+				CheckMatch(ref matchedCavityPath, matchCavity, keywordIndex, ref takenPaths, fullName, fileName);
+				CheckMatch(ref matchedOcclusionPath, matchOcclusion, keywordIndex, ref takenPaths, fullName, fileName);
+				CheckMatch(ref matchedGlossPath, matchGloss, keywordIndex, ref takenPaths, fullName, fileName);
+				CheckMatch(ref matchedRoughnessPath, matchRoughness, keywordIndex, ref takenPaths, fullName, fileName);
+				CheckMatch(ref matchedNormalPath, matchNormal, keywordIndex, ref takenPaths, fullName, fileName);
+				CheckMatch(ref matchedDisplacementPath, matchDisplacement, keywordIndex, ref takenPaths, fullName, fileName);
+				CheckMatch(ref matchedMetalnessPath, matchMetalness, keywordIndex, ref takenPaths, fullName, fileName);
 			}
 		}
 
