@@ -401,8 +401,7 @@ public class ImportSurface : MonoBehaviour
 			yield return new WaitForEndOfFrame();
 
 			//Save Map, get new file path.
-			string filePath = map.Import(assetRootDir, assetID);
-			map.FilePath = filePath;
+			map.FilePath = map.Import(assetRootDir, assetID);
 
 			exportedMaps.Add(map);
 
@@ -431,8 +430,7 @@ public class ImportSurface : MonoBehaviour
 
 		foreach(StandardMap s in exportedMaps)
 		{
-			JObject m = s.ToJSON();
-			maps.Add(m);
+			maps.Add(s.ToJSON());
 		}
 
 		Singleton<MixerManager>.Instance.AddCustomAsset(false, assetName, assetID, assetRootDir, assetColorAverage, 
