@@ -190,14 +190,14 @@ public class LayerControls : Singleton<LayerControls>
     public void ToggleControls(LayerStackItem lsi, bool multiselect = false)
     {
         // True only when PaintMap is All, meaning every map is painted together.
-        bool nonParodicPainting = lsi && lsi.PaintMap == global::PaintingExtensions.SoloMap.All;
+        bool paintingAllMaps = lsi && lsi.PaintMap == global::PaintingExtensions.SoloMap.All;
         ScanLayer layer = null;
         if (lsi)
         {
             layer = lsi.GetComponent<ScanLayer>();
         }
 
-        if (!lsi || multiselect && !nonParodicPainting)
+        if (!lsi || multiselect && !paintingAllMaps)
         {
             for (int i = 0; i < tweakObjects.Length; i++)
             {
@@ -222,7 +222,7 @@ public class LayerControls : Singleton<LayerControls>
                 HexaplanarContextHolder.Context = new HexaplanarProjectionSettings(layer.Settings.Hexaplanar);
                 LoadingValues = false;
             }
-            else if (nonParodicPainting)
+            else if (paintingAllMaps)
             {
                 LoadingValues = true;
                 PaintLayerContextHolder.Context = new PaintLayerSettings(lsi.GetComponent<ScanLayer>().Settings.Paint);
