@@ -233,8 +233,7 @@ public class LayerControls : Singleton<LayerControls>
                 //Assigning the map context is coroutine'd because the control is still deactivated at this point
                 LoadingValues = true;
                 LayerMap foundMap = lsi.GetComponent<ContextHolder>().Context as LayerMap;
-                LayerMap holderMap = new LayerMap(foundMap);
-                LayerMapContextHolder.Context = holderMap;
+                LayerMapContextHolder.Context = new LayerMap(foundMap);
 
                 StartCoroutine(UpdateLayerMapPaintValues(foundMap));
             }
