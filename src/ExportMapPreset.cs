@@ -37,8 +37,6 @@ public class ExportMapPreset : Context
 	readonly Property<ExportChannelPreset> blueChannelProperty = new Property<ExportChannelPreset>();
 	readonly Property<ExportChannelPreset> alphaChannelProperty = new Property<ExportChannelPreset>();
 
-	public ExportMapPreset() { }
-
 	/// <summary>
 	/// FileFormatSelection must be set after FileFormatsList and before BitDepthName, because its
 	/// setter fills BitDepthsList, which the following line indexes.
@@ -351,10 +349,10 @@ public class ExportMapPreset : Context
 			// before this name when both change.
 			bitDepthNameProperty.Value = value;
 
-			if (RedChannel != null && RedChannel.Used == true) RedChannel.SetDefaultGammaForBitDepth(value);
-			if (GreenChannel != null && GreenChannel.Used == true) GreenChannel.SetDefaultGammaForBitDepth(value);
-			if (BlueChannel != null && BlueChannel.Used == true) BlueChannel.SetDefaultGammaForBitDepth(value);
-			if (AlphaChannel != null && AlphaChannel.Used == true) AlphaChannel.SetDefaultGammaForBitDepth(value);
+			if (RedChannel != null && RedChannel.Used) RedChannel.SetDefaultGammaForBitDepth(value);
+			if (GreenChannel != null && GreenChannel.Used) GreenChannel.SetDefaultGammaForBitDepth(value);
+			if (BlueChannel != null && BlueChannel.Used) BlueChannel.SetDefaultGammaForBitDepth(value);
+			if (AlphaChannel != null && AlphaChannel.Used) AlphaChannel.SetDefaultGammaForBitDepth(value);
 
 		}
 	}

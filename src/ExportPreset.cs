@@ -25,8 +25,6 @@ public class ExportPreset
 	public ExportMapPreset[] Maps;
 
 
-	public ExportPreset() { }
-
 	/// <summary>
 	/// FileMode.Create overwrites an existing file with the same name; ".xml" is appended to name.
 	/// </summary>
@@ -87,8 +85,7 @@ public class ExportPreset
 		{
 			// Returns null if the root does not deserialise as ExportPreset; throws on malformed
 			// XML or a missing file.
-			ExportPreset export = serializer.Deserialize(xmlReader) as ExportPreset;
-			return export;
+			return serializer.Deserialize(xmlReader) as ExportPreset;
 		}
 	}
 
