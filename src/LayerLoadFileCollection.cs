@@ -114,9 +114,9 @@ public class LayerLoadFileCollection
     /// </summary>
     public List<LayerLoadFile> MissingMapsThatCannotBeGenerated()
     {
-        var allMaps = NeededMaps();
+        var neededMaps = NeededMaps();
         var ret = new List<LayerLoadFile>();
-        foreach (var map in allMaps)
+        foreach (var map in neededMaps)
             if (map.Status != Status.Found && !map.CanBeGenerated)
                 ret.Add(map);
 
@@ -285,42 +285,42 @@ public class LayerLoadFileCollection
         {
             // For evey texture entry in the json that matches our File's Content, then
             // get the file on disk (if there is one).
-            List<MapInJson> match1 = new List<MapInJson>();
+            List<MapInJson> contentEntries = new List<MapInJson>();
             // Only maps the JSON describes can be found; a texture file on disk with no matching
             // JSON entry stays NotFound.
             foreach (MapInJson textureEntry in Json.JsonValues.MapEntries)
             {
                 if (textureEntry.MapContent == content)
-                    match1.Add(textureEntry);
+                    contentEntries.Add(textureEntry);
             }
-            // match1 contains the paths to all files of this type in JSON, though we 
+            // contentEntries contains the paths to all files of this type in JSON, though we 
             // don't know if those exist on disk. Let's confirm.
-            List<MapInJson> match2 = new List<MapInJson>();
-            foreach (MapInJson foundFileOnDisk in match1)
+            List<MapInJson> entriesOnDisk = new List<MapInJson>();
+            foreach (MapInJson contentEntry in contentEntries)
             {
                 foreach (string filePath in filesOnDisk)
                 {
                     var lowerFileName = Path.GetFileName(filePath).ToLower();
                     // We can't expect the file name URI given by the json to exactly match the file name found by Directory (because case!), so
                     // let's just match endings
-                    if (lowerFileName.EndsWith(foundFileOnDisk.URI))
+                    if (lowerFileName.EndsWith(contentEntry.URI))
                     {
                         // FoundPath is overwritten on each disk match, so an entry matching
-                        // several files keeps the last one. The entry is still added to match2
+                        // several files keeps the last one. The entry is still added to entriesOnDisk
                         // once per match.
-                        foundFileOnDisk.FoundPath = filePath;
-                        match2.Add(foundFileOnDisk);
+                        contentEntry.FoundPath = filePath;
+                        entriesOnDisk.Add(contentEntry);
                     }
                 }
             }
 
-            // match2 contains all possible matching files on disk. This could include dupes,
+            // entriesOnDisk contains all possible matching files on disk. This could include dupes,
             // because of 4K/2K/1K version dupes; the first entry in json order with a usable
             // extension is taken.
             MapInJson foundEntry = null;
             // The first candidate in JSON order whose extension is in UsefulFileTypes wins. The
             // order of UsefulFileTypes does not rank extensions; it only filters them.
-            foreach (MapInJson candidateEntry in match2)
+            foreach (MapInJson candidateEntry in entriesOnDisk)
             {
                 bool foundBestExtension = false;
                 string foundExtension = Path.GetExtension(candidateEntry.URI).ToLower();
