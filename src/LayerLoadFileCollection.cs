@@ -348,7 +348,7 @@ public class LayerLoadFileCollection
                     Json.JsonValues.SelectedDisplacementScale = foundEntry.DisplacementScale;
             }
         }
-        var ret = new LayerLoadFile
+        return new LayerLoadFile
         {
             Content = content,
             Status = foundStatus,
@@ -356,7 +356,6 @@ public class LayerLoadFileCollection
             Needed = needed,
             CanBeGenerated = canBeGenerated
         };
-        return ret;
     }
 
 
