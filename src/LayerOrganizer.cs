@@ -480,10 +480,10 @@ public class LayerOrganizer : MonoBehaviour
             {
                 // Each layer's reflectance values are recomputed for the target workflow before
                 // the flag flips, so flat layers can be rebuilt from their new average colours.
-                MaterialValues tempValues = new MaterialValues(layer.Settings);
-                tempValues.UpdateValuesForUnusedWorkflow();
+                MaterialValues colors = new MaterialValues(layer.Settings);
+                colors.UpdateValuesForUnusedWorkflow();
                 bool isFlatLayer = layer.Settings.Type == ScanLayer.LayerType.Liquid || layer.Settings.Type == ScanLayer.LayerType.Solid;
-                layer.Settings.SetAverageReflectance(tempValues, isFlatLayer);
+                layer.Settings.SetAverageReflectance(colors, isFlatLayer);
                 layer.Settings.MetalnessWorkflow = switchingToMetalictyFromSpecular;
             }
         }
@@ -528,9 +528,9 @@ public class LayerOrganizer : MonoBehaviour
 
     public void NewAsset(string name, int workflowSelection, int resolutionSelection)
     {
-        ViewportFader Timekeeping = FindObjectOfType<ViewportFader>();
+        ViewportFader fader = FindObjectOfType<ViewportFader>();
 
-        Timekeeping.ShowStoredFrame(this.CurrentMixerAsset == null, true);
+        fader.ShowStoredFrame(this.CurrentMixerAsset == null, true);
         RemoveAllLayers();
         // Set before SetWorkflow so that SetProjectName and the other readers see the new
         // workflow. SetWorkflow still returns early if the selection equals prevWorkflow.
@@ -551,7 +551,7 @@ public class LayerOrganizer : MonoBehaviour
         SetProjectName(name);
         System.GC.Collect();
         textureExporter.LoadDefaultMaps();
-        Timekeeping.HideStoredFrame();
+        fader.HideStoredFrame();
         baseLayer.SelectMe();
         camMove.ResetCam();
         PaintHistoryManager.Instance.ClearHistory();
