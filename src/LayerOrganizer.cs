@@ -1208,8 +1208,7 @@ public class LayerOrganizer : MonoBehaviour
         if (data == null)
         {
             awakeCall = true;
-            LayerPreset presetData = LayerPreset.LoadFromText(DefaultPaint.text);
-            layer.Settings = presetData;
+            layer.Settings = LayerPreset.LoadFromText(DefaultPaint.text);
             layer.Settings.LayerID = NewLayerID();
         }
         else
