@@ -1274,12 +1274,12 @@ public class LayerOrganizer : MonoBehaviour
         if (Mixer.UsingMetalnessWorkflow)
         {
             if (layer.Settings.AlbedoChannel != null)
-                layer.Settings.AlbedoChannel.AverageColor = new Color(1, 0, 1);
+                layer.Settings.AlbedoChannel.AverageColor = Color.magenta;
         }
         else
         {
             if (layer.Settings.DiffuseChannel != null)
-                layer.Settings.DiffuseChannel.AverageColor = new Color(1, 0, 1);
+                layer.Settings.DiffuseChannel.AverageColor = Color.magenta;
         }
         SetupFlatLayer(layer);
         layer.badStatuses = statuses;
