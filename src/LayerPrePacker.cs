@@ -613,42 +613,42 @@ public class LayerPrePacker : MonoBehaviour {
                 if (layer.SourceAlbedo || layer.SourceAO) {
                     // The packed texture takes the larger bit depth of its two sources, so neither
                     // channel loses precision when packed.
-                    int amtCopyChannels = layer.SourceAlbedo ? TextureHelper.TextureFormatBitDepth(layer.SourceAlbedo.format) : 0;
+                    int copyBitDepth = layer.SourceAlbedo ? TextureHelper.TextureFormatBitDepth(layer.SourceAlbedo.format) : 0;
                     if (layer.SourceAO) {
                         int bits = TextureHelper.TextureFormatBitDepth(layer.SourceAO.format);
-                        amtCopyChannels = Mathf.Max(amtCopyChannels, bits);
+                        copyBitDepth = Mathf.Max(copyBitDepth, bits);
                     }
-                    RenderTextureFormat copyFormat = TextureHelper.RenderTextureFormatFromChannels(4, amtCopyChannels);
+                    RenderTextureFormat copyFormat = TextureHelper.RenderTextureFormatFromChannels(4, copyBitDepth);
                     layer.TweakedAlbedoAO = new RenderTexture(res, res, 0, copyFormat, RenderTextureReadWrite.Linear);
                 }
                 if (layer.SourceMetalness) {
-                    int amtCopyChannels = TextureHelper.TextureFormatBitDepth(layer.SourceMetalness.format);
-                    RenderTextureFormat copyFormat = TextureHelper.RenderTextureFormatFromChannels(1, amtCopyChannels);
+                    int copyBitDepth = TextureHelper.TextureFormatBitDepth(layer.SourceMetalness.format);
+                    RenderTextureFormat copyFormat = TextureHelper.RenderTextureFormatFromChannels(1, copyBitDepth);
                     layer.TweakedMetalness = new RenderTexture(res, res, 0, copyFormat, RenderTextureReadWrite.Linear);
                 }
             } else {
                 if (layer.SourceDiffuse || layer.SourceAO) {
-                    int amtCopyChannels = layer.SourceDiffuse ? TextureHelper.TextureFormatBitDepth(layer.SourceDiffuse.format) : 0;
+                    int copyBitDepth = layer.SourceDiffuse ? TextureHelper.TextureFormatBitDepth(layer.SourceDiffuse.format) : 0;
                     if (layer.SourceAO) {
                         int bits = TextureHelper.TextureFormatBitDepth(layer.SourceAO.format);
-                        amtCopyChannels = Mathf.Max(amtCopyChannels, bits);
+                        copyBitDepth = Mathf.Max(copyBitDepth, bits);
                     }
-                    RenderTextureFormat copyFormat = TextureHelper.RenderTextureFormatFromChannels(4, amtCopyChannels);
+                    RenderTextureFormat copyFormat = TextureHelper.RenderTextureFormatFromChannels(4, copyBitDepth);
                     layer.TweakedDiffuseAO = new RenderTexture(res, res, 0, copyFormat, RenderTextureReadWrite.Linear);
                 }
                 if (layer.SourceSpecular) {
-                    int amtCopyChannels = TextureHelper.TextureFormatBitDepth(layer.SourceSpecular.format);
-                    RenderTextureFormat copyFormat = TextureHelper.RenderTextureFormatFromChannels(3, amtCopyChannels);
+                    int copyBitDepth = TextureHelper.TextureFormatBitDepth(layer.SourceSpecular.format);
+                    RenderTextureFormat copyFormat = TextureHelper.RenderTextureFormatFromChannels(3, copyBitDepth);
                     layer.TweakedSpecular = new RenderTexture(res, res, 0, copyFormat, RenderTextureReadWrite.Linear);
                 }
             }
             if (layer.SourceNormals || layer.SourceGloss) {
-                int amtCopyChannels = layer.SourceNormals ? TextureHelper.TextureFormatBitDepth(layer.SourceNormals.format) : 0;
+                int copyBitDepth = layer.SourceNormals ? TextureHelper.TextureFormatBitDepth(layer.SourceNormals.format) : 0;
                 if (layer.SourceGloss) {
                     int bits = TextureHelper.TextureFormatBitDepth(layer.SourceGloss.format);
-                    amtCopyChannels = Mathf.Max(amtCopyChannels, bits);
+                    copyBitDepth = Mathf.Max(copyBitDepth, bits);
                 }
-                RenderTextureFormat copyFormat = TextureHelper.RenderTextureFormatFromChannels(4, amtCopyChannels);
+                RenderTextureFormat copyFormat = TextureHelper.RenderTextureFormatFromChannels(4, copyBitDepth);
                 RenderTextureDescriptor desc = new RenderTextureDescriptor(res, res, copyFormat, 0) {
                     sRGB = false, useMipMap = true
                 };
