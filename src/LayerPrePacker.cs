@@ -657,8 +657,8 @@ public class LayerPrePacker : MonoBehaviour {
             if (layer.SourceDisplacement) {
                 // Solid and Liquid displacement gets a single float channel, and other types get
                 // two. Displacement and normal/gloss textures get mipmaps.
-                RenderTextureFormat rgb16 = layer.Settings.Type == ScanLayer.LayerType.Solid || layer.Settings.Type == ScanLayer.LayerType.Liquid ? RenderTextureFormat.RFloat : RenderTextureFormat.RGFloat;
-                RenderTextureDescriptor desc = new RenderTextureDescriptor(res, res, rgb16, 0) {
+                RenderTextureFormat displacementFormat = layer.Settings.Type == ScanLayer.LayerType.Solid || layer.Settings.Type == ScanLayer.LayerType.Liquid ? RenderTextureFormat.RFloat : RenderTextureFormat.RGFloat;
+                RenderTextureDescriptor desc = new RenderTextureDescriptor(res, res, displacementFormat, 0) {
                     sRGB = false, useMipMap = true
                 };
                 layer.TweakedDisplacement = new RenderTexture(desc);
@@ -723,18 +723,18 @@ public class LayerPrePacker : MonoBehaviour {
                 break;
             case ScanLayer.LayerType.Solid:
             case ScanLayer.LayerType.Liquid:
-                bool slicingShift;
+                bool sizeMismatch;
                 if (Mixer.UsingMetalnessWorkflow) {
-                    // slicingShift is true when "a full working-resolution texture exists"
+                    // sizeMismatch is true when "a full working-resolution texture exists"
                     // disagrees with "the layer has clipping layers". That mismatch forces
                     // reallocation, whenever clipping layers are added or removed.
-                    slicingShift = !(((layer.TweakedAlbedoAO && layer.TweakedAlbedoAO.width == Mixer.Instance.WorkingResolution) == layer.LinkedClippingLayers.Count > 0));
+                    sizeMismatch = !(((layer.TweakedAlbedoAO && layer.TweakedAlbedoAO.width == Mixer.Instance.WorkingResolution) == layer.LinkedClippingLayers.Count > 0));
                     newTextureNeeded = (!layer.TweakedDisplacement || !layer.TweakedAlbedoAO || !layer.TweakedNormalsGloss);
                 } else {
-                    slicingShift = !(((layer.TweakedDiffuseAO && layer.TweakedDiffuseAO.width == Mixer.Instance.WorkingResolution) == layer.LinkedClippingLayers.Count > 0));
+                    sizeMismatch = !(((layer.TweakedDiffuseAO && layer.TweakedDiffuseAO.width == Mixer.Instance.WorkingResolution) == layer.LinkedClippingLayers.Count > 0));
                     newTextureNeeded = (!layer.TweakedDisplacement || !layer.TweakedDiffuseAO || !layer.TweakedNormalsGloss || !layer.TweakedSpecular);
                 }
-                newTextureNeeded = newTextureNeeded || slicingShift;
+                newTextureNeeded = newTextureNeeded || sizeMismatch;
                 if (newTextureNeeded) {
                     // Solid and Liquid textures are allocated at working resolution only when
                     // clipping layers exist. Otherwise they get 1 x 1 placeholders.
@@ -744,8 +744,8 @@ public class LayerPrePacker : MonoBehaviour {
                 break;
             case ScanLayer.LayerType.Paint:
                 newTextureNeeded = false;
-                bool existingSources = layer.LinkedClippingLayers.Count > 0;
-                if (existingSources) {
+                bool hasClippingLayers = layer.LinkedClippingLayers.Count > 0;
+                if (hasClippingLayers) {
                     // A Paint layer keeps paint copies only while it has clipping layers. It
                     // reallocates when any source lacks its copy; without clipping layers it
                     // destroys every paint copy.
@@ -753,7 +753,7 @@ public class LayerPrePacker : MonoBehaviour {
                 }
                 if (newTextureNeeded) {
                     CreateTweakedTextures(layer, Mixer.Instance.WorkingResolution);
-                } else if (!existingSources) {
+                } else if (!hasClippingLayers) {
                     if (layer.TweakedDiffusePaint) {
                         Destroy(layer.TweakedDiffusePaint);
                         layer.TweakedDiffusePaint = null;
@@ -777,20 +777,20 @@ public class LayerPrePacker : MonoBehaviour {
                 }
                 break;
             case ScanLayer.LayerType.Noise:
-                bool tempTexNeeded = layer.TweakedDisplacement && layer.TweakedNormalsGloss;
+                bool texturesExist = layer.TweakedDisplacement && layer.TweakedNormalsGloss;
                 bool layerAmplifies = layer.Settings.Noise.Amplitude > 0;
                 bool isClipping = layer.LinkedClippingLayers.Count > 0;
                 bool isProjected = BaseLayer.CurrentBaseType != BaseLayer.BaseType.Plane;
                 // Noise textures are allocated only when the amplitude is positive, either texture
                 // is missing, and the base is projected or the layer clips.
-                newTextureNeeded = layerAmplifies && !tempTexNeeded && (isClipping || isProjected);
+                newTextureNeeded = layerAmplifies && !texturesExist && (isClipping || isProjected);
                 if (newTextureNeeded) {
                     CreateTweakedTextures(layer, Mixer.Instance.WorkingResolution);
                 } else {
                     // These textures are destroyed but the fields are not set to null. Code that
                     // tests them afterwards uses Unity's destroyed-object check, which treats them
                     // as false.
-                    if (tempTexNeeded && !isClipping && !(layerAmplifies && isProjected)) {
+                    if (texturesExist && !isClipping && !(layerAmplifies && isProjected)) {
                         if (layer.TweakedNormalsGloss)
                             Destroy(layer.TweakedNormalsGloss);
                         if (layer.TweakedDisplacement)
