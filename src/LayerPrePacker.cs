@@ -462,8 +462,7 @@ public class LayerPrePacker : MonoBehaviour {
             Vector2 planeScaledMeasure = layer.ScanAreaVector / Singleton<GroundPlanes>.Instance.Width;
             float newX = 1f / (tileScale * planeScaledMeasure.x);
             float newY = 1f / (tileScale * planeScaledMeasure.y);
-            Vector2 newResult = new Vector2(newX, newY);
-            resultMultiply = newResult;
+            resultMultiply = new Vector2(newX, newY);
         }
         // The metalness and specular workflows write to different tweaked textures.
         // SetupTweakTextures has already destroyed the set belonging to the other workflow.
@@ -505,8 +504,7 @@ public class LayerPrePacker : MonoBehaviour {
 
         if (layer.SourceNormals || layer.SourceGloss) {
             if (layer.TweakedNormalsGloss) {
-                RenderTextureDescriptor desc = layer.TweakedNormalsGloss.descriptor;
-                RenderTexture packedAlphaTemporary = RenderTexture.GetTemporary(desc);
+                RenderTexture packedAlphaTemporary = RenderTexture.GetTemporary(layer.TweakedNormalsGloss.descriptor);
                 packedAlphaTemporary.wrapMode = TextureWrapMode.Repeat;
                 packAlphaMatNormals.SetTexture(alphaTexture, layer.SourceGloss);
                 Graphics.Blit(layer.SourceNormals, packedAlphaTemporary, packAlphaMatNormals);
@@ -813,15 +811,13 @@ public class LayerPrePacker : MonoBehaviour {
         // StandardHeight 0.1 gives a factor of 10 per unit of DisplacementScale. For example,
         // DisplacementScale 0.5 and a used scale of 2 give 10 * 0.5 * 2 = 10.
         float lengthFactor = (1f / StandardHeight) * layer.DisplacementScale;
-        float dispScale = lengthFactor * layer.CurrentlyUsedScale;
-        return dispScale;
+        return lengthFactor * layer.CurrentlyUsedScale;
     }
     private float ProjectionDisplacementStrength(ScanLayer layer) {
         float lengthFactor = (1f / StandardHeight) * layer.DisplacementScale;
         // This is the same as the plane strength, but it scales by the projection Scale. It
         // requires Settings.Hexaplanar to be non-null.
-        float dispScale = lengthFactor * layer.Settings.Hexaplanar.Scale;
-        return dispScale;
+        return lengthFactor * layer.Settings.Hexaplanar.Scale;
     }
 
 
