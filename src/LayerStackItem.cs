@@ -136,7 +136,7 @@ public class LayerStackItem : MonoBehaviour, IBeginDragHandler, IEndDragHandler,
 
 	/// <summary>
 	/// Ctrl-click multiselect only applies when paint layers are already selected and this item has
-	/// a single channel map, neither zero nor All.
+	/// a single channel map, neither Off nor All.
 	/// </summary>
 	public void SelectMe(bool forceMultiSelect) {
 
@@ -157,7 +157,7 @@ public class LayerStackItem : MonoBehaviour, IBeginDragHandler, IEndDragHandler,
 		}
 		//Just select me
 		bool multiselect = forceMultiSelect || ((Input.GetKey (KeyCode.LeftControl) || Input.GetKey (KeyCode.RightControl)) && 
-			LayerOrganizer.Instance.PaintLayersSelected() && (PaintMap != 0) && (PaintMap != PaintingExtensions.SoloMap.All));
+			LayerOrganizer.Instance.PaintLayersSelected() && (PaintMap != PaintingExtensions.SoloMap.Off) && (PaintMap != PaintingExtensions.SoloMap.All));
 
 
 		if (!multiselect) {
