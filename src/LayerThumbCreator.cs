@@ -123,8 +123,7 @@ public static class LayerThumbCreator {
 				layerIcon.sprite = layer.PresImage;
 				if (layer.TweakedOpacity != null) {
 					// Mask thumbs are a fixed 28x28, whatever the requested resolution.
-					Sprite opac = TextureHelper.SpriteFromTexture (layer.TweakedOpacity, 28, 28, false, false, true); // hardcoded lowres minimask thumbs
-					layer.MaskImage.sprite = opac;
+					layer.MaskImage.sprite = TextureHelper.SpriteFromTexture (layer.TweakedOpacity, 28, 28, false, false, true); // hardcoded lowres minimask thumbs
 				} else {
 					layer.MaskImage.sprite = null;
 				}
