@@ -6,7 +6,7 @@ using UnityEngine;
  /// </summary>
  public class LoadingCircle : MonoBehaviour
 {
- 	Image image; public Color color1,color2; bool toggleColorTo2;
+ 	Image image; public Color color1,color2; bool fillClockwise;
  	public Image parentImage;
  	public float rotateSpeed = 20f;
  	void Start()
@@ -22,8 +22,8 @@ using UnityEngine;
  		
  		if(image.fillAmount>=1 || image.fillAmount<=0)
 		{
- 			toggleColorTo2 = !toggleColorTo2;
- 			image.fillClockwise = toggleColorTo2;
+ 			fillClockwise = !fillClockwise;
+ 			image.fillClockwise = fillClockwise;
  			
  			rotateSpeed*=-1;
  		}
