@@ -51,8 +51,7 @@ public class MapConverter : MonoBehaviour
         if(specularInput == null)
         {
             Debug.Log("Generating black Metalness");
-            newMetalness = TextureHelper.FlatRenderTexture(Color.black, RenderTextureFormat.R8, false, true, "Metalness - black");
-            return newMetalness;
+            return TextureHelper.FlatRenderTexture(Color.black, RenderTextureFormat.R8, false, true, "Metalness - black");
         }
         //checking fake metalness maps
         var brightColor = TextureHelper.BrightestChannelValues(specularInput, true, true, true, false, false);
@@ -60,8 +59,7 @@ public class MapConverter : MonoBehaviour
         if (brightMaxChannel < minMetalValue)
         {
             Debug.Log("Generating black Metalness, specular was darker than "+minMetalValue+ " " + brightMaxChannel);
-            newMetalness = TextureHelper.FlatRenderTexture(Color.black, RenderTextureFormat.R8, false, true, "Metalness - black");
-            return newMetalness;
+            return TextureHelper.FlatRenderTexture(Color.black, RenderTextureFormat.R8, false, true, "Metalness - black");
         } 
         Debug.Log("Generating Metalness values from specular brighter than " + minMetalValue + " " + brightMaxChannel);
         createMetalnessMat.SetFloat(brightPointID, brightMaxChannel);
