@@ -181,9 +181,9 @@ public class MapConverter : MonoBehaviour
         int maxWidth = Mathf.Max(albedoWidth, metalnessWidth);
         int maxHeight = Mathf.Max(albedoInput != null ? albedoInput.height : 1, metalnessInput != null ? metalnessInput.height : 1);
 
-        int albedoFormat = albedoInput != null ? TextureHelper.TextureFormatBitDepth(albedoInput.format) : 8;
-        int metalnessFormat = metalnessInput != null ? TextureHelper.TextureFormatBitDepth(metalnessInput.format) : 8;
-        int maxBitDepth = Mathf.Max(albedoFormat, metalnessFormat);
+        int albedoBitDepth = albedoInput != null ? TextureHelper.TextureFormatBitDepth(albedoInput.format) : 8;
+        int metalnessBitDepth = metalnessInput != null ? TextureHelper.TextureFormatBitDepth(metalnessInput.format) : 8;
+        int maxBitDepth = Mathf.Max(albedoBitDepth, metalnessBitDepth);
         var format = TextureHelper.RenderTextureFormatFromChannels(3, maxBitDepth);
         var descriptor = new RenderTextureDescriptor(maxWidth, maxHeight, format);
         RenderTexture newSpec = new RenderTexture(descriptor);
