@@ -490,7 +490,7 @@ public class MegascansBrowser : Singleton<MegascansBrowser> {
                 AcquiredAssetData asset = new AcquiredAssetData();
                 asset.id = acqAsset["assetID"].ToString();
                 asset.exrAccess = acqAsset["exrAccess"].ToString();
-                asset.resolution = (int)acqAsset["resolution"].ToObject<int>();
+                asset.resolution = acqAsset["resolution"].ToObject<int>();
                 // Opening, signing in and the bulk download each ask for the list: an asset is listed once.
                 AddAcquired(asset);
             }
