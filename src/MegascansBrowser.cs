@@ -739,9 +739,9 @@ public class MegascansBrowser : Singleton<MegascansBrowser> {
                 } else {
                     // The library layer type number is cast straight to DownloadSettingsType, so
                     // both must use the same numbering.
-                    var disID = (DownloadSettingsType)DatabaseHelper.LayerTypeFromID(asset.id);
-                    var config = DownloadSettings(disID).GetConfigJSON();
-                    var components = DownloadSettings(disID).GetComponentsJSON(Int32.MaxValue);
+                    var settingsType = (DownloadSettingsType)DatabaseHelper.LayerTypeFromID(asset.id);
+                    var config = DownloadSettings(settingsType).GetConfigJSON();
+                    var components = DownloadSettings(settingsType).GetComponentsJSON(Int32.MaxValue);
                     newAssetsCount++;
                     Debug.Log("Downloading " + asset);
                     // Downloads run one after another, each waiting for the one before it to
