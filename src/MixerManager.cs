@@ -44,8 +44,8 @@ public class MixerManager : Singleton<MixerManager>
     public string userEmail = string.Empty;
     public string settingsFilePath;
 
-    // Add folders
-    private List<string> addedFolders;
+    // Asset json files to add
+    private List<string> jsonPathsToAdd;
     private string zipPath = string.Empty;
 
     internal string AssetBeingWritten = string.Empty;
@@ -83,7 +83,7 @@ public class MixerManager : Singleton<MixerManager>
         Debug.Log("Running version " + versionNumber);
         IV = Encoding.ASCII.GetBytes("IV_PLACEHOLDER__");
         key = Encoding.ASCII.GetBytes("KEY_PLACEHOLDER_________________");
-        addedFolders = new List<string>();
+        jsonPathsToAdd = new List<string>();
         // Must run before ParseSettingsFile, which reads PathManager.SettingsFilePath.
         PathManager.SetupStudioPersistentDataPathAndDB();
         ParseSettingsFile();
@@ -136,11 +136,11 @@ public class MixerManager : Singleton<MixerManager>
 
     public void WalkDirectoryTree(DirectoryInfo root)
     {
-        FileInfo[] jsonObj = null;
+        FileInfo[] jsonFiles = null;
         try
         {
             // first, process all the .json files in the library folder
-            jsonObj = root.GetFiles("*.json", SearchOption.AllDirectories);
+            jsonFiles = root.GetFiles("*.json", SearchOption.AllDirectories);
         }
         catch (UnauthorizedAccessException e)
         {
@@ -150,9 +150,9 @@ public class MixerManager : Singleton<MixerManager>
         {
             Console.WriteLine(e.Message);
         }
-        if (jsonObj != null)
+        if (jsonFiles != null)
         {
-            foreach (FileInfo fi in jsonObj)
+            foreach (FileInfo fi in jsonFiles)
             {
                 string folderPath = Path.GetDirectoryName(fi.FullName);
                 // Takes the name of the folder two levels above the json, meaning the parent of
@@ -171,7 +171,7 @@ public class MixerManager : Singleton<MixerManager>
                 // on this to add just the new assets.
                 if (!DatabaseHelper.AssetExistsJson(fi.FullName))
                 {
-                    addedFolders.Add(fi.FullName);
+                    jsonPathsToAdd.Add(fi.FullName);
                 }
             }
         }
@@ -717,18 +717,18 @@ public class MixerManager : Singleton<MixerManager>
     {
         // Resets the queue and counter so a second scan does not re-add or over-count the previous
         // batch.
-        addedFolders.Clear();
+        jsonPathsToAdd.Clear();
         assetsProcessed = 0;
 
         WalkDirectoryTree(new DirectoryInfo(PathManager.LibraryFolder));
 
-        Debug.Log("Found assets " + addedFolders.Count);
-        int totalAssets = addedFolders.Count;
+        Debug.Log("Found assets " + jsonPathsToAdd.Count);
+        int totalAssets = jsonPathsToAdd.Count;
         if (totalAssets > 0)
         {
             this.BusyCanvasProgressBar.BigStart("Syncing asset database", 0f, totalAssets,
                 ProgressBar.MessageFormat.CountMode, false);
-            foreach (string f in addedFolders)
+            foreach (string f in jsonPathsToAdd)
             {
                 AddAssetToDatabase(f);
                 assetsProcessed++;
