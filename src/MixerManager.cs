@@ -125,8 +125,7 @@ public class MixerManager : Singleton<MixerManager>
     /// <returns>Instantiated progressbar arranged as last sibling in the master overlay canvas</returns>
     internal ProgressBar CreateNonBlockingProgressBar()
     {
-        var bar = Instantiate(NonBlockingProgressBarPrefab, NonBlockingProgressPanel);
-        return bar;
+        return Instantiate(NonBlockingProgressBarPrefab, NonBlockingProgressPanel);
     }
 
     internal void LoadLibrary()
