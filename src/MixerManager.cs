@@ -491,11 +491,9 @@ public class MixerManager : Singleton<MixerManager>
                         // brushes are then reloaded so the new one shows up.
                         case "brush":
 
-                            string brushName = extractedFolderName;
-
                             BrushShape brushShape = BrushShape.LoadFromText(BrushManager.Instance.DefaultBrushShape.text);
                             brushShape.AlphaName = Path.GetFileNameWithoutExtension(BrushManager.Instance.GetBrushAlphaFromFolder(exportLocation));
-                            brushShape.Save(exportLocation, brushName);
+                            brushShape.Save(exportLocation, extractedFolderName);
 
                             BrushManager.Instance.LoadBrushes();
                             break;
