@@ -480,10 +480,10 @@ public class LayerOrganizer : MonoBehaviour
             {
                 // Each layer's reflectance values are recomputed for the target workflow before
                 // the flag flips, so flat layers can be rebuilt from their new average colours.
-                MaterialValues tempValues = new MaterialValues(layer.Settings);
-                tempValues.UpdateValuesForUnusedWorkflow();
+                MaterialValues colors = new MaterialValues(layer.Settings);
+                colors.UpdateValuesForUnusedWorkflow();
                 bool isFlatLayer = layer.Settings.Type == ScanLayer.LayerType.Liquid || layer.Settings.Type == ScanLayer.LayerType.Solid;
-                layer.Settings.SetAverageReflectance(tempValues, isFlatLayer);
+                layer.Settings.SetAverageReflectance(colors, isFlatLayer);
                 layer.Settings.MetalnessWorkflow = switchingToMetalictyFromSpecular;
             }
         }
@@ -528,9 +528,9 @@ public class LayerOrganizer : MonoBehaviour
 
     public void NewAsset(string name, int workflowSelection, int resolutionSelection)
     {
-        ViewportFader Timekeeping = FindObjectOfType<ViewportFader>();
+        ViewportFader fader = FindObjectOfType<ViewportFader>();
 
-        Timekeeping.ShowStoredFrame(this.CurrentMixerAsset == null, true);
+        fader.ShowStoredFrame(this.CurrentMixerAsset == null, true);
         RemoveAllLayers();
         // Set before SetWorkflow so that SetProjectName and the other readers see the new
         // workflow. SetWorkflow still returns early if the selection equals prevWorkflow.
@@ -551,7 +551,7 @@ public class LayerOrganizer : MonoBehaviour
         SetProjectName(name);
         System.GC.Collect();
         textureExporter.LoadDefaultMaps();
-        Timekeeping.HideStoredFrame();
+        fader.HideStoredFrame();
         baseLayer.SelectMe();
         camMove.ResetCam();
         PaintHistoryManager.Instance.ClearHistory();
@@ -1208,8 +1208,7 @@ public class LayerOrganizer : MonoBehaviour
         if (data == null)
         {
             awakeCall = true;
-            LayerPreset presetData = LayerPreset.LoadFromText(DefaultPaint.text);
-            layer.Settings = presetData;
+            layer.Settings = LayerPreset.LoadFromText(DefaultPaint.text);
             layer.Settings.LayerID = NewLayerID();
         }
         else
@@ -1275,12 +1274,12 @@ public class LayerOrganizer : MonoBehaviour
         if (Mixer.UsingMetalnessWorkflow)
         {
             if (layer.Settings.AlbedoChannel != null)
-                layer.Settings.AlbedoChannel.AverageColor = new Color(1, 0, 1);
+                layer.Settings.AlbedoChannel.AverageColor = Color.magenta;
         }
         else
         {
             if (layer.Settings.DiffuseChannel != null)
-                layer.Settings.DiffuseChannel.AverageColor = new Color(1, 0, 1);
+                layer.Settings.DiffuseChannel.AverageColor = Color.magenta;
         }
         SetupFlatLayer(layer);
         layer.badStatuses = statuses;

@@ -462,8 +462,7 @@ public class LayerPrePacker : MonoBehaviour {
             Vector2 planeScaledMeasure = layer.ScanAreaVector / Singleton<GroundPlanes>.Instance.Width;
             float newX = 1f / (tileScale * planeScaledMeasure.x);
             float newY = 1f / (tileScale * planeScaledMeasure.y);
-            Vector2 newResult = new Vector2(newX, newY);
-            resultMultiply = newResult;
+            resultMultiply = new Vector2(newX, newY);
         }
         // The metalness and specular workflows write to different tweaked textures.
         // SetupTweakTextures has already destroyed the set belonging to the other workflow.
@@ -505,8 +504,7 @@ public class LayerPrePacker : MonoBehaviour {
 
         if (layer.SourceNormals || layer.SourceGloss) {
             if (layer.TweakedNormalsGloss) {
-                RenderTextureDescriptor desc = layer.TweakedNormalsGloss.descriptor;
-                RenderTexture packedAlphaTemporary = RenderTexture.GetTemporary(desc);
+                RenderTexture packedAlphaTemporary = RenderTexture.GetTemporary(layer.TweakedNormalsGloss.descriptor);
                 packedAlphaTemporary.wrapMode = TextureWrapMode.Repeat;
                 packAlphaMatNormals.SetTexture(alphaTexture, layer.SourceGloss);
                 Graphics.Blit(layer.SourceNormals, packedAlphaTemporary, packAlphaMatNormals);
@@ -613,42 +611,42 @@ public class LayerPrePacker : MonoBehaviour {
                 if (layer.SourceAlbedo || layer.SourceAO) {
                     // The packed texture takes the larger bit depth of its two sources, so neither
                     // channel loses precision when packed.
-                    int amtCopyChannels = layer.SourceAlbedo ? TextureHelper.TextureFormatBitDepth(layer.SourceAlbedo.format) : 0;
+                    int copyBitDepth = layer.SourceAlbedo ? TextureHelper.TextureFormatBitDepth(layer.SourceAlbedo.format) : 0;
                     if (layer.SourceAO) {
                         int bits = TextureHelper.TextureFormatBitDepth(layer.SourceAO.format);
-                        amtCopyChannels = Mathf.Max(amtCopyChannels, bits);
+                        copyBitDepth = Mathf.Max(copyBitDepth, bits);
                     }
-                    RenderTextureFormat copyFormat = TextureHelper.RenderTextureFormatFromChannels(4, amtCopyChannels);
+                    RenderTextureFormat copyFormat = TextureHelper.RenderTextureFormatFromChannels(4, copyBitDepth);
                     layer.TweakedAlbedoAO = new RenderTexture(res, res, 0, copyFormat, RenderTextureReadWrite.Linear);
                 }
                 if (layer.SourceMetalness) {
-                    int amtCopyChannels = TextureHelper.TextureFormatBitDepth(layer.SourceMetalness.format);
-                    RenderTextureFormat copyFormat = TextureHelper.RenderTextureFormatFromChannels(1, amtCopyChannels);
+                    int copyBitDepth = TextureHelper.TextureFormatBitDepth(layer.SourceMetalness.format);
+                    RenderTextureFormat copyFormat = TextureHelper.RenderTextureFormatFromChannels(1, copyBitDepth);
                     layer.TweakedMetalness = new RenderTexture(res, res, 0, copyFormat, RenderTextureReadWrite.Linear);
                 }
             } else {
                 if (layer.SourceDiffuse || layer.SourceAO) {
-                    int amtCopyChannels = layer.SourceDiffuse ? TextureHelper.TextureFormatBitDepth(layer.SourceDiffuse.format) : 0;
+                    int copyBitDepth = layer.SourceDiffuse ? TextureHelper.TextureFormatBitDepth(layer.SourceDiffuse.format) : 0;
                     if (layer.SourceAO) {
                         int bits = TextureHelper.TextureFormatBitDepth(layer.SourceAO.format);
-                        amtCopyChannels = Mathf.Max(amtCopyChannels, bits);
+                        copyBitDepth = Mathf.Max(copyBitDepth, bits);
                     }
-                    RenderTextureFormat copyFormat = TextureHelper.RenderTextureFormatFromChannels(4, amtCopyChannels);
+                    RenderTextureFormat copyFormat = TextureHelper.RenderTextureFormatFromChannels(4, copyBitDepth);
                     layer.TweakedDiffuseAO = new RenderTexture(res, res, 0, copyFormat, RenderTextureReadWrite.Linear);
                 }
                 if (layer.SourceSpecular) {
-                    int amtCopyChannels = TextureHelper.TextureFormatBitDepth(layer.SourceSpecular.format);
-                    RenderTextureFormat copyFormat = TextureHelper.RenderTextureFormatFromChannels(3, amtCopyChannels);
+                    int copyBitDepth = TextureHelper.TextureFormatBitDepth(layer.SourceSpecular.format);
+                    RenderTextureFormat copyFormat = TextureHelper.RenderTextureFormatFromChannels(3, copyBitDepth);
                     layer.TweakedSpecular = new RenderTexture(res, res, 0, copyFormat, RenderTextureReadWrite.Linear);
                 }
             }
             if (layer.SourceNormals || layer.SourceGloss) {
-                int amtCopyChannels = layer.SourceNormals ? TextureHelper.TextureFormatBitDepth(layer.SourceNormals.format) : 0;
+                int copyBitDepth = layer.SourceNormals ? TextureHelper.TextureFormatBitDepth(layer.SourceNormals.format) : 0;
                 if (layer.SourceGloss) {
                     int bits = TextureHelper.TextureFormatBitDepth(layer.SourceGloss.format);
-                    amtCopyChannels = Mathf.Max(amtCopyChannels, bits);
+                    copyBitDepth = Mathf.Max(copyBitDepth, bits);
                 }
-                RenderTextureFormat copyFormat = TextureHelper.RenderTextureFormatFromChannels(4, amtCopyChannels);
+                RenderTextureFormat copyFormat = TextureHelper.RenderTextureFormatFromChannels(4, copyBitDepth);
                 RenderTextureDescriptor desc = new RenderTextureDescriptor(res, res, copyFormat, 0) {
                     sRGB = false, useMipMap = true
                 };
@@ -657,8 +655,8 @@ public class LayerPrePacker : MonoBehaviour {
             if (layer.SourceDisplacement) {
                 // Solid and Liquid displacement gets a single float channel, and other types get
                 // two. Displacement and normal/gloss textures get mipmaps.
-                RenderTextureFormat rgb16 = layer.Settings.Type == ScanLayer.LayerType.Solid || layer.Settings.Type == ScanLayer.LayerType.Liquid ? RenderTextureFormat.RFloat : RenderTextureFormat.RGFloat;
-                RenderTextureDescriptor desc = new RenderTextureDescriptor(res, res, rgb16, 0) {
+                RenderTextureFormat displacementFormat = layer.Settings.Type == ScanLayer.LayerType.Solid || layer.Settings.Type == ScanLayer.LayerType.Liquid ? RenderTextureFormat.RFloat : RenderTextureFormat.RGFloat;
+                RenderTextureDescriptor desc = new RenderTextureDescriptor(res, res, displacementFormat, 0) {
                     sRGB = false, useMipMap = true
                 };
                 layer.TweakedDisplacement = new RenderTexture(desc);
@@ -723,18 +721,18 @@ public class LayerPrePacker : MonoBehaviour {
                 break;
             case ScanLayer.LayerType.Solid:
             case ScanLayer.LayerType.Liquid:
-                bool slicingShift;
+                bool sizeMismatch;
                 if (Mixer.UsingMetalnessWorkflow) {
-                    // slicingShift is true when "a full working-resolution texture exists"
+                    // sizeMismatch is true when "a full working-resolution texture exists"
                     // disagrees with "the layer has clipping layers". That mismatch forces
                     // reallocation, whenever clipping layers are added or removed.
-                    slicingShift = !(((layer.TweakedAlbedoAO && layer.TweakedAlbedoAO.width == Mixer.Instance.WorkingResolution) == layer.LinkedClippingLayers.Count > 0));
+                    sizeMismatch = !(((layer.TweakedAlbedoAO && layer.TweakedAlbedoAO.width == Mixer.Instance.WorkingResolution) == layer.LinkedClippingLayers.Count > 0));
                     newTextureNeeded = (!layer.TweakedDisplacement || !layer.TweakedAlbedoAO || !layer.TweakedNormalsGloss);
                 } else {
-                    slicingShift = !(((layer.TweakedDiffuseAO && layer.TweakedDiffuseAO.width == Mixer.Instance.WorkingResolution) == layer.LinkedClippingLayers.Count > 0));
+                    sizeMismatch = !(((layer.TweakedDiffuseAO && layer.TweakedDiffuseAO.width == Mixer.Instance.WorkingResolution) == layer.LinkedClippingLayers.Count > 0));
                     newTextureNeeded = (!layer.TweakedDisplacement || !layer.TweakedDiffuseAO || !layer.TweakedNormalsGloss || !layer.TweakedSpecular);
                 }
-                newTextureNeeded = newTextureNeeded || slicingShift;
+                newTextureNeeded = newTextureNeeded || sizeMismatch;
                 if (newTextureNeeded) {
                     // Solid and Liquid textures are allocated at working resolution only when
                     // clipping layers exist. Otherwise they get 1 x 1 placeholders.
@@ -744,8 +742,8 @@ public class LayerPrePacker : MonoBehaviour {
                 break;
             case ScanLayer.LayerType.Paint:
                 newTextureNeeded = false;
-                bool existingSources = layer.LinkedClippingLayers.Count > 0;
-                if (existingSources) {
+                bool hasClippingLayers = layer.LinkedClippingLayers.Count > 0;
+                if (hasClippingLayers) {
                     // A Paint layer keeps paint copies only while it has clipping layers. It
                     // reallocates when any source lacks its copy; without clipping layers it
                     // destroys every paint copy.
@@ -753,7 +751,7 @@ public class LayerPrePacker : MonoBehaviour {
                 }
                 if (newTextureNeeded) {
                     CreateTweakedTextures(layer, Mixer.Instance.WorkingResolution);
-                } else if (!existingSources) {
+                } else if (!hasClippingLayers) {
                     if (layer.TweakedDiffusePaint) {
                         Destroy(layer.TweakedDiffusePaint);
                         layer.TweakedDiffusePaint = null;
@@ -777,20 +775,20 @@ public class LayerPrePacker : MonoBehaviour {
                 }
                 break;
             case ScanLayer.LayerType.Noise:
-                bool tempTexNeeded = layer.TweakedDisplacement && layer.TweakedNormalsGloss;
+                bool texturesExist = layer.TweakedDisplacement && layer.TweakedNormalsGloss;
                 bool layerAmplifies = layer.Settings.Noise.Amplitude > 0;
                 bool isClipping = layer.LinkedClippingLayers.Count > 0;
                 bool isProjected = BaseLayer.CurrentBaseType != BaseLayer.BaseType.Plane;
                 // Noise textures are allocated only when the amplitude is positive, either texture
                 // is missing, and the base is projected or the layer clips.
-                newTextureNeeded = layerAmplifies && !tempTexNeeded && (isClipping || isProjected);
+                newTextureNeeded = layerAmplifies && !texturesExist && (isClipping || isProjected);
                 if (newTextureNeeded) {
                     CreateTweakedTextures(layer, Mixer.Instance.WorkingResolution);
                 } else {
                     // These textures are destroyed but the fields are not set to null. Code that
                     // tests them afterwards uses Unity's destroyed-object check, which treats them
                     // as false.
-                    if (tempTexNeeded && !isClipping && !(layerAmplifies && isProjected)) {
+                    if (texturesExist && !isClipping && !(layerAmplifies && isProjected)) {
                         if (layer.TweakedNormalsGloss)
                             Destroy(layer.TweakedNormalsGloss);
                         if (layer.TweakedDisplacement)
@@ -813,15 +811,13 @@ public class LayerPrePacker : MonoBehaviour {
         // StandardHeight 0.1 gives a factor of 10 per unit of DisplacementScale. For example,
         // DisplacementScale 0.5 and a used scale of 2 give 10 * 0.5 * 2 = 10.
         float lengthFactor = (1f / StandardHeight) * layer.DisplacementScale;
-        float dispScale = lengthFactor * layer.CurrentlyUsedScale;
-        return dispScale;
+        return lengthFactor * layer.CurrentlyUsedScale;
     }
     private float ProjectionDisplacementStrength(ScanLayer layer) {
         float lengthFactor = (1f / StandardHeight) * layer.DisplacementScale;
         // This is the same as the plane strength, but it scales by the projection Scale. It
         // requires Settings.Hexaplanar to be non-null.
-        float dispScale = lengthFactor * layer.Settings.Hexaplanar.Scale;
-        return dispScale;
+        return lengthFactor * layer.Settings.Hexaplanar.Scale;
     }
 
 

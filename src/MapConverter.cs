@@ -51,8 +51,7 @@ public class MapConverter : MonoBehaviour
         if(specularInput == null)
         {
             Debug.Log("Generating black Metalness");
-            newMetalness = TextureHelper.FlatRenderTexture(Color.black, RenderTextureFormat.R8, false, true, "Metalness - black");
-            return newMetalness;
+            return TextureHelper.FlatRenderTexture(Color.black, RenderTextureFormat.R8, false, true, "Metalness - black");
         }
         //checking fake metalness maps
         var brightColor = TextureHelper.BrightestChannelValues(specularInput, true, true, true, false, false);
@@ -60,8 +59,7 @@ public class MapConverter : MonoBehaviour
         if (brightMaxChannel < minMetalValue)
         {
             Debug.Log("Generating black Metalness, specular was darker than "+minMetalValue+ " " + brightMaxChannel);
-            newMetalness = TextureHelper.FlatRenderTexture(Color.black, RenderTextureFormat.R8, false, true, "Metalness - black");
-            return newMetalness;
+            return TextureHelper.FlatRenderTexture(Color.black, RenderTextureFormat.R8, false, true, "Metalness - black");
         } 
         Debug.Log("Generating Metalness values from specular brighter than " + minMetalValue + " " + brightMaxChannel);
         createMetalnessMat.SetFloat(brightPointID, brightMaxChannel);
@@ -183,9 +181,9 @@ public class MapConverter : MonoBehaviour
         int maxWidth = Mathf.Max(albedoWidth, metalnessWidth);
         int maxHeight = Mathf.Max(albedoInput != null ? albedoInput.height : 1, metalnessInput != null ? metalnessInput.height : 1);
 
-        int albedoFormat = albedoInput != null ? TextureHelper.TextureFormatBitDepth(albedoInput.format) : 8;
-        int metalnessFormat = metalnessInput != null ? TextureHelper.TextureFormatBitDepth(metalnessInput.format) : 8;
-        int maxBitDepth = Mathf.Max(albedoFormat, metalnessFormat);
+        int albedoBitDepth = albedoInput != null ? TextureHelper.TextureFormatBitDepth(albedoInput.format) : 8;
+        int metalnessBitDepth = metalnessInput != null ? TextureHelper.TextureFormatBitDepth(metalnessInput.format) : 8;
+        int maxBitDepth = Mathf.Max(albedoBitDepth, metalnessBitDepth);
         var format = TextureHelper.RenderTextureFormatFromChannels(3, maxBitDepth);
         var descriptor = new RenderTextureDescriptor(maxWidth, maxHeight, format);
         RenderTexture newSpec = new RenderTexture(descriptor);

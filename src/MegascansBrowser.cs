@@ -490,7 +490,7 @@ public class MegascansBrowser : Singleton<MegascansBrowser> {
                 AcquiredAssetData asset = new AcquiredAssetData();
                 asset.id = acqAsset["assetID"].ToString();
                 asset.exrAccess = acqAsset["exrAccess"].ToString();
-                asset.resolution = (int)acqAsset["resolution"].ToObject<int>();
+                asset.resolution = acqAsset["resolution"].ToObject<int>();
                 // Opening, signing in and the bulk download each ask for the list: an asset is listed once.
                 AddAcquired(asset);
             }
@@ -739,9 +739,9 @@ public class MegascansBrowser : Singleton<MegascansBrowser> {
                 } else {
                     // The library layer type number is cast straight to DownloadSettingsType, so
                     // both must use the same numbering.
-                    var disID = (DownloadSettingsType)DatabaseHelper.LayerTypeFromID(asset.id);
-                    var config = DownloadSettings(disID).GetConfigJSON();
-                    var components = DownloadSettings(disID).GetComponentsJSON(Int32.MaxValue);
+                    var settingsType = (DownloadSettingsType)DatabaseHelper.LayerTypeFromID(asset.id);
+                    var config = DownloadSettings(settingsType).GetConfigJSON();
+                    var components = DownloadSettings(settingsType).GetComponentsJSON(Int32.MaxValue);
                     newAssetsCount++;
                     Debug.Log("Downloading " + asset);
                     // Downloads run one after another, each waiting for the one before it to
