@@ -8,21 +8,21 @@ using System.IO;
 public class PresetLoaderButton : MonoBehaviour
 {
     string xmlPath;
-    PresetMenu myMenu;
+    PresetMenu presetMenu;
     public Text Label;
 
     public void Initialize(string path, PresetMenu menu)
     {
         xmlPath = path;
-        myMenu = menu;
+        presetMenu = menu;
         Label.text = Path.GetFileNameWithoutExtension(path);
     }
 
     public void LoadPresetClick()
     {
         // Loads the preset, then toggles the menu closed.
-        myMenu.LoadPreset(xmlPath);
-        myMenu.ButtonPressed();
+        presetMenu.LoadPreset(xmlPath);
+        presetMenu.ButtonPressed();
     }
 
 }
