@@ -16,14 +16,12 @@ public class ProceduralAlphaShape
    return null;
   }
 
-  ProceduralAlphaShape shape = new ProceduralAlphaShape
+  return new ProceduralAlphaShape
   {
    BaseCurve = bs.Shape.BaseCurve, 
    TopCurve = bs.Shape.TopCurve, 
    Plateau = bs.Shape.Plateau
   };
-
-  return shape;
  }
 
  public static bool CompareValues(ProceduralAlphaShape p1, ProceduralAlphaShape p2)
