@@ -41,10 +41,6 @@ public class MixerProject
     public int PresetVersion = 1;
     public string ProjectName = "Untitled";
 
-    public MixerProject()
-    {
-    }
-
     /// <summary>
     /// Refreshes the version, time, workflow and scene indices before writing, then overwrites the
     /// file at the path.
