@@ -72,7 +72,7 @@ public class PaintCursor : MonoBehaviour
             Vector3 point = r.GetPoint(distance);
 
             // Brush size is a percentage, so size 50 gives a cursor scale of 0.5.
-            float scaleDivider = BrushManager.Instance.Settings.Size / 100f;
+            float cursorScale = BrushManager.Instance.Settings.Size / 100f;
 
             // During a stroke the cursor stays valid even past the plane edge so the stroke is not
             // cut off.
@@ -84,17 +84,17 @@ public class PaintCursor : MonoBehaviour
             {
                 //Ray should be invalid outside painting plane, exception during stroke, which can go outside plane
                 Vector3 localPoint = PlanePainter.Instance.GlobalToLocalPoint(point);
-                float xcheck = Mathf.Abs(localPoint.x);
-                float zcheck = Mathf.Abs(localPoint.z);
-                float maxCheck = Mathf.Max(xcheck, zcheck);
+                float xDistance = Mathf.Abs(localPoint.x);
+                float zDistance = Mathf.Abs(localPoint.z);
+                float distanceFromCentre = Mathf.Max(xDistance, zDistance);
                 // Allows half a brush beyond the plane edge; with width 10 and scale 0.5 the limit
                 // is 5.25 from the centre on either axis.
-                float maxOffset = (Singleton<GroundPlanes>.Instance.Width + scaleDivider) / 2f;
-                CurrentRaycastWasValid = (maxCheck <= maxOffset);
+                float maxOffset = (Singleton<GroundPlanes>.Instance.Width + cursorScale) / 2f;
+                CurrentRaycastWasValid = (distanceFromCentre <= maxOffset);
             }
             if (CurrentRaycastWasValid)
             {
-                CurrentScale = new Vector3(scaleDivider, scaleDivider, scaleDivider);
+                CurrentScale = new Vector3(cursorScale, cursorScale, cursorScale);
                 CurrentPosition = point;
                 // Faces the cursor down onto the plane, with its up direction following the
                 // camera's view direction.
