@@ -90,11 +90,11 @@ public class NoiseCreator : MonoBehaviour
 		GenerateSimplexNoise(noiseTex, res, textureScale, layerValues);
 	}
 
-	void GenerateSimplexNoise(RenderTexture targetTex, int resolution, float textureArea, NoiseLayerSettings settings)
+	void GenerateSimplexNoise(RenderTexture targetTex, int resolution, float textureScale, NoiseLayerSettings settings)
 	{
 		simplexNoiseMat.SetFloat(seedID, settings.Seed);
 		simplexNoiseMat.SetFloat(amplitudeID, settings.Amplitude);
-		simplexNoiseMat.SetFloat(frequencyID, settings.Frequency * textureArea);
+		simplexNoiseMat.SetFloat(frequencyID, settings.Frequency * textureScale);
 		simplexNoiseMat.SetInt(octavesID, settings.Octaves);
 		simplexNoiseMat.SetFloat(lacunarityID, settings.Lacunarity);
 		simplexNoiseMat.SetFloat(persistanceID, settings.Persistance);
