@@ -121,8 +121,6 @@ public class NoiseCreator : MonoBehaviour
 		int minimumDetail = Mathf.CeilToInt(largestDetail);
 
 		//Texture resoltuion (times level of detail)
-		int calculatedResolution = ResolutionHelper.PotRoundUp(minimumDetail * 32);
-
-		return calculatedResolution;
+		return ResolutionHelper.PotRoundUp(minimumDetail * 32);
 	}
 }
