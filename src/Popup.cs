@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Events;
-using EventSystemsLink = UnityEngine.EventSystems;
+using UnityEngine.EventSystems;
 
 /// <summary>
 /// Dialog instance cloned from a template by PopupManager; one of AskForString or AskToProceed
@@ -44,7 +44,7 @@ public class Popup : MonoBehaviour
             if (preselectPrefilled)
             {
                 // Selecting the field highlights the prefilled text so typing replaces it.
-                UserInputField.OnSelect(new EventSystemsLink.BaseEventData(EventSystemsLink.EventSystem.current));
+                UserInputField.OnSelect(new BaseEventData(EventSystem.current));
             }
         }
 
@@ -67,7 +67,7 @@ public class Popup : MonoBehaviour
 
 
         // A simulated click puts focus in the field so the user can type at once.
-        UserInputField.OnPointerClick(new EventSystemsLink.PointerEventData(EventSystemsLink.EventSystem.current));
+        UserInputField.OnPointerClick(new PointerEventData(EventSystem.current));
         }
 
     /// <summary>
