@@ -18,7 +18,7 @@ public class PerformanceSettings : Context {
 
 	// option 1: over time. prioritize maximum quality when not tweaking, and optimize for framerate when tweaking.
 	// option 2: on export:
-	private const string prefsRealBlur = "BlurQuality";
+	private const string prefsBlurQuality = "BlurQuality";
 	private readonly Property<List<string>> tweakingDownsampleListProperty = new Property<List<string>>();
 	private readonly Property<int> tweakingDownsampleProperty = new Property<int>();
 	private readonly Property<List<string>> blurQualityListProperty = new Property<List<string>>();
@@ -112,7 +112,7 @@ public class PerformanceSettings : Context {
 		set {
 			blurQualitySettingProperty.Value = value;
 			ShowManualBlur = (value == 1);
-			PlayerPrefs.SetInt (prefsRealBlur, value);
+			PlayerPrefs.SetInt (prefsBlurQuality, value);
 			if (value == 0) {
 				BlurExplanation = "Smooth blurring of displacement and normals is applied where needed, after you have made changes to your work.";
 				CurrentBlurQuality = BlurQuality.HighAfterTweaking;
@@ -190,7 +190,7 @@ public class PerformanceSettings : Context {
 		blurQuality.Add ("Off");
 
 		BlurQualityList = blurQuality;
-		int bluryBlur = PlayerPrefs.GetInt (prefsRealBlur, 0);
+		int bluryBlur = PlayerPrefs.GetInt (prefsBlurQuality, 0);
 		BlurQualitySetting = bluryBlur;
 
 
