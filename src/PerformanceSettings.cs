@@ -181,8 +181,7 @@ public class PerformanceSettings : Context {
 		}
 
 		TweakingDownsampleList = tweakRes;
-		int downsample = PlayerPrefs.GetInt (prefsTweakingDownsample, 0);
-		TweakingDownsample = downsample;
+		TweakingDownsample = PlayerPrefs.GetInt (prefsTweakingDownsample, 0);
 
 		List<string> blurQuality = new List<string> ();
 		blurQuality.Add ("On");
@@ -190,8 +189,7 @@ public class PerformanceSettings : Context {
 		blurQuality.Add ("Off");
 
 		BlurQualityList = blurQuality;
-		int bluryBlur = PlayerPrefs.GetInt (prefsBlurQuality, 0);
-		BlurQualitySetting = bluryBlur;
+		BlurQualitySetting = PlayerPrefs.GetInt (prefsBlurQuality, 0);
 
 
 		DownsampleExplanation = "Tweaking Downsample temporarily uses small texture sizes to improve framerate while tweaking. Once changes are made, like when releasing a slider, the current Working Resolution is applied again.";
