@@ -92,20 +92,20 @@ public class PresetMenu : MonoBehaviour
                     switch (Type)
                     {
                         case PresetType.TextureExport:
-                            ExportPreset test = ExportPreset.Load(path);
+                            ExportPreset exportPreset = ExportPreset.Load(path);
 
-                            if(test.PresetVersion != 1)
+                            if(exportPreset.PresetVersion != 1)
                             {
-                                Debug.LogWarning($"Export preset {path} is of version {test.PresetVersion}. Current supported version is 1.");
+                                Debug.LogWarning($"Export preset {path} is of version {exportPreset.PresetVersion}. Current supported version is 1.");
                                 validPreset = false;
                             }
                             break;
                         case PresetType.MaterialValues:
-                            MaterialValues test2 = MaterialValues.Load(path);
+                            MaterialValues colorPreset = MaterialValues.Load(path);
 
-                            if (test2.PresetVersion != 1)
+                            if (colorPreset.PresetVersion != 1)
                             {
-                                Debug.LogWarning($"Color preset {path} is of version {test2.PresetVersion}. Current supported version is 1.");
+                                Debug.LogWarning($"Color preset {path} is of version {colorPreset.PresetVersion}. Current supported version is 1.");
                                 validPreset = false;
                             }
                             break;
@@ -125,10 +125,10 @@ public class PresetMenu : MonoBehaviour
 
                 if (validPreset)
                 {
-                    PresetLoaderButton newer = Instantiate<PresetLoaderButton>(TemplateLoaderButton, TemplateLoaderButton.transform.parent);
-                    newer.Initialize(path, this);
-                    newer.gameObject.SetActive(true);
-                    loaderButtons.Add(newer);
+                    PresetLoaderButton loaderButton = Instantiate<PresetLoaderButton>(TemplateLoaderButton, TemplateLoaderButton.transform.parent);
+                    loaderButton.Initialize(path, this);
+                    loaderButton.gameObject.SetActive(true);
+                    loaderButtons.Add(loaderButton);
                 }
             }
         }
@@ -174,25 +174,25 @@ public class PresetMenu : MonoBehaviour
     /// </summary>
     public void SavePreset()
     {
-        string thing;
+        string presetKind;
         switch (Type)
         {
             case PresetType.TextureExport:
-                thing = "Export";
+                presetKind = "Export";
                 presetsPath = PathManager.CurrentExportPresetsPath();
                 break;
             case PresetType.MaterialValues:
-                thing = "Colors";
+                presetKind = "Colors";
                 presetsPath = PathManager.ColorPresetsFolder;
                 break;
             default:
-                thing = "Preset";
+                presetKind = "Preset";
                 presetsPath = PathManager.ColorPresetsFolder;
                 break;
         }
-        string header = "Save " + thing;
+        string header = "Save " + presetKind;
         string labelText = "Preset Name:";
-        string emptyPlaceholder = string.Format("My {0}...", thing.ToLower());
+        string emptyPlaceholder = string.Format("My {0}...", presetKind.ToLower());
         string okLabel = "Save";
 
         PopupManager.Instance.AskUserForString(TrySave, null, header, labelText, emptyPlaceholder, okLabel);
