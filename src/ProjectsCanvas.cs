@@ -217,8 +217,7 @@ public class ProjectsCanvas : MonoBehaviour
         foreach (StudioProject item in projects)
         {
             var studioProject = item.GetComponent<StudioProject>();
-            string projPath = studioProject.ProjectFolder;
-            DirectoryInfo d = new DirectoryInfo(projPath);
+            DirectoryInfo d = new DirectoryInfo(studioProject.ProjectFolder);
             // A directory's write time changes when entries inside it are added, removed or
             // renamed, not when a file already inside it is edited.
             if (DateTime.Compare(d.LastWriteTime, bestLastWriteTime) > 0)
