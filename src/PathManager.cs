@@ -446,7 +446,7 @@ public static class PathManager
         // With no resolver, external entities and DTDs are not fetched while loading.
         xmlDoc.XmlResolver = null;
 
-        System.Xml.XmlElement mixdataElem;
+        System.Xml.XmlElement libraryElem;
         if (!File.Exists(dbPath))
         {
             // New file: a declaration followed by a "MegascansLibrary" root. DocumentElement is
@@ -455,17 +455,17 @@ public static class PathManager
             System.Xml.XmlElement root = xmlDoc.DocumentElement;
             xmlDoc.InsertBefore(xmldecl, root);
 
-            mixdataElem = xmlDoc.CreateElement("MegascansLibrary");
-            xmlDoc.AppendChild(mixdataElem);
+            libraryElem = xmlDoc.CreateElement("MegascansLibrary");
+            xmlDoc.AppendChild(libraryElem);
         }
         else
         {
             xmlDoc.Load(dbPath);
-            mixdataElem = xmlDoc.DocumentElement;
+            libraryElem = xmlDoc.DocumentElement;
         }
         // Stamps the current structure version, which DetectOldFolderStructure reads on the next
         // run.
-        mixdataElem.SetAttribute("LibraryVersion", "" + CurrentLibraryStructureVersion);
+        libraryElem.SetAttribute("LibraryVersion", "" + CurrentLibraryStructureVersion);
 
         var settings = new System.Xml.XmlWriterSettings { Indent = true };
         settings.Encoding = System.Text.Encoding.UTF8;
@@ -500,8 +500,8 @@ public static class PathManager
         string customAssetsPath = Path.Combine(path, customAssetsFolder);
         if (Directory.Exists(customAssetsPath))
         {
-            var importedJsons = System.IO.Directory.GetFiles(customAssetsPath, "*.json", System.IO.SearchOption.AllDirectories);
-            jsonPaths.AddRange(importedJsons);
+            var customJsons = System.IO.Directory.GetFiles(customAssetsPath, "*.json", System.IO.SearchOption.AllDirectories);
+            jsonPaths.AddRange(customJsons);
         }
         foreach (var jsonPath in jsonPaths)
         {
