@@ -451,13 +451,13 @@ public class PaintHistoryManager : MonoBehaviour
 
         // Only the first layer step is kept even if it is a clear; later clears are skipped
         // because the layer is already wiped before replay.
-        bool foundStart = true;
+        bool isFirstStep = true;
         int thisStep = 0;
         foreach (PaintHistoryBase step in allStepsForLayer)
         {
-            if (!(step is PaintLayerEdit) || (step as PaintLayerEdit).ClearMap == false || foundStart)
+            if (!(step is PaintLayerEdit) || (step as PaintLayerEdit).ClearMap == false || isFirstStep)
             {
-                foundStart = false;
+                isFirstStep = false;
                 //We add steps from last edit to this edit, ONLY to the requested map type,
                 //otherwise we end up with duplicates like a load followed by a setwtih for the same map type
                 if (step is StrokeBase)
@@ -648,19 +648,19 @@ public class PaintHistoryManager : MonoBehaviour
         // The list is reversed in place and restored before returning, so callers see the original
         // order.
         historyList.Reverse();
-        int layersDone = 0;
+        int stepsDone = 0;
         //We count back several steps, check for any unreachable layers as these are steps we can't undo
         foreach (PaintHistoryBase step in historyList)
         {
             // The newest maxUndos steps mark their layers reachable; older steps only add layers
             // not already reachable.
-            if (layersDone < maxUndos)
+            if (stepsDone < maxUndos)
             {
                 if (!reachableLayers.Contains(step.TargetLayer))
                 {
                     reachableLayers.Add(step.TargetLayer);
                 }
-                layersDone++;
+                stepsDone++;
             }
             else
             {
