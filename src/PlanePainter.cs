@@ -148,7 +148,7 @@ public class PlanePainter : MonoBehaviour
     {
         if(!historyControl)
         {
-            bool UICheck = !EventSystem.current.IsPointerOverGameObject() && EventSystem.current.currentSelectedGameObject == null;
+            bool uiNotInUse = !EventSystem.current.IsPointerOverGameObject() && EventSystem.current.currentSelectedGameObject == null;
 
             bool mouseDown = Input.GetMouseButton(0);
             bool mouseDownFirst = Input.GetMouseButtonDown(0);
@@ -157,7 +157,7 @@ public class PlanePainter : MonoBehaviour
             bool altHeld = Input.GetKey(KeyCode.RightAlt) || Input.GetKey(KeyCode.LeftAlt);
             bool shiftHeld = Input.GetKey(KeyCode.RightShift) || Input.GetKey(KeyCode.LeftShift);
 
-            if(UICheck)
+            if(uiNotInUse)
             {
                 PaintCursor.Instance.UpdateForPlanePainting();
 
@@ -414,17 +414,17 @@ public class PlanePainter : MonoBehaviour
     /// </summary>
     private void UpdateRotatedVectors()
     {
-        float plane = Singleton<GroundPlanes>.Instance.Width;
+        float planeWidth = Singleton<GroundPlanes>.Instance.Width;
 
-        leftVector              = LocalToGlobalPoint(Vector3.left         * plane);
-        rightVector             = LocalToGlobalPoint(Vector3.right        * plane);
-        forwardVector           = LocalToGlobalPoint(Vector3.forward      * plane);
-        backVector              = LocalToGlobalPoint(Vector3.back         * plane);
+        leftVector              = LocalToGlobalPoint(Vector3.left         * planeWidth);
+        rightVector             = LocalToGlobalPoint(Vector3.right        * planeWidth);
+        forwardVector           = LocalToGlobalPoint(Vector3.forward      * planeWidth);
+        backVector              = LocalToGlobalPoint(Vector3.back         * planeWidth);
 
-        topRightVector          = LocalToGlobalPoint(new Vector3(1, 0, 1) * plane);
-        bottomRightVector       = LocalToGlobalPoint(new Vector3(1, 0,-1) * plane);
-        topLeftVector           = LocalToGlobalPoint(new Vector3(-1, 0,1) * plane);
-        bottomLeftVector        = LocalToGlobalPoint(new Vector3(-1, 0,-1) * plane);
+        topRightVector          = LocalToGlobalPoint(new Vector3(1, 0, 1) * planeWidth);
+        bottomRightVector       = LocalToGlobalPoint(new Vector3(1, 0,-1) * planeWidth);
+        topLeftVector           = LocalToGlobalPoint(new Vector3(-1, 0,1) * planeWidth);
+        bottomLeftVector        = LocalToGlobalPoint(new Vector3(-1, 0,-1) * planeWidth);
     }
 
     /// <summary>
@@ -436,10 +436,10 @@ public class PlanePainter : MonoBehaviour
     {
         lastSuggestedPosition = suggestedPos;
 
-        float brushSize = BrushManager.Instance.Settings.Size / 100f / 2f;
+        float brushRadius = BrushManager.Instance.Settings.Size / 100f / 2f;
         // A blob counts as near an edge once its half-size reaches past half the plane width. For
         // example, with width 4 and size 50, the limit is 2 - 0.25 = 1.75.
-        float allowedDistance = Singleton<GroundPlanes>.Instance.Width / 2f - brushSize;
+        float allowedDistance = Singleton<GroundPlanes>.Instance.Width / 2f - brushRadius;
 
         Vector3 localBlobPos = GlobalToLocalPoint(suggestedPos);
         
@@ -1267,26 +1267,26 @@ public class PlanePainter : MonoBehaviour
     {
         Debug.Log("Expanding blob pool");
 
-        GameObject[] tempArr = new GameObject[blobPool.Length + newBlobs.Count];
+        GameObject[] expandedPool = new GameObject[blobPool.Length + newBlobs.Count];
         int i = 0;
         foreach(GameObject blob in blobPool)
         {
-            tempArr[i] = blob;
+            expandedPool[i] = blob;
             blob.SetActive(false);
             i++;
         }
 
         foreach(GameObject blob in newBlobs)
         {
-            tempArr[i] = blob;
+            expandedPool[i] = blob;
             blob.SetActive(false);
             i++;
         }
         
-        blobPool = tempArr;
+        blobPool = expandedPool;
         newBlobs.Clear();
 
-        tempArr = null;
+        expandedPool = null;
     }
 
 
