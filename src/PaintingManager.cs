@@ -237,8 +237,8 @@ public class PaintingManager : Singleton<PaintingManager>
 
         // This is true when the pointer is not over a UI element, which is the condition for
         // painting.
-        bool currentlyHoveredGUI = !EventSystem.current.IsPointerOverGameObject();
-        bool cursorFree = currentlyHoveredGUI || Cursor.lockState == CursorLockMode.Locked;
+        bool pointerOffUI = !EventSystem.current.IsPointerOverGameObject();
+        bool cursorFree = pointerOffUI || Cursor.lockState == CursorLockMode.Locked;
         bool paint = Input.GetMouseButton(0) && cursorFree;
         bool erase = Input.GetMouseButton(1) && cursorFree;
 
@@ -247,7 +247,7 @@ public class PaintingManager : Singleton<PaintingManager>
 
         // Painting is latched only when the press starts off the UI. A drag that begins on a panel
         // and moves onto the model therefore never paints.
-        if (Input.GetMouseButtonDown(0) && currentlyHoveredGUI)
+        if (Input.GetMouseButtonDown(0) && pointerOffUI)
         {
             latchedForPainting = true;
         }
@@ -280,13 +280,13 @@ public class PaintingManager : Singleton<PaintingManager>
         {
             Plane groundPlane = new Plane(new Vector3(0, 1, 0), Vector3.zero);
 
-            float rayCastOutParameter;
-            raycastHit = groundPlane.Raycast(ray, out rayCastOutParameter);
+            float hitDistance;
+            raycastHit = groundPlane.Raycast(ray, out hitDistance);
             if (raycastHit)
             {
-                Vector3 hitPoint = ray.GetPoint(rayCastOutParameter);
+                Vector3 hitPoint = ray.GetPoint(hitDistance);
                 hit.point = hitPoint;
-                hit.distance = rayCastOutParameter;
+                hit.distance = hitDistance;
             }
 
             // The checker is a child transform, so its local X and Z give the hit's offset from
@@ -295,21 +295,21 @@ public class PaintingManager : Singleton<PaintingManager>
             float localPositionX = Mathf.Abs(PlaneStartStrokeChecker.localPosition.x);
             float localPositionZ = Mathf.Abs(PlaneStartStrokeChecker.localPosition.z);
             float brushSizeInWorldUnits = Mathf.Max(controlCursorObject.transform.lossyScale.x, controlCursorObject.transform.lossyScale.z);
-            float halfPlaneSize;
+            float allowedOffset;
 
             // A stroke may start only within half a brush past the plane's edge, but once started
             // it may run further. For example, with width 10 and brush 1 a stroke starts within
             // 5.5 of the centre and can continue out to 14.5.
             if (bFirstStroke)
             {
-                halfPlaneSize = (GroundPlanes.Instance.Width + brushSizeInWorldUnits) / 2f;
+                allowedOffset = (GroundPlanes.Instance.Width + brushSizeInWorldUnits) / 2f;
             }
             else
             {
-                halfPlaneSize = GroundPlanes.Instance.Width * 1.5f - brushSizeInWorldUnits / 2.0f;
+                allowedOffset = GroundPlanes.Instance.Width * 1.5f - brushSizeInWorldUnits / 2.0f;
             }
 
-            if (localPositionX > halfPlaneSize || localPositionZ > halfPlaneSize)
+            if (localPositionX > allowedOffset || localPositionZ > allowedOffset)
             {
                 raycastHit = false;
             }
@@ -427,7 +427,7 @@ public class PaintingManager : Singleton<PaintingManager>
         prevMousePos = mousePosition;
         // The OS cursor is shown whenever the brush cursor is hidden or the pointer is over the
         // UI.
-        Cursor.visible = !controlCursorObject.activeSelf || !currentlyHoveredGUI;
+        Cursor.visible = !controlCursorObject.activeSelf || !pointerOffUI;
     }
 
     internal void StopPainting()
@@ -461,9 +461,9 @@ public class PaintingManager : Singleton<PaintingManager>
         {
             // Mesh cursor scale example: size 10 times 6 is 60, and 60 / 350 is about 0.17. Plane
             // scale divides by 100, so 50 gives 0.5.
-            float b = (brushSize * MeshScaleFactor);
-            float c = b / 350f;
-            controlCursorObject.transform.localScale = new Vector3(c, c, c);
+            float scaledSize = (brushSize * MeshScaleFactor);
+            float cursorScale = scaledSize / 350f;
+            controlCursorObject.transform.localScale = new Vector3(cursorScale, cursorScale, cursorScale);
         }
     }
 
