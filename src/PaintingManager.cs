@@ -462,7 +462,7 @@ public class PaintingManager : Singleton<PaintingManager>
             // Mesh cursor scale example: size 10 times 6 is 60, and 60 / 350 is about 0.17. Plane
             // scale divides by 100, so 50 gives 0.5.
             float scaledSize = (brushSize * MeshScaleFactor);
-            float cursorScale = scaledSize / 350f;
+            float cursorScale = scaledSize / BRUSH_CURSOR_RATIO;
             controlCursorObject.transform.localScale = new Vector3(cursorScale, cursorScale, cursorScale);
         }
     }
