@@ -284,8 +284,7 @@ public class PaintingManager : Singleton<PaintingManager>
             raycastHit = groundPlane.Raycast(ray, out hitDistance);
             if (raycastHit)
             {
-                Vector3 hitPoint = ray.GetPoint(hitDistance);
-                hit.point = hitPoint;
+                hit.point = ray.GetPoint(hitDistance);
                 hit.distance = hitDistance;
             }
 
@@ -352,8 +351,7 @@ public class PaintingManager : Singleton<PaintingManager>
             {
                 // On meshes the normal is averaged over five rays spread by the dab spacing, so
                 // the cursor does not jitter on small surface detail.
-                Vector3 avgNormal = GetAverageNormal(mousePosition, brushUpdateFreq);
-                normal = avgNormal;
+                normal = GetAverageNormal(mousePosition, brushUpdateFreq);
             }
 
             UpdatePaintCursorVisibility(true);
@@ -600,8 +598,6 @@ public class PaintingManager : Singleton<PaintingManager>
 
     void SetStrokeParams(PaintStroke stroke)
     {
-        Color colorValue = PaintValue;
-
         // Size values are multiplied by MeshScaleFactor so the stroke works in the same units as
         // the cursor scale and dab spacing.
         stroke.brushSize = (BrushManager.Instance.Settings.Size * MeshScaleFactor);
@@ -620,7 +616,7 @@ public class PaintingManager : Singleton<PaintingManager>
         stroke.bFlipYJitter = FlipYJitter;
         stroke.brushSpacing = (int)BrushManager.Instance.Settings.Shape.Spacing;
         stroke.brushUpdateFreq = brushUpdateFreq;
-        stroke.paintValue = colorValue;
+        stroke.paintValue = PaintValue;
         stroke.bNormalAlignedBrush = NormalAlignedBrushToggle;
         stroke.bBackfacePainting = BackfacePaintingToggle;
         stroke.bFlipXJitter = FlipXJitter;
@@ -688,8 +684,7 @@ public class PaintingManager : Singleton<PaintingManager>
            (strokesQueue.Count <= 3 || strokesQueue[3].Count <= 4))
         {
             paintColor.a = BrushFill * BrushManager.Instance.Settings.Opacity;
-            Color controlCursorColor = paintColor;
-            controlCursor.sharedMaterial.color = controlCursorColor;
+            controlCursor.sharedMaterial.color = paintColor;
 
             bFirstStroke = true;
 
