@@ -94,7 +94,7 @@ public class PresetMenu : MonoBehaviour
                         case PresetType.TextureExport:
                             ExportPreset exportPreset = ExportPreset.Load(path);
 
-                            if(exportPreset.PresetVersion != 1)
+                            if(exportPreset.PresetVersion != ExportPreset.CurrentSupportedVersion)
                             {
                                 Debug.LogWarning($"Export preset {path} is of version {exportPreset.PresetVersion}. Current supported version is 1.");
                                 validPreset = false;
@@ -103,7 +103,7 @@ public class PresetMenu : MonoBehaviour
                         case PresetType.MaterialValues:
                             MaterialValues colorPreset = MaterialValues.Load(path);
 
-                            if (colorPreset.PresetVersion != 1)
+                            if (colorPreset.PresetVersion != MaterialValues.CurrentSupportedVersion)
                             {
                                 Debug.LogWarning($"Color preset {path} is of version {colorPreset.PresetVersion}. Current supported version is 1.");
                                 validPreset = false;
