@@ -237,8 +237,8 @@ public class PaintingManager : Singleton<PaintingManager>
 
         // This is true when the pointer is not over a UI element, which is the condition for
         // painting.
-        bool currentlyHoveredGUI = !EventSystem.current.IsPointerOverGameObject();
-        bool cursorFree = currentlyHoveredGUI || Cursor.lockState == CursorLockMode.Locked;
+        bool pointerOffUI = !EventSystem.current.IsPointerOverGameObject();
+        bool cursorFree = pointerOffUI || Cursor.lockState == CursorLockMode.Locked;
         bool paint = Input.GetMouseButton(0) && cursorFree;
         bool erase = Input.GetMouseButton(1) && cursorFree;
 
@@ -247,7 +247,7 @@ public class PaintingManager : Singleton<PaintingManager>
 
         // Painting is latched only when the press starts off the UI. A drag that begins on a panel
         // and moves onto the model therefore never paints.
-        if (Input.GetMouseButtonDown(0) && currentlyHoveredGUI)
+        if (Input.GetMouseButtonDown(0) && pointerOffUI)
         {
             latchedForPainting = true;
         }
@@ -280,13 +280,12 @@ public class PaintingManager : Singleton<PaintingManager>
         {
             Plane groundPlane = new Plane(new Vector3(0, 1, 0), Vector3.zero);
 
-            float rayCastOutParameter;
-            raycastHit = groundPlane.Raycast(ray, out rayCastOutParameter);
+            float hitDistance;
+            raycastHit = groundPlane.Raycast(ray, out hitDistance);
             if (raycastHit)
             {
-                Vector3 hitPoint = ray.GetPoint(rayCastOutParameter);
-                hit.point = hitPoint;
-                hit.distance = rayCastOutParameter;
+                hit.point = ray.GetPoint(hitDistance);
+                hit.distance = hitDistance;
             }
 
             // The checker is a child transform, so its local X and Z give the hit's offset from
@@ -295,21 +294,21 @@ public class PaintingManager : Singleton<PaintingManager>
             float localPositionX = Mathf.Abs(PlaneStartStrokeChecker.localPosition.x);
             float localPositionZ = Mathf.Abs(PlaneStartStrokeChecker.localPosition.z);
             float brushSizeInWorldUnits = Mathf.Max(controlCursorObject.transform.lossyScale.x, controlCursorObject.transform.lossyScale.z);
-            float halfPlaneSize;
+            float allowedOffset;
 
             // A stroke may start only within half a brush past the plane's edge, but once started
             // it may run further. For example, with width 10 and brush 1 a stroke starts within
             // 5.5 of the centre and can continue out to 14.5.
             if (bFirstStroke)
             {
-                halfPlaneSize = (GroundPlanes.Instance.Width + brushSizeInWorldUnits) / 2f;
+                allowedOffset = (GroundPlanes.Instance.Width + brushSizeInWorldUnits) / 2f;
             }
             else
             {
-                halfPlaneSize = GroundPlanes.Instance.Width * 1.5f - brushSizeInWorldUnits / 2.0f;
+                allowedOffset = GroundPlanes.Instance.Width * 1.5f - brushSizeInWorldUnits / 2.0f;
             }
 
-            if (localPositionX > halfPlaneSize || localPositionZ > halfPlaneSize)
+            if (localPositionX > allowedOffset || localPositionZ > allowedOffset)
             {
                 raycastHit = false;
             }
@@ -352,8 +351,7 @@ public class PaintingManager : Singleton<PaintingManager>
             {
                 // On meshes the normal is averaged over five rays spread by the dab spacing, so
                 // the cursor does not jitter on small surface detail.
-                Vector3 avgNormal = GetAverageNormal(mousePosition, brushUpdateFreq);
-                normal = avgNormal;
+                normal = GetAverageNormal(mousePosition, brushUpdateFreq);
             }
 
             UpdatePaintCursorVisibility(true);
@@ -427,7 +425,7 @@ public class PaintingManager : Singleton<PaintingManager>
         prevMousePos = mousePosition;
         // The OS cursor is shown whenever the brush cursor is hidden or the pointer is over the
         // UI.
-        Cursor.visible = !controlCursorObject.activeSelf || !currentlyHoveredGUI;
+        Cursor.visible = !controlCursorObject.activeSelf || !pointerOffUI;
     }
 
     internal void StopPainting()
@@ -461,9 +459,9 @@ public class PaintingManager : Singleton<PaintingManager>
         {
             // Mesh cursor scale example: size 10 times 6 is 60, and 60 / 350 is about 0.17. Plane
             // scale divides by 100, so 50 gives 0.5.
-            float b = (brushSize * MeshScaleFactor);
-            float c = b / 350f;
-            controlCursorObject.transform.localScale = new Vector3(c, c, c);
+            float scaledSize = (brushSize * MeshScaleFactor);
+            float cursorScale = scaledSize / BRUSH_CURSOR_RATIO;
+            controlCursorObject.transform.localScale = new Vector3(cursorScale, cursorScale, cursorScale);
         }
     }
 
@@ -600,8 +598,6 @@ public class PaintingManager : Singleton<PaintingManager>
 
     void SetStrokeParams(PaintStroke stroke)
     {
-        Color colorValue = PaintValue;
-
         // Size values are multiplied by MeshScaleFactor so the stroke works in the same units as
         // the cursor scale and dab spacing.
         stroke.brushSize = (BrushManager.Instance.Settings.Size * MeshScaleFactor);
@@ -620,7 +616,7 @@ public class PaintingManager : Singleton<PaintingManager>
         stroke.bFlipYJitter = FlipYJitter;
         stroke.brushSpacing = (int)BrushManager.Instance.Settings.Shape.Spacing;
         stroke.brushUpdateFreq = brushUpdateFreq;
-        stroke.paintValue = colorValue;
+        stroke.paintValue = PaintValue;
         stroke.bNormalAlignedBrush = NormalAlignedBrushToggle;
         stroke.bBackfacePainting = BackfacePaintingToggle;
         stroke.bFlipXJitter = FlipXJitter;
@@ -688,8 +684,7 @@ public class PaintingManager : Singleton<PaintingManager>
            (strokesQueue.Count <= 3 || strokesQueue[3].Count <= 4))
         {
             paintColor.a = BrushFill * BrushManager.Instance.Settings.Opacity;
-            Color controlCursorColor = paintColor;
-            controlCursor.sharedMaterial.color = controlCursorColor;
+            controlCursor.sharedMaterial.color = paintColor;
 
             bFirstStroke = true;
 
