@@ -751,7 +751,7 @@ public class StandardMap : MonoBehaviour
 		AverageColor = ColorHelper.AverageColorFromTextureRGB(LoadedMap, importLinear, true);
 		try
 		{
-			if ((bool)LoadedMap && !string.IsNullOrEmpty(FilePath))
+			if (LoadedMap && !string.IsNullOrEmpty(FilePath))
 			{
 				string extension = Path.GetExtension(FilePath);
 				result = Path.Combine(targetDirectory, assetID + "_" + ResolutionHelper.ResolutionNameFromPixels(importResolution) + "_" + Label.text + extension);

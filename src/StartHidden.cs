@@ -13,7 +13,7 @@ public class StartHidden : MonoBehaviour
 		for (int i = 0; i < ObjectsToHide.Length; i++)
 		{
 			// Skips null or destroyed entries.
-			if ((bool)ObjectsToHide[i])
+			if (ObjectsToHide[i])
 			{
 				ObjectsToHide[i].SetActive(false);
 			}

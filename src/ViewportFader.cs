@@ -48,7 +48,7 @@ public class ViewportFader : MonoBehaviour {
                 // A hide fade still running is stopped, so the frame stays shown.
                 StopAllCoroutines();
                 storedFrameRenderer.material.SetFloat(opacityShaderID, 1);
-                cam.cullingMask = (int)WaitCulling;
+                cam.cullingMask = WaitCulling;
                 return;
             }
             else
@@ -64,7 +64,7 @@ public class ViewportFader : MonoBehaviour {
         }
         else
         {
-            cam.cullingMask = (int)PhotoCulling;    
+            cam.cullingMask = PhotoCulling;    
         }
 
         showingStoredFrame = true;
@@ -82,7 +82,7 @@ public class ViewportFader : MonoBehaviour {
         storedFrameQuad.SetActive(true);
         // Once captured, the camera draws only WaitCulling layers while the frame quad covers the
         // view.
-        cam.cullingMask = (int)WaitCulling;
+        cam.cullingMask = WaitCulling;
     }
 
     public void HideStoredFrame()
