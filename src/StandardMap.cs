@@ -150,8 +150,8 @@ public class StandardMap : MonoBehaviour
 	{
 		MyMapType = mapType;
 		// Output maps are always square, e.g. index giving 2048 yields "2048x2048".
-		int num = ResolutionHelper.PixelsFromIndex(loop.ResolutionIndex);
-		Resolution = num + "x" + num;
+		int pixels = ResolutionHelper.PixelsFromIndex(loop.ResolutionIndex);
+		Resolution = pixels + "x" + pixels;
 		switch (MyMapType)
 		{
 		case MapType.Albedo:
@@ -213,12 +213,12 @@ public class StandardMap : MonoBehaviour
 		{
 			Gamma.text = "Linear";
 			Label.text = "Roughness";
-			int defaultVal2 = 0;
+			int defaultVal = 0;
 			if (Mixer.UsingMetalnessWorkflow)
 			{
-				defaultVal2 = 1;
+				defaultVal = 1;
 			}
-			SetupRequired("StandardMapOnRoughness", required, defaultVal2);
+			SetupRequired("StandardMapOnRoughness", required, defaultVal);
 			contentR = new ChannelData(true, null, "NormalsRT", ChannelPacker.Instance.ExtractA, 1, 1, true, 0f, false, false);
 			contentG = contentR;
 			contentB = contentR;
@@ -531,30 +531,30 @@ public class StandardMap : MonoBehaviour
 			return;
 		}
 		Debug.Log("Browsed to " + path);
-		int num = 0;
+		int index = 0;
 		while (true)
 		{
-			if (num < AcceptedExtensions.Length)
+			if (index < AcceptedExtensions.Length)
 			{
-				if (path.ToLower().EndsWith(AcceptedExtensions[num]))
+				if (path.ToLower().EndsWith(AcceptedExtensions[index]))
 				{
 					break;
 				}
 				// The error is raised only after the last extension fails to match.
-				if (num == AcceptedExtensions.Length - 1)
+				if (index == AcceptedExtensions.Length - 1)
 				{
-					string text = AcceptedExtensions[0];
+					string extensionList = AcceptedExtensions[0];
 					for (int i = 1; i < AcceptedExtensions.Length; i++)
 					{
-						text = text + "   " + AcceptedExtensions[i];
+						extensionList = extensionList + "   " + AcceptedExtensions[i];
 					}
 					if (!auto)
 					{
-						PopupManager.Instance.ShowErrorPanel("File Unsupported", "Currently the supported file types are:\n\n" + text);
+						PopupManager.Instance.ShowErrorPanel("File Unsupported", "Currently the supported file types are:\n\n" + extensionList);
 					}
 					return;
 				}
-				num++;
+				index++;
 				continue;
 			}
 			return;
@@ -579,12 +579,12 @@ public class StandardMap : MonoBehaviour
 	/// type. It then rejects maps that are not square or have an unsupported width, resetting the
 	/// slot and notifying the import surface.
 	/// </summary>
-	private IEnumerator LoadMap(string path, MapType t, bool auto)
+	private IEnumerator LoadMap(string path, MapType mapType, bool auto)
 	{
 		CurrentlyLoading = true;
 		bool linear = false;
 		bool isGrayscale = false;
-		switch (t)
+		switch (mapType)
 		{
 		case MapType.Gloss:
 			linear = true;
@@ -715,12 +715,12 @@ public class StandardMap : MonoBehaviour
 
 	private void ReportUnsupportedResolution()
 	{
-		string text = ResolutionHelper.SupporedImportResolutions[0].ToString();
+		string resolutionList = ResolutionHelper.SupporedImportResolutions[0].ToString();
 		for (int i = 1; i < ResolutionHelper.SupporedImportResolutions.Length; i++)
 		{
-			text = text + ", " + ResolutionHelper.SupporedImportResolutions[i];
+			resolutionList = resolutionList + ", " + ResolutionHelper.SupporedImportResolutions[i];
 		}
-		PopupManager.Instance.ShowErrorPanel("Unsupported Resolution", string.Format("{0} has an unsupported resolution.\n{1}x{2} pixels\n\nSupported resolutions are:\n{3}", fileName, LoadedMap.width, LoadedMap.height, text), PopupManager.Instance.StudioLogo);
+		PopupManager.Instance.ShowErrorPanel("Unsupported Resolution", string.Format("{0} has an unsupported resolution.\n{1}x{2} pixels\n\nSupported resolutions are:\n{3}", fileName, LoadedMap.width, LoadedMap.height, resolutionList), PopupManager.Instance.StudioLogo);
 	}
 
 	/// <summary>
@@ -777,43 +777,43 @@ public class StandardMap : MonoBehaviour
 		{
 			// A negative value means no custom height was computed, so the standard height in
 			// centimeters is used (StandardHeight times 100).
-			float num = CustomHeightCM;
-			if (num < 0f)
+			float heightCM = CustomHeightCM;
+			if (heightCM < 0f)
 			{
-				num = LayerPrePacker.StandardHeight * 100f;
+				heightCM = LayerPrePacker.StandardHeight * 100f;
 			}
-			jObject["heightMultiplier"] = num;
+			jObject["heightMultiplier"] = heightCM;
 		}
 		jObject["resolution"] = Resolution;
 		string text = ExportFormat;
 		// Exported maps use the chosen format's extension, e.g. "EXR" becomes ".exr". Imported
 		// maps, with an empty ExportFormat, keep the source file's extension.
-		string text2 = string.IsNullOrEmpty(text) ? Path.GetExtension(FilePath) : ("." + text.ToLower());
-		jObject["uri"] = Path.GetFileNameWithoutExtension(FilePath) + text2;
-		string str = string.Empty;
-		switch (text2)
+		string extension = string.IsNullOrEmpty(text) ? Path.GetExtension(FilePath) : ("." + text.ToLower());
+		jObject["uri"] = Path.GetFileNameWithoutExtension(FilePath) + extension;
+		string mimeType = string.Empty;
+		switch (extension)
 		{
 		case ".png":
-			str = "image/png";
+			mimeType = "image/png";
 			break;
 		case ".exr":
-			str = "image/x-exr";
+			mimeType = "image/x-exr";
 			break;
 		case ".jpeg":
 		case ".jpg":
-			str = "image/jpeg";
+			mimeType = "image/jpeg";
 			break;
 		case ".targa":
-			str = "image/x-targa";
+			mimeType = "image/x-targa";
 			break;
 		case ".tga":
-			str = "image/x-tga";
+			mimeType = "image/x-tga";
 			break;
 		}
-		jObject["mimeType"] = str;
+		jObject["mimeType"] = mimeType;
 		jObject["bitDepth"] = BitDepth;
 		// Reads the size of the file actually written, so that file must already exist on disk.
-		jObject["contentLength"] = new FileInfo(Path.ChangeExtension(FilePath, text2)).Length;
+		jObject["contentLength"] = new FileInfo(Path.ChangeExtension(FilePath, extension)).Length;
 		return jObject;
 	}
 
@@ -826,13 +826,13 @@ public class StandardMap : MonoBehaviour
 	{
 		if (MyMapType == MapType.Displacement && BitDepth < 32)
 		{
-			float num = LayerPrePacker.StandardHeight * 100f;
+			float standardHeightCM = LayerPrePacker.StandardHeight * 100f;
 			float low = 0f;
 			float high = 1f;
 			TextureHelper.DisplacementRange(loop.DisplaceRT, ref low, ref high);
-			float num2 = high - low;
-			Debug.Log("Displacement range = " + num2);
-			CustomHeightCM = num * num2;
+			float range = high - low;
+			Debug.Log("Displacement range = " + range);
+			CustomHeightCM = standardHeightCM * range;
 		}
 	}
 }
