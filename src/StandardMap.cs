@@ -278,13 +278,11 @@ public class StandardMap : MonoBehaviour
 		{
 			ExportToggle.isOn = true;
 			ExportToggle.interactable = false;
-			Image[] array = disableImages;
-			foreach (Image image in array)
+			foreach (Image image in disableImages)
 			{
 				image.color = DisableColor;
 			}
-			Text[] array2 = disableText;
-			foreach (Text text in array2)
+			foreach (Text text in disableText)
 			{
 				text.color = DisableColor;
 			}
@@ -785,10 +783,9 @@ public class StandardMap : MonoBehaviour
 			jObject["heightMultiplier"] = heightCM;
 		}
 		jObject["resolution"] = Resolution;
-		string text = ExportFormat;
 		// Exported maps use the chosen format's extension, e.g. "EXR" becomes ".exr". Imported
 		// maps, with an empty ExportFormat, keep the source file's extension.
-		string extension = string.IsNullOrEmpty(text) ? Path.GetExtension(FilePath) : ("." + text.ToLower());
+		string extension = string.IsNullOrEmpty(ExportFormat) ? Path.GetExtension(FilePath) : ("." + ExportFormat.ToLower());
 		jObject["uri"] = Path.GetFileNameWithoutExtension(FilePath) + extension;
 		string mimeType = string.Empty;
 		switch (extension)
