@@ -265,7 +265,7 @@ public class StandardMap : MonoBehaviour
 			contentB = contentR;
 			break;
 		}
-		base.gameObject.SetActive(true);
+		gameObject.SetActive(true);
 	}
 
 	/// <summary>
@@ -504,7 +504,7 @@ public class StandardMap : MonoBehaviour
 		importSurface = UnityEngine.Object.FindObjectOfType<ImportSurface>();
 		PathField.onEndEdit.RemoveAllListeners();
 		PathField.onEndEdit.AddListener(EnteredPath);
-		base.gameObject.name = Label.text;
+		gameObject.name = Label.text;
 	}
 
 	public void BrowseDisk()
