@@ -83,8 +83,8 @@ public class SaveAsSurface : MonoBehaviour {
         GetThumb();
         
         // The area label assumes a square ground plane, so a width of 2 shows as "2x2 m".
-        float a = GroundPlanes.Instance.Width;
-        Area.text = a + "x" + a + " m";
+        float width = GroundPlanes.Instance.Width;
+        Area.text = width + "x" + width + " m";
 
         TagField.ClearTags();
         Material.Reset();
@@ -412,13 +412,13 @@ public class SaveAsSurface : MonoBehaviour {
     void SpawnMaps(StandardMap.MapType[] types, SaveAsSurfacePreset preset) {
         AllMaps.Clear();
 
-        foreach (StandardMap.MapType map in types) {
+        foreach (StandardMap.MapType mapType in types) {
 
-            bool required = requiredMaps.Contains(map);
+            bool required = requiredMaps.Contains(mapType);
 
             StandardMap newMap = Instantiate(MapTemplate, MapTemplate.transform.parent);
-            newMap.name = map.ToString();
-            newMap.InitializeForOutput(map, workLoop, required);
+            newMap.name = mapType.ToString();
+            newMap.InitializeForOutput(mapType, workLoop, required);
             AllMaps.Add(newMap);
 
             // A missing preset is replaced by a default one, so the toggles take that preset's
@@ -429,7 +429,7 @@ public class SaveAsSurface : MonoBehaviour {
 
             bool exportMapOn = true;
 
-            switch (map) {
+            switch (mapType) {
                 case StandardMap.MapType.Diffuse:
                     exportMapOn = preset.Diffuse;
                     break;
@@ -473,7 +473,7 @@ public class SaveAsSurface : MonoBehaviour {
 
             // Gloss and roughness are linked: turning one off forces the other on, so at least one
             // is always exported.
-            switch (map) {
+            switch (mapType) {
                 case StandardMap.MapType.Gloss:
                     newMap.ExportToggle.onValueChanged.AddListener(OverrideRoughness);
                     glossMap = newMap;
