@@ -137,8 +137,7 @@ public class SaveAsSurface : MonoBehaviour {
     /// </summary>
     private string RootDir() {
         string assetName = Name.text;
-        string assetRootDir = Path.Combine(PathManager.CustomSurfacesDir(), assetName);
-        return assetRootDir;
+        return Path.Combine(PathManager.CustomSurfacesDir(), assetName);
     }
 
     IEnumerator ExportAssets() {
