@@ -175,8 +175,7 @@ public class StudioAsset : MonoBehaviour,
         if (place == -1)
             return Source;
 
-        string result = Source.Remove(place, Find.Length).Insert(place, Replace);
-        return result;
+        return Source.Remove(place, Find.Length).Insert(place, Replace);
     }
 
     //Drag and drop
