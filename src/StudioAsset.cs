@@ -31,14 +31,14 @@ public class StudioAsset : MonoBehaviour,
     public Button DeleteButton;
     private bool selectable = true;
 
-    public void Initialize(MixerProject project, LayerOrganizer lay, string spritePath = null)
+    public void Initialize(MixerProject project, LayerOrganizer organizer, string spritePath = null)
     {
         backgroundImage = GetComponent<Image>();
         projectsCanvas = FindObjectOfType<ProjectsCanvas>();
         // Delete only becomes usable while the pointer is over the row.
         DeleteButton.interactable = false;
         UnselectMe();
-        layerOrganizer = lay;
+        layerOrganizer = organizer;
         gameObject.SetActive(true);
         NameField = GetComponentInChildren<InputField>();
         NameField.enabled = false;
