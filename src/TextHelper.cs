@@ -41,9 +41,9 @@ public static class TextHelper
 	/// Turns hyphens and underscores into spaces and title-cases the result, e.g. "rough-metal_"
 	/// becomes "Rough Metal". Words already in all capitals keep their case under ToTitleCase.
 	/// </summary>
-	public static string Prettify(string r)
+	public static string Prettify(string text)
 	{
-		return CultureInfo.CurrentCulture.TextInfo.ToTitleCase(r.Replace("-", " ").TrimEnd('_').Replace("_", " ")
+		return CultureInfo.CurrentCulture.TextInfo.ToTitleCase(text.Replace("-", " ").TrimEnd('_').Replace("_", " ")
 			.Trim());
 	}
 }
