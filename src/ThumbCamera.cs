@@ -218,17 +218,17 @@ public class ThumbCamera : MonoBehaviour {
     /// needed.
     /// </summary>
     public Texture2D CreateThumbForImport(Image displayImage, int resolution, ImportSurface impSurf, float heightMulti) {
-        int emptyMRSMaps = 0;
-        int emptyMRMaps = 0;
-        // These counters actually count loaded maps. The metalness workflow wins only when it has
-        // strictly more; a tie, including no maps at all, uses specular.
-        if (impSurf.Metalness.LoadedMap != null) emptyMRSMaps++;
-        if (impSurf.Albedo.LoadedMap != null) emptyMRSMaps++;
+        int metalnessMapCount = 0;
+        int specularMapCount = 0;
+        // These count the loaded maps of each workflow. The metalness workflow wins only when it
+        // has strictly more; a tie, including no maps at all, uses specular.
+        if (impSurf.Metalness.LoadedMap != null) metalnessMapCount++;
+        if (impSurf.Albedo.LoadedMap != null) metalnessMapCount++;
 
-        if (impSurf.Diffuse.LoadedMap != null) emptyMRMaps++;
-        if (impSurf.Specular.LoadedMap != null) emptyMRMaps++;
+        if (impSurf.Diffuse.LoadedMap != null) specularMapCount++;
+        if (impSurf.Specular.LoadedMap != null) specularMapCount++;
 
-        bool useMW = emptyMRSMaps > emptyMRMaps;
+        bool useMW = metalnessMapCount > specularMapCount;
 
         Debug.LogWarning("Make thumb, metalness workflow: " + useMW);
 
