@@ -18,7 +18,7 @@ public class ThumbCamera : MonoBehaviour {
 
     Camera cam;
     public Transform sphere, customMeshParent;
-    Renderer[] rend;
+    Renderer[] renderers;
 
     int invertSpecID, diffuseID, specularID, glossID, normalID, displaceID, occlusionID, metalnessID, albedoID;
     int heightMultiID;
@@ -50,7 +50,7 @@ public class ThumbCamera : MonoBehaviour {
         cam = GetComponent<Camera>();
         // The renderer list starts on the sphere; SetupCustomMesh and RevertToSphere swap it, and
         // SetMaterial only reaches renderers in this list.
-        rend = sphere.GetComponentsInChildren<Renderer>();
+        renderers = sphere.GetComponentsInChildren<Renderer>();
 
         // Zeroes the local height so the camera lines up with the sphere in Y.
         transform.localPosition = new Vector3(transform.localPosition.x, 0, transform.localPosition.z);
@@ -108,12 +108,12 @@ public class ThumbCamera : MonoBehaviour {
             -(boundsSize.y / longestSide * targetSize / 2f + bounds.min.y / longestSide * targetSize),
             -10f - (boundsSize.z / longestSide * targetSize / 2f + bounds.min.z / longestSide * targetSize)
         );
-        rend = customMeshParent.GetComponentsInChildren<Renderer>();
+        renderers = customMeshParent.GetComponentsInChildren<Renderer>();
     }
 
     public void RevertToSphere() {
         sphere.gameObject.SetActive(true);
-        rend = sphere.GetComponentsInChildren<Renderer>();
+        renderers = sphere.GetComponentsInChildren<Renderer>();
     }
 
     /// <summary>
@@ -345,8 +345,8 @@ public class ThumbCamera : MonoBehaviour {
         foreach (Texture made in madeMaps) Destroy(made);
         madeMaps.Clear();
         currentMat = mat;
-        foreach (Renderer m_rend in rend)
-            m_rend.sharedMaterial = mat;
+        foreach (Renderer renderer in renderers)
+            renderer.sharedMaterial = mat;
     }
 
     /// <summary>
