@@ -9,21 +9,21 @@ public class ToggleSwapIcon : MonoBehaviour {
     private Image bgImage;
     public GameObject OnBG;
     public GameObject OffBG;
-    private Toggle t;
+    private Toggle toggle;
 
     // Use this for initialization
     void Awake()
     {
-        t = GetComponent<Toggle>();
-        if (t)
+        toggle = GetComponent<Toggle>();
+        if (toggle)
         {
-            t.onValueChanged.AddListener(ToggleIcon);
+            toggle.onValueChanged.AddListener(ToggleIcon);
             // Requires a child named "Background" with an Image; without it this throws and the
             // listener stays added but the icon is never set.
-            bgImage = t.transform.Find("Background").GetComponent<Image>();
+            bgImage = toggle.transform.Find("Background").GetComponent<Image>();
             // Applies the starting state once, since onValueChanged does not fire for the initial
             // value.
-            ToggleIcon(t.isOn);
+            ToggleIcon(toggle.isOn);
         }
         else
         {
@@ -53,9 +53,9 @@ public class ToggleSwapIcon : MonoBehaviour {
     /// </summary>
     public void FlipToggle()
     {
-        if (t)
+        if (toggle)
         {
-            t.isOn = !t.isOn;
+            toggle.isOn = !toggle.isOn;
         }
     }
 }
