@@ -17,7 +17,7 @@ public class RetinaConroller : MonoBehaviour
     /// </summary>
     static float scale = -1;
 
-    CanvasScaler myScaler
+    CanvasScaler canvasScaler
     {
         get
         {
@@ -42,7 +42,7 @@ public class RetinaConroller : MonoBehaviour
 
     public void SetCanvasScale(float scale)
     {
-        myScaler.scaleFactor = scale;
+        canvasScaler.scaleFactor = scale;
     }
 
     static float DefaultScale()
