@@ -554,28 +554,28 @@ public class TextureExporter : MonoBehaviour
 
     public void LoadDefaultMaps()
     {
-        ExportPreset loadStuff;
+        ExportPreset preset;
         if (Mixer.UsingMetalnessWorkflow)
         {
-            loadStuff = ExportPreset.LoadFromText(DefaultMapsMetalness.text);
+            preset = ExportPreset.LoadFromText(DefaultMapsMetalness.text);
         } else
         {
-            loadStuff = ExportPreset.LoadFromText(DefaultMapsSpecular.text);
+            preset = ExportPreset.LoadFromText(DefaultMapsSpecular.text);
         }
-        LoadMapsPreset(loadStuff);
+        LoadMapsPreset(preset);
 
     }
 
     public void LoadMapsPreset(string path)
     {
-        ExportPreset loadStuff = ExportPreset.Load(path);
-        LoadMapsPreset(loadStuff);
+        ExportPreset preset = ExportPreset.Load(path);
+        LoadMapsPreset(preset);
     }
 
-    public void LoadMapsPreset(ExportPreset loadStuff)
+    public void LoadMapsPreset(ExportPreset preset)
     {
         ClearMapSettings();
-        LoadMapsPreset(loadStuff, MapTemplate.GetComponent<ChannelSetup>(), AllMaps);
+        LoadMapsPreset(preset, MapTemplate.GetComponent<ChannelSetup>(), AllMaps);
         AddMapButton.SetAsLastSibling();
         RenameExportButton();
     }
@@ -600,16 +600,16 @@ public class TextureExporter : MonoBehaviour
         togglingFoldout = true;
         StartCoroutine(stoppedToggling());
     }
-    public void LoadMapsPreset(ExportPreset loadStuff, ChannelSetup template, List<ChannelSetup> mapList)
+    public void LoadMapsPreset(ExportPreset preset, ChannelSetup template, List<ChannelSetup> mapList)
     {
-        if (loadStuff != null)
+        if (preset != null)
         {
             loadingPreset = true;
             // Only the exact workflow string "Metalness" selects the metalness channel list. Any
             // other value falls back to the specular list.
-            bool metalness = (loadStuff.Workflow == "Metalness");
-            List<string> channelData = ChannelData.NamesFromChannelData(metalness ? MetalnessWorkflowChannels : SpecularWorkflowChannels);
-            foreach (ExportMapPreset map in loadStuff.Maps)
+            bool metalness = (preset.Workflow == "Metalness");
+            List<string> channelNames = ChannelData.NamesFromChannelData(metalness ? MetalnessWorkflowChannels : SpecularWorkflowChannels);
+            foreach (ExportMapPreset map in preset.Maps)
             {
                 map.InitLoadedPreset();
 
@@ -622,13 +622,13 @@ public class TextureExporter : MonoBehaviour
                 map.RedChannel.PopulateContentSelectionList();
                 // Each channel's content list is populated before its selection index is set from
                 // the stored content name.
-                map.RedChannel.ContentSelection = channelData.IndexOf(map.RedChannel.ContentName);
+                map.RedChannel.ContentSelection = channelNames.IndexOf(map.RedChannel.ContentName);
                 map.GreenChannel.PopulateContentSelectionList();
-                map.GreenChannel.ContentSelection = channelData.IndexOf(map.GreenChannel.ContentName);
+                map.GreenChannel.ContentSelection = channelNames.IndexOf(map.GreenChannel.ContentName);
                 map.BlueChannel.PopulateContentSelectionList();
-                map.BlueChannel.ContentSelection = channelData.IndexOf(map.BlueChannel.ContentName);
+                map.BlueChannel.ContentSelection = channelNames.IndexOf(map.BlueChannel.ContentName);
                 map.AlphaChannel.PopulateContentSelectionList();
-                map.AlphaChannel.ContentSelection = channelData.IndexOf(map.AlphaChannel.ContentName);
+                map.AlphaChannel.ContentSelection = channelNames.IndexOf(map.AlphaChannel.ContentName);
 
                 ChannelSetup mapControl = Instantiate(template, MapsParent);
                 mapControl.Initialize(map);
