@@ -119,11 +119,10 @@ public class ScanLayer : MonoBehaviour
             child.ParentItem = item;
             child.PaintLayer = this;
             channelItems.Add(child);
-            LayerStackItem channelItem = child;
             // A channel item's delete clears its map, its load brings an image file into it.
-            child.DeleteEvent.AddListener(() => KillChannel(channelItem.PaintMap));
-            child.LoadEvent.AddListener(() => Singleton<BrowseWrapper>.Instance.Browse(path => LoadIntoChannel(channelItem.PaintMap, path),
-                BrowseWrapper.Type.FileOpen, "Load " + channelItem.PaintMap + " map", string.Empty, BrowseWrapper.ExtensionFilterPreset.Images));
+            child.DeleteEvent.AddListener(() => KillChannel(child.PaintMap));
+            child.LoadEvent.AddListener(() => Singleton<BrowseWrapper>.Instance.Browse(path => LoadIntoChannel(child.PaintMap, path),
+                BrowseWrapper.Type.FileOpen, "Load " + child.PaintMap + " map", string.Empty, BrowseWrapper.ExtensionFilterPreset.Images));
         }
         item.ChildrenItems = channelItems.ToArray();
 
