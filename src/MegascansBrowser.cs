@@ -607,7 +607,6 @@ public class MegascansBrowser : Singleton<MegascansBrowser> {
 
                         string physSize = assetJobject["physicalSize"].ToString();
 
-                        string allPreviews = previewUrls.ToString();
                         // The grid thumbnail is used when the asset has one. Otherwise the plain
                         // thumbnail is used.
                         string thumbnailUrl = (previewUrls["thumbGridJpg"] != null ? previewUrls["thumbGridJpg"] : previewUrls["thumbJpg"]).ToString();

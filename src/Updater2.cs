@@ -156,8 +156,7 @@ public class Updater2 : MonoBehaviour {
             bool isVersion = Version.TryParse(version, out parsedVersion);
             if (isVersion)
             {
-                string url = null;
-                url = releaseNode.Attributes["Url"]?.Value;
+                string url = releaseNode.Attributes["Url"]?.Value;
 
                 // Version compares part by part, so 1.10 is above 1.9.
                 if (!string.IsNullOrEmpty(url) && parsedVersion>maxVersion)
